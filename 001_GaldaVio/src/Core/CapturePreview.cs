@@ -1,0 +1,11 @@
+using GaldaVio.Core.Enhanced;
+
+namespace GaldaVio.Core;
+
+/// <summary>
+/// Unlike CaptureResult, every member here is required and non-nullable.
+/// </summary>
+internal sealed record CapturePreview(
+    AcquiredFrame Frame,
+    PostCaptureAction DeliveryAction,
+    EnhancedRenderGraph RenderGraph);
