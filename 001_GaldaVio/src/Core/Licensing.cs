@@ -72,7 +72,7 @@ internal static class Licensing
             guid = crypto?.GetValue("MachineGuid") as string;
         }
         catch (Exception e) when (e is System.Security.SecurityException
-                                  or UnauthorizedAccessException or IOException)
+                                  or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
             // Fall through to the machine name.
         }
