@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.Direct2D1 package: ID2D1Brush called through its COM vtable (d2d1.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.Direct2D1;
+
+[Guid("2cd906a8-12e2-11dc-9fed-001143a055f9")]
+public unsafe class ID2D1Brush : ID2D1Resource
+{
+    public ID2D1Brush(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator ID2D1Brush?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Brush(nativePtr);
+}

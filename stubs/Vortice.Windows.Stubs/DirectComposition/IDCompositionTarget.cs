@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.DirectComposition package: IDCompositionTarget called through its COM vtable (dcomp.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.DirectComposition;
+
+[Guid("eacdd04c-117e-4e17-88f4-d1b12b0e3d89")]
+public unsafe class IDCompositionTarget : ComObject
+{
+    public IDCompositionTarget(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator IDCompositionTarget?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionTarget(nativePtr);
+}

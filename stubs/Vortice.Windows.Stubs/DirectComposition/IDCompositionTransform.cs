@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.DirectComposition package: IDCompositionTransform called through its COM vtable (dcomp.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.DirectComposition;
+
+[Guid("fd55faa7-37e0-4c20-95d2-9be45bc33f55")]
+public unsafe class IDCompositionTransform : IDCompositionTransform3D
+{
+    public IDCompositionTransform(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator IDCompositionTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionTransform(nativePtr);
+}

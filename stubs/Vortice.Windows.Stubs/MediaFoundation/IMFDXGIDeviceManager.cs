@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.MediaFoundation package: IMFDXGIDeviceManager called through its COM vtable (mfplat.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.MediaFoundation;
+
+[Guid("eb533d5d-2db6-40f8-97a9-494692014f07")]
+public unsafe class IMFDXGIDeviceManager : ComObject
+{
+    public IMFDXGIDeviceManager(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator IMFDXGIDeviceManager?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFDXGIDeviceManager(nativePtr);
+}

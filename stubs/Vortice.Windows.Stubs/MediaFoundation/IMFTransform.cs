@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.MediaFoundation package: IMFTransform called through its COM vtable (mfplat.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.MediaFoundation;
+
+[Guid("bf94c121-5b05-4e6f-8000-ba598961414d")]
+public unsafe class IMFTransform : ComObject
+{
+    public IMFTransform(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator IMFTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFTransform(nativePtr);
+}

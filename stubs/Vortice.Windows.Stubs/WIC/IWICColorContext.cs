@@ -1,0 +1,13 @@
+// Stands in for the unserved Vortice.WIC package: IWICColorContext called through its COM vtable (windowscodecs.dll).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.WIC;
+
+[Guid("3c613a02-34b2-44ea-9a7c-45aea9c6fd6d")]
+public unsafe class IWICColorContext : ComObject
+{
+    public IWICColorContext(IntPtr nativePtr) : base(nativePtr) { }
+
+    public static explicit operator IWICColorContext?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICColorContext(nativePtr);
+}
