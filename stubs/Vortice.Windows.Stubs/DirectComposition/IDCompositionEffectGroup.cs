@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.DirectComposition package: IDCompositionEffectGroup called through its COM vtable (dcomp.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.DirectComposition;
 
@@ -10,4 +11,8 @@ public unsafe class IDCompositionEffectGroup : IDCompositionEffect
     public IDCompositionEffectGroup(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IDCompositionEffectGroup?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionEffectGroup(nativePtr);
+
+    public Result SetOpacity(IDCompositionAnimation animation) => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, animation.Ptr());
+
+    public Result SetOpacity(float opacity) => ((delegate* unmanaged[Stdcall]<IntPtr, float, int>)this[4])(NativePointer, opacity);
 }

@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.DirectComposition package: IDCompositionTarget called through its COM vtable (dcomp.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.DirectComposition;
 
@@ -10,4 +11,6 @@ public unsafe class IDCompositionTarget : ComObject
     public IDCompositionTarget(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IDCompositionTarget?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionTarget(nativePtr);
+
+    public Result SetRoot(IDCompositionVisual? visual) => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, visual.Ptr());
 }

@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.MediaFoundation package: IMF2DBuffer called through its COM vtable (mfplat.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.MediaFoundation;
 
@@ -10,4 +11,25 @@ public unsafe class IMF2DBuffer : ComObject
     public IMF2DBuffer(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IMF2DBuffer?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMF2DBuffer(nativePtr);
+
+    public void Lock2D(out IntPtr scanline0, out int pitch)
+    {
+        byte* line;
+        int stride;
+        ((delegate* unmanaged[Stdcall]<IntPtr, byte**, int*, int>)this[3])(NativePointer, &line, &stride).Check();
+        scanline0 = (IntPtr)line;
+        pitch = stride;
+    }
+
+    public void Unlock2D() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[4])(NativePointer).Check();
+
+    public int ContiguousLength
+    {
+        get
+        {
+            uint length;
+            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[7])(NativePointer, &length).Check();
+            return (int)length;
+        }
+    }
 }

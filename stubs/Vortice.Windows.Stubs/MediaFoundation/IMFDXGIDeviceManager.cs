@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.MediaFoundation package: IMFDXGIDeviceManager called through its COM vtable (mfplat.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.MediaFoundation;
 
@@ -10,4 +11,12 @@ public unsafe class IMFDXGIDeviceManager : ComObject
     public IMFDXGIDeviceManager(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IMFDXGIDeviceManager?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFDXGIDeviceManager(nativePtr);
+
+    /// <summary>The token MFCreateDXGIDeviceManager returned with this manager.</summary>
+    public uint ResetToken { get; internal set; }
+
+    public Result ResetDevice(ComObject device)
+    {
+        return ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, uint, int>)this[7])(NativePointer, device.NativePointer, ResetToken);
+    }
 }

@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.MediaFoundation package: IMFMediaBuffer called through its COM vtable (mfplat.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.MediaFoundation;
 
@@ -10,4 +11,37 @@ public unsafe class IMFMediaBuffer : ComObject
     public IMFMediaBuffer(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IMFMediaBuffer?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFMediaBuffer(nativePtr);
+
+    public void Lock(out IntPtr buffer, out int maxLength, out int currentLength)
+    {
+        byte* data;
+        uint max, current;
+        ((delegate* unmanaged[Stdcall]<IntPtr, byte**, uint*, uint*, int>)this[3])(NativePointer, &data, &max, &current).Check();
+        buffer = (IntPtr)data;
+        maxLength = (int)max;
+        currentLength = (int)current;
+    }
+
+    public void Unlock() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[4])(NativePointer).Check();
+
+    public int CurrentLength
+    {
+        get
+        {
+            uint length;
+            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[5])(NativePointer, &length).Check();
+            return (int)length;
+        }
+        set => ((delegate* unmanaged[Stdcall]<IntPtr, uint, int>)this[6])(NativePointer, (uint)value).Check();
+    }
+
+    public int MaxLength
+    {
+        get
+        {
+            uint length;
+            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[7])(NativePointer, &length).Check();
+            return (int)length;
+        }
+    }
 }

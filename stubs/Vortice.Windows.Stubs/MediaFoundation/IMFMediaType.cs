@@ -1,4 +1,4 @@
-// Stands in for the unserved Vortice.MediaFoundation package: IMFMediaType called through its COM vtable (mfplat.dll).
+// Stands in for the unserved Vortice.MediaFoundation package: IMFMediaType called through its COM vtable (mfplat.dll); its attribute calls are those of IMFAttributes.
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 

@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.MediaFoundation package: IMFTransform called through its COM vtable (mfplat.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.MediaFoundation;
 
@@ -10,4 +11,14 @@ public unsafe class IMFTransform : ComObject
     public IMFTransform(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IMFTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFTransform(nativePtr);
+
+    public IMFAttributes Attributes
+    {
+        get
+        {
+            IntPtr attributes;
+            ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr*, int>)this[8])(NativePointer, &attributes).Check();
+            return new IMFAttributes(attributes);
+        }
+    }
 }

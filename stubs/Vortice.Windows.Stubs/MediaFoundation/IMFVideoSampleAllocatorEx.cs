@@ -1,6 +1,7 @@
 // Stands in for the unserved Vortice.MediaFoundation package: IMFVideoSampleAllocatorEx called through its COM vtable (mfplat.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using VorticeStubs;
 
 namespace Vortice.MediaFoundation;
 
@@ -10,4 +11,9 @@ public unsafe class IMFVideoSampleAllocatorEx : IMFVideoSampleAllocator
     public IMFVideoSampleAllocatorEx(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IMFVideoSampleAllocatorEx?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFVideoSampleAllocatorEx(nativePtr);
+
+    public void InitializeSampleAllocatorEx(int initialSamples, int maximumSamples, IMFAttributes? attributes, IMFMediaType mediaType)
+    {
+        ((delegate* unmanaged[Stdcall]<IntPtr, uint, uint, IntPtr, IntPtr, int>)this[7])(NativePointer, (uint)initialSamples, (uint)maximumSamples, attributes.Ptr(), mediaType.Ptr()).Check();
+    }
 }

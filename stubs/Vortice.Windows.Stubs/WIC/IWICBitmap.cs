@@ -1,6 +1,8 @@
 // Stands in for the unserved Vortice.WIC package: IWICBitmap called through its COM vtable (windowscodecs.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using SharpGen.Runtime.Win32;
+using VorticeStubs;
 
 namespace Vortice.WIC;
 
@@ -10,4 +12,12 @@ public unsafe class IWICBitmap : IWICBitmapSource
     public IWICBitmap(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IWICBitmap?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmap(nativePtr);
+
+    /// <summary>Locks the whole bitmap (a null WICRect).</summary>
+    public IWICBitmapLock Lock(BitmapLockFlags flags)
+    {
+        IntPtr bitmapLock;
+        ((delegate* unmanaged[Stdcall]<IntPtr, void*, BitmapLockFlags, IntPtr*, int>)this[8])(NativePointer, null, flags, &bitmapLock).Check();
+        return new IWICBitmapLock(bitmapLock);
+    }
 }

@@ -1,6 +1,8 @@
 // Stands in for the unserved Vortice.WIC package: IWICColorContext called through its COM vtable (windowscodecs.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using SharpGen.Runtime.Win32;
+using VorticeStubs;
 
 namespace Vortice.WIC;
 
@@ -10,4 +12,6 @@ public unsafe class IWICColorContext : ComObject
     public IWICColorContext(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IWICColorContext?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICColorContext(nativePtr);
+
+    public Result InitializeFromExifColorSpace(uint value) => ((delegate* unmanaged[Stdcall]<IntPtr, uint, int>)this[5])(NativePointer, value);
 }

@@ -1,6 +1,8 @@
 // Stands in for the unserved Vortice.WIC package: IWICMetadataQueryWriter called through its COM vtable (windowscodecs.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using SharpGen.Runtime.Win32;
+using VorticeStubs;
 
 namespace Vortice.WIC;
 
@@ -10,4 +12,13 @@ public unsafe class IWICMetadataQueryWriter : IWICMetadataQueryReader
     public IWICMetadataQueryWriter(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IWICMetadataQueryWriter?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICMetadataQueryWriter(nativePtr);
+
+    /// <summary>Sets a metadata item; SharpGen's Variant has the PROPVARIANT layout.</summary>
+    public void SetMetadataByName(string name, Variant value)
+    {
+        fixed (char* text = name)
+        {
+            ((delegate* unmanaged[Stdcall]<IntPtr, char*, Variant*, int>)this[7])(NativePointer, text, &value).Check();
+        }
+    }
 }

@@ -1,6 +1,8 @@
 // Stands in for the unserved Vortice.WIC package: IWICPalette called through its COM vtable (windowscodecs.dll).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
+using SharpGen.Runtime.Win32;
+using VorticeStubs;
 
 namespace Vortice.WIC;
 
@@ -10,4 +12,13 @@ public unsafe class IWICPalette : ComObject
     public IWICPalette(IntPtr nativePtr) : base(nativePtr) { }
 
     public static explicit operator IWICPalette?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICPalette(nativePtr);
+
+    /// <summary>Colors are 0xAARRGGBB WICColor values.</summary>
+    public void InitializeCustom(uint[] colors, uint colorCount)
+    {
+        fixed (uint* pointer = colors)
+        {
+            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, uint, int>)this[4])(NativePointer, pointer, colorCount).Check();
+        }
+    }
 }
