@@ -1,4 +1,4 @@
-using GaldaVio.Core.Enhanced;
+using GaldaVio.Core;
 
 namespace GaldaVio.Core;
 

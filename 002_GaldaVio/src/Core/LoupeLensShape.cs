@@ -1,0 +1,20 @@
+namespace GaldaVio.Core;
+
+/// <summary>
+/// The outline of a loupe or glass lens.
+/// </summary>
+internal enum LoupeLensShape
+{
+    Circle,
+    Round = Circle,
+    Squircle,
+    RoundedPebble,
+    SoftBlob,
+    Droplet,
+    TearDrop = Droplet,
+    Bean,
+    Diamond,
+    Dimple,
+    Flower,
+    Computer
+}

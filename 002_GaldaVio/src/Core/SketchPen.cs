@@ -1,0 +1,13 @@
+namespace GaldaVio.Core;
+
+/// <summary>
+/// The pen a sketch mark is drawn with.
+/// </summary>
+internal enum SketchPen
+{
+    Marker,
+    Pencil,
+    FinePen,
+    Highlighter,
+    Round
+}
