@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using GaldaVio.Contracts;
+using GaldaVio.Core;
 using GaldaVio.Imaging;
 using SkiaSharp;
 

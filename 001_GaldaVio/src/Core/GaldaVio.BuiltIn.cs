@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace GaldaVio.Core;
 
-internal sealed record BuiltInBackground(string Id, string Name, string Description);
+// BuiltInBackground (Id, Name and a few words on the picture) is declared in BrandKits.cs.
 
 /// <summary>
 /// Catalogue of bundled backgrounds. Each Id also names its embedded resources,

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using GaldaVio.Settings;
+using GaldaVio.Core;
 using SkiaSharp;
 
 namespace GaldaVio.Core;

@@ -1,4 +1,4 @@
-using GaldaVio.Core.Timeline;
+using GaldaVio.Core;
 
 namespace GaldaVio.Core;
 

@@ -1,4 +1,4 @@
-using GaldaVio.Core.Annotations;
+using GaldaVio.Core;
 
 namespace GaldaVio.Core;
 

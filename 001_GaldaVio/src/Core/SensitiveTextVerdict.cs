@@ -108,7 +108,7 @@ internal static partial class SensitiveTextDetector
         GaldaVio.Imaging.Redaction.SensitiveTextKind.ApiKey => "API key",
         GaldaVio.Imaging.Redaction.SensitiveTextKind.PrivateKeyBlock => "private key",
         GaldaVio.Imaging.Redaction.SensitiveTextKind.SecretAssignment => "secret",
-        GaldaVio.Imaging.Redaction.SensitiveTextKind.PaymentCard => "card details",
+        GaldaVio.Imaging.Redaction.SensitiveTextKind.CardSecurity => "card details",
         GaldaVio.Imaging.Redaction.SensitiveTextKind.NationalId => "national ID",
         GaldaVio.Imaging.Redaction.SensitiveTextKind.DateOfBirth => "date of birth",
         GaldaVio.Imaging.Redaction.SensitiveTextKind.Address => "street address",

@@ -16,7 +16,7 @@ internal static class StoreLicense
     /// </summary>
     public const string ProductId = "STORE_PRODUCT_ID";
 
-    private static Windows.Services.Store.StoreContext? _watched;
+    private static global::Windows.Services.Store.StoreContext? _watched;
 
     /// <summary>
     /// The last answer we received, kept in process memory so MainForm can
@@ -42,7 +42,7 @@ internal static class StoreLicense
         StoreLicenseState state;
         try
         {
-            var license = await Windows.Services.Store.StoreContext.GetDefault().GetAppLicenseAsync();
+            var license = await global::Windows.Services.Store.StoreContext.GetDefault().GetAppLicenseAsync();
             var checkedAt = DateTimeOffset.UtcNow;
 
             // A null or inactive license means no access, not an error, and that answer is still
@@ -93,7 +93,7 @@ internal static class StoreLicense
     {
         try
         {
-            var context = Windows.Services.Store.StoreContext.GetDefault();
+            var context = global::Windows.Services.Store.StoreContext.GetDefault();
             // InitializeWithWindow is what turns a Store dialog into a child
             // of our window. Without it the dialog opens unparented and the
             // main window stays clickable behind it.
@@ -101,8 +101,8 @@ internal static class StoreLicense
 
             var result = await context.RequestPurchaseAsync(ProductId);
             // Any other status: nothing to report, keep the old state.
-            if (result.Status is Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased
-                or Windows.Services.Store.StorePurchaseStatus.Succeeded)
+            if (result.Status is global::Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased
+                or global::Windows.Services.Store.StorePurchaseStatus.Succeeded)
             {
                 // Microsoft does not promise the license object above is updated
                 // on return; ask exactly the same question as at startup.
@@ -138,8 +138,8 @@ internal static class StoreLicense
     {
         try
         {
-            _watched = Windows.Services.Store.StoreContext.GetDefault();
-            Windows.Foundation.TypedEventHandler<Windows.Services.Store.StoreContext, object> handler = (_, _) => changed();
+            _watched = global::Windows.Services.Store.StoreContext.GetDefault();
+            global::Windows.Foundation.TypedEventHandler<global::Windows.Services.Store.StoreContext, object> handler = (_, _) => changed();
             _watched.OfflineLicensesChanged += handler;
             // The context is captured in a local so disposing removes the handler from the context
             // it was added to, even if a later Watch replaces _watched.

@@ -71,7 +71,7 @@ return new ImagePixelRect(left, top, right, bottom);
 [JsonDerivedType(typeof(RulerAnnotation), typeDiscriminator: "ruler")]
 [JsonDerivedType(typeof(ImageLayerAnnotation), typeDiscriminator: "image")]
 [JsonDerivedType(typeof(CursorAnnotation), typeDiscriminator: "cursor")]
-abstract record AnnotationObject(Guid Id)
+abstract partial record AnnotationObject(Guid Id)
 {
 public abstract AnnotationRect Bounds { get; }
 

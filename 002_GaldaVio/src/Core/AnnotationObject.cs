@@ -3,16 +3,10 @@ using System.Text.Json.Serialization;
 namespace GaldaVio.Core;
 
 /// <summary>
-/// The "Kind" property names which derived record a saved mark becomes, so the "text" and
-/// "freehand" tags must stay stable.
+/// The rest of AnnotationObject, its "kind" discriminator and derived-type list, is in
+/// AnnotationModels.cs; the "text" and "freehand" tags must stay stable.
 /// </summary>
-[JsonPolymorphic(TypeDiscriminatorPropertyName = "Kind")]
-[JsonDerivedType(typeof(TextAnnotation), "text")]
-[JsonDerivedType(typeof(FreehandAnnotation), "freehand")]
-internal abstract record AnnotationObject(Guid Id)
-{
-    public abstract AnnotationRect Bounds { get; }
-}
+internal abstract partial record AnnotationObject;
 
 internal sealed record TextAnnotation(
     Guid Id,
