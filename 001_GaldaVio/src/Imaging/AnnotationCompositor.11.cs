@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using GaldaVio.Capture;
+using GaldaVio.Imaging;
 using GaldaVio.Core;
 using SkiaSharp;
 

@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using GaldaVio.Rendering;
 
 namespace GaldaVio.Imaging;
 

@@ -229,11 +229,6 @@ internal static partial class IntroStyleRenderer
     private static readonly Dictionary<(string Family, int Weight, bool Italic, int Opsz), SKTypeface> Typefaces = new();
 
     /// <summary>
-    /// One of a column's words, placed where it drew.
-    /// </summary>
-    private readonly record struct LogoPlacement(IntroVectorLogo Vector, SKBitmap Bitmap, SKPoint Center, float Height, float Width, float Rotate, float Scale);
-
-    /// <summary>
     /// A label or a headline ready to measure and draw. Within a run of uniform
     /// text it is one unit with its face and sizes already collected, so the
     /// measure pass and the colour pass share one sequence; letter by letter every

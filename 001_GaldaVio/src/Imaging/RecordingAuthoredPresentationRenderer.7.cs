@@ -4,27 +4,6 @@ using SkiaSharp;
 namespace GaldaVio.Imaging;
 
 internal static partial class RecordingAuthoredPresentationRenderer {
-    private readonly partial record struct SubtitleLayoutKey(
-        int Width,
-        int Height,
-        Guid CueId,
-        long Start,
-        long End,
-        string Text,
-        IReadOnlyList<RecordingSubtitleWord> Words,
-        string StylePresetId,
-        string FontFamily,
-        int SizePercent,
-        uint TextBgra,
-        uint BoxBgra,
-        uint HighlightBgra,
-        string HighlightMode,
-        string Anchor,
-        double OffsetY,
-        double SafeMarginPercent,
-        int MaxLines,
-        int MaxCharsPerLine);
-
     /// <summary>
     /// Per-cue drawing style. Colors here are SKColor values, while the layout key holds the packed
     /// uint BGRA form, so equal keys can resolve to the same style.

@@ -1,5 +1,6 @@
 using SkiaSharp;
 using GaldaVio.Core;
+using GaldaVio.Rendering;
 
 namespace GaldaVio.Imaging;
 

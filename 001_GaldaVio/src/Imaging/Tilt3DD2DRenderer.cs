@@ -1,4 +1,5 @@
 using GaldaVio.Core;
+using GaldaVio.Rendering;
 using SkiaSharp;
 using Vortice;
 using Vortice.DCommon;

@@ -1,4 +1,5 @@
 using GaldaVio.Core;
+using GaldaVio.Rendering;
 
 namespace GaldaVio.Imaging;
 

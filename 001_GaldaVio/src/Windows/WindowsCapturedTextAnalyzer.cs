@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using GaldaVio.Core;
+using GaldaVio.Imaging;
 using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
