@@ -1,3 +1,5 @@
+using GaldaVio.Core;
+
 namespace GaldaVio.Windows;
 
 /// <summary>Which look-shaping presets Beautify applies.</summary>

@@ -1,3 +1,5 @@
+using GaldaVio.Core;
+
 namespace GaldaVio.Windows;
 
 /// <summary>Runs the WinForms camera preview dialog on its own STA thread.</summary>
