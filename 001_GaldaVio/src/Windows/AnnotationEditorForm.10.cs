@@ -1,10 +1,9 @@
 using System.Drawing.Imaging;
-using GaldaVio.Composition;
+using GaldaVio.Windows;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using GaldaVio.Capture;
 using GaldaVio.Core;
-using GaldaVio.Editing;
 using GaldaVio.Imaging;
 using GaldaVio.Interop;
 using WinFormsTimer = System.Windows.Forms.Timer;

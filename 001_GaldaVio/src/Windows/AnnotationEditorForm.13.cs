@@ -241,8 +241,8 @@ internal sealed partial class AnnotationEditorForm : Form
         _displayPreviewCacheTimer.Tick += (_, _) =>
         {
             _displayPreviewCacheTimer.Stop();
-            // The return value is discarded; only the side effect on the canvas matters here.
-            _ = _canvas.PrepareGpuDisplayImage();
+            // The display-sized cache is rendered on a worker; the task is not awaited here.
+            _ = RefreshDisplayPreviewCacheAsync();
         };
 
         // Tool status and inspector are synced while layout is still suspended, so the first

@@ -8,11 +8,10 @@ using GaldaVio.Native.Input;
 using GaldaVio.Native.Interop;
 using SkiaSharp;
 using GaldaVio.Core;
-using GaldaVio.Core.BackgroundRemoval;
+using GaldaVio.Imaging;
 using GaldaVio.Core.Diagnostics;
 using GaldaVio.Core.Export;
-using GaldaVio.Core.QrScan;
-using GaldaVio.Services;
+using GaldaVio.Core.Services;
 using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;

@@ -17,7 +17,7 @@ using System.Windows.Forms;
 using GaldaVio.Core;
 using GaldaVio.Capture;
 using GaldaVio.Imaging;
-using GaldaVio.Windows.Native;
+using GaldaVio.Windows;
 using SkiaSharp;
 using static GaldaVio.Core.WindowsNative;
 

@@ -73,6 +73,9 @@ internal sealed partial class AnnotationEditorForm : Form
         return true;
     }
 
+    /// <summary>Tab stays on the canvas while there is another object to select in that direction.</summary>
+    private bool CanvasWantsTab(bool forward) => TryGetAdjacentCanvasObject(!forward, out _);
+
     private bool TrySelectAdjacentCanvasObject(KeyEventArgs eventArgs)
     {
         // Only a plain or Shift Tab on the focused canvas is taken. Ctrl+Tab and Alt+Tab pass

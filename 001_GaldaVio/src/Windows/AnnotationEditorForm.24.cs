@@ -9,7 +9,7 @@ using GaldaVio.Core;
 using GaldaVio.Imaging;
 using WinFormsPoint = System.Drawing.Point;
 using WinFormsSize = System.Drawing.Size;
-using CoreImageAnnotation = GaldaVio.Core.ImageAnnotation;
+using CoreImageAnnotation = GaldaVio.Core.ImageLayerAnnotation;
 
 namespace GaldaVio.Windows;
 

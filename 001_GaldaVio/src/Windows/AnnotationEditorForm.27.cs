@@ -3,7 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Imaging.Helpers;
 using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;

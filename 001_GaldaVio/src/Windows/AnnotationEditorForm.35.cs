@@ -2,7 +2,7 @@ using System.Threading;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
 using GaldaVio.Platform;
-using GaldaVio.UI.Controls;
+using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
 

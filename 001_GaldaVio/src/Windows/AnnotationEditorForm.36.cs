@@ -5,10 +5,9 @@ using Microsoft.Win32;
 using WinFormsLayout = System.Windows.Forms.Layout;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Scrolling;
-using GaldaVio.Services;
-using GaldaVio.Trimming;
-using GaldaVio.Tracking;
+using GaldaVio.Windows;
+using GaldaVio.Core.Services;
+using GaldaVio.Imaging.Redaction.Tracking;
 using SkiaSharp;
 using WinFormsCursor = System.Windows.Forms.Cursor;
 

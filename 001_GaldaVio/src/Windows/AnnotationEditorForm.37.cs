@@ -599,13 +599,39 @@ internal sealed partial class AnnotationEditorForm : Form
         }
     }
 
-    private readonly partial record struct CanvasPresentationGeometry(
+    private readonly partial struct CanvasPresentationGeometry(
         double OutputWidth,
         double OutputHeight,
         double ContentWidth,
         double ContentHeight,
         double ContentLeft,
-        double ContentTop);
+        double ContentTop)
+    {
+        private readonly double hpp = OutputWidth;
+        private readonly double hpq = OutputHeight;
+        private readonly double hpr = ContentWidth;
+        private readonly double hps = ContentHeight;
+        private readonly double hpt = ContentLeft;
+        private readonly double hpu = ContentTop;
+
+        public double OutputWidth => hpp;
+        public double OutputHeight => hpq;
+        public double ContentWidth => hpr;
+        public double ContentHeight => hps;
+        public double ContentLeft => hpt;
+        public double ContentTop => hpu;
+
+        public override string ToString()
+        {
+            var builder = new System.Text.StringBuilder("CanvasPresentationGeometry { ");
+            if (PrintMembers(builder))
+            {
+                builder.Append(' ');
+            }
+
+            return builder.Append('}').ToString();
+        }
+    }
 
     private sealed class InspectorPage : FlowLayoutPanel
     {

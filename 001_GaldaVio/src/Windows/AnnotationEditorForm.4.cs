@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using GaldaVio.Studio;
+using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
 

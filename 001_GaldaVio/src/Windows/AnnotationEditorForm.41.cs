@@ -227,7 +227,6 @@ internal sealed partial class AnnotationEditorForm : Form
         private enum ArrowHandle { None, Start, Control1, Control2, End, LoupeSource, Bend, Rotate }
         private enum EditorWindowIcon { Minimize, Maximize, Restore, Close }
         private enum GestureKind { None, Create, Move, Resize, Marquee }
-        private enum LayerGroup { Front, Screen, Back }
         private enum LayerMove { Up, Down, ToFront, ToBack, AcrossDevice, Drop }
         private enum LightGizmoPart { None, Light, Orbit }
         internal enum QuickCell { Small, Medium, Large, Color, Font, Face, FontSize, Effect }

@@ -10,9 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using GaldaVio.Capture;
 using GaldaVio.Core;
-using GaldaVio.Drafts;
 using GaldaVio.Imaging;
-using GaldaVio.Tilt;
 using UiSvgIcon = GaldaVio.Windows.ModernSurfaceRenderer.SvgIcon;
 using UiSvgPath = GaldaVio.Windows.ModernSurfaceRenderer.SvgPath;
 using UiSvgShape = GaldaVio.Windows.ModernSurfaceRenderer.SvgShape;
@@ -133,6 +131,11 @@ internal sealed partial class AnnotationEditorForm
             BackColor = _editorTheme.PanelBottom
         };
         _inspectorSizePresetButtons = new Button[5];
+        // The shadow host routes preset clicks back to this window; it is re-registered whenever
+        // this window becomes the active editor.
+        var shadowHost = new ViewModels.AnnotationEditorForm(ChooseInspectorSizePreset);
+        ViewModels.EditorViewModel.Current.ShadowHost = shadowHost;
+        Activated += (_, _) => ViewModels.EditorViewModel.Current.ShadowHost = shadowHost;
         // This is the starting width before the first layout. For example, a 270 px row gives (270
         // − 16) / 5 = 50, and the width is never less than 36.
         int buttonWidth = Math.Max(36, (sizeRow.Width - 4 * (_inspectorSizePresetButtons.Length - 1)) / _inspectorSizePresetButtons.Length);
@@ -208,6 +211,15 @@ internal sealed partial class AnnotationEditorForm
         // tool has a size.
         _inspectorSizeLabel.VisibleChanged += (_, _) => _inspectorSizePresetRow.Visible = _inspectorSizeLabel.Visible;
         _inspectorSizePresetRow.Visible = _inspectorSizeLabel.Visible;
+    }
+
+    private void ChooseInspectorSizePreset(int index)
+    {
+        if (index < 0 || index >= _inspectorSizePresetButtons.Length
+            || _inspectorSizePresetButtons[index].Tag is not decimal preset || !_inspectorThickness.Enabled)
+            return;
+
+        _inspectorThickness.Value = Math.Clamp(preset, _inspectorThickness.Minimum, _inspectorThickness.Maximum);
     }
 
     private void LayoutInspectorSizePresets()

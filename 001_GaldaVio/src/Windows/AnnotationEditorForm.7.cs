@@ -6,25 +6,6 @@ namespace GaldaVio.Windows;
 
 internal sealed partial class AnnotationEditorForm : Form
 {
-    private HoverGlide _layerRowHover;
-    private EditorVectorButton _editMostUsedButton;
-    private Button _visualsButton;
-    private ToolTip _editorToolTip;
-    private Font _layerRowFont;
-    private Font _layerRowSelectedFont;
-    private readonly AppSettings _settings;
-    private readonly AnnotationEditorSessionState _editorState;
-    private EditableProjectDocument _document;
-    private readonly Dictionary<EditorTool, Button> _modernToolButtons = new();
-    private readonly ContextMenuStrip _mostUsedCustomizationMenu = new();
-    private readonly ContextMenuStrip _mostUsedSlotMenu = new();
-    private readonly EditorTool[] _mostUsedSlotTools = { EditorTool.Arrow, EditorTool.Counter, EditorTool.Rectangle };
-    private readonly Button[] _mostUsedButtons = new Button[3];
-    private EditorThemePalette _editorTheme = EditorTheme.Palette(EditorThemeMode.Midnight);
-    private EditorTool _shapeGroupTool;
-
-    private bool IsMultiSelection => _editorState.SelectedIds.Count > 1;
-
     private EditorVectorButton CreateBaseLayerRow()
     {
         // The fonts are created once and reused on every rebuild of the row.

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Imaging.Upscalers;
 
 namespace GaldaVio.Windows;
 
@@ -477,27 +476,6 @@ internal sealed partial class AnnotationEditorForm
             _previewDisplayRequest = size;
             _previewGpuUploadRequest = _gpuCanvas is not null;
         }
-    }
-
-    private async Task RefreshDisplayPreviewCacheAsync()
-    {
-        BgraFrame? gpuPixels = null;
-        (Bitmap bitmap, Bitmap? displayBitmap) =
-        await RunEditorWorkerAsync(() => GeneratePreviewBitmaps(out gpuPixels));
-        // During close the new bitmaps are freed instead of replacing the current ones.
-        if (_closing)
-        {
-            bitmap.Dispose();
-            displayBitmap?.Dispose();
-            return;
-        }
-
-        _previewBitmap?.Dispose();
-        _displayPreviewBitmap?.Dispose();
-        _previewBitmap = bitmap;
-        _displayPreviewBitmap = displayBitmap;
-        _displayPreviewSize = displayBitmap?.Size ?? Size.Empty;
-        _gpuCanvas?.SetPreviewPixels(bitmap, gpuPixels);
     }
 
     private async Task DrainEditorWorkersAsync()
