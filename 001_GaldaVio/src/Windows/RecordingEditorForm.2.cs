@@ -85,52 +85,6 @@ internal sealed partial class RecordingEditorForm
 
     // ── Studio: choosing the video's background ────────────────────────────
 
-    private static readonly string[] BackgroundColorItems = ["Ivory", "Sand", "Espresso", "Sage", "Color…", "Transparent", "Gradients", "Picture…"];
-    private static readonly string[] BackgroundScaleItems = ["Cover", "Fit", "Stretch", "Original"];
-    private static readonly string[] BackgroundAlignItems = ["Center", "Top left", "Top right", "Bottom left", "Bottom right"];
-    private ModernSwatchGrid? _backgroundSwatches;
-    private ModernActionButton? _backgroundImageButton;
-    private ModernActionButton? _backgroundLogoButton;
-    private ModernChoice? _backgroundImageScale;
-    private ModernChoice? _backgroundImageAlign;
-    private bool _backgroundImagePicking;
-
-    // One-click "make it look good" (beautify preset), the finishing-touch menu, and
-    // the client's persisted brand kits.
-    private ModernActionButton? _beautifyButton;
-    private BeautifyPopover? _beautifyPopover;
-    private bool _brandKitsPersist;
-    private ModernChoice? _videoBrandKitChoice;
-    private ModernActionButton? _videoBrandKitSave;
-    private ModernActionButton? _videoBrandKitImport;
-    private ModernActionButton? _videoBrandKitExport;
-    private ModernActionButton? _videoBrandKitDelete;
-    private ModernChoice? _canvasBackground;
-    private System.Windows.Forms.Panel? _canvasInspectorCard;
-    private const string StudioCanvasSectionBrand = "brand";
-    private const int StudioExportCardMinWidthDip = 260;
-
-    private readonly RecordingEditSourceInfo _source;
-    private EditorThemePalette _theme;
-    private readonly RecordingEditTimelineAnalysis _timelineAnalysis;
-    private readonly RecordingEditorMotionLabel _status;
-    private const int StudioLookBarHeight = 44;
-    private RecordingEditState _state;
-    private volatile bool _closing;
-    private string? _recordingProjectPath;
-    private bool _updatingStudioEditors;
-    private bool _restoringRecordingHistory;
-    private long _recordingEditRevision;
-    private const int StudioPopoverBeakWidthDip = 18;
-    private System.Windows.Forms.Panel? _styleInspectorCard;
-    private bool _tilt3DZoomTargetChosen;
-    private ModernActionButton? _tilt3DBackgroundLink;
-    private readonly Random _beautifyRandom;
-    private BeautifyOptions _beautifyOptions;
-    private AppSettings? _brandKitSettings;
-    private readonly CancellationTokenSource _editorLifetime;
-    private bool _recordingEditingEnabled;
-
     private void AddBackgroundPickerRows(System.Windows.Forms.Panel card, InspectorRowLayout rows)
     {
         var backgroundCaption = AddInspectorCaption(card, "Background", 0, 0);

@@ -136,7 +136,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         RecordingCanvasEditSettings Canvas, RecordingBackdrop? Backdrop, SceneLighting Lighting,
         RecordingCardGeometry Geometry, int Width, int Height);
 
-    private readonly partial record struct CardLightLayerKey(
+    private readonly partial struct CardLightLayerKey(
         RecordingBackdrop? Backdrop, SceneLighting Lighting,
         RecordingCardGeometry Geometry, int Width, int Height);
 }

@@ -15,6 +15,30 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 {
     private readonly partial struct CardLightLayerKey : IEquatable<CardLightLayerKey>
     {
+        private readonly RecordingBackdrop? lbf = Backdrop;
+        private readonly SceneLighting lbg = Lighting;
+        private readonly RecordingCardGeometry lbh = Geometry;
+        private readonly int lbi = Width;
+        private readonly int lbj = Height;
+
+        public RecordingBackdrop? Backdrop
+        {
+            get => lbf;
+            init => lbf = value;
+        }
+
+        public SceneLighting Lighting
+        {
+            get => lbg;
+            init => lbg = value;
+        }
+
+        public RecordingCardGeometry Geometry
+        {
+            get => lbh;
+            init => lbh = value;
+        }
+
         public int Width
         {
             get => lbi;

@@ -10,19 +10,7 @@ namespace GaldaVio.Windows;
 
 internal sealed partial class RecordingEditorForm : ModernChromeForm
 {
-    private sealed partial record StudioIntroEditors(
-        ModernTextField Headline,
-        ModernTextField Subtitle,
-        ModernTextField Kicker,
-        ModernTextField KeywordSelection,
-        ModernNumberBox KeywordOccurrence,
-        ModernChoice FontFamily,
-        ModernNumberBox TextSize,
-        ModernNumberBox Duration,
-        ModernNumberBox EntranceDuration,
-        ModernNumberBox HoldDuration,
-        ModernNumberBox ExitDuration,
-        ModernChoice Animation);
+    private sealed partial record StudioIntroEditors;
 
     /// <summary>
     /// Describes one zoom phase as in, hold and out spans in 100 ns ticks; ResetKeyframeId is null

@@ -1,3 +1,5 @@
+using GaldaVio.Core;
+
 namespace GaldaVio.Windows;
 
 internal sealed partial class RecordingEditorForm

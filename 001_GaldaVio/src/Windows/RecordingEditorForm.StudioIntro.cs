@@ -11,7 +11,7 @@ internal sealed partial class RecordingEditorForm
 	/// Input controls for one intro title card, covering its text, keyword pick, font, size,
 	/// animation and the total, entrance, hold and exit durations.
 	/// </summary>
-	private sealed record StudioIntroEditors(
+	private sealed partial record StudioIntroEditors(
 		ModernTextField Headline,
 		ModernTextField Subtitle,
 		ModernTextField Kicker,

@@ -9,41 +9,6 @@ namespace GaldaVio.Windows;
 
 internal sealed partial class RecordingEditorForm
 {
-    private sealed class Tilt3DVideoRow
-    {
-        public Tilt3DVideoRow(
-            string label,
-            decimal minimum,
-            decimal maximum,
-            decimal increment,
-            int decimals,
-            Func<Tilt3DVideoSettings, double> read,
-            Func<Tilt3DVideoSettings, double, Tilt3DVideoSettings> write)
-        {
-            Label = label;
-            Minimum = minimum;
-            Maximum = maximum;
-            Increment = increment;
-            Decimals = decimals;
-            Read = read;
-            Write = write;
-        }
-
-        public string Label { get; }
-        public decimal Minimum { get; }
-        public decimal Maximum { get; }
-        public decimal Increment { get; }
-        public int Decimals { get; }
-        public Func<Tilt3DVideoSettings, double> Read { get; }
-        public Func<Tilt3DVideoSettings, double, Tilt3DVideoSettings> Write { get; }
-        public bool BasePose { get; init; }
-        public bool ClassicShadow { get; init; }
-        public double? ResetValue { get; init; }
-        public ModernNumberBox? Number { get; set; }
-        public ModernSlider? Slider { get; set; }
-        public Panel? Host { get; set; }
-    }
-
     private Panel BuildTilt3DInspectorCard()
     {
         var card = CreateInspectorCard("3D", 1100);

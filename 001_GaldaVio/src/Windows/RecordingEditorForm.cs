@@ -33,8 +33,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private Task? _voiceCleanupWarmup;
     private Panel _audioInspectorCard;
     private InspectorRowLayout _audioRowLayout;
-    private static readonly int[] StudioAudioVolumeSteps;
-    private static readonly int[] StudioAudioTrackVolumeSteps;
     private RecordingAudioWaveform? _studioAudioWaveform;
     private bool _studioAudioWaveformRead;
     private Task? _studioAudioWaveformTask;
@@ -133,7 +131,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private Rectangle _studioTimelineScaleIconBounds;
     private string? _studioTimelineHoverDetails;
     private bool _studioTimelineHeightQueued;
-    private static readonly string[] StudioExportLabels = ["Almost done…", "Muxing…", "Finishing…"];
 
     // ——— Export card ———
     private const int StudioExportCardMaxWidthDip = 460;
@@ -169,7 +166,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private (UnderLayerKey Key, RecordingGpuLayer Layer)? _previewUnderLayer;
     private (CardLightLayerKey Key, RecordingGpuLayer Layer)? _previewCardLightLayer;
     private long _previewDisplaySize;
-    private static readonly bool GpuScenesDisabled;
 
     /// <summary>
     /// Measured in 100 ns ticks, so 5,000,000 is 0.5 s of allowed drift.
@@ -189,15 +185,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private long _recordingEditRevision;
     private long _recordingNextEditRevision;
     private long _recordingLastPersistedRevision;
-    /// <summary>
-    /// Ten seconds with no new edits must pass before an autosave is written.
-    /// </summary>
-    private const long RecordingAutosaveIdleMilliseconds = 10_000;
-    private System.Windows.Forms.Timer _recordingAutosaveTimer;
-    private EditorRecoverySession _recordingRecovery;
-    private long _recordingAutosaveObservedRevision;
-    private long _recordingAutosaveChangedAt;
-    private long _recordingAutosaveWrittenRevision;
     /// <summary>
     /// A percentage, so 1,600 means the timeline can be stretched to 16 times its fitted scale.
     /// </summary>
@@ -267,13 +254,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     /// </summary>
     private const long TranscriptPauseThreshold100Nanoseconds = 10_000_000L;
     private const long TranscriptPauseKeep100Nanoseconds = 2_000_000L;
-    private static readonly HashSet<string> TranscriptFillerWords;
     private RecordingTranscriptView? _transcriptView;
     private ModernTextLabel _studioTotalTime;
-    /// <summary>
-    /// Candidate subtitle line lengths in characters, in ascending order.
-    /// </summary>
-    private static readonly int[] SubtitleLineLengths = [32, 38, 45];
     private ModernActionButton _transcriptClean;
     private ModernActionButton _transcriptRestore;
     private RecordingSubtitleTrack _transcriptTrack;
@@ -312,7 +294,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private ModernChipRow _videoDeviceButtons;
     private ModernChipRow _videoDeviceZooms;
     private ModernSwatchGrid _videoDeviceBackdrops;
-    private static readonly DeviceBackdrop[] VideoDeviceBackdrops;
     private ModernToggle _videoDeviceFill;
     private ModernToggle _videoDeviceNotch;
     private ModernToggle _videoDeviceStart;
@@ -320,19 +301,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private ModernChipRow _videoDeviceFraming;
     private GaldaVio.Core.DeviceModel _videoDeviceInUi;
 
-    private static readonly SceneShadowTint[] VideoLightTints =
-    [
-        new(212, 162, 74, 0.22),
-        new(255, 240, 210, 0.30),
-        new(245, 122, 58, 0.28),
-        new(255, 196, 116, 0.30),
-        new(232, 92, 92, 0.26),
-        new(236, 79, 158, 0.26),
-        new(124, 92, 255, 0.28),
-        new(146, 112, 255, 0.30),
-        new(82, 180, 224, 0.24),
-        new(56, 211, 184, 0.24),
-    ];
 
     private ModernSwatchGrid _videoLightPresets;
     private ModernToggle _videoLightCustomize;
@@ -350,9 +318,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private const string StudioCanvasSectionBackground = "background";
     private const string StudioCanvasSectionLight = "light";
 
-    private static readonly string[] BackgroundColorItems = ["Graphite", "White", "Midnight", "Black", "Transparent"];
-    private static readonly string[] BackgroundScaleItems = ["Fill", "Fit"];
-    private static readonly string[] BackgroundAlignItems = ["Center", "Top left", "Top right", "Bottom left", "Bottom right"];
     private ModernSwatchGrid _backgroundSwatches;
     private ModernActionButton _backgroundImageButton;
     private ModernActionButton _backgroundLogoButton;
@@ -383,7 +348,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private InspectorRowLayout _captionRowLayout;
     private Panel _captionCard;
     private ModernChipRow _captionMotionChips;
-    private static readonly (decimal, decimal)[] CaptionMotionPresets;
 
     private Panel _cursorInspectorCard;
     private ModernChoice _cursorStyle;
@@ -450,9 +414,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private InspectorRowLayout _shortcutRowLayout;
     private bool _shortcutSliderGestureOpen;
 
-    private static readonly SketchShape[] SketchShapes;
-    private static readonly SketchPen[] SketchPens;
-    private static readonly SketchExit[] SketchExits;
     private const float SketchHandleHalf = 5f;
     private const float SketchHitSlack = 8f;
     private ModernChipRow _sketchShape;
@@ -474,7 +435,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private const int StatusUndoLifetimeMs = 10_000;
     private ModernTextLabel _exportRecap;
     private RecordingEditorStatusToast _studioToast;
-    private static readonly string[] StudioStatusErrorMarks;
     /// <summary>
     /// In 100 ns ticks. A new region defaults to 2 s, a zoom hold to 1.4 s, and a cinematic zoom
     /// hold is never shorter than 0.3 s.
@@ -499,7 +459,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     /// maximum side with 4 bytes per pixel just fits.
     /// </summary>
     private const long MaximumIntroLogoPixelBytes = 16_777_216L;
-    private static readonly Lazy<string[]> StudioPresentationFontFamilies;
 
     private readonly ModernNumberBox _trimStart;
     private readonly ModernNumberBox _trimEnd;
@@ -611,10 +570,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     /// </summary>
     private const long IntroImportMaximumBytes = 2_097_152L;
     private const string IntroSavedGroupName = "Saved";
-    private static readonly string[] IntroBuiltInGroupNames = ["Starter recipes", "Gallery looks"];
-    private static readonly string[] IntroGalleryGroupNames = ["Gallery looks"];
-    private static readonly double[] IntroPaceFactors = [1.25, 1.5, 1.75, 2d, 2.5, 3d, 3.5, 4d];
-    private static readonly string[] IntroBackgroundSourceItems = ["None", "Color", "Picture"];
     private ModernToggle _introEnabledToggle;
     private RecordingIntroThumbnailCache _introThumbnails;
     private ModernSlider _introLengthSlider;
@@ -634,7 +589,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private bool _introBackgroundImagePicking;
     private bool _introLibraryWatched;
 
-    private static readonly (Tilt3DPresetId, string)[] Tilt3DVideoPresets;
     private Panel _tilt3DInspectorCard;
     private InspectorRowLayout _tilt3DRowLayout;
     private ModernSwatchGrid _tilt3DChips;
@@ -647,8 +601,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private ModernActionButton _tilt3DBackgroundLink;
     private ModernToggle _tilt3DTabletopToggle;
 
-    private static readonly string[] TransitionDirectionChips;
-    private static readonly string[] TransitionEasingChips;
     private InspectorRowLayout _transitionRowLayout;
     private Panel _transitionCardPanel;
     private ModernTextLabel _transitionTarget;
@@ -677,7 +629,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private ModernTextLabel _transitionHelp;
     private RecordingTransitionCategory _transitionCategory;
     private string? _transitionLastFocusKey;
-    private static readonly long[] StudioTransitionMenuDurations;
     private RecordingResolvedTransitionBoundary? _transitionTargetBoundary;
     private bool _transitionAuditionActive;
     private long _transitionAuditionStartProjectTimestamp100Nanoseconds;
@@ -699,9 +650,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private (bool, bool)? _webcamRowsShown;
     private bool _draggingWebcam;
     private PointF _webcamDragOffset;
-    private static readonly (string, double)[] StudioWebcamSizes;
-    private static readonly string[] StudioWebcamCornerNames;
-    private static readonly string[] StudioWebcamShapeNames;
     private bool? _studioHasWebcamTrack;
 
     /// <summary>
@@ -713,8 +661,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private const double StudioDeviceZoomPresetScale = 1.5;
     private const float StudioZoomAreaGrabDip = 11f;
     private const float StudioZoomAreaHandleDip = 5f;
-    private static readonly long StudioZoomMinimumRoom100Nanoseconds;
-    private static readonly StudioZoomAreaPart[] StudioZoomAreaCorners;
     private StudioZoomAreaPart _zoomAreaDrag;
     private Guid _zoomAreaDragKeyframeId;
     private bool _zoomAreaDragChanged;
@@ -748,7 +694,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private bool _zoomPreviewShown;
     private const string ZoomHelpText = "In / Hold / Out edit the selected move. Zoom magnifies source pixels; it does not recover missing detail.";
     private const string AeroBubbleHelpText = "A glass bubble magnifies a spot by the zoom amount; the rest of the video stays as it is. Drag it on the video to move it, its edge to resize it.";
-    private static readonly (Tilt3DPresetId, string)[] ZoomTilt3DLooks;
     private const float AeroBubbleEdgeGrabPixels = 9f;
     private StudioAeroBubbleDrag _aeroBubbleDrag;
     private Guid _aeroBubbleDragKeyframeId;

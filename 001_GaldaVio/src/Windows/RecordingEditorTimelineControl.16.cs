@@ -179,5 +179,5 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
     /// </summary>
     private readonly record struct LayoutGhost(LayoutLane Lane, RectangleF Bounds, bool Selected);
 
-    internal readonly partial record struct LanePalette(Color LaneFill, Color Accent, Color Fill, Color Text);
+    internal readonly partial record struct LanePalette;
 }
