@@ -92,7 +92,7 @@ internal sealed partial class AutomationService : IDisposable
     /// Stores the sequence's progress in the job's manifest and writes it out; a manifest that
     /// cannot be written is still kept on the job.
     /// </summary>
-    private static async Task<AutomationSequenceManifest> SaveSequenceManifestAsync(SequenceJob job, AutomationSequenceStep[] steps, string status, string note, bool finished)
+    private static async Task<AutomationSequenceManifest> PublishAsync(SequenceJob job, AutomationSequenceStep[] steps, string status, string? note, bool finished = false)
     {
         // ToArray copies the steps, so later changes to the caller's array do not alter the stored
         // manifest.
@@ -126,7 +126,7 @@ internal sealed partial class AutomationService : IDisposable
     /// Reads the frame's darkest channel again and adds the lines that read finds to the first
     /// analysis; null when it finds nothing new.
     /// </summary>
-    private async Task<CapturedTextAnalysis> RecognizeDarkTextAsync(AcquiredFrame frame, CapturedTextAnalysis first, JsonElement parameters, CancellationToken cancellation)
+    private async Task<CapturedTextAnalysis?> ReadAgainAsync(AcquiredFrame frame, CapturedTextAnalysis first, JsonElement parameters, CancellationToken cancellation)
     {
         var second = await RecognizeAsync(DarkestChannel(frame), parameters, cancellation).ConfigureAwait(false);
 

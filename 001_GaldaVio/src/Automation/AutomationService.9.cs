@@ -24,7 +24,7 @@ internal sealed record AutomationSequenceManifest(string RunId, string? Client, 
 
 internal sealed partial class AutomationService : IDisposable
 {
-    public async Task<AutomationResponse> RunSequenceAsync(AutomationRequest request, CancellationToken cancellation)
+    public async Task<AutomationResponse> ResumeSequenceAsync(AutomationRequest request, CancellationToken cancellation)
     {
         var parameters = request.Params ?? default;
         var (manifest, file, problem) = await ReadManifestAsync(ReadString(parameters, "manifest"), cancellation).ConfigureAwait(false);

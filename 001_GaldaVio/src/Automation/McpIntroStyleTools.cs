@@ -49,7 +49,7 @@ internal static class McpIntroStyleTools
                 ["properties"] = new JsonObject
                 {
                     ["projectPath"] = new JsonObject { ["type"] = "string", ["description"] = "Path of the .galdavio-video project." },
-                    ["intro"] = AgentIntro.Schema(disableAllowed: false),
+                    ["intro"] = AgentIntro.Schema(allowJson: false),
                 },
             }),
         tool("export_project", "Exports an editable .galdavio-video project (with its intro, captions, zooms and look) to MP4, GIF or WebM and returns the file path. device shows it on another device (or \"off\") for this export; the project is unchanged.",
@@ -230,7 +230,7 @@ internal static class McpIntroStyleTools
     // preview_intro_style: the intro options (a style by json or id), plus variants, moments and sheet options.
     private static JsonObject PreviewSchema()
     {
-        JsonObject schema = AgentIntro.Schema(disableAllowed: true);
+        JsonObject schema = AgentIntro.Schema(allowJson: true);
         JsonObject properties = (JsonObject)schema["properties"]!;
         // The shared intro schema's own description is removed, because the tool's description
         // replaces it.
@@ -263,7 +263,7 @@ internal static class McpIntroStyleTools
     // render_intro_video: the intro options (a style by json or id), plus format, size, frame rate and quality.
     private static JsonObject VideoSchema()
     {
-        JsonObject schema = AgentIntro.Schema(disableAllowed: true);
+        JsonObject schema = AgentIntro.Schema(allowJson: true);
         JsonObject properties = (JsonObject)schema["properties"]!;
         schema.Remove("description");
         properties["id"] = new JsonObject { ["type"] = "string" };
