@@ -42,15 +42,4 @@ public unsafe class IDWriteFactory : ComObject
         }
         return new IDWriteTextLayout(layout);
     }
-
-    /// <summary>Refers to a font file on disk (no last-write time check).</summary>
-    public IDWriteFontFile CreateFontFileReference(string filePath)
-    {
-        IntPtr file;
-        fixed (char* path = filePath)
-        {
-            ((delegate* unmanaged[Stdcall]<IntPtr, char*, void*, IntPtr*, int>)this[7])(NativePointer, path, null, &file).Check();
-        }
-        return new IDWriteFontFile(file);
-    }
 }
