@@ -16,6 +16,7 @@ using Vortice.MediaFoundation;
 using Vortice.WIC;
 using SkiaSharp;
 using GaldaVio.Core;
+using InkNoise = GaldaVio.Core.SketchGeometry.InkNoise;
 
 namespace GaldaVio.Imaging;
 

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Numerics;
 using GaldaVio.Core;
+using InkNoise = GaldaVio.Core.SketchGeometry.InkNoise;
 using Vortice.Direct2D1;
 using Vortice.Mathematics;
 

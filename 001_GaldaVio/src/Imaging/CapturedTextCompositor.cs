@@ -4,6 +4,7 @@ using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
 using Vortice.WIC;
+using FontStyle = Vortice.DirectWrite.FontStyle;
 
 namespace GaldaVio.Imaging;
 

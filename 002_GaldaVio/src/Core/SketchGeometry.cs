@@ -579,8 +579,11 @@ internal static class SketchGeometry
     /// Deterministic hash noise: <c>Unit</c> gives a 24-bit fraction in [0, 1]; <c>Smooth</c> sums
     /// three sine octaves with hashed frequencies and phases.
     /// </summary>
-    private readonly struct InkNoise(int seed)
+    internal readonly struct InkNoise(int seed)
     {
+        /// <summary>Noise seeded by an annotation id, the same on every render of it.</summary>
+        public InkNoise(Guid id) : this(id.GetHashCode()) { }
+
         public float Unit(int salt)
         {
             // Integer multiplication wraps on overflow (unchecked by default), which the hash

@@ -109,7 +109,7 @@ internal static partial class SensitiveTextClassifier
             if (value is not null && IsKeyShaped(value.Text))
             {
                 results.Add(new SensitiveTextMatch(
-                    SensitiveTextKind.SecretAssignment,
+                    SensitiveTextKind.Secret,
                     0.8,
                     value.Text,
                     new[] { Pad(value.Bounds, imageBounds, padPixels) }));
@@ -169,7 +169,7 @@ internal static partial class SensitiveTextClassifier
         }
 
         results.Add(new SensitiveTextMatch(
-            SensitiveTextKind.PrivateKeyBlock,
+            SensitiveTextKind.PrivateKey,
             0.99,
             lines[start].Text,
             boxes));
@@ -265,13 +265,13 @@ internal static partial class SensitiveTextClassifier
     /// </summary>
     private static void AddPersonalAndCardDetails(List<TextSpan> spans, string text)
     {
-        AddGroup(spans, BearerRegex(), text, SensitiveTextKind.SecretAssignment, 0.90);
+        AddGroup(spans, BearerRegex(), text, SensitiveTextKind.Secret, 0.90);
         AddUnseparatedPasswords(spans, text);
         AddGroup(spans, CardExpiryRegex(), text, SensitiveTextKind.CardSecurity, 0.85);
         AddGroup(spans, CardCodeRegex(), text, SensitiveTextKind.CardSecurity, 0.85);
         AddGroup(spans, LabelledSsnRegex(), text, SensitiveTextKind.NationalId, 0.95);
         AddValidated(spans, SsnShapeRegex(), text, SensitiveTextKind.NationalId, 0.75, IsPlausibleSsn);
-        AddGroup(spans, BirthDateRegex(), text, SensitiveTextKind.DateOfBirth, 0.90);
+        AddGroup(spans, BirthDateRegex(), text, SensitiveTextKind.BirthDate, 0.90);
         AddGroup(spans, LabelledAddressRegex(), text, SensitiveTextKind.Address, 0.85);
         AddMatches(spans, StreetAddressRegex(), text, SensitiveTextKind.Address, 0.75);
     }
@@ -296,7 +296,7 @@ internal static partial class SensitiveTextClassifier
             // value of dots or bullets is treated as masked.
             if (hasLetter && hasPasswordShape && !IsMaskGlyphs(group.ValueSpan))
             {
-                spans.Add(new TextSpan(SensitiveTextKind.SecretAssignment, 0.6, group.Index, group.Length));
+                spans.Add(new TextSpan(SensitiveTextKind.Secret, 0.6, group.Index, group.Length));
             }
         }
     }
@@ -345,7 +345,7 @@ internal static partial class SensitiveTextClassifier
                 HasMixedClasses(value) &&
                 ShannonEntropy(value) >= 3.8)
             {
-                spans.Add(new TextSpan(SensitiveTextKind.SecretAssignment, 0.7, start, value.Length));
+                spans.Add(new TextSpan(SensitiveTextKind.Secret, 0.7, start, value.Length));
             }
         }
     }
@@ -372,7 +372,7 @@ internal static partial class SensitiveTextClassifier
             // the line.
             if (!HexDigestLabelRegex().IsMatch(text.AsSpan(labelStart, match.Index - labelStart)))
             {
-                spans.Add(new TextSpan(SensitiveTextKind.SecretAssignment, 0.65, match.Index, match.Length));
+                spans.Add(new TextSpan(SensitiveTextKind.Secret, 0.65, match.Index, match.Length));
             }
         }
     }
@@ -504,7 +504,7 @@ internal static partial class SensitiveTextClassifier
             // mask glyphs such as "******".
             if (isStrong || isPassword && value.Length >= 6 && !IsMaskGlyphs(value.ValueSpan))
             {
-                spans.Add(new TextSpan(SensitiveTextKind.SecretAssignment, isStrong ? 0.85 : 0.6, value.Index, value.Length));
+                spans.Add(new TextSpan(SensitiveTextKind.Secret, isStrong ? 0.85 : 0.6, value.Index, value.Length));
             }
         }
     }
