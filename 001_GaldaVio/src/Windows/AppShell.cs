@@ -1,18 +1,8 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Runtime.InteropServices;
-using GaldaVio.App.Commands;
-using GaldaVio.App.Export;
-using GaldaVio.App.History;
-using GaldaVio.App.Project;
-using GaldaVio.App.Screen;
-using GaldaVio.App.Shortcuts;
-using GaldaVio.Core.Domain;
-using GaldaVio.Core.Export;
-using GaldaVio.Core.Text;
 using Microsoft.Win32;
 using Whisper.net.Ggml;
-using GaldaVio.Native;
 
 namespace GaldaVio.Windows;
 

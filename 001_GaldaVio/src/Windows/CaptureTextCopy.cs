@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using GaldaVio.App;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Interop;
 
 namespace GaldaVio.Windows;
 

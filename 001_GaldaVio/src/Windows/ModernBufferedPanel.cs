@@ -1,6 +1,3 @@
-using GaldaVio.Core.Audio;
-using GaldaVio.Core.Models;
-using GaldaVio.Core.Subtitles;
 
 namespace GaldaVio.Windows;
 

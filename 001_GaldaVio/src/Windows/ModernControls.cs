@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using GaldaVio.Resources;
 
 namespace GaldaVio.Windows;
 

@@ -1,15 +1,4 @@
 using System.Drawing.Drawing2D;
-using GaldaVio.Core.Audio;
-using GaldaVio.Core.Composition;
-using GaldaVio.Core.Composition.Effects;
-using GaldaVio.Core.Composition.Modifiers;
-using GaldaVio.Core.Composition.Modifiers.Parameters;
-using GaldaVio.Core.Composition.Styling;
-using GaldaVio.Core.Models;
-using GaldaVio.Core.Music;
-using GaldaVio.Core.Rendering;
-using GaldaVio.Core.Rendering.Renderers;
-using GaldaVio.Core.Subtitles;
 
 namespace GaldaVio.Windows;
 

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using GaldaVio.Automation;
 using GaldaVio.Core;
-using GaldaVio.Platform.Windows;
 
 namespace GaldaVio.Windows;
 internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter

@@ -637,13 +637,4 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         (global::GaldaVio.Automation.AgentClientKind.ClaudeCode, "Claude Code"),
         (global::GaldaVio.Automation.AgentClientKind.Codex, "Codex")
     ];
-
-    private sealed partial record BrandLookOption
-    {
-        public BrandLookOption(string Id, string Label)
-        {
-            this.Id = Id;
-            this.Label = Label;
-        }
-    }
 }

@@ -1,8 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using GaldaVio.Core;
-using GaldaVio.Settings;
-using static GaldaVio.Windows.WinFormsNativeVisuals;
 
 namespace GaldaVio.Windows;
 

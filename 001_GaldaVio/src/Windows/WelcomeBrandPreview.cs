@@ -10,14 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SkiaSharp;
-using GaldaVio.Audio;
 using GaldaVio.Core;
-using GaldaVio.Core.Dashboard;
-using GaldaVio.Core.Diagnostics;
-using GaldaVio.Camera;
-using GaldaVio.Capture;
-using GaldaVio.Export.Hdr;
-using GaldaVio.Input;
 
 namespace GaldaVio.Windows
 {
