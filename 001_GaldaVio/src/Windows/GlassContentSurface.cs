@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Vortice.Direct3D11;
 using Vortice.Mathematics;
+using Size = System.Drawing.Size;
 
 namespace GaldaVio.Windows;
 

@@ -6,6 +6,7 @@ using System.Threading;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using Size = System.Drawing.Size;
 using WinRT;
 using Windows.Foundation.Metadata;
 using Windows.Graphics.Capture;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GaldaVio.Core;
 using Vortice.DirectWrite;
+using FontStyle = Vortice.DirectWrite.FontStyle;
 
 namespace GaldaVio.Windows;
 
