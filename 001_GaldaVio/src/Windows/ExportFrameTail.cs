@@ -392,7 +392,7 @@ internal sealed class ExportFrameTail : IDisposable
             RecordingCompositionRenderSession.RenderFrontInPlace(job.Pixels, job.Width, job.Height, job.Stride, sourceTime, _state, front, _cancellation);
         }
 
-        var composed = _session.ApplyWebcamAndPostProcessing(job.Pixels, job.Width, job.Height, job.Stride, job.Time, job.SourceTime, _state, forceAnnotationPresentation: true, _cancellation);
+        var composed = _session.ApplyWebcamAndPostProcessing(job.Pixels, job.Width, job.Height, job.Stride, job.Time, job.SourceTime, _state, suppressWebcam: false, _cancellation);
         if (composed != job.Pixels)
         {
             // A composed result in a different buffer is copied back so the job keeps owning only

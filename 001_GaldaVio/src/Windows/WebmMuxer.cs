@@ -370,6 +370,50 @@ internal sealed class WebmMuxer : IDisposable
         => WriteElement(stream, id, Encoding.ASCII.GetBytes(value));
 
     /// <summary>
+    /// Completes the file: the audio still queued and the open cluster are written, then the Cues,
+    /// and the reserved Cues seek position, Duration and Segment size are patched in place.
+    /// </summary>
+    public void Finish()
+    {
+        if (_finished) return;
+        WritePendingAudio(long.MaxValue);
+        FlushCluster();
+        var cuesPosition = _output.Position - _segmentDataStart;
+        using (var cues = new MemoryStream())
+        {
+            foreach (var (time, position) in _cues)
+            {
+                using var positions = new MemoryStream();
+                WriteUInt(positions, IdCueTrack, 1);
+                WriteUInt(positions, IdCueClusterPosition, (ulong)position);
+                using var point = new MemoryStream();
+                WriteUInt(point, IdCueTime, (ulong)time);
+                WriteElement(point, IdCueTrackPositions, positions.GetBuffer().AsSpan(0, (int)positions.Length));
+                WriteElement(cues, IdCuePoint, point.GetBuffer().AsSpan(0, (int)point.Length));
+            }
+
+            // A file without keyframe clusters keeps a Cues position of 0, which readers skip.
+            if (cues.Length > 0) WriteElement(_output, IdCues, cues.GetBuffer().AsSpan(0, (int)cues.Length));
+            else cuesPosition = 0;
+        }
+
+        var end = _output.Position;
+        Span<byte> value = stackalloc byte[8];
+        BinaryPrimitives.WriteUInt64BigEndian(value, (ulong)cuesPosition);
+        _output.Position = _seekCuesPosition;
+        _output.Write(value);
+        // Duration is in TimecodeScale units, milliseconds here.
+        BinaryPrimitives.WriteDoubleBigEndian(value, _lastFrameEndMs);
+        _output.Position = _durationPosition;
+        _output.Write(value);
+        _output.Position = _segmentSizePosition;
+        WriteFixedSize(_output, end - _segmentDataStart);
+        _output.Position = end;
+        _output.Flush();
+        _finished = true;
+    }
+
+    /// <summary>
     /// The muxer owns the output stream and disposes it.
     /// </summary>
     public void Dispose() => _output.Dispose();
