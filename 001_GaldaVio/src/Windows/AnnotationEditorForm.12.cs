@@ -12,7 +12,7 @@ sealed partial class AnnotationEditorForm : Form
     private void ApplyDeviceFramingLive(Func<DeviceFrameSettings, DeviceFrameSettings> update)
     {
         _devFramingDirty = true;
-        ApplyDevice(current => KeepDeviceFramingInView(update(current)), affectsHistory: true);
+        ApplyDevice(current => KeepDeviceFramingInView(update(current)), live: true);
         if (_devFramingCommitTimer is null)
         {
             _devFramingCommitTimer = new System.Windows.Forms.Timer { Interval = 350 };
@@ -38,7 +38,7 @@ sealed partial class AnnotationEditorForm : Form
             return;
         }
         _devFramingDirty = false;
-        ApplyDevice(settings => settings, affectsHistory: false);
+        ApplyDevice(settings => settings, live: false);
         SyncInspector();
         if (DeviceFramingActive)
         {
@@ -81,7 +81,7 @@ sealed partial class AnnotationEditorForm : Form
         {
             return;
         }
-        ApplyDevice(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, affectsHistory: false);
+        ApplyDevice(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, live: false);
         SyncInspector();
         ShowDeviceFramingStatus();
     }

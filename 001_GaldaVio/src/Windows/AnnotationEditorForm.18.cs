@@ -373,7 +373,7 @@ internal sealed partial class AnnotationEditorForm : Form
             return;
         }
 
-        ReplaceObject(updated, record: true);
+        ReplaceObject(updated, syncInspector: true);
         QueuePreviewRender();
     }
 
@@ -609,7 +609,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _arrowPreviewAnnotation = null;
         _gestureKind = GestureKind.None;
         _arrowHandle = ArrowHandle.None;
-        UpdateToolStatus(null, force: true);
+        UpdateToolStatus(null, announce: true);
         SyncInspector();
         SyncModernToolSelection();
         if (wasSelected != _editorState.SelectedId || wasBase != _editorState.BaseImageSelected)

@@ -241,7 +241,7 @@ internal sealed partial class AnnotationEditorForm
                     _lastLiveManipulationTicks = now;
                     var gestureId = _freehandGestureId ??= Guid.NewGuid();
                     var preview = CreateFreehandAnnotation(points,
-                        highlight: _editorState.Tool == EditorTool.Highlight,
+                        highlighter: _editorState.Tool == EditorTool.Highlight,
                         gestureId,
                         staticAnnotation: false);
                     // The first preview has no predecessor, so it acts as its own "before" region.
@@ -371,7 +371,7 @@ internal sealed partial class AnnotationEditorForm
             EditorTool.Cursor &&
             _gestureKind is GestureKind.Move or GestureKind.Resize;
         if (movingSelection)
-            ApplyLiveSelectionGesture(end, final: true);
+            ApplyLiveSelectionGesture(end, force: true);
 
         bool selectionGesture = _editorState.Tool == EditorTool.Select &&
             _gestureKind is GestureKind.Move or GestureKind.Resize;
@@ -388,8 +388,8 @@ internal sealed partial class AnnotationEditorForm
             EditorTool.Line => CommitLine(start, end),
             EditorTool.Arrow => CommitArrow(_arrowPreviewAnnotation?.Id ?? Guid.NewGuid(), start, end),
             EditorTool.Privacy => CommitPrivacy(start, end),
-            EditorTool.Highlight => CommitFreehand(highlight: true),
-            EditorTool.Draw => CommitFreehand(highlight: false),
+            EditorTool.Highlight => CommitFreehand(highlighter: true),
+            EditorTool.Draw => CommitFreehand(highlighter: false),
             EditorTool.HighlightText => CommitTextHighlight(start, end),
             EditorTool.Spotlight => CommitSpotlight(start, end),
             EditorTool.Loupe => CommitLoupe(start, end),

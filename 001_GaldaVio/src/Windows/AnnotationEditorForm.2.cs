@@ -260,7 +260,7 @@ internal sealed partial class AnnotationEditorForm : Form
         byte[]? bytes = BuiltInBackgrounds.TryGetImageBytes(pick.Id);
         if (bytes is null)
         {
-            UpdateToolStatus("That built-in background is not available in this build.", topResult: true);
+            UpdateToolStatus("That built-in background is not available in this build.", announce: true);
             return;
         }
         ImagePixelRect crop = _document.CropBounds;
@@ -287,7 +287,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 : SceneLightPresets.Create(SceneLightPreset.Spotlight, null),
         });
         SyncInspector();
-        UpdateToolStatus("Beautified with " + pick.Name + ". Press Beautify again for another look.", topResult: true);
+        UpdateToolStatus("Beautified with " + pick.Name + ". Press Beautify again for another look.", announce: true);
     }
 
     private async void GenerateInspectorCanvasBackgroundFromLogo()
@@ -316,7 +316,7 @@ internal sealed partial class AnnotationEditorForm : Form
         ImagePixelRect crop = _document.CropBounds;
         // The aspect ratio follows the crop, falling back to 1.6 when the crop height is zero.
         double aspect = crop.Height > 0 ? (double)crop.Width / crop.Height : 1.6;
-        UpdateToolStatus("Generating the background…", topResult: true);
+        UpdateToolStatus("Generating the background…", announce: true);
         try
         {
             byte[] bytes = await RunEditorWorkerAsync<byte[]>(() => choice!.RenderJpeg(aspect), false);
@@ -336,7 +336,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 CornerRadius = style.InsetPixels <= 0 && style.CornerRadius <= 0 ? 25 : style.CornerRadius,
             });
             SyncInspector();
-            UpdateToolStatus("Background generated from your logo.", topResult: true);
+            UpdateToolStatus("Background generated from your logo.", announce: true);
         }
         catch (Exception exception)
         {
@@ -501,14 +501,14 @@ internal sealed partial class AnnotationEditorForm : Form
             AnnotationTextDialog.PreferFontFamily(font);
         }
 
-        QueuePreviewRender(skipDelay: true);
+        QueuePreviewRender(commit: true);
         SyncInspector();
         // An empty picture only matters for image-based kinds; other kinds never had one.
         bool motifMissing = png.Length == 0
             && kit.BackgroundKind is BrandKitBackgroundKind.Image or BrandKitBackgroundKind.RecolorImage;
         UpdateToolStatus(motifMissing
             ? "Applied brand kit “" + kit.Name + "”; its background picture is missing, so its colour is used."
-            : "Applied brand kit “" + kit.Name + "”.", topResult: true);
+            : "Applied brand kit “" + kit.Name + "”.", announce: true);
     }
 
     private async Task SaveBrandKitAsync()
@@ -541,7 +541,7 @@ internal sealed partial class AnnotationEditorForm : Form
             }
 
             StoreBrandKit(kit, paths);
-            UpdateToolStatus("Saved brand kit “" + kit.Name + "”. The video editor can apply it too.", topResult: true);
+            UpdateToolStatus("Saved brand kit “" + kit.Name + "”. The video editor can apply it too.", announce: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -667,7 +667,7 @@ internal sealed partial class AnnotationEditorForm : Form
             }, false);
             if (!_closing)
             {
-                UpdateToolStatus($"Exported brand kit “{kit.Name}” to {Path.GetFileName(path)}.", topResult: true);
+                UpdateToolStatus($"Exported brand kit “{kit.Name}” to {Path.GetFileName(path)}.", announce: true);
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -700,7 +700,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // An empty id matches no kit, so the combo falls back to the prompt row instead of keeping
         // the deleted selection.
         RefreshBrandKitChoices(string.Empty);
-        UpdateToolStatus("Deleted brand kit “" + kit.Name + "”.", topResult: true);
+        UpdateToolStatus("Deleted brand kit “" + kit.Name + "”.", announce: true);
     }
 
     internal static string SafeKitFileName(string name)
@@ -745,7 +745,7 @@ internal sealed partial class AnnotationEditorForm : Form
         byte[]? bytes = BuiltInBackgrounds.TryGetImageBytes(id);
         if (bytes is null)
         {
-            UpdateToolStatus("That built-in background is not available in this build.", topResult: true);
+            UpdateToolStatus("That built-in background is not available in this build.", announce: true);
             // Resyncing the inspector moves the grid back to the style's actual background after a
             // failed pick.
             SyncInspector();
@@ -763,6 +763,6 @@ internal sealed partial class AnnotationEditorForm : Form
             CornerRadius = style.InsetPixels <= 0 && style.CornerRadius <= 0 ? 25 : style.CornerRadius,
         });
         SyncInspector();
-        UpdateToolStatus("Background set to " + (BuiltInBackgrounds.Find(id)?.Name ?? "built-in picture") + ".", topResult: true);
+        UpdateToolStatus("Background set to " + (BuiltInBackgrounds.Find(id)?.Name ?? "built-in picture") + ".", announce: true);
     }
 }

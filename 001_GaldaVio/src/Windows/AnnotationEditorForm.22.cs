@@ -221,8 +221,8 @@ internal sealed partial class AnnotationEditorForm : Form
         _editorState.SelectedId = null;
         _editorState.BaseImageSelected = _editorState.Tool == EditorTool.Select;
         SyncInspector();
-        RefreshLayersPanel(force: true);
-        QueuePreviewRender(resetView: true);
+        RefreshLayersPanel(refreshContext: true);
+        QueuePreviewRender(commit: true);
         RefreshHeaderHistoryState();
         RefreshHeaderDocumentState();
     }
@@ -268,7 +268,7 @@ internal sealed partial class AnnotationEditorForm : Form
         var before = Snapshot();
         AddObjects(clipboard);
         RecordUndo(before);
-        QueuePreviewRender(resetView: true);
+        QueuePreviewRender(commit: true);
     }
 
     private void PasteCopiedLayer()
@@ -305,7 +305,7 @@ internal sealed partial class AnnotationEditorForm : Form
 
             var source = _document.Original;
             using var token = await BeginImageLayerOperationAsync();
-            var imported = await RunEditorWorkerAsync(() => ImportedImageLoader.LoadLayer(EncodeClipboardImage(image)), preserveMemory: false);
+            var imported = await RunEditorWorkerAsync(() => ImportedImageLoader.LoadLayer(EncodeClipboardImage(image)), dedicatedThread: false);
             // The load runs off the UI thread. If the base image was replaced meanwhile, by
             // opening or importing a project, the layer belongs to a document that no longer
             // exists and is dropped. It still returns true so that PasteObject does not fall
@@ -440,9 +440,9 @@ internal sealed partial class AnnotationEditorForm : Form
                 _editorState.BaseImageSelected = true;
                 EnterSelectionMode();
                 SyncInspector();
-                RefreshLayersPanel(force: true);
-                QueuePreviewRender(resetView: true);
-                ResetEditorSavedBaseline(force: true);
+                RefreshLayersPanel(refreshContext: true);
+                QueuePreviewRender(commit: true);
+                ResetEditorSavedBaseline(renameFromSource: true);
                 UpdateToolStatus("Editable Project opened.", true);
             }
             catch (Exception ex)
@@ -489,7 +489,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 UpdateToolStatus("Importing image…", true);
                 var request = ++_documentRequest;
                 var path = dialog.FileName;
-                var document = await RunEditorWorkerAsync(() => ImportedImageLoader.Load(path), preserveMemory: false);
+                var document = await RunEditorWorkerAsync(() => ImportedImageLoader.Load(path), dedicatedThread: false);
                 if (_closing || request != _documentRequest)
                 {
                     return;
@@ -502,9 +502,9 @@ internal sealed partial class AnnotationEditorForm : Form
                 _editorState.BaseImageSelected = true;
                 EnterSelectionMode();
                 SyncInspector();
-                RefreshLayersPanel(force: true);
-                QueuePreviewRender(resetView: true);
-                ResetEditorSavedBaseline(force: true);
+                RefreshLayersPanel(refreshContext: true);
+                QueuePreviewRender(commit: true);
+                ResetEditorSavedBaseline(renameFromSource: true);
                 UpdateToolStatus("Image imported as a new editable project.", true);
             }
             catch (Exception ex)
@@ -556,7 +556,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 using var token = await BeginImageLayerOperationAsync();
                 var layers = await RunEditorWorkerAsync(
                     () => paths.Select(ImportedImageLoader.LoadLayer).ToArray(),
-                    preserveMemory: false);
+                    dedicatedThread: false);
                 if (_closing || !ReferenceEquals(source, _document.Original))
                 {
                     return;
@@ -625,7 +625,7 @@ internal sealed partial class AnnotationEditorForm : Form
             using var token = await BeginImageLayerOperationAsync();
             var layers = await RunEditorWorkerAsync(
                 () => imageFiles.Select(ImportedImageLoader.LoadLayer).ToArray(),
-                preserveMemory: false);
+                dedicatedThread: false);
             if (_closing || !ReferenceEquals(expected, _document.Original))
             {
                 return;
@@ -731,9 +731,9 @@ internal sealed partial class AnnotationEditorForm : Form
         _editorState.SelectedId = firstId;
         _editorState.BaseImageSelected = false;
         EnterSelectionMode();
-        RecordUndo(before, addToast: true);
-        RefreshLayersPanel(force: true);
-        QueuePreviewRender(resetView: true);
+        RecordUndo(before, pasteExpansionSynchronized: true);
+        RefreshLayersPanel(refreshContext: true);
+        QueuePreviewRender(commit: true);
         UpdateToolStatus(status, true);
     }
 }

@@ -610,7 +610,7 @@ internal sealed partial class AnnotationEditorForm : Form
         if (_lastNudgeSelectionVersion != _editorState.SelectionVersion || now - _lastNudgeTicks >= 600)
         {
             // New nudge sequence: one undo step for the whole burst.
-            RecordUndo(Snapshot(), selectionOnly: false);
+            RecordUndo(Snapshot(), pasteExpansionSynchronized: false);
         }
         _lastNudgeTicks = now;
         _lastNudgeSelectionVersion = _editorState.SelectionVersion;

@@ -52,7 +52,7 @@ internal sealed partial class AnnotationEditorForm : Form
             ? "Object deleted"
             : $"{removedCount} objects deleted");
         RefreshLayersPanel(true);
-        QueuePreviewRender(fullQuality: true);
+        QueuePreviewRender(commit: true);
     }
 
     private EditorSnapshot Snapshot()
@@ -135,7 +135,7 @@ internal sealed partial class AnnotationEditorForm : Form
             };
             CancelLivePreviewGesture();
             _canvas.Invalidate();
-            QueuePreviewRender(fullQuality: false);
+            QueuePreviewRender(commit: false);
         }
         else if (_livePreviewGestureActive)
         {

@@ -93,7 +93,7 @@ internal sealed partial class AnnotationEditorForm
                 // Layers are refreshed only when the inspector shows the layers view, not
                 // properties.
                 if (!_inspectorShowingProperties)
-                    RefreshLayersPanel(fullSync: false);
+                    RefreshLayersPanel(refreshContext: false);
                 _visualsViewport?.ArrangeNow();
                 _layersViewport?.ArrangeNow();
                 _toolsViewport?.ArrangeNow();
@@ -114,7 +114,7 @@ internal sealed partial class AnnotationEditorForm
                     ApplyInitialEditorSize();
             });
             ApplyResponsiveInspectorLayout();
-            RefreshLayersPanel(fullSync: true);
+            RefreshLayersPanel(refreshContext: true);
         };
         Resize += (_, _) =>
         {
@@ -231,7 +231,7 @@ internal sealed partial class AnnotationEditorForm
         };
         ApplyResponsiveInspectorLayout();
         RefreshMostUsedTools();
-        RefreshLayersPanel(fullSync: true);
+        RefreshLayersPanel(refreshContext: true);
         PositionNewCaptureButton();
         _inspectorFlow.ResumeLayout(true);
         _inspectorPanel.ResumeLayout(true);
@@ -253,7 +253,7 @@ internal sealed partial class AnnotationEditorForm
             Margin = WinForms.Padding.Empty,
             Padding = new WinForms.Padding(0, 3, 0, 3)
         };
-        _toolsViewport = new EditorScrollViewport(flow, horizontalScroll: false, verticalScroll: false)
+        _toolsViewport = new EditorScrollViewport(flow, stretchChildren: false, reserveScrollbarGutterWhenHidden: false)
         {
             Dock = WinForms.DockStyle.Fill,
             TabIndex = 1

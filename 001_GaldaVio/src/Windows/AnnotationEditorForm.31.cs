@@ -89,7 +89,7 @@ internal sealed partial class AnnotationEditorForm : Form
             if (selected.RotationDegrees != 0)
             {
                 EditorSnapshot before = Snapshot();
-                ReplaceObject(selected with { RotationDegrees = 0 }, invalidate: true);
+                ReplaceObject(selected with { RotationDegrees = 0 }, syncInspector: true);
                 RecordUndo(before);
                 QueuePreviewRender(true);
             }
@@ -454,7 +454,7 @@ internal sealed partial class AnnotationEditorForm : Form
             return;
         }
 
-        ReplaceObject(fitted, invalidate: false);
+        ReplaceObject(fitted, syncInspector: false);
         QueueTextEditRender();
         RestartTextCaret();
         _canvas.Invalidate();
@@ -542,7 +542,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _textEditDragAnchor = null;
         _textEditRenderPending = false;
         _textCaretTimer?.Stop();
-        EndLivePreviewGesture(restoreTransientOverlays: true);
+        EndLivePreviewGesture(keepUntilFullRender: true);
         // A block left blank or whitespace-only is removed. For a new block, that usually leaves
         // the document equal to the before snapshot, so no undo is recorded.
         if (_document.Objects.FirstOrDefault(annotation => annotation.Id == id) is GaldaVio.Core.TextAnnotation edited &&
@@ -652,7 +652,7 @@ internal sealed partial class AnnotationEditorForm : Form
     private void UpdateCanvasHoverCursor(Point location)
     {
         Cursor cursor = Cursors.Default;
-        if (!Tilt3DEditActive && TryClientToSource(location, out GaldaVio.Core.AnnotationPoint source, requireActiveImage: false))
+        if (!Tilt3DEditActive && TryClientToSource(location, out GaldaVio.Core.AnnotationPoint source, clampToContentBounds: false))
         {
             if (TextEditActive && EditingText is { } editing)
             {

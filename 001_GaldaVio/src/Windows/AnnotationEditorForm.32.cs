@@ -414,7 +414,7 @@ internal sealed partial class AnnotationEditorForm : Form
             : row.Write(settings, value) with { Enabled = true, Preset = Tilt3DPresetId.Off }, live);
         // During a live drag, only the CPU path needs an explicit preview render.
         if (live && !Tilt3DGpuPreviewAvailable)
-            QueuePreviewRender(compareAfter: false);
+            QueuePreviewRender(commit: false);
         if (!live && !row.Number.ContainsFocus && row.Slider?.ContainsFocus != true)
             SyncInspector(); // snap to the clamped/step-rounded value; never under a live slider
     }

@@ -194,7 +194,7 @@ internal sealed partial class AnnotationEditorForm
         {
             // A drag dying off the canvas stays a drag along the canvas,
             // pinned at the nearest edge.
-            point = OrientedLocalToSource(local, clamp: true);
+            point = OrientedLocalToSource(local, clampToCanvasBounds: true);
             return true;
         }
         // Outside the oriented crop the press is rejected rather than clamped, whatever its
@@ -207,7 +207,7 @@ internal sealed partial class AnnotationEditorForm
                 return false;
             }
         }
-        point = OrientedLocalToSource(local, clamp: false);
+        point = OrientedLocalToSource(local, clampToCanvasBounds: false);
         return true;
     }
 
@@ -345,7 +345,7 @@ internal sealed partial class AnnotationEditorForm
         // Once the press landed on an object, the gesture stays on that object's plane.
         return Tilt3DEditActive && _tilt3DPressOnObject
             ? TryTilt3DClientToSourceOnPlane(client, Tilt3DMappingDepth(), out point)
-            : TryClientToSource(client, out point, clampToImage: false);
+            : TryClientToSource(client, out point, clampToContentBounds: false);
     }
 
     private GaldaVio.Core.AnnotationObject HitTestPointer(AnnotationPoint point)

@@ -123,7 +123,7 @@ internal sealed partial class AnnotationEditorForm
         {
             // FreeFraming is stored before BeginTilt3DFraming because that method returns early
             // unless the setting is already on.
-            ApplyTilt3D(settings => settings with { FreeFraming = true }, notify: false);
+            ApplyTilt3D(settings => settings with { FreeFraming = true }, live: false);
             BeginTilt3DFraming();
         }
         else
@@ -132,7 +132,7 @@ internal sealed partial class AnnotationEditorForm
             // The pose on screen is captured before the settings reset, so the animation starts
             // from what the user sees and not from the new fitted values.
             Tilt3DSettings displayed = _tilt3DDisplayPose;
-            ApplyTilt3D(settings => settings with { FreeFraming = false, Zoom = 1, OffsetX = 0, OffsetY = 0 }, notify: false);
+            ApplyTilt3D(settings => settings with { FreeFraming = false, Zoom = 1, OffsetX = 0, OffsetY = 0 }, live: false);
             AnimateTilt3DFramingFrom(displayed);
         }
 
@@ -174,7 +174,7 @@ internal sealed partial class AnnotationEditorForm
     private void ApplyTilt3DFramingLive(Func<Tilt3DSettings, Tilt3DSettings> update)
     {
         _t3FramingDirty = true;
-        ApplyTilt3D(current => KeepTilt3DFramingInView(update(current)), notify: true);
+        ApplyTilt3D(current => KeepTilt3DFramingInView(update(current)), live: true);
         if (_t3FramingCommitTimer is null)
         {
             _t3FramingCommitTimer = new System.Windows.Forms.Timer { Interval = 350 };
@@ -217,7 +217,7 @@ internal sealed partial class AnnotationEditorForm
         _t3FramingDirty = false;
         // This identity update is the persisting call; live updates use notify: true, and this
         // call with notify: false stores the framing as the committed value.
-        ApplyTilt3D(settings => settings, notify: false); // persists the committed framing
+        ApplyTilt3D(settings => settings, live: false); // persists the committed framing
         if (Tilt3DFramingActive)
         {
             ShowTilt3DFramingStatus();
@@ -259,7 +259,7 @@ internal sealed partial class AnnotationEditorForm
         }
 
         Tilt3DSettings displayed = _tilt3DDisplayPose;
-        ApplyTilt3D(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, notify: false);
+        ApplyTilt3D(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, live: false);
         AnimateTilt3DFramingFrom(displayed);
         ShowTilt3DFramingStatus();
     }

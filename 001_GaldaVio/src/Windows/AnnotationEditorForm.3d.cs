@@ -65,7 +65,7 @@ internal sealed partial class AnnotationEditorForm
 
             AnnotationPoint local = OrientedLocalToSource(
                 new AnnotationPoint((canvasPoint.X - originX) / outputScale, (canvasPoint.Y - originY) / outputScale),
-                includeTransform: false);
+                clampToCanvasBounds: false);
             if (HitTilt3DAnnotation(item, local))
             {
                 hit = item;

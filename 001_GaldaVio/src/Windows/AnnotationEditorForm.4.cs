@@ -58,7 +58,7 @@ internal sealed partial class AnnotationEditorForm : Form
             Icon = GaldaVioIcon.More,
             Left = 140,
             Top = 3,
-            Width = ModernFitTip.ButtonWidth("Quick tools", 116, minWidth: 56),
+            Width = ModernFitTip.ButtonWidth("Quick tools", 116, minimum: 56),
             Height = 34,
             FlatStyle = FlatStyle.Flat,
             Cursor = Cursors.Hand,
@@ -134,7 +134,7 @@ internal sealed partial class AnnotationEditorForm : Form
         {
             Text = "New capture",
             Icon = GaldaVioIcon.Plus,
-            Width = ModernFitTip.ButtonWidth("New capture", 132, minWidth: 56),
+            Width = ModernFitTip.ButtonWidth("New capture", 132, minimum: 56),
             Height = 32,
             FlatStyle = FlatStyle.Flat,
             Cursor = Cursors.Hand,
@@ -319,7 +319,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _inspectorPanel.Width = 318;
         // Visual inspector scroll lives in EditorScrollViewport (desktop-style edge).
         var visualsContent = _inspectorPanel.Controls.OfType<FlowLayoutPanel>().Single();
-        _visualsViewport = new EditorScrollViewport(visualsContent, hideNativeScrollBars: true, includeRightPadding: true)
+        _visualsViewport = new EditorScrollViewport(visualsContent, stretchChildren: true, reserveScrollbarGutterWhenHidden: true)
         {
             Dock = DockStyle.Fill
         };
@@ -353,8 +353,8 @@ internal sealed partial class AnnotationEditorForm : Form
         };
         AddLayerToolbarButton("Copy", GaldaVioIcon.Copy, "Copy selected layer", CopyObject);
         AddLayerToolbarButton("Paste", GaldaVioIcon.Paste, "Paste copied layer (clipboard image when no layer has been copied)", PasteCopiedLayer);
-        AddLayerToolbarButton("Bring forward", GaldaVioIcon.BringForward, "Move selected layer one step toward the front", () => MoveSelectedLayerStep(moveUp: true));
-        AddLayerToolbarButton("Send backward", GaldaVioIcon.SendBackward, "Move selected layer one step toward the back", () => MoveSelectedLayerStep(moveUp: false));
+        AddLayerToolbarButton("Bring forward", GaldaVioIcon.BringForward, "Move selected layer one step toward the front", () => MoveSelectedLayerStep(towardFront: true));
+        AddLayerToolbarButton("Send backward", GaldaVioIcon.SendBackward, "Move selected layer one step toward the back", () => MoveSelectedLayerStep(towardFront: false));
         AddLayerToolbarButton("Delete", GaldaVioIcon.Delete, "Delete selected layer", DeleteSelected);
         _modernLayersToolbar.Paint += (_, eventArgs) => PaintLayerToolbarTrack(eventArgs.Graphics);
         _modernLayersList = new EditorBufferedFlowLayoutPanel
@@ -370,7 +370,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _modernLayersList.DragEnter += LayersListDragEnter;
         _modernLayersList.DragOver += LayersListDragOver;
         _modernLayersList.DragDrop += LayersListDragDrop;
-        _layersViewport = new EditorScrollViewport(_modernLayersList, hideNativeScrollBars: true, includeRightPadding: true)
+        _layersViewport = new EditorScrollViewport(_modernLayersList, stretchChildren: true, reserveScrollbarGutterWhenHidden: true)
         {
             Dock = DockStyle.Fill
         };
@@ -382,10 +382,10 @@ internal sealed partial class AnnotationEditorForm : Form
         _modernLayersHost.Controls.Add(_modernLayersToolbar);
         panel.Controls.Add(_modernLayersHost);
         StyleLegacyInspectorForModernShell();
-        _inspectorTitle.TextChanged += (_, _) => RefreshInspectorContextChrome(animate: true);
+        _inspectorTitle.TextChanged += (_, _) => RefreshInspectorContextChrome(autoOpenSelection: true);
         // The first refresh runs without animation so the initial chrome appears in its final
         // state.
-        RefreshInspectorContextChrome(animate: false);
+        RefreshInspectorContextChrome(autoOpenSelection: false);
         EditorMetrics(() =>
         {
             _inspectorTabsPanel.Height = ScaleEditorMetric(RailTileDip);

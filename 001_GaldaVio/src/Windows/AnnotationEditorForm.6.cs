@@ -672,7 +672,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // edits made on the properties tab.
         if (!properties)
         {
-            RefreshLayersPanel(force: true);
+            RefreshLayersPanel(refreshContext: true);
         }
     }
 

@@ -91,7 +91,7 @@ internal sealed partial class AnnotationEditorForm
 
         if (refreshContext)
         {
-            RefreshInspectorContextChrome(refreshContextStrip: true);
+            RefreshInspectorContextChrome(autoOpenSelection: true);
         }
 
         if (_modernLayersList is null)
@@ -336,7 +336,7 @@ internal sealed partial class AnnotationEditorForm
 
     private void RefreshLayerSelectionStyles()
     {
-        RefreshInspectorContextChrome(refreshContextStrip: true);
+        RefreshInspectorContextChrome(autoOpenSelection: true);
         if (_modernLayersList is null)
         {
             return;
@@ -489,7 +489,7 @@ internal sealed partial class AnnotationEditorForm
                 SelectLayerFromRow(id);
             }
         };
-        row.DoubleClick += (_, _) => ShowInspectorTab(showProperties: true);
+        row.DoubleClick += (_, _) => ShowInspectorTab(properties: true);
 
         // Button.MouseDown fires before Click, so the drag can be armed here and
         // the click from a press-release still selects normally.
@@ -592,12 +592,12 @@ internal sealed partial class AnnotationEditorForm
             }
             else if (eventArgs.Alt && eventArgs.KeyCode == Keys.Up)
             {
-                MoveSelectedLayerStep(toFront: true);
+                MoveSelectedLayerStep(towardFront: true);
                 eventArgs.SuppressKeyPress = true;
             }
             else if (eventArgs.Alt && eventArgs.KeyCode == Keys.Down)
             {
-                MoveSelectedLayerStep(toFront: false);
+                MoveSelectedLayerStep(towardFront: false);
                 eventArgs.SuppressKeyPress = true;
             }
         };

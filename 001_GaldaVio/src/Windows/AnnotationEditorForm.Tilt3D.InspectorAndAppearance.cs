@@ -362,7 +362,7 @@ internal sealed partial class AnnotationEditorForm
             _devicePlaneOverride = AnnotationCompositor.IsDeviceSceneObject(picked);
             // A handle hit keeps the plane set above and stops here, so a handle that overlaps
             // another object is not taken over by that object's plane.
-            if (TryClientToSource(client, out AnnotationPoint sourceHandlePoint, includeOutside: false)
+            if (TryClientToSource(client, out AnnotationPoint sourceHandlePoint, clampToContentBounds: false)
                 && (picked is not ArrowAnnotation arrow
                     ? picked is LoupeAnnotation loupe && TryHitLoupeSourceHandle(loupe, sourceHandlePoint)
                         || IsRotateHandleHit(picked, sourceHandlePoint) || IsResizeHandleHit(picked, sourceHandlePoint)
@@ -402,7 +402,7 @@ internal sealed partial class AnnotationEditorForm
         try
         {
             _devicePlaneOverride = true;
-            sceneView = TryFlatClientToPresentedCanvas(client, out scenePoint, includeOutside: false);
+            sceneView = TryFlatClientToPresentedCanvas(client, out scenePoint, clampToCanvasBounds: false);
             // Pass one hits scene objects at the flat scene point; it only counts when the cursor
             // lies on the presented canvas.
             if (FrontSceneObject(anyPlacement: false) is { } frontScene)
@@ -590,7 +590,7 @@ internal sealed partial class AnnotationEditorForm
             (screen.Y - content.Top) / content.Height);
         (double width, double height) = GetOrientedCropSize();
         point = OrientedLocalToSource(
-            new AnnotationPoint(inContent.X * width, inContent.Y * height), clampInsideCrop: false);
+            new AnnotationPoint(inContent.X * width, inContent.Y * height), clampToCanvasBounds: false);
         return true;
     }
 
@@ -685,10 +685,10 @@ internal sealed partial class AnnotationEditorForm
         // those offsets in oriented-local space; crop clamping is off so the frame can reach past
         // the crop.
         AnnotationPoint topLeft = OrientedLocalToSource(new AnnotationPoint(
-            -geometry.ContentLeft, -geometry.ContentTop), clampInsideCrop: false);
+            -geometry.ContentLeft, -geometry.ContentTop), clampToCanvasBounds: false);
         AnnotationPoint bottomRight = OrientedLocalToSource(new AnnotationPoint(
             geometry.OutputWidth - geometry.ContentLeft, geometry.OutputHeight - geometry.ContentTop),
-            clampInsideCrop: false);
+            clampToCanvasBounds: false);
         return RectFromPoints(topLeft, bottomRight);
     }
 

@@ -123,7 +123,7 @@ internal sealed partial class AnnotationEditorForm
             // real effects or an explicit scale request should replace it.
             if (_previewFrame?.Recipe.Scale != _editorState.OutputScale)
             {
-                QueuePreviewRender(immediate: false);
+                QueuePreviewRender(commit: false);
             }
 
             QueueDisplayPreviewCacheRefresh();

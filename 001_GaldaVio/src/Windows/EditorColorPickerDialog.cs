@@ -130,7 +130,7 @@ internal sealed class EditorColorPickerDialog : Form
             Controls.Add(swatch);
         }
 
-        EditorDialogChrome.AddFooter(this, theme, "Use color", left: 96);
+        EditorDialogChrome.AddFooter(this, theme, "Use color", primaryWidth: 96);
         _hex.TextChanged += (_, _) => ApplyHexValue();
         _red.ValueChanged += (_, _) => ApplyRgbValue();
         _green.ValueChanged += (_, _) => ApplyRgbValue();

@@ -92,7 +92,7 @@ internal sealed class EditorFontPickerDialog : Form
             Height = 64
         };
         Controls.Add(_preview);
-        EditorDialogChrome.AddFooter(this, theme, "Use font", left: 96);
+        EditorDialogChrome.AddFooter(this, theme, "Use font", primaryWidth: 96);
 
         _family.SelectedIndexChanged += (_, _) => SyncPreview();
         _size.ValueChanged += (_, _) => SyncPreview();
