@@ -229,7 +229,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _canvas.Paint += CanvasPaint;
         _canvas.MouseDown += CanvasMouseDown;
         _canvas.MouseMove += CanvasMouseMove;
-        _canvas.MouseUp += OnCanvasMouseUp;
+        _canvas.MouseUp += CanvasMouseUp;
         _canvas.DragEnter += CanvasDragEnter;
         _canvas.DragDrop += CanvasDragDrop;
 

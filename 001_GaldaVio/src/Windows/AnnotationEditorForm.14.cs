@@ -138,9 +138,9 @@ internal sealed partial class AnnotationEditorForm : Form
         _inspectorColorRow.Controls.Add(_inspectorColor);
         // The row lays out its children by hand, so it repositions on every resize. It also runs
         // once below for the initial size, since no Resize may fire before the first layout.
-        _inspectorColorRow.Resize += (_, _) => PositionInspectorColorRow();
+        _inspectorColorRow.Resize += (_, _) => LayoutInspectorColorRow();
         flow.Controls.Add(_inspectorColorRow);
-        PositionInspectorColorRow();
+        LayoutInspectorColorRow();
 
         _inspectorOpacityLabel = AddInspectorLabel(flow, "Opacity");
         _inspectorOpacity = new ModernSlider

@@ -206,7 +206,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 }
                 // The snapshot is taken before the font changes so FinishChange can record an
                 // undoable "Change Font" step.
-                var old = CloneObjects();
+                var old = Snapshot();
                 text.FontFamilyName = item.Value;
                 popup.Close();
                 RemoveQuickStylePopup();
@@ -218,8 +218,8 @@ internal sealed partial class AnnotationEditorForm : Form
                 }
                 // Inflated by 8 so glyphs drawn just past the bounds are repainted as well.
                 Invalidate(Rectangle.Inflate(text.Bounds.ToRectangleF().ToRectangle(), 8, 8));
-                RefreshLayers();
-                RefreshProperties();
+                RefreshLayersPanel();
+                SyncInspector();
                 FinishChange(old, "Change Font");
             };
             OpenQuickTextPopup(popup, QuickCell.Font);

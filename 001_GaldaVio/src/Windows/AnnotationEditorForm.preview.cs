@@ -561,7 +561,7 @@ internal sealed partial class AnnotationEditorForm
     {
         // The handler subscribes itself once; it is expected to unsubscribe after building the
         // palette.
-        Application.Idle += OnEditorPaletteWarmupIdle;
+        Application.Idle += PrewarmCommandPalette;
     }
 
     private void ShowCommandPalette()
