@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using GaldaVio.Core;
-using GaldaVio.RecordingEditing;
+using GaldaVio.Windows;
 using GaldaVio.Imaging;
 
 namespace GaldaVio.Windows;

@@ -13,7 +13,7 @@ using GaldaVio.Services;
 using System.Diagnostics.CodeAnalysis;
 using Velopack;
 using Whisper.net;
-using VideoSource = GaldaVio.Core.EditorMediaSource;
+using VideoSource = GaldaVio.Core.RecordingEditSourceInfo;
 
 namespace GaldaVio.Windows;
 

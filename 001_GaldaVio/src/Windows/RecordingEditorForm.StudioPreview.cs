@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using GaldaVio.Imaging;
 using GaldaVio.Capture;
-using GaldaVio.Media;
+using GaldaVio.Windows;
 using GaldaVio.Core;
 using WindowsTimer = System.Windows.Forms.Timer;
 

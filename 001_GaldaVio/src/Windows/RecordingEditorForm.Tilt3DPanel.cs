@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using GaldaVio.Core;
-using GaldaVio.Gui.Theme;
+using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
 

@@ -409,8 +409,8 @@ internal sealed partial class RecordingEditorForm
             CancelActiveExport();
             ReturnFocusFromStudioExportCard();
         };
-        card.View.OpenRequested += (_, _) => OpenStudioExportedVideo(showInFolder: false);
-        card.View.ShowInFolderRequested += (_, _) => OpenStudioExportedVideo(showInFolder: true);
+        card.View.OpenRequested += (_, _) => OpenStudioExportedVideo(reveal: false);
+        card.View.ShowInFolderRequested += (_, _) => OpenStudioExportedVideo(reveal: true);
         card.View.RetryRequested += async (_, _) =>
         {
             ReturnFocusFromStudioExportCard();

@@ -1,5 +1,5 @@
 using System.Drawing.Drawing2D;
-using static GaldaVio.Windows.WindowsChromeStyler;
+using static GaldaVio.Windows.EditorDialogChrome;
 
 namespace GaldaVio.Windows;
 
