@@ -40,7 +40,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
             return;
         }
         if (_playbackActive) {
-            StopPlayback(preservePlaybackIntent: true);
+            StopPlayback(updateButton: true);
         }
         lock (_previewSync) {
             _transitionAuditionActive = true;
@@ -73,7 +73,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
         if (end <= start) {
             return false;
         }
-        StopPlayback(preservePlaybackIntent: true);
+        StopPlayback(updateButton: true);
         _playbackStopProjectTimestamp100Nanoseconds = end;
         SeekStudioTimeline(start);
         TogglePlayback();
@@ -94,7 +94,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
             _transitionAuditionEndProjectTimestamp100Nanoseconds = 0;
         }
         if (_playbackActive) {
-            StopPlayback(preservePlaybackIntent: true);
+            StopPlayback(updateButton: true);
         }
         if (queueSavedPreview && !_closing && !IsDisposed) {
             QueueStudioPreview();

@@ -174,7 +174,7 @@ internal sealed partial class RecordingEditorForm
                 Enabled = enabled,
                 AccessibleName = "Apply Beautify",
             };
-            _apply.Click += delegate { ApplyClicked(); };
+            _apply.Click += delegate { Apply(); };
             _content.Controls.Add(_apply);
             y += Scale(StudioLookBarHeight);
 

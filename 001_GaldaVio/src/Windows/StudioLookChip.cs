@@ -128,7 +128,7 @@ internal sealed class StudioLookChip : Control, IThemedControl
         using var measureGraphics = CreateGraphics();
         // Left pad + trailing pad + chevron + gap are constant; each optional element adds a
         // deterministic width and the fitter chooses the richest variant that still fits.
-        float width = 10f * scale + (Kind == StudioLookChipKind.AutoZoom && _swatch is not null ? 20f : 18f) * scale;
+        float width = 10f * scale + (Kind == StudioLookChipKind.Background && _swatch is not null ? 20f : 18f) * scale;
         // The 8-pixel gap and 2-pixel slack match the offset and labelW + 2 used in PaintLabels.
         if (density <= 1) width += 8f * scale + AppTypography.MeasureSingleLine(measureGraphics, _label, _labelFont).Width + 2f * scale;
         if (density == 0 && _value.Length > 0)
@@ -207,7 +207,7 @@ internal sealed class StudioLookChip : Control, IThemedControl
     {
         const float padX = 10f;
         float x = padX * scale;
-        if (_swatch is not null && Kind == StudioLookChipKind.AutoZoom)
+        if (_swatch is not null && Kind == StudioLookChipKind.Background)
         {
             var bounds = new RectangleF(x, (Height - 14f * scale) / 2f, 20f * scale, 14f * scale);
             GraphicsPath rounded = _paint.RoundedPath(bounds, 4f * scale);
