@@ -16,7 +16,7 @@ using GaldaVio.App;
 using GaldaVio.Capture;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Windows.Capture;
+using GaldaVio.Windows;
 using Vortice;
 using Vortice.DCommon;
 using Vortice.Direct2D1;

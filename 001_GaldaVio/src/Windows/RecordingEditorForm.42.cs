@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using SkiaSharp;
 using System.Runtime.InteropServices;
-using GaldaVio.Services;
+using GaldaVio.Core.Services;
 using System.Diagnostics.CodeAnalysis;
 using Velopack;
 using Whisper.net;

@@ -15,7 +15,7 @@ internal sealed partial class RecordingEditorForm
         RecordingThemeRoles.SetThemeRole(footer, RecordingThemeRole.Card);
         var more = new ModernActionButton(_theme) { Text = "More", Quiet = true, TrailingChevron = true, TrailingIcon = GaldaVioIcon.ChevronRight, Margin = Padding.Empty, AccessibleName = "More zoom settings: timing, easing and the 3D look" };
         var delete = _zoomDeleteIcon = CreateStudioIconButton(GaldaVioIcon.Delete, "Delete zoom", "Delete the selected zoom");
-        delete.Click += (_, _) => UpdateSelectedStudioZoom(RemoveSelectedStudioZoom);
+        delete.Click += (_, _) => DeleteSelectedStudioZoom();
         EnsureStudioToolTip().SetToolTip(delete, "Delete zoom");
         var edit = _editZoomFocus;
         footer.Controls.Add(edit); footer.Controls.Add(more); footer.Controls.Add(delete);

@@ -239,12 +239,12 @@ internal sealed partial class RecordingEditorForm
         // On resize the heading is placed again in scaled units and stretched to the card width.
         card.Resize += (_, _) =>
         {
-            heading.Left = StudioUnit(StudioInspectorHeadingXDip - StudioInspectorCardXDip);
-            heading.Top = StudioUnit(1);
-            heading.Width = card.Width - StudioUnit(StudioCaptionResizeHandleSize);
-            heading.Height = StudioUnit(24);
+            heading.Left = StudioPx(StudioInspectorHeadingXDip - StudioInspectorCardXDip);
+            heading.Top = StudioPx(1);
+            heading.Width = card.Width - StudioPx(StudioCaptionResizeHandleSize);
+            heading.Height = StudioPx(24);
         };
-        StudioMetrics(() => heading.Left = StudioUnit(14));
+        StudioMetrics(() => heading.Left = StudioPx(14));
         return card;
     }
 

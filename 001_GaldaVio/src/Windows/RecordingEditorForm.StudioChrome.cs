@@ -80,7 +80,7 @@ internal sealed partial class RecordingEditorForm
     /// way down make sure even a small percent moves: 3 goes up to 4 and down to 2. When anchorX is
     /// given, the point under it stays at the same place in the viewport.
     /// </summary>
-    private void StepStudioTimelineScale(int direction, int? anchorX)
+    private void StepStudioTimelineScale(int direction, int? anchorX = null)
     {
         if (_studioTimeline is null || _studioTimelineViewport is null || direction == 0)
         {

@@ -209,6 +209,31 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         if (_hoveredCut is { } hovered)
             DrawHoveredCutBadge(graphics, layout, colors, hovered, _cutHoverTween?.Value ?? 1f);
     }
+    /// <summary>
+    /// At rest every cut that has no transition yet shows a small hollow diamond, so the places a
+    /// transition can go are visible before the pointer finds them. The hovered or fading cut is
+    /// left to its full badge, and nothing is drawn while cut affordances are off.
+    /// </summary>
+    private void DrawIdleCutBadges(Graphics graphics, TimelineLayout layout, TimelinePaintColors colors)
+    {
+        if (!CutAffordanceAllowed) return;
+        var pen = _paintCache.Pen(Color.FromArgb(120, colors.MutedText), Math.Max(1f, S(1f)));
+        foreach (var boundary in _timelineIndex.Boundaries)
+        {
+            if (_hoveredCut is { } hovered && HasSameResolvedTransitionBoundary(hovered, boundary)) continue;
+            if (_fadingCut is { } fading && HasSameResolvedTransitionBoundary(fading, boundary)) continue;
+            if (HasTransitionAt(boundary)) continue;
+            var badge = ResolveCutBadgeBounds(layout, boundary);
+            var centerX = badge.Left + badge.Width / 2f;
+            var centerY = badge.Top + badge.Height / 2f;
+            var radius = badge.Width / 2f * 0.45f;
+            _cutBadgeDiamond[0] = new PointF(centerX, centerY - radius);
+            _cutBadgeDiamond[1] = new PointF(centerX + radius, centerY);
+            _cutBadgeDiamond[2] = new PointF(centerX, centerY + radius);
+            _cutBadgeDiamond[3] = new PointF(centerX - radius, centerY);
+            graphics.DrawPolygon(pen, _cutBadgeDiamond);
+        }
+    }
     private void DrawHoveredCutBadge(Graphics graphics, TimelineLayout layout, TimelinePaintColors colors,
         RecordingResolvedTransitionBoundary cut, float level)
     {
