@@ -23,6 +23,9 @@ internal static class Licensing
 
     public const int OneTimeUpdateYears = 2;
 
+    /// <summary>Licensing is in force in every build: the terms and licence gates run at every start.</summary>
+    public static bool Enabled => true;
+
     public static bool IsKnownBenefit(string benefitId) =>
         benefitId == SubscriptionBenefitId || benefitId == OneTimeBenefitId;
 
