@@ -1,6 +1,7 @@
 using GaldaVio.Core;
 using GaldaVio.Diagnostics;
 using GaldaVio.Windows;
+using Timer = System.Threading.Timer;
 
 namespace GaldaVio.App;
 

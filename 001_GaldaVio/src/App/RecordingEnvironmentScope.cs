@@ -11,8 +11,6 @@ namespace GaldaVio.App;
 /// </summary>
 internal sealed class RecordingEnvironmentScope : IDisposable
 {
-    private const string MarkerFileName = "recording-environment.json";
-
     private readonly string _marker;
     private readonly DesktopIconVisibilityLease? _icons;
 
@@ -97,7 +95,7 @@ internal sealed class RecordingEnvironmentScope : IDisposable
         }
     }
 
-    private static string MarkerPath(AppPaths paths) => Path.Combine(paths.RecoveryDirectory, MarkerFileName);
+    private static string MarkerPath(AppPaths paths) => paths.RecordingEnvironmentRecoveryFile;
 
     private sealed record Marker(bool DesktopIconsHidden);
 }

@@ -134,7 +134,7 @@ internal static class AutomationConsentPrompt
                     message,
                     kind,
                     choices,
-                    defaultResult: DialogResult.None,
+                    defaultChoice: 0,
                     timeout: TimeSpan.FromMinutes(AnswerMinutes));
 
                 // Abort means the two minutes ran out unanswered; every other result, including a

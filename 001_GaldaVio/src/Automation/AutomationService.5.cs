@@ -282,7 +282,7 @@ internal sealed partial class AutomationService : IDisposable
     /// </summary>
     private static AcquiredFrame ReadFrame(MediaFoundationRecordingReader.PreviewDecoder decoder, long at, DesktopPhysicalRect recorded, DisplayDescriptor display, CancellationToken cancellation)
     {
-        RecordingPreviewFrame preview = decoder.ReadFrame(at, preserveAlpha: true, cancellation);
+        RecordingPreviewFrame preview = decoder.ReadFrame(at, forceSeek: true, cancellation);
 
         // The reader hands over its own buffer, so the rows are copied out.
         byte[] pixels = new byte[checked(preview.Width * preview.Height * 4)];
@@ -402,17 +402,17 @@ public async Task<(double Match, IReadOnlyList<string> Missing, string? Abort)> 
         // An icon is used only when its file still exists and the step has a recorded point.
         // Otherwise Target(step.At) decides, and a null from it leaves the step without a target.
         JsonNode? target = step.Label is { } label
-            ? Scoped(new JsonObject { ["query"] = label, ["index"] = step.Index ?? 1 })
+            ? Scoped(new JsonObject { ["query"] = label, ["index"] = step.Index ?? 1 }, step.At, window)
             : step.Icon is { } icon && File.Exists(Path.Combine(folder, icon)) && step.At is not null
-                ? Scoped(new JsonObject { ["image"] = Path.Combine(folder, icon) })
-                : Target(step.At);
+                ? Scoped(new JsonObject { ["image"] = Path.Combine(folder, icon) }, step.At, window)
+                : Target(step.At, window);
         if (target is not null)
         {
             node["target"] = target;
         }
         if (step.To is { } to)
         {
-            node["to"] = Target(to);
+            node["to"] = Target(to, window);
         }
         if (step.Text is not null)
         {

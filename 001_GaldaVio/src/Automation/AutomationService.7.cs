@@ -87,7 +87,7 @@ sealed partial class AutomationService : IDisposable
     /// sketches and captions — which is what makes it possible to change any of them afterwards
     /// rather than only at the moment the run shot it.
     /// </summary>
-    private sealed class MotionPlan
+    private sealed partial class MotionPlan
     {
         private readonly List<(long At, AutomationRect? Target, double Scale)> _zooms = [];
         private readonly List<(long At, string Shape, AutomationRect Target, uint Color, long Hold)> _sketches = [];

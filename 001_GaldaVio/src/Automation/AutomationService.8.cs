@@ -16,7 +16,7 @@ internal sealed partial class AutomationService : IDisposable
     /// Records the walkthrough at <paramref name="scriptPath"/> against the window it was rehearsed in,
     /// and writes its article beside the take unless the overrides turn that off.
     /// </summary>
-    private async Task<AutomationVideoResult> RecordVideoAsync(AutomationRequest request, string scriptPath, JsonElement overrides, CancellationToken cancellation)
+    private async Task<AutomationVideoResult> PerformWalkthroughCoreAsync(AutomationRequest request, string scriptPath, JsonElement overrides, CancellationToken cancellation)
     {
         WalkthroughScript script;
 
@@ -45,7 +45,7 @@ internal sealed partial class AutomationService : IDisposable
         var folder = Path.GetDirectoryName(Path.GetFullPath(scriptPath));
         var document = new JsonObject
         {
-            ["steps"] = new JsonArray(script.Steps.Select(StepToJson).ToArray()),
+            ["steps"] = new JsonArray(script.Steps.Select(step => (JsonNode)ToVideoStep(step, window, folder!)).ToArray()),
             ["project"] = true,
             ["folder"] = folder,
             ["name"] = script.Name + TakeSuffix,
