@@ -517,7 +517,7 @@ internal sealed class AppSettings
     /// passed unnormalized, so Normalize should run first.
     /// </summary>
     public RecordingOptions CreateRecordingOptions()
-        => new(
+        => new RecordingOptions(
             RecordingFrameRate,
             RecordingVideoBitrate,
             RecordingIncludeCursor,

@@ -112,7 +112,7 @@ internal static class BrandArt
     /// <summary>One wide sash crossing the frame on a diagonal, against soft brand-ground washes, with a glow trailing it.</summary>
     private static void DrawRibbon(Scene s, BrandArtPalette p)
     {
-        var ground = p.Monochrome ? p.Deep : Oklab.From(p.Secondary).WithLightness(0.66f).ToColor();
+        var ground = p.Monochrome ? p.Deep : Oklab.From(p.Secondary).WithLightness(0.66f, 1f).ToColor();
         var sash = p.Monochrome ? p.Secondary : Oklab.From(p.Primary).WithLightness(0.64f, 1.05f).ToColor();
 
         s.Canvas.Clear(ground);

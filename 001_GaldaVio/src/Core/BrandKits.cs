@@ -384,7 +384,7 @@ internal static class BrandKits
             PaddingPixels = 64,
             CornerRadiusPixels = 18,
             Shadow = true,
-            Lighting = SceneLightPresets.Create(SceneLightPreset.Studio, null),
+            Lighting = SceneLightPresets.Create(SceneLightPreset.Overhead, null),
             CaptionColors = CaptionColorsFor(colors)
         };
 

@@ -26,10 +26,10 @@ internal sealed record CaptureIntent(
 	/// Only these six kinds count as captures; adding a new screenshot kind requires listing it
 	/// here too.
 	/// </summary>
-	public bool IsCapture => Kind is CaptureIntentKind.Screenshot or
-		CaptureIntentKind.ScreenshotFile or
-		CaptureIntentKind.ScreenshotWindow or
-		CaptureIntentKind.ScreenshotWindowByHandle or
-		CaptureIntentKind.ScreenshotRegionFixture or
-		CaptureIntentKind.ScreenshotScrollingWindowFrame;
+	public bool IsCapture => Kind is CaptureIntentKind.CaptureFullscreen or
+		CaptureIntentKind.CaptureAllDisplays or
+		CaptureIntentKind.CaptureArea or
+		CaptureIntentKind.CapturePreviousArea or
+		CaptureIntentKind.CaptureWindow or
+		CaptureIntentKind.CaptureScrolling;
 }

@@ -1815,7 +1815,7 @@ internal static partial class IntentRouter
     private static IntentParseResult CreateCaptureIntent(
         string mode,
         PostCaptureAction? action,
-        int timerSeconds,
+        int timerSeconds = 0,
         int? displayIndex = null,
         DesktopPhysicalRect? region = null,
         StitchDirection? scrollingDirection = null,

@@ -5,4 +5,7 @@ namespace GaldaVio.Core;
 /// </summary>
 internal readonly record struct RecordingAudioRetainedSampleRange(
     long StartSampleIndex,
-    long EndSampleIndexExclusive);
+    long EndSampleIndexExclusive)
+{
+    public long Length => EndSampleIndexExclusive - StartSampleIndex;
+}

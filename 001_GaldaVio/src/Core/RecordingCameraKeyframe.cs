@@ -68,13 +68,13 @@ internal sealed record RecordingCameraKeyframe(
             FocusX = Math.Clamp(double.IsFinite(FocusX) ? FocusX : 0.5, 0, 1),
             FocusY = Math.Clamp(double.IsFinite(FocusY) ? FocusY : 0.5, 0, 1),
             Scale = Math.Clamp(double.IsFinite(Scale) ? Scale : 1.0, 1.0, 4.0),
-            Origin = Enum.IsDefined(Origin) ? Origin : RecordingCameraKeyframeOrigin.Recorded,
-            Easing = Enum.IsDefined(Easing) ? Easing : RecordingCameraEasing.SmoothStep,
-            Speed = Enum.IsDefined(Speed) ? Speed : RecordingMotionSpeed.Normal,
+            Origin = Enum.IsDefined(Origin) ? Origin : RecordingCameraKeyframeOrigin.Manual,
+            Easing = Enum.IsDefined(Easing) ? Easing : RecordingCameraEasing.EaseInOutCubic,
+            Speed = Enum.IsDefined(Speed) ? Speed : RecordingMotionSpeed.Medium,
             MotionSemantics = Enum.IsDefined(MotionSemantics)
                 ? MotionSemantics
-                : RecordingCameraMotionSemantics.Live,
-            Continuity = Enum.IsDefined(Continuity) ? Continuity : RecordingCameraContinuity.Connected,
+                : RecordingCameraMotionSemantics.Legacy,
+            Continuity = Enum.IsDefined(Continuity) ? Continuity : RecordingCameraContinuity.Legacy,
             AeroBubble = AeroBubble?.Normalize()
         };
     }

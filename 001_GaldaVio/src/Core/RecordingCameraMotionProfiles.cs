@@ -46,7 +46,7 @@ internal static class RecordingCameraMotionProfiles
         double toFocusY,
         double toScale)
     {
-        speed = Enum.IsDefined(speed) ? speed : RecordingMotionSpeed.Balanced;
+        speed = Enum.IsDefined(speed) ? speed : RecordingMotionSpeed.Medium;
         fromFocusX = NormalizeFocus(fromFocusX);
         fromFocusY = NormalizeFocus(fromFocusY);
         toFocusX = NormalizeFocus(toFocusX);
@@ -136,7 +136,7 @@ internal static class RecordingCameraMotionProfiles
         RecordingMotionSpeed speed)
     {
         var progress = Math.Clamp(normalizedProgress, 0, 1);
-        if (speed is RecordingMotionSpeed.Slow or RecordingMotionSpeed.Balanced)
+        if (speed is RecordingMotionSpeed.Slow or RecordingMotionSpeed.Medium)
         {
             // Slow and Balanced use the quintic smootherstep 6t^5 - 15t^4 + 10t^3, which has zero
             // velocity and acceleration at both ends.

@@ -15,7 +15,13 @@ internal sealed record RecordingDeviceZoomFraming(
     double Scale,
     double X,
     double Y,
-    bool Flat = false);
+    bool Flat = false)
+{
+    /// <summary>
+    /// No zoom: scale 1, centred, drawn on the device.
+    /// </summary>
+    public static RecordingDeviceZoomFraming Default { get; } = new(1.0, 0.5, 0.5);
+}
 
 internal sealed record RecordingCameraTrack(
     bool Enabled,

@@ -34,10 +34,10 @@ internal sealed record RecordingCursorEditSettings(
         // ticks (0.5–60 seconds).
         return this with
         {
-            Style = Enum.IsDefined(Style) ? Style : RecordingCursorStyle.Accent,
+            Style = Enum.IsDefined(Style) ? Style : RecordingCursorStyle.MacOS,
             ClickEffect = Enum.IsDefined(ClickEffect) ? ClickEffect : RecordingClickEffectStyle.None,
             SizePercent = Math.Clamp(SizePercent, MinimumSizePercent, MaximumSizePercent),
-            Speed = Enum.IsDefined(Speed) ? Speed : RecordingMotionSpeed.Standard,
+            Speed = Enum.IsDefined(Speed) ? Speed : RecordingMotionSpeed.Medium,
             IdleTimeout100Nanoseconds = Math.Clamp(IdleTimeout100Nanoseconds, 5_000_000, 600_000_000)
         };
     }
@@ -55,7 +55,7 @@ internal sealed record RecordingCursorEditSettings(
         }
 
         // A cursor is only drawn when samples exist, the video has no cursor baked in, and the
-        // intent asks for one; otherwise the style stays Visible.
+        // intent asks for one; otherwise the style stays Hidden.
         var addCursor = hasCursorSamples &&
             !bakedPresentation.Value.HasFlag(RecordingTimelineBakedPresentation.Cursor) &&
             presentationIntent.HasFlag(RecordingTimelinePresentationIntentFlags.Cursor);
@@ -64,8 +64,8 @@ internal sealed record RecordingCursorEditSettings(
             !bakedPresentation.Value.HasFlag(RecordingTimelineBakedPresentation.MouseClicks) &&
             presentationIntent.HasFlag(RecordingTimelinePresentationIntentFlags.MouseClicks);
         return new RecordingCursorEditSettings(
-            addCursor ? RecordingCursorStyle.Accent : RecordingCursorStyle.Visible,
-            addClicks ? RecordingClickEffectStyle.Bloom : RecordingClickEffectStyle.None,
+            addCursor ? RecordingCursorStyle.MacOS : RecordingCursorStyle.Hidden,
+            addClicks ? RecordingClickEffectStyle.Halo : RecordingClickEffectStyle.None,
             SizePercent: 100);
     }
 }

@@ -351,27 +351,27 @@ internal static class RecordingEditProjectStore
         // Values equal to their defaults are stored as null. CreateAuthoredState maps null back to
         // the same defaults (Default, Off, Legacy, empty arrays), so a save and load round trip
         // keeps them.
-        authored.Webcam = state.Webcam == RecordingWebcamLayer.Default
-            ? null : state.Webcam;
-        authored.Tilt3D = state.Tilt3D;
-        authored.Device = state.Device == DeviceFrameSettings.Off
-            ? null : state.Device;
+        authored = authored with { Webcam = state.Webcam == RecordingWebcamLayer.Default
+            ? null : state.Webcam };
+        authored = authored with { Tilt3D = state.Tilt3D };
+        authored = authored with { Device = state.Device == DeviceFrameSettings.Off
+            ? null : state.Device };
         // Disabled lighting is not persisted at all; on load it comes back as SceneLighting.Off
         // whatever its other settings were.
-        authored.Lighting = state.Lighting.Enabled
-            ? state.Lighting : null;
-        authored.Background = state.Background.IsLegacy
+        authored = authored with { Lighting = state.Lighting.Enabled
+            ? state.Lighting : null };
+        authored = authored with { Background = state.Background.IsLegacy
             ? null
-            : state.Background.ForPersistence();
-        authored.Subtitles = state.Subtitles;
-        authored.Redaction = state.Redaction;
-        authored.OutputAspect = state.OutputAspect;
+            : state.Background.ForPersistence() };
+        authored = authored with { Subtitles = state.Subtitles };
+        authored = authored with { Redaction = state.Redaction };
+        authored = authored with { OutputAspect = state.OutputAspect };
         // Empty lists are written as null and read back as empty arrays, keeping the manifest free
         // of empty members.
-        authored.HandledZoomSuggestions = state.HandledZoomSuggestions.Count > 0
-            ? state.HandledZoomSuggestions.ToArray() : null;
-        authored.RippleCuts = state.RippleCuts.Count > 0 ? state.RippleCuts.ToArray() : null;
-        authored.VideoClipOrder = state.VideoClipOrder?.ToArray();
+        authored = authored with { HandledZoomSuggestions = state.HandledZoomSuggestions.Count > 0
+            ? state.HandledZoomSuggestions.ToArray() : null };
+        authored = authored with { RippleCuts = state.RippleCuts.Count > 0 ? state.RippleCuts.ToArray() : null };
+        authored = authored with { VideoClipOrder = state.VideoClipOrder?.ToArray() };
         return authored;
     }
 
@@ -741,7 +741,7 @@ internal static class RecordingEditProjectStore
                 throw new InvalidDataException(
                     "Recording edit project contains duplicate transition boundaries.");
             }
-            if (transition.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryCut)
+            if (transition.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryVideoEntrance)
             {
                 if (transition.TargetClipId.HasValue)
                 {

@@ -70,7 +70,7 @@ internal sealed record RecordingEditState(
 
     public RecordingBackground Background { get; init; } = RecordingBackground.Legacy;
 
-    public RecordingResolutionPreset OutputResolution { get; init; } = RecordingResolutionPreset.Original;
+    public RecordingResolutionPreset OutputResolution { get; init; } = RecordingResolutionPreset.Source;
 
     public RecordingQualityPreset OutputQuality { get; init; } = RecordingQualityPreset.High;
 
@@ -78,7 +78,7 @@ internal sealed record RecordingEditState(
 
     public IReadOnlyList<RecordingRippleCut> RippleCuts { get; init; } = Array.Empty<RecordingRippleCut>();
 
-    public RecordingOutputAspect OutputAspect { get; init; } = RecordingOutputAspect.KeepSource;
+    public RecordingOutputAspect OutputAspect { get; init; } = RecordingOutputAspect.Source;
 
     public IReadOnlyList<long> HandledZoomSuggestions { get; init; } = Array.Empty<long>();
 
@@ -254,8 +254,7 @@ internal sealed record RecordingEditState(
 
         var canvas = state.Canvas;
         // The canvas is mutated on a local copy, then re-normalized through WithCanvas.
-        canvas.PaddingPixels = 0;
-        canvas.CornerRadiusPixels = 0;
+        canvas = canvas with { PaddingPixels = 0, CornerRadiusPixels = 0 };
         return state.WithCanvas(canvas);
     }
 
@@ -290,7 +289,7 @@ internal sealed record RecordingEditState(
     {
         return this with
         {
-            OutputResolution = Enum.IsDefined(resolution) ? resolution : RecordingResolutionPreset.Original,
+            OutputResolution = Enum.IsDefined(resolution) ? resolution : RecordingResolutionPreset.Source,
             OutputQuality = Enum.IsDefined(quality) ? quality : RecordingQualityPreset.High,
         };
     }
@@ -320,7 +319,7 @@ internal sealed record RecordingEditState(
 
     public RecordingEditState WithOutputAspect(RecordingOutputAspect aspect)
     {
-        return this with { OutputAspect = Enum.IsDefined(aspect) ? aspect : RecordingOutputAspect.KeepSource };
+        return this with { OutputAspect = Enum.IsDefined(aspect) ? aspect : RecordingOutputAspect.Source };
     }
 
     public RecordingEditState WithOutputFrameRate(int frameRate)
@@ -710,7 +709,7 @@ internal sealed record RecordingEditState(
         IReadOnlyList<RecordingTimelineKeystrokeEvent>? commandKeyEvents)
     {
         return commandKeyEvents?
-            .Where(item => item.State is RecordingTimelineKeyState.Down or RecordingTimelineKeyState.Tap)
+            .Where(item => item.State is RecordingTimelineKeyState.Down)
             .Where(item => item.ActiveTime100Nanoseconds >= 0
                 && item.ActiveTime100Nanoseconds < Source.Duration100Nanoseconds)
             .OrderBy(item => item.ActiveTime100Nanoseconds)

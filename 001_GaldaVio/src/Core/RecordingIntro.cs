@@ -43,7 +43,7 @@ internal sealed record RecordingCaptionEdit(
 
     public string FontFamily { get; init; } = "Inter";
     public RecordingCaptionAlignment Alignment { get; init; } = RecordingCaptionAlignment.Center;
-    public RecordingCaptionTreatment Treatment { get; init; } = RecordingCaptionTreatment.Standard;
+    public RecordingCaptionTreatment Treatment { get; init; } = RecordingCaptionTreatment.Legacy;
     public long EnterDuration100Nanoseconds { get; init; }
     public long ExitDuration100Nanoseconds { get; init; }
     public uint AccentColorBgra { get; init; } = DefaultAccentColorBgra;
@@ -76,7 +76,7 @@ internal sealed record RecordingCaptionEdit(
     public (long EnterDuration100Nanoseconds, long ExitDuration100Nanoseconds) ResolvePhaseDurations()
     {
         // Standard captions have no entrance or exit phases; they appear and disappear at once.
-        if (Treatment == RecordingCaptionTreatment.Standard)
+        if (Treatment == RecordingCaptionTreatment.Legacy)
             return (0, 0);
 
         var duration = Math.Max(1, End100NanosecondsExclusive - Start100Nanoseconds);
@@ -127,7 +127,7 @@ internal sealed record RecordingCaptionEdit(
         var height = Math.Clamp(double.IsFinite(Height) ? Height : 0.0, 0.0, 1.0 - y);
         var treatment = Enum.IsDefined<RecordingCaptionTreatment>(Treatment)
             ? Treatment
-            : RecordingCaptionTreatment.Standard;
+            : RecordingCaptionTreatment.Legacy;
         return this with
         {
             Id = Id == Guid.Empty ? Guid.NewGuid() : Id,
@@ -144,7 +144,7 @@ internal sealed record RecordingCaptionEdit(
                 ? Alignment
                 : RecordingCaptionAlignment.Center,
             Treatment = treatment,
-            EnterDuration100Nanoseconds = treatment == RecordingCaptionTreatment.Standard
+            EnterDuration100Nanoseconds = treatment == RecordingCaptionTreatment.Legacy
                 ? 0
                 : EnterDuration100Nanoseconds <= 0
                     ? DefaultLowerThirdEnterDuration100Nanoseconds
@@ -152,7 +152,7 @@ internal sealed record RecordingCaptionEdit(
                         EnterDuration100Nanoseconds,
                         MinimumLowerThirdEnterDuration100Nanoseconds,
                         MaximumLowerThirdEnterDuration100Nanoseconds),
-            ExitDuration100Nanoseconds = treatment == RecordingCaptionTreatment.Standard
+            ExitDuration100Nanoseconds = treatment == RecordingCaptionTreatment.Legacy
                 ? 0
                 : ExitDuration100Nanoseconds <= 0
                     ? DefaultLowerThirdExitDuration100Nanoseconds
@@ -169,7 +169,7 @@ internal sealed record RecordingCaptionEdit(
                 : RecordingPresentationAnimation.None,
             Easing = Enum.IsDefined<RecordingPresentationEasing>(Easing)
                 ? Easing
-                : RecordingPresentationEasing.EaseOut,
+                : RecordingPresentationEasing.EaseOutCubic,
         };
     }
 

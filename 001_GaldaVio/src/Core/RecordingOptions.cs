@@ -18,7 +18,7 @@ internal sealed record RecordingOptions(
     public RecordingVideoCodec VideoCodec { get; init; } = RecordingVideoCodec.H264;
     public RecordingVideoBitDepth VideoBitDepth { get; init; } = RecordingVideoBitDepth.EightBit;
     public RecordingChromaSubsampling ChromaSubsampling { get; init; } = RecordingChromaSubsampling.Yuv420;
-    public RecordingHardwareAccelerationPreference HardwareAccelerationPreference { get; init; } = RecordingHardwareAccelerationPreference.PreferHardware;
+    public RecordingHardwareAccelerationPreference HardwareAccelerationPreference { get; init; } = RecordingHardwareAccelerationPreference.PreferHardwareWithSoftwareFallback;
     public bool RetainMouseInteractionTimeline { get; init; } = true;
     public RecordingAudioOptions AudioOptions { get; init; } = RecordingAudioOptions.Disabled;
     public RecordingOverlayOptions OverlayOptions { get; init; } = RecordingOverlayOptions.Disabled;
@@ -62,7 +62,7 @@ internal sealed record RecordingOptions(
                 : RecordingChromaSubsampling.Yuv420,
             HardwareAccelerationPreference = Enum.IsDefined(HardwareAccelerationPreference)
                 ? HardwareAccelerationPreference
-                : RecordingHardwareAccelerationPreference.PreferHardware,
+                : RecordingHardwareAccelerationPreference.PreferHardwareWithSoftwareFallback,
             AudioOptions = (AudioOptions ?? RecordingAudioOptions.Disabled).Normalize(),
             OverlayOptions = (OverlayOptions ?? RecordingOverlayOptions.Disabled).Normalize(),
             Webcam = (Webcam ?? RecordingWebcamOptions.Disabled).Normalize(),

@@ -57,10 +57,10 @@ internal sealed record RecordingTransitionEdit(
 
     public RecordingTransitionEdit Normalize()
     {
-        var Boundary = Enum.IsDefined(BoundaryKind) ? BoundaryKind : RecordingTransitionBoundaryKind.GlobalClipEdge;
+        var Boundary = Enum.IsDefined(BoundaryKind) ? BoundaryKind : RecordingTransitionBoundaryKind.PrimaryVideoEntrance;
         // A target clip is kept only for the target entry and exit boundaries and only when it is
         // non-empty; every other boundary clears it to null.
-        var NormalizedTargetClipId = Boundary is RecordingTransitionBoundaryKind.TargetClipEntry or RecordingTransitionBoundaryKind.TargetClipExit
+        var NormalizedTargetClipId = Boundary is RecordingTransitionBoundaryKind.VideoClipEntrance or RecordingTransitionBoundaryKind.VideoClipExit
             && TargetClipId is { } TargetId
             && TargetId != Guid.Empty
             ? TargetId
@@ -70,14 +70,14 @@ internal sealed record RecordingTransitionEdit(
             Id = Id == Guid.Empty ? Guid.NewGuid() : Id,
             BoundaryKind = Boundary,
             Duration100Nanoseconds = Math.Max(0, Duration100Nanoseconds),
-            Direction = Enum.IsDefined(Direction) ? Direction : RecordingWipeDirection.HorizontalForward,
+            Direction = Enum.IsDefined(Direction) ? Direction : RecordingWipeDirection.LeftToRight,
             FeatherPercent = Math.Clamp(FeatherPercent, MinimumIntensityPercent, MaximumIntensityPercent),
-            Easing = Enum.IsDefined(Easing) ? Easing : RecordingPresentationEasing.SmoothStep,
+            Easing = Enum.IsDefined(Easing) ? Easing : RecordingPresentationEasing.EaseInOutCubic,
             IntensityPercent = Math.Clamp(IntensityPercent, MinimumIntensityPercent, MaximumIntensityPercent),
             FocalX = Math.Clamp(double.IsFinite(FocalX) ? FocalX : 0.5D, 0D, 1D),
             FocalY = Math.Clamp(double.IsFinite(FocalY) ? FocalY : 0.5D, 0D, 1D),
-            MotionProfile = Enum.IsDefined(MotionProfile) ? MotionProfile : RecordingTransitionMotionProfile.Default,
-            ColorMode = Enum.IsDefined(ColorMode) ? ColorMode : RecordingTransitionColorMode.CleanAtomic,
+            MotionProfile = Enum.IsDefined(MotionProfile) ? MotionProfile : RecordingTransitionMotionProfile.Legacy,
+            ColorMode = Enum.IsDefined(ColorMode) ? ColorMode : RecordingTransitionColorMode.LegacyAutoWhenBlack,
             TargetClipId = NormalizedTargetClipId,
             RecipeId = NormalizeRecipeId(RecipeId),
         };

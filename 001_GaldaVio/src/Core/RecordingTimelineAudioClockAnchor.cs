@@ -13,7 +13,7 @@ internal sealed record RecordingTimelineAudioClockAnchor(
     ulong DevicePositionFrames,
     int SampleRate,
     long MediaTime100Nanoseconds)
-    : RecordingTimelineEvent(ActiveTime100Nanoseconds)
+    : RecordingTimelineEvent(ActiveTime100Nanoseconds, 0)
 {
     /// <summary>Which audio source this anchor belongs to.</summary>
     public RecordingTimelineAudioSource Source { get; init; } = Source;

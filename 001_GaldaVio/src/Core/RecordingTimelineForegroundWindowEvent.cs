@@ -8,7 +8,7 @@ internal sealed record RecordingTimelineForegroundWindowEvent(
     long ActiveTime100Nanoseconds,
     RecordingTimelineBounds? Bounds,
     int App)
-    : RecordingTimelineEvent(ActiveTime100Nanoseconds)
+    : RecordingTimelineEvent(ActiveTime100Nanoseconds, 0)
 {
     /// <summary>Bounds of the foreground window at the moment of the
     /// event. Null when no bounds are available.</summary>

@@ -10,7 +10,7 @@ internal sealed record RecordingTimelineKeystrokeEvent(
     int VirtualKey,
     RecordingOverlayKeyModifiers Modifiers,
     RecordingTimelineKeyState State)
-    : RecordingTimelineEvent(ActiveTime100Nanoseconds)
+    : RecordingTimelineEvent(ActiveTime100Nanoseconds, 0)
 {
     /// <summary>Synthetic virtual-key value representing "user typed text".
     /// Consumers treat an event carrying this <see cref="VirtualKey"/> as a

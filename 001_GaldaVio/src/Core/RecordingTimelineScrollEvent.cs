@@ -12,7 +12,7 @@ internal sealed record RecordingTimelineScrollEvent(
     int Delta,
     bool Horizontal,
     RecordingTimelineBounds? Pane)
-    : RecordingTimelineEvent(ActiveTime100Nanoseconds)
+    : RecordingTimelineEvent(ActiveTime100Nanoseconds, 0)
 {
     /// <summary>Cursor X in desktop pixels at the moment of the wheel notch.</summary>
     public int DesktopX { get; init; } = DesktopX;

@@ -248,7 +248,8 @@ internal enum RecordingRegionEffectKind
 {
     Annotation,
     Highlight,
-    Blur
+    Blur,
+    Sketch
 }
 
 internal enum RecordingResolutionPreset

@@ -50,14 +50,14 @@ internal sealed record RecordingVideoStyleTransitionSnapshot(
         {
             RecipeId = NormalizeText(RecipeId, MaximumRecipeIdLength, "transition-recipe"),
             RecipeName = NormalizeText(RecipeName, MaximumRecipeNameLength, "Transition recipe"),
-            Kind = RecordingTransitionEdit.IsSupportedKind(Kind) ? Kind : RecordingTransitionKind.Cut,
+            Kind = RecordingTransitionEdit.IsSupportedKind(Kind) ? Kind : RecordingTransitionKind.Crossfade,
             DefaultDuration100Nanoseconds = Math.Clamp(DefaultDuration100Nanoseconds, 1_000_000L, 40_000_000L),
-            Direction = Enum.IsDefined(Direction) ? Direction : RecordingWipeDirection.Horizontal,
+            Direction = Enum.IsDefined(Direction) ? Direction : RecordingWipeDirection.LeftToRight,
             FeatherPercent = Math.Clamp(FeatherPercent, 0, 100),
-            Easing = Enum.IsDefined(Easing) ? Easing : RecordingPresentationEasing.Smooth,
+            Easing = Enum.IsDefined(Easing) ? Easing : RecordingPresentationEasing.EaseInOutCubic,
             IntensityPercent = Math.Clamp(IntensityPercent, 0, 100),
-            ColorMode = Enum.IsDefined(ColorMode) ? ColorMode : RecordingTransitionColorMode.FromNeighbors,
-            MotionProfile = Enum.IsDefined(MotionProfile) ? MotionProfile : RecordingTransitionMotionProfile.Gentle,
+            ColorMode = Enum.IsDefined(ColorMode) ? ColorMode : RecordingTransitionColorMode.AutoPalette,
+            MotionProfile = Enum.IsDefined(MotionProfile) ? MotionProfile : RecordingTransitionMotionProfile.Refined,
             DefaultFocalX = Math.Clamp(double.IsFinite(DefaultFocalX) ? DefaultFocalX : 0.5, 0, 1),
             DefaultFocalY = Math.Clamp(double.IsFinite(DefaultFocalY) ? DefaultFocalY : 0.5, 0, 1)
         };
@@ -125,9 +125,9 @@ internal sealed record RecordingVideoStyleSnapshot(
             DisplayName = NormalizeText(DisplayName, MaximumDisplayNameLength, "Resolved video style"),
             ContentFontFamily = RecordingIntroScene.NormalizeFontFamilyName(ContentFontFamily),
             TitleTreatment = string.IsNullOrWhiteSpace(TitleTreatment) ? "logo-dive" : TitleTreatment,
-            TitleAnimation = Enum.IsDefined(TitleAnimation) ? TitleAnimation : RecordingPresentationAnimation.FadeIn,
-            CaptionTreatment = Enum.IsDefined(CaptionTreatment) ? CaptionTreatment : RecordingCaptionTreatment.Spotlight,
-            CaptionAnimation = Enum.IsDefined(CaptionAnimation) ? CaptionAnimation : RecordingPresentationAnimation.FadeIn,
+            TitleAnimation = Enum.IsDefined(TitleAnimation) ? TitleAnimation : RecordingPresentationAnimation.Fade,
+            CaptionTreatment = Enum.IsDefined(CaptionTreatment) ? CaptionTreatment : RecordingCaptionTreatment.Legacy,
+            CaptionAnimation = Enum.IsDefined(CaptionAnimation) ? CaptionAnimation : RecordingPresentationAnimation.Fade,
             PreferredTransition = (PreferredTransition ?? throw new InvalidDataException(
                 "Video style is missing its preferred transition recipe.")).Normalize()
         };

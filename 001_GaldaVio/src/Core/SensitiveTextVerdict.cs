@@ -15,7 +15,7 @@ internal static partial class SensitiveTextDetector
             return SensitiveTextVerdict.None;
         }
 
-        List<GaldaVio.Imaging.Redaction.SensitiveTextMatch> classified = GaldaVio.Imaging.Redaction.SensitiveTextClassifier.Classify(analysis, imageBounds);
+        IReadOnlyList<GaldaVio.Imaging.Redaction.SensitiveTextMatch> classified = GaldaVio.Imaging.Redaction.SensitiveTextClassifier.Classify(analysis, imageBounds, 0);
         // Ordinal sorting gives Categories a fixed order whatever order the matches arrive in.
         SortedSet<string> labels = new(StringComparer.Ordinal);
         Dictionary<string, int> counts = new(StringComparer.Ordinal);

@@ -105,7 +105,7 @@ internal sealed record RecordingRegionEffect(
             Y = y,
             Width = width,
             Height = height,
-            Kind = Enum.IsDefined(Kind) ? Kind : RecordingRegionEffectKind.FocusDim,
+            Kind = Enum.IsDefined(Kind) ? Kind : RecordingRegionEffectKind.Highlight,
             Sketch = Sketch?.Normalize(),
         };
     }

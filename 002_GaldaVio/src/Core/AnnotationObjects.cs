@@ -20,7 +20,7 @@ internal sealed record RulerAnnotation(Guid Id, AnnotationPoint Start, Annotatio
     /// Each side is at least 1, so a horizontal or vertical ruler still has a nonzero area; Start
     /// (10,5) to End (40,5) gives width 30, height 1.
     /// </summary>
-    public override AnnotationRect Bounds => new(Math.Min(Start.X, End.X), Math.Min(Start.Y, End.Y), Math.Max(1, Math.Abs(End.X-Start.X)), Math.Max(1, Math.Abs(End.Y-Start.Y))).Normalize();
+    public override AnnotationRect Bounds => new AnnotationRect(Math.Min(Start.X, End.X), Math.Min(Start.Y, End.Y), Math.Max(1, Math.Abs(End.X-Start.X)), Math.Max(1, Math.Abs(End.Y-Start.Y))).Normalize();
     [JsonIgnore] public double LengthPixels => Math.Sqrt((End.X-Start.X)*(End.X-Start.X)+(End.Y-Start.Y)*(End.Y-Start.Y));
 }
 internal sealed record ImageLayerAnnotation(Guid Id, AnnotationRect Rect, string AssetEntryName, int PixelWidth, int PixelHeight, uint BorderBgra, double BorderWidth, bool Shadow, byte ShadowAlpha, double ShadowBlur, double ShadowOffsetX, double ShadowOffsetY) : AnnotationObject(Id)
