@@ -8,11 +8,10 @@ using GaldaVio.Native.Input;
 using GaldaVio.Native.Interop;
 using SkiaSharp;
 using GaldaVio.Core;
-using GaldaVio.Core.BackgroundRemoval;
+using GaldaVio.Imaging;
 using GaldaVio.Core.Diagnostics;
 using GaldaVio.Core.Export;
-using GaldaVio.Core.QrScan;
-using GaldaVio.Services;
+using GaldaVio.Core.Services;
 using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
@@ -139,9 +138,9 @@ internal sealed partial class AnnotationEditorForm : Form
         _inspectorColorRow.Controls.Add(_inspectorColor);
         // The row lays out its children by hand, so it repositions on every resize. It also runs
         // once below for the initial size, since no Resize may fire before the first layout.
-        _inspectorColorRow.Resize += (_, _) => PositionInspectorColorRow();
+        _inspectorColorRow.Resize += (_, _) => LayoutInspectorColorRow();
         flow.Controls.Add(_inspectorColorRow);
-        PositionInspectorColorRow();
+        LayoutInspectorColorRow();
 
         _inspectorOpacityLabel = AddInspectorLabel(flow, "Opacity");
         _inspectorOpacity = new ModernSlider

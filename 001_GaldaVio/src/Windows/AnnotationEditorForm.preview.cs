@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Imaging.Upscalers;
 
 namespace GaldaVio.Windows;
 
@@ -124,7 +123,7 @@ internal sealed partial class AnnotationEditorForm
             // real effects or an explicit scale request should replace it.
             if (_previewFrame?.Recipe.Scale != _editorState.OutputScale)
             {
-                QueuePreviewRender(immediate: false);
+                QueuePreviewRender(commit: false);
             }
 
             QueueDisplayPreviewCacheRefresh();
@@ -479,27 +478,6 @@ internal sealed partial class AnnotationEditorForm
         }
     }
 
-    private async Task RefreshDisplayPreviewCacheAsync()
-    {
-        BgraFrame? gpuPixels = null;
-        (Bitmap bitmap, Bitmap? displayBitmap) =
-        await RunEditorWorkerAsync(() => GeneratePreviewBitmaps(out gpuPixels));
-        // During close the new bitmaps are freed instead of replacing the current ones.
-        if (_closing)
-        {
-            bitmap.Dispose();
-            displayBitmap?.Dispose();
-            return;
-        }
-
-        _previewBitmap?.Dispose();
-        _displayPreviewBitmap?.Dispose();
-        _previewBitmap = bitmap;
-        _displayPreviewBitmap = displayBitmap;
-        _displayPreviewSize = displayBitmap?.Size ?? Size.Empty;
-        _gpuCanvas?.SetPreviewPixels(bitmap, gpuPixels);
-    }
-
     private async Task DrainEditorWorkersAsync()
     {
         try
@@ -583,7 +561,7 @@ internal sealed partial class AnnotationEditorForm
     {
         // The handler subscribes itself once; it is expected to unsubscribe after building the
         // palette.
-        Application.Idle += OnEditorPaletteWarmupIdle;
+        Application.Idle += PrewarmCommandPalette;
     }
 
     private void ShowCommandPalette()

@@ -9,11 +9,11 @@ using System.Threading;
 using System.Windows.Forms;
 using SkiaSharp;
 using System.Runtime.InteropServices;
-using GaldaVio.Services;
+using GaldaVio.Core.Services;
 using System.Diagnostics.CodeAnalysis;
 using Velopack;
 using Whisper.net;
-using VideoSource = GaldaVio.Core.EditorMediaSource;
+using VideoSource = GaldaVio.Core.RecordingEditSourceInfo;
 
 namespace GaldaVio.Windows;
 

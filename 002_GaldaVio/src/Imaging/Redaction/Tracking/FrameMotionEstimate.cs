@@ -1,13 +1,17 @@
 namespace GaldaVio.Imaging.Redaction.Tracking;
 
 /// <summary>
-/// The global shift of one frame against the one before it, in pixels, with the 0..1 confidence
-/// of the match. Below half confidence the shift is not trusted and covers are not moved by it.
+/// The whole-frame shift from one frame to the next, in pixels, and how well the shifted
+/// previous frame matches the current one (1 is an exact match, 0 no match at all).
 /// </summary>
-internal readonly record struct FrameMotionEstimate(double Dx, double Dy, double Confidence)
+internal readonly record struct FrameMotionEstimate(
+    double Dx,
+    double Dy,
+    double Confidence)
 {
-    public const double MinimumReliableConfidence = 0.5d;
+    /// <summary>Confidence at or above which trackers move their covers by the shift.</summary>
+    public const double ReliableConfidence = 0.5;
 
     public bool IsReliable =>
-        double.IsFinite(Dx) && double.IsFinite(Dy) && Confidence >= MinimumReliableConfidence;
+        double.IsFinite(Dx) && double.IsFinite(Dy) && double.IsFinite(Confidence) && Confidence >= ReliableConfidence;
 }
