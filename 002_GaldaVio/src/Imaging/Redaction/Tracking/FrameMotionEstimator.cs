@@ -65,7 +65,9 @@ internal static class FrameMotionEstimator
             for (int dx = -radiusX; dx <= radiusX; dx++)
             {
                 long total = 0;
-                for (int row = 0; row < rows && total < best; row++)
+                int row = 0;
+                // A shift stops being summed once it cannot beat the best; it is then skipped.
+                for (; row < rows && total <= best; row++)
                 {
                     int sourceRow = (ys[row] - dy) * previousStride;
                     for (int column = 0; column < columns; column++)
@@ -74,6 +76,7 @@ internal static class FrameMotionEstimator
                     }
                 }
 
+                if (row < rows) continue;
                 // A tie keeps the smaller shift, so a still or flat frame reports no motion.
                 if (total < best || total == best && Math.Abs(dx) + Math.Abs(dy) < Math.Abs(bestDx) + Math.Abs(bestDy))
                 {
