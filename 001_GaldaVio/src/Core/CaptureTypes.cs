@@ -227,9 +227,11 @@ internal enum StitchDirection
 internal enum StitchStepKind
 {
     Appended,
+    Accepted = Appended,
     IgnoredNearDuplicate,
     AlignmentFailed,
-    ResourceLimit
+    ResourceLimit,
+    NeedsUserAction
 }
 
 internal enum WindowBackgroundMode

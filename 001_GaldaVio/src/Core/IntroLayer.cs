@@ -56,7 +56,7 @@ internal sealed class IntroLayer
                 or IntroLayerKind.Noise or IntroLayerKind.BrandArt or IntroLayerKind.Stage;
 
     public string? Text(string name) => _texts.GetValueOrDefault(name);
-    public double Number(string name, double fallback) => _numbers.GetValueOrDefault(name, fallback);
+    public double Number(string name, double fallback = 0) => _numbers.GetValueOrDefault(name, fallback);
     public bool HasTrack(string name) => _tracks.ContainsKey(name) || _expressions.ContainsKey(name);
 
     /// <summary>

@@ -13,7 +13,7 @@ internal static partial class AnnotationCompositor
     private sealed partial class CanvasCardPass
     {
         public CanvasCardPass(byte[] source, int width, byte[] output, int outputWidth, int contentLeft, int contentTop,
-            int margin, int innerWidth, int innerHeight, double cornerRadius, double feather, bool hasBackground,
+            int margin, int innerWidth, int innerHeight, double cornerRadius, double feather, bool ownsBackdrop,
             SceneShadingSampler? shading, (int Offset, float Weight)[] shadingColumns)
         {
             qeb = source;
@@ -27,7 +27,7 @@ internal static partial class AnnotationCompositor
             qej = innerHeight;
             qek = cornerRadius;
             qel = feather;
-            qem = hasBackground;
+            qem = ownsBackdrop;
             qen = shading;
             qeo = shadingColumns;
         }

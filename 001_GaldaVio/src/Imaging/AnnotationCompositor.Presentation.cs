@@ -48,19 +48,19 @@ internal static partial class AnnotationCompositor
         /// <summary>
         /// Empty arrays rather than null let the pass run before any source or output is assigned.
         /// </summary>
-        private byte[] _source = [];
-        private int _sourceWidth;
-        private byte[] _output = [];
-        private int _width;
-        private int _height;
-        private int _outerX;
-        private int _outerY;
-        private int _outerWidth;
-        private int _outerHeight;
-        private double _cornerRadius;
-        private double _feather;
-        private bool _clipImage;
-        private SceneShadingSampler _shading = SceneShadingSampler.None;
-        private (int X, float Opacity)[] _shadingColumns = [];
+        private byte[] qeb = [];
+        private int qec;
+        private byte[] qed = [];
+        private int qee;
+        private int qef;
+        private int qeg;
+        private int qeh;
+        private int qei;
+        private int qej;
+        private double qek;
+        private double qel;
+        private bool qem;
+        private SceneShadingSampler? qen = SceneShadingSampler.None;
+        private (int Offset, float Weight)[] qeo = [];
     }
 }

@@ -26,11 +26,12 @@ internal sealed class AnnotationDecodedImageCache
         if (decoded is null || decoded.Width <= 0 || decoded.Height <= 0) return null;
         var info = new SKImageInfo(decoded.Width, decoded.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
         var pixels = new byte[checked(info.Width * info.Height * 4)];
+        using var source = decoded.PeekPixels();
         unsafe
         {
             fixed (byte* destination = pixels)
             {
-                if (!decoded.ReadPixels(info, (nint)destination, info.RowBytes, 0, 0)) return null;
+                if (source is null || !source.ReadPixels(info, (nint)destination, info.RowBytes, 0, 0)) return null;
             }
         }
 

@@ -211,11 +211,12 @@ internal static partial class DeviceSceneRenderer
 
         var pixels = new byte[checked(width * height * 4)];
         var straight = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+        using var drawn = surface.PeekPixels();
         unsafe
         {
             fixed (byte* destination = pixels)
             {
-                if (!surface.ReadPixels(straight, (nint)destination, straight.RowBytes, 0, 0)) return null;
+                if (drawn is null || !drawn.ReadPixels(straight, (nint)destination, straight.RowBytes, 0, 0)) return null;
             }
         }
 

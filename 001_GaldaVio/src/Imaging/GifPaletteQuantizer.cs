@@ -111,7 +111,7 @@ internal sealed class GifPaletteQuantizer
         var resolvedContentMode = ResolveContentMode(options.ContentMode);
         // Automatic dithering resolves to none for flat UI and to error diffusion for photo
         // content.
-        var resolvedDitherMode = options.DitherMode == GifDitherMode.Automatic
+        var resolvedDitherMode = options.DitherMode == GifDitherMode.Auto
             ? resolvedContentMode == GifContentMode.FlatUi
                 ? GifDitherMode.None
                 : GifDitherMode.ErrorDiffusion
@@ -141,7 +141,7 @@ internal sealed class GifPaletteQuantizer
 
     private GifContentMode ResolveContentMode(GifContentMode requested)
     {
-        if (requested != GifContentMode.Automatic)
+        if (requested != GifContentMode.Auto)
         {
             return requested;
         }

@@ -108,7 +108,7 @@ internal static class IntroStyleContactSheet
                 // copied into below.
                 RecordingAuthoredPresentationRenderer.RenderIntroFrameWithDecodedLogo(
                     frame, frameWidth, frameHeight, frameWidth * 4, moments[column], intro,
-                    shutterSeconds: options.ShutterSeconds, shutterSamples: 32);
+                    IntroAssetCache.Decode(intro.LogoPng), shutterSeconds: options.ShutterSeconds, maximumSamples: 32);
 
                 using var image = new SKBitmap(new SKImageInfo(frameWidth, frameHeight, SKColorType.Bgra8888, SKAlphaType.Premul));
                 // The whole buffer is copied in one block, which holds only while the bitmap's

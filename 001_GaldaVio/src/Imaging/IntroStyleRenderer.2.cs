@@ -49,10 +49,10 @@ internal static partial class IntroStyleRenderer
 
     private static (SKImage LogoColor, SKImage TintStream) ArtTakes(RenderContext context, IntroLayer art)
     {
-        // Unknown or undefined style names fall back to Continuous; IsDefined also rejects numeric
+        // Unknown or undefined style names fall back to Ribbon; IsDefined also rejects numeric
         // text that parses to no named value.
         int style = Enum.TryParse<BrandArtStyle>(art.Text("style"), true, out var brandStyle)
-            && Enum.IsDefined(brandStyle) ? (int)brandStyle : (int)BrandArtStyle.Continuous;
+            && Enum.IsDefined(brandStyle) ? (int)brandStyle : (int)BrandArtStyle.Ribbon;
         var (colors, neutral) = ArtColors(context, art);
         return IntroBrandArtTakes.Get((BrandArtStyle)style, colors, (int)art.Number("seed", 1),
             neutral, ArtTone(art));

@@ -362,7 +362,7 @@ internal static partial class IntroStyleRenderer
             "words" => block.Glyphs.GroupBy(glyph => glyph.Word),
             "lines" => block.Glyphs.GroupBy(glyph => glyph.Line),
             _ => block.Glyphs.GroupBy(glyph => 0)
-        }).Select(run => new TextUnit(run.ToList(), []) { Order = 0 }).ToList();
+        }).Select(run => run.ToList()).Select(glyphs => new TextUnit(0, glyphs, GlyphBounds(block, glyphs))).ToList();
         var order = Enumerable.Range(0, units.Count).ToArray();
         var count = units.Count;
         order = (context.Layer.Text("staggerFrom")?.ToLowerInvariant() ?? "start") switch

@@ -335,12 +335,15 @@ internal static partial class IntroStyleRenderer
         /// </summary>
         public int UnitCount { get; set; } = 1;
 
-        public double Value(string name, double fallback, double inShift = 0, double outShift = 0)
+        public double Value(string name, double fallback = 0, double inShift = 0, double outShift = 0)
         {
             // Every value is read at the current Time and unit. That is how a track's interval
             // staggers the offset for each word or letter.
             return Layer.Value(name, fallback, Time, Clock, inShift, outShift, UnitIndex, UnitCount);
         }
+
+        /// <summary>A colour reference with the palette's text colour, then ink, as its fallback.</summary>
+        public SKColor Color(string? reference) => Color(reference, Color("text", Ink));
 
         public SKColor Color(string? reference, SKColor fallback, double opacity = 1)
         {

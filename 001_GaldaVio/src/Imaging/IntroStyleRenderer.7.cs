@@ -20,7 +20,7 @@ internal static partial class IntroStyleRenderer
     private sealed class TextBlock(
         IReadOnlyList<TextGlyph> glyphs,
         IReadOnlyList<float> baselines,
-        IReadOnlyList<(float Top, float Bottom)> lineExtents,
+        IReadOnlyList<(float Left, float Right)> lineExtents,
         IReadOnlyList<TextFace> faces,
         float ascent,
         float descent,
@@ -30,13 +30,13 @@ internal static partial class IntroStyleRenderer
         float space,
         string align,
         float anchorX,
-        IReadOnlyDictionary<int, (float Start, float End)> words) : IDisposable
+        IReadOnlyDictionary<int, (float X, float Width)> words) : IDisposable
     {
         public IReadOnlyList<TextGlyph> Glyphs { get; init; } = glyphs;
 
         public IReadOnlyList<float> Baselines { get; } = baselines;
 
-        public IReadOnlyList<(float Top, float Bottom)> LineExtents { get; } = lineExtents;
+        public IReadOnlyList<(float Left, float Right)> LineExtents { get; } = lineExtents;
 
         public IReadOnlyList<TextFace> Faces { get; } = faces;
 
@@ -61,7 +61,7 @@ internal static partial class IntroStyleRenderer
 
         public float AnchorX { get; } = anchorX;
 
-        public IReadOnlyDictionary<int, (float Start, float End)> Words { get; } = words;
+        public IReadOnlyDictionary<int, (float X, float Width)> Words { get; } = words;
 
         /// <summary>
         /// The font one glyph is drawn with: the face it belongs to, at the glyph's own weight when that is

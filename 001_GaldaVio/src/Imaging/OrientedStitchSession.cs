@@ -124,7 +124,7 @@ internal sealed class OrientedStitchSession
         frame.Height, frame.Width,
         frame.Source, frame.PixelFormat, frame.ColorSpace, frame.AlphaMode, frame.CursorIncluded,
         frame.DurationMilliseconds, frame.CaptureScaleMetadata, frame.SourceKind, frame.Window, frame.CapturedBounds,
-        frame.Presentation, frame.CaptureAdapter, recordingAudio: null, audioEvents: null);
+        frame.Presentation, frame.CaptureAdapter);
 
     private static byte[] TransposePixels(ReadOnlySpan<byte> source, int width, int height)
     {
@@ -157,7 +157,7 @@ internal sealed class OrientedStitchSession
             && segment.Offset == 0 && segment.Count == array.Length
             ? array
             : source.ToArray();
-        var outputPixels = MemoryMarshal.Cast<byte, uint>(output);
+        var outputPixels = MemoryMarshal.Cast<byte, uint>(output.AsSpan());
         // Cycle-following transpose: each pixel moves to its transposed index and the displaced
         // pixel is carried on until the cycle closes; visited marks cycles already done.
         var visited = new BitArray(outputPixels.Length);

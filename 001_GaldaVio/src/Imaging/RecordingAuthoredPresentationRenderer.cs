@@ -62,7 +62,7 @@ namespace GaldaVio.Imaging
 
         // Engine overload: apply the recording's shutter integration across the
         // whole composite (logo plus the authored type) and the final still.
-        internal static bool RenderIntroFrameWithDecodedLogo(byte[] destination, int width, int height, int stride, long projectTime100Nanoseconds, RecordingIntroScene intro, SKBitmap? decodedLogo, double shutterSeconds, int maximumSamples, CancellationToken cancellation, int supersample = 1) =>
+        internal static bool RenderIntroFrameWithDecodedLogo(byte[] destination, int width, int height, int stride, long projectTime100Nanoseconds, RecordingIntroScene intro, SKBitmap? decodedLogo, double shutterSeconds, int maximumSamples, CancellationToken cancellation = default, int supersample = 1) =>
             RenderIntroFrameCore(destination, width, height, stride, projectTime100Nanoseconds, intro, decodedLogo, shutterSeconds, maximumSamples, supersample, cancellation);
 
         private static bool RenderIntroFrameCore(byte[] destination, int width, int height, int stride, long projectTime100Nanoseconds, RecordingIntroScene intro, SKBitmap? decodedLogo, double shutterSeconds, int maximumSamples, int supersample, CancellationToken cancellation)

@@ -374,8 +374,8 @@ internal sealed class VerticalStitchSession
             Math.Max(durationMilliseconds, _firstDurationMilliseconds),
             _captureScaleMetadata,
             CaptureSourceKind.Stitch,
-            CapturedBounds: _capturedBounds,
-            Revision: "stitch-session");
+            capturedBounds: _capturedBounds,
+            captureAdapter: "stitch-session");
     }
 
     private void AppendAlignedFrame(

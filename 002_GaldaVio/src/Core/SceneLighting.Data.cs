@@ -17,7 +17,12 @@ internal enum SceneLightPreset : byte
 internal enum SceneShadowTint : byte
 {
     Background,
-    Custom
+    Custom,
+    Neutral,
+    Warm,
+    Cool,
+    Gray,
+    Blackest
 }
 
 internal sealed record SceneLighting(
