@@ -211,9 +211,9 @@ internal sealed partial class AnnotationEditorForm : Form
 
     private sealed partial class EditorVectorButton : Button
     {
-        private readonly EditorControlMotion _hoverAnimation;
-        private readonly EditorControlMotion _pressAnimation;
-        private readonly EditorControlMotion _selectAnimation;
+        private readonly UiTween _hoverAnimation;
+        private readonly UiTween _pressAnimation;
+        private readonly UiTween _selectAnimation;
         private float _selectPaint;
         private Font? _rowDetailFont;
 
@@ -306,9 +306,9 @@ internal sealed partial class AnnotationEditorForm : Form
             // ResizeRedraw keeps rounded edges coherent while animation invalidates the glyph.
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint
                 | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
-            _hoverAnimation = new EditorControlMotion(this, 20f);
-            _pressAnimation = new EditorControlMotion(this, 28f);
-            _selectAnimation = new EditorControlMotion(this, 18f);
+            _hoverAnimation = new UiTween(this, 0, 20f);
+            _pressAnimation = new UiTween(this, 0, 28f);
+            _selectAnimation = new UiTween(this, 0, 18f);
             // A frost button registers its own small glass pane.
             AeroGlass.RegisterPane(this, () =>
             {

@@ -16,7 +16,7 @@ internal sealed class EditorScrollThumb : Control, IThemedControl
     private bool _dragging;
     private EditorThemePalette _theme = EditorThemePalette.Light;
     private readonly UiPaintCache _paint = new();
-    private readonly EditorControlMotion _hoverMotion,_dragMotion,_focusMotion;
+    private readonly UiTween _hoverMotion,_dragMotion,_focusMotion;
     public event Action<int>? ScrollRequested;
     public EditorScrollThumb()
     {
@@ -25,7 +25,7 @@ internal sealed class EditorScrollThumb : Control, IThemedControl
         BackColor=Color.Transparent;
         AccessibleRole=AccessibleRole.ScrollBar;
         Cursor=Cursors.Hand;
-        _hoverMotion=new(this,20); _dragMotion=new(this,28); _focusMotion=new(this,22);
+        _hoverMotion=new(this,0,20); _dragMotion=new(this,0,28); _focusMotion=new(this,0,22);
         AeroGlass.RegisterLayer(this,w=>{OnPaintBackground(w);OnPaint(w);},OnPaintBackground);
     }
     public void ApplyTheme(EditorThemePalette theme)

@@ -52,9 +52,9 @@ sealed class ModernToggle : Control
         TabStop = true;
         Cursor = Cursors.Hand;
         AccessibleRole = AccessibleRole.CheckButton;
-        _hover = new EditorControlMotion(this, 20f);
-        _press = new EditorControlMotion(this, 28f);
-        _focus = new EditorControlMotion(this, 22f);
+        _hover = new UiTween(this, 0, 20f);
+        _press = new UiTween(this, 0, 28f);
+        _focus = new UiTween(this, 0, 22f);
         Disposed += (_, _) =>
         {
             _checkAnimation?.Cancel();
@@ -239,9 +239,9 @@ sealed class ModernToggle : Control
         _press.SetTarget(0f);
     }
 
-    private readonly EditorControlMotion _hover;
-    private readonly EditorControlMotion _press;
-    private readonly EditorControlMotion _focus;
+    private readonly UiTween _hover;
+    private readonly UiTween _press;
+    private readonly UiTween _focus;
 
     protected override void OnMouseEnter(EventArgs e)
     {

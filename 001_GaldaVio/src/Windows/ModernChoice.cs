@@ -14,7 +14,7 @@ internal sealed class ModernChoice : Control
     private readonly List<object> _items = new();
     private readonly UiTween _hoverAnimation;
     private readonly UiTween _pressAnimation;
-    private readonly EditorControlMotion _focusAnimation;
+    private readonly UiTween _focusAnimation;
     private int _selectedIndex = -1;
     private readonly EditorFocusLayer _focusLayer;
     public Color SelectionColor { get; set; } = Color.FromArgb(199, 219, 231);
@@ -31,7 +31,7 @@ internal sealed class ModernChoice : Control
         _itemCollection = new ChoiceItems(_items, Invalidate);
         AutoSize = false; Height = 36; DoubleBuffered = true; Cursor = Cursors.Hand; TabStop = true; Font = AppTypography.DefaultUiFont;
         AccessibleRole = AccessibleRole.ComboBox; SetStyle(ControlStyles.Selectable | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
-        _hoverAnimation = new(this, 0, 20); _pressAnimation = new(this, 0, 28); _focusAnimation = new EditorControlMotion(this, 22); _focusLayer = new(this, () => FocusBorderColor);
+        _hoverAnimation = new(this, 0, 20); _pressAnimation = new(this, 0, 28); _focusAnimation = new UiTween(this, 0, 22); _focusLayer = new(this, () => FocusBorderColor);
         AeroGlass.RegisterPane(this, delegate
         {
             var scale = DeviceDpi / 96F;

@@ -5,10 +5,10 @@ namespace GaldaVio.Windows;
 internal sealed class ModernDialogButton : Button
 {
     private bool _selected;
-    private readonly EditorControlMotion _hover;
-    private readonly EditorControlMotion _press;
-    private readonly EditorControlMotion _selection;
-    private readonly EditorControlMotion _focus;
+    private readonly UiTween _hover;
+    private readonly UiTween _press;
+    private readonly UiTween _selection;
+    private readonly UiTween _focus;
     public GaldaVioIcon? Icon { get; set; }
     public bool Selected
     {
@@ -43,10 +43,10 @@ internal sealed class ModernDialogButton : Button
 
     public ModernDialogButton()
     {
-        _hover = new EditorControlMotion(this, 20f);
-        _press = new EditorControlMotion(this, 28f);
-        _selection = new EditorControlMotion(this, 18f);
-        _focus = new EditorControlMotion(this, 22f);
+        _hover = new UiTween(this, 0, 20f);
+        _press = new UiTween(this, 0, 28f);
+        _selection = new UiTween(this, 0, 18f);
+        _focus = new UiTween(this, 0, 22f);
         Disposed += (_, _) => _paint.Dispose();
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderSize = 0;

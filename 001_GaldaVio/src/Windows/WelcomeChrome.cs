@@ -14,7 +14,7 @@ internal sealed class WelcomeLogoZone : Control
     private string? _fileName;
     private string? _status;
     private bool _error;
-    private readonly EditorControlMotion _hoverMotion;
+    private readonly UiTween _hoverMotion;
     private bool _dragOver;
     private Font _titleFont;
     private Font _bodyFont;
@@ -28,7 +28,7 @@ internal sealed class WelcomeLogoZone : Control
         TabStop = true;
         AllowDrop = true;
         Cursor = Cursors.Hand;
-        _hoverMotion = new EditorControlMotion(this, 20f);
+        _hoverMotion = new UiTween(this, 0, 20f);
         AccessibleRole = AccessibleRole.PushButton;
         AccessibleName = "Choose your logo";
         // The thumbnail and fonts are owned by this control and freed with it.
