@@ -1,6 +1,6 @@
 namespace GaldaVio.Core;
 
 /// <summary>
-/// One point on the virtual desktop in physical (unscaled) pixels.
+/// A point in physical pixels on the combined desktop.
 /// </summary>
 internal readonly record struct DesktopPhysicalPoint(int X, int Y);

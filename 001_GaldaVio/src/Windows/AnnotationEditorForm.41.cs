@@ -206,7 +206,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 }
                 // The snapshot is taken before the font changes so FinishChange can record an
                 // undoable "Change Font" step.
-                var old = CloneObjects();
+                var old = Snapshot();
                 text.FontFamilyName = item.Value;
                 popup.Close();
                 RemoveQuickStylePopup();
@@ -218,8 +218,8 @@ internal sealed partial class AnnotationEditorForm : Form
                 }
                 // Inflated by 8 so glyphs drawn just past the bounds are repainted as well.
                 Invalidate(Rectangle.Inflate(text.Bounds.ToRectangleF().ToRectangle(), 8, 8));
-                RefreshLayers();
-                RefreshProperties();
+                RefreshLayersPanel();
+                SyncInspector();
                 FinishChange(old, "Change Font");
             };
             OpenQuickTextPopup(popup, QuickCell.Font);
@@ -227,7 +227,6 @@ internal sealed partial class AnnotationEditorForm : Form
         private enum ArrowHandle { None, Start, Control1, Control2, End, LoupeSource, Bend, Rotate }
         private enum EditorWindowIcon { Minimize, Maximize, Restore, Close }
         private enum GestureKind { None, Create, Move, Resize, Marquee }
-        private enum LayerGroup { Front, Screen, Back }
         private enum LayerMove { Up, Down, ToFront, ToBack, AcrossDevice, Drop }
         private enum LightGizmoPart { None, Light, Orbit }
         internal enum QuickCell { Small, Medium, Large, Color, Font, Face, FontSize, Effect }
