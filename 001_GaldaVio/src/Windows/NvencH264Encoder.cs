@@ -331,7 +331,7 @@ internal sealed partial class NvencH264Encoder : IDisposable
         settings.Codec is RecordingVideoCodec.H264 or RecordingVideoCodec.Av1
         && settings.HardwareAccelerationPreference != RecordingHardwareAccelerationPreference.SoftwareOnly
         && settings.BitDepth == RecordingVideoBitDepth.EightBit
-        && settings.ChromaSubsampling == RecordingVideoChromaSubsampling.YuvFourTwoZeroZero
+        && settings.ChromaSubsampling == RecordingChromaSubsampling.Yuv420
         && width >= 64 && height >= 64 && (width & 1) == 0 && (height & 1) == 0;
 
     /// <summary>
