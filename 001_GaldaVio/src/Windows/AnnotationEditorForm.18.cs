@@ -416,11 +416,10 @@ internal sealed partial class AnnotationEditorForm : Form
             var t = (TextAnnotation)annotation;
             return t with
             {
-                FontFamily = dialog.SelectedFamily,
+                FontFamily = dialog.SelectedFamilyName,
                 FontSizePixels = sizePixels,
-                FontSize = sizePixels,
-                FontWeight = dialog.SelectedBold ? 700 : 400,
-                FontStyle = dialog.SelectedItalic ? TextFontStyle.Italic : TextFontStyle.Normal
+                FontWeight = dialog.Bold ? 700 : 400,
+                FontStyle = dialog.Italic ? TextFontStyle.Italic : TextFontStyle.Normal
             };
         });
         SetToolDefaultSize(EditorTool.Text, sizePixels);

@@ -243,7 +243,7 @@ internal sealed partial class AnnotationEditorForm
                     var preview = CreateFreehandAnnotation(points,
                         highlighter: _editorState.Tool == EditorTool.Highlight,
                         gestureId,
-                        staticAnnotation: false);
+                        finish: false);
                     // The first preview has no predecessor, so it acts as its own "before" region.
                     var before = _freehandPreviewAnnotation ?? preview;
                     _freehandPreviewAnnotation = preview;

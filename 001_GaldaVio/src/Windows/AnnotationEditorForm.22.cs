@@ -338,7 +338,7 @@ internal sealed partial class AnnotationEditorForm : Form
     {
         if (GetSelected() is { } selected)
         {
-            MoveLayer(selected.Id, toFront ? LayerMove.Front : LayerMove.Back);
+            MoveLayer(selected.Id, toFront ? LayerMove.ToFront : LayerMove.ToBack);
         }
     }
 

@@ -261,7 +261,7 @@ internal sealed partial class AnnotationEditorForm : Form
         || _editorState.Tool == EditorTool.Privacy
         || _editorState.Tool is EditorTool.RedactArea or EditorTool.Pixelate
         || (_editorState.Tool == EditorTool.Select
-            && _gestureKind is GestureKind.Draw or GestureKind.Resize
+            && _gestureKind is GestureKind.Create or GestureKind.Resize
             && GetSelected() is PrivacyAnnotation or SpotlightAnnotation or LoupeAnnotation);
 
     bool TryClientToSourceContent(WinFormsPoint client, out AnnotationPoint point, bool clampToContentBounds)

@@ -124,7 +124,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // when the drag began, drop the live preview, and release the mouse,
         // so a slipped drag can be cancelled without an Undo.
         if (_editorState.Tool is EditorTool.Select or EditorTool.Text &&
-            _gestureKind is GestureKind.DrawAnnotation or GestureKind.MoveAnnotation &&
+            _gestureKind is GestureKind.Create or GestureKind.Move &&
             _gestureBefore is { } before)
         {
             _document = _document with

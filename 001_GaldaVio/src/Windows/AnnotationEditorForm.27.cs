@@ -276,7 +276,7 @@ internal sealed partial class AnnotationEditorForm : Form
       AnnotationPoint anchor,
       AnnotationPoint corner,
       LoupeLensShape shape,
-      double minimumExtent)
+      double minimumExtent = 24)
     {
       float num = GlassDropletLens.ShapeAspect(shape);
       double num1 = corner.X - anchor.X;

@@ -140,7 +140,7 @@ internal sealed partial class AnnotationEditorForm
 
     /// <summary>Applies a canvas 3D tilt change. Outside a continuous inspector edit the change
     /// records its own undo step; the preview re-renders only when no usable frame exists.</summary>
-    public void ApplyTilt3D(Func<Tilt3DSettings, Tilt3DSettings> update, bool live)
+    public void ApplyTilt3D(Func<Tilt3DSettings, Tilt3DSettings> update, bool live = false)
     {
         // Changes made by the code that fills the inspector must not feed back as edits.
         if (_syncingInspector)
@@ -255,7 +255,7 @@ internal sealed partial class AnnotationEditorForm
 
     /// <summary>Applies per-object 3D properties to the selected depth-capable objects. Live edits
     /// patch the prepared frame when possible; release re-renders once if depth changed.</summary>
-    public void ApplyObjectTilt3D(Func<AnnotationObject, AnnotationObject> update, bool live)
+    public void ApplyObjectTilt3D(Func<AnnotationObject, AnnotationObject> update, bool live = false)
     {
         if (_syncingInspector)
         {

@@ -178,7 +178,7 @@ internal sealed partial class AnnotationEditorForm
             float x = inset, width = _inspectorSizePresetRow.ClientSize.Width - inset * 2;
             float height = _inspectorSizePresetRow.ClientSize.Height - inset * 2 - y * 2;
             using var path = UiSegmentedMetrics.TrackPath(new RectangleF(x, inset + y, width, height));
-            using var brush = new SolidBrush(_editorTheme.Panel);
+            using var brush = new SolidBrush(_editorTheme.PanelBottom);
             using var pen = new Pen(_editorTheme.Border);
             e.Graphics.FillPath(brush, path);
             e.Graphics.DrawPath(pen, path);

@@ -154,7 +154,7 @@ internal sealed partial class AnnotationEditorForm : Form
             return;
         }
 
-        MoveLayer(id, towardFront ? LayerMove.Forward : LayerMove.Backward, null);
+        MoveLayer(id, towardFront ? LayerMove.Up : LayerMove.Down, null);
     }
 
     private void MoveLayerBeforeDisplayTarget(Guid draggedId, Guid? targetId)

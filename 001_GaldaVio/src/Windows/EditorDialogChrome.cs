@@ -316,7 +316,7 @@ internal static class EditorDialogChrome
         string text,
         DialogResult result,
         EditorThemePalette theme,
-        bool accent)
+        bool accent = false)
     {
         var fill = accent ? theme.Accent : theme.Button;
         return new ModernDialogButton
@@ -457,7 +457,7 @@ internal static class EditorDialogChrome
         TextBox editor,
         Rectangle bounds,
         EditorThemePalette theme,
-        bool multiline)
+        bool multiline = false)
     {
         var frame = new GlassPanel
         {

@@ -31,6 +31,16 @@ internal sealed class EditorNumberRoll : Control
         };
     }
 
+    /// <summary>True while a roll is moving, painted or as compositor sprites.</summary>
+    public bool IsAnimating => _animation is { IsRunning: true } || _oldSprite is not null;
+
+    /// <summary>Rolls a number box's change, each value written as the box writes it.</summary>
+    public void ShowValue(decimal? before, decimal? after, ModernNumberBox field, bool animate) =>
+        ShowValue(FormatValue(before, field), FormatValue(after, field), field, animate);
+
+    private static string FormatValue(decimal? value, ModernNumberBox field) =>
+        value?.ToString("F" + field.DecimalPlaces, System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+
     public void ShowValue(string before, string after, Control field, bool animate)
     {
         // While the field has focus the overlay is hidden so the real field shows.
