@@ -173,7 +173,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // The region bitmap is owned here until BeginInvoke accepts the callback. Setting it to
         // null afterwards passes ownership to ApplySpriteOverlay, and the finally block disposes
         // it only when posting failed.
-        Bitmap? oriented = CreateOrientedPreviewRegion(rendered, style);
+        Bitmap? oriented = CreateOrientedPreviewRegion(rendered, style, premultipliedAlpha: true);
         try
         {
             var postedRegion = oriented;
