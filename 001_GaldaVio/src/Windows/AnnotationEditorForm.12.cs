@@ -159,7 +159,7 @@ sealed partial class AnnotationEditorForm : Form
                 // A plain move is swallowed only when the middle button is up, no pan is running
                 // and the pan modifier is not held. Otherwise it falls through, so canvas panning
                 // still works while framing is active.
-                return (m.WParam & 0x10) == 0 && !_canvasPanning && CanvasPanModifierHeld(ref m);
+                return (m.WParam & 0x10) == 0 && !_canvasPanning && !CanvasPanModifierHeld(ref m);
             case 0x0202: // WM_LBUTTONUP
                 FinishDeviceFramingDrag();
                 break;

@@ -113,8 +113,8 @@ internal sealed partial class AnnotationEditorForm : Form
     // never a copy of the preset.
     private void BuildTextEffectParameters(FlowLayoutPanel flow)
     {
-        _textEffectFillColor = CreateRedactionAction("Text color", OpenTextEffectFillColorPicker);
-        _textEffectAccentColor = CreateRedactionAction("Effect color", OpenTextEffectAccentColorPicker);
+        _textEffectFillColor = CreateRedactionAction("Text color", () => ChooseTextEffectColor(accent: false));
+        _textEffectAccentColor = CreateRedactionAction("Effect color", () => ChooseTextEffectColor(accent: true));
         flow.Controls.Add(_textEffectFillColor);
         flow.Controls.Add(_textEffectAccentColor);
         // Strength is a percent of the preset: 100 is the preset as designed, 250 exaggerates it.

@@ -149,4 +149,38 @@ internal sealed partial class AnnotationEditorForm
 
         return firstLine.Length <= maximumLength ? firstLine : firstLine[..(maximumLength - 1)].TrimEnd() + "…";
     }
+
+    /// <summary>
+    /// Shows the selected text block's content, weight, italic, alignment, presentation and
+    /// background in the text fields, and its effect in the effect gallery; without a text block
+    /// the fields are disabled.
+    /// </summary>
+    private void SyncInspectorText(TextAnnotation? text)
+    {
+        bool hasText = text is not null;
+        _inspectorTextContent.Enabled = hasText;
+        _inspectorTextFont.Enabled = hasText;
+        _inspectorTextWeight.Enabled = hasText;
+        _inspectorTextItalic.Enabled = hasText;
+        _inspectorTextAlignment.Enabled = hasText;
+        _inspectorTextPresentation.Enabled = hasText;
+        _inspectorTextBackgroundEnabled.Enabled = hasText;
+        _inspectorTextBackgroundColor.Enabled = text?.BackgroundBgra is not null;
+        if (text is not null)
+        {
+            if (_inspectorTextContent.Text != text.Text)
+            {
+                _inspectorTextContent.Text = text.Text;
+            }
+
+            _inspectorTextFont.Text = $"{QuickTextFamily(text)} · {text.FontSizePixels:0.#} px";
+            _inspectorTextWeight.SelectedIndex = TextFontWeightToIndex(text.FontWeight);
+            _inspectorTextItalic.Checked = text.FontStyle == TextFontStyle.Italic;
+            _inspectorTextAlignment.SelectedIndex = Math.Clamp((int)text.Alignment, 0, _inspectorTextAlignment.Items.Count - 1);
+            _inspectorTextPresentation.SelectedIndex = Math.Clamp((int)text.PresentationStyle, 0, _inspectorTextPresentation.Items.Count - 1);
+            _inspectorTextBackgroundEnabled.Checked = text.BackgroundBgra is not null;
+        }
+
+        SyncInspectorTextEffect(text);
+    }
 }
