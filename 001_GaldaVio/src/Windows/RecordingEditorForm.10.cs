@@ -351,7 +351,7 @@ internal sealed partial class RecordingEditorForm
             _introTilePaint.Font(grid.Font, 7f, UiFontWeight.Medium),
             Rectangle.Round(badge),
             Color.White,
-            center: true);
+            centered: true);
     }
 
     private void OnStudioIntroTemplateChosen(ModernSwatchGrid grid, int group)

@@ -336,10 +336,10 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         InspectorRowLayout rows = new(card, 42, 14, 16, 14);
         _motionRowLayout = rows;
         ModernTextLabel qualityLabel = AddInspectorCaption(card, "Quality");
-        ConfigureInspectorChoice(_motionBlurQuality, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_motionBlurQuality, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_motionBlurQuality);
         ModernTextLabel shutterLabel = AddInspectorCaption(card, "Shutter");
-        ConfigureInspectorChoice(_motionBlurShutter, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_motionBlurShutter, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_motionBlurShutter);
         rows.AddRow(qualityLabel, _motionBlurQuality, 0, null, -1, 20, captionHeight, -1, false);
         rows.AddRow(shutterLabel, _motionBlurShutter, 0, null, 8, 16, captionHeight, -1, false);
@@ -467,13 +467,13 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         InspectorRowLayout rows = new(card, 42, 14, 16, 14);
         _outputRowLayout = rows;
         ModernTextLabel qualityLabel = AddInspectorCaption(card, "Quality");
-        ConfigureInspectorChoice(_outputQuality, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_outputQuality, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_outputQuality);
         ModernTextLabel resolutionLabel = AddInspectorCaption(card, "Resolution");
-        ConfigureInspectorChoice(_outputResolution, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_outputResolution, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_outputResolution);
         ModernTextLabel frameRateLabel = AddInspectorCaption(card, "Frame rate");
-        ConfigureInspectorChoice(_outputFrameRate, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_outputFrameRate, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_outputFrameRate);
 
         rows.AddRow(qualityLabel, _outputQuality, 0, null, -1, 20, captionHeight, -1, false);
@@ -496,7 +496,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // The item order matches the order of RecordingOutputAspect values, because the enum value
         // is used directly as the index. Reordering either one breaks the mapping.
         _outputAspect.SelectedIndex = (int)_state.OutputAspect;
-        ConfigureInspectorChoice(_outputAspect, minControlWidth: StudioExportCardMinWidthDip);
+        ConfigureInspectorChoice(_outputAspect, 0, 0, StudioExportCardMinWidthDip);
         card.Controls.Add(_outputAspect);
         rows.AddRow(label, _outputAspect, 0, null, 16, 18, 28, -1, false);
 

@@ -332,12 +332,12 @@ sealed partial class RecordingEditorForm
     {
         if (!next.Contains(_filterInspectorCard))
         {
-            EndStudioFilterCompare(restorePresetChoice: true);
+            EndStudioFilterCompare();
         }
 
         if (_transitionAuditionActive && !next.Contains(_transitionInspectorCard))
         {
-            StopStudioTransitionAudition(restoreUserPreview: true);
+            StopStudioTransitionAudition(queueSavedPreview: true);
         }
 
         // The card lands back on its look chip instead of reopening on the fan.
@@ -348,7 +348,7 @@ sealed partial class RecordingEditorForm
 
         if (_studioZoomSection != StudioZoomSectionMain && !next.Contains(_zoomInspectorCard))
         {
-            ShowStudioZoomSection(StudioZoomSectionMain);
+            ShowStudioZoomSection(StudioZoomSectionMain, null);
         }
     }
 

@@ -356,7 +356,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         }
         RecordingShortcutPresentationRenderer.RenderStyleSample(
             bgra, width, height, stride,
-            RecordingKeycapStyles.All[index].Id, isPressed: false);
+            RecordingKeycapStyles.All[index].Id, pressed: false);
         var bitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(
             width, height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul));
         // This is a raw copy that assumes the bitmap row bytes equal width × 4, as allocated

@@ -425,7 +425,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private bool TryBeginStudioSketchDrag(Point location)
     {
         if (!TryHitStudioSketchAtPreviewPoint(location, out var effect, out var handle)
-            || !TryMapPreviewPointToSourceNormalized(location, clamped: true, out var x, out var y))
+            || !TryMapPreviewPointToSourceNormalized(location, clampToContent: true, out var x, out var y))
         {
             return false;
         }
@@ -479,7 +479,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         if (_draggingSketchId is not { } draggedId
             || _sketchDragOrigin is not { } origin
-            || !TryMapPreviewPointToSourceNormalized(location, clamped: true, out var x, out var y))
+            || !TryMapPreviewPointToSourceNormalized(location, clampToContent: true, out var x, out var y))
         {
             return;
         }

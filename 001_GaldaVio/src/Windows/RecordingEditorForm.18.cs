@@ -48,7 +48,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private bool TryBeginStudioFreehand(Point location)
     {
         if (_sketchDefaults.Shape != SketchShape.Freehand
-            || !TryMapPreviewPointToSourceNormalized(location, clampToVisible: true, out var x, out var y))
+            || !TryMapPreviewPointToSourceNormalized(location, clampToContent: true, out var x, out var y))
         {
             return false;
         }
@@ -68,7 +68,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private void UpdateStudioFreehand(Point location)
     {
         if (_freehandPoints is null || _freehandPreviewPoints is null
-            || !TryMapPreviewPointToSourceNormalized(location, clampToVisible: true, out var x, out var y))
+            || !TryMapPreviewPointToSourceNormalized(location, clampToContent: true, out var x, out var y))
         {
             return;
         }

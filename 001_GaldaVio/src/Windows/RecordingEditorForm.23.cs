@@ -299,7 +299,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // A title card that uses video gets its recording frames rebuilt for its new place. The
         // handoff frame is cleared because the frame it held came from the other end.
         _state = _state.WithIntro(moved.ResolveStyle() is { UsesVideo: true } style
-            ? WithRecordingFrames(moved with { HandoffFrame = null }, style, replaceExisting: false)
+            ? WithRecordingFrames(moved with { HandoffFrame = null }, style, retake: false)
             : moved);
         UpdateStudioTimelineFromState();
         QueueStudioPreview();
@@ -638,8 +638,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 location,
                 clampToFrame: true,
                 out var pointerX,
-                out var pointerY,
-                rejectLetterbox: true))
+                out var pointerY))
             {
                 _captionDragOffsetNormalized = new PointF(
                     (float)(pointerX - caption.X),

@@ -643,13 +643,13 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                     renderSession,
                     cancellation,
                     renderCameraMotionBlur: true,
-                    exclusiveScratch: true)
+                    auxiliary: true)
                 : RenderStudioBackgroundGapBase(
                     sourceFrame,
                     state,
                     cameraContext,
                     renderSession,
-                    exclusiveScratch: true,
+                    auxiliary: true,
                     cancellation);
             // The outgoing side of the entrance is the intro's last frame (duration minus 1,
             // floored at 0) when a non-outro intro exists, otherwise the plain backdrop.
@@ -738,9 +738,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 plan.SemanticPresentation,
                 cameraContext,
                 renderSession,
-                exclusiveScratch: true,
-                cancellation) with { };
-            overlaid.Timestamp100Nanoseconds = projectTimestamp100Nanoseconds;
+                inputExclusive: true,
+                cancellation) with { Timestamp100Nanoseconds = projectTimestamp100Nanoseconds };
             return overlaid;
         }
 
@@ -811,7 +810,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             renderSession,
             cancellation,
             renderCameraMotionBlur,
-            exclusiveScratch: false);
+            auxiliary: false);
         if (plan.EntranceTransition is { } entrance)
         {
             StudioRenderBuffer outgoing = ResolveStudioClipEntranceOutgoingBuffer(
@@ -842,7 +841,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 state,
                 cameraContext,
                 renderSession,
-                exclusiveScratch: true,
+                auxiliary: true,
                 cancellation);
             // When both transitions apply, the exit uses a different scratch kind so it does not
             // overwrite the entrance result it reads from.
@@ -865,9 +864,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             plan.SemanticPresentation,
             cameraContext,
             renderSession,
-            exclusiveScratch: incoming.Exclusive,
-            cancellation) with { };
-        composited.Timestamp100Nanoseconds = plan.ProjectTimestamp100Nanoseconds;
+            inputExclusive: incoming.Exclusive,
+            cancellation) with { Timestamp100Nanoseconds = plan.ProjectTimestamp100Nanoseconds };
         return composited;
     }
 }

@@ -478,7 +478,7 @@ internal sealed partial class RecordingEditorForm
                 cameraNow,
                 state.Source.Width,
                 state.Source.Height,
-                RecordingBackdrop.For(state, styleBackdropToken: true),
+                RecordingBackdrop.For(state, gapFrame: true),
                 cancellation);
             composed = authored;
         }
@@ -628,7 +628,7 @@ internal sealed partial class RecordingEditorForm
             return;
         }
 
-        StopStudioTransitionAudition(preserveEnabled: false);
+        StopStudioTransitionAudition(queueSavedPreview: false);
         QueueStudioLookChipsRefresh();
         if (_recordingHistoryGestureStart is not null)
         {
@@ -771,7 +771,7 @@ internal sealed partial class RecordingEditorForm
             return;
         }
 
-        StopStudioTransitionAudition(preserveEnabled: false);
+        StopStudioTransitionAudition(queueSavedPreview: false);
         ClearStudioTransitionDraftState();
         StopPlayback(true);
         RecordingEditHistorySnapshot currentState = CaptureRecordingEditHistorySnapshot();
@@ -790,7 +790,7 @@ internal sealed partial class RecordingEditorForm
             return;
         }
 
-        StopStudioTransitionAudition(preserveEnabled: false);
+        StopStudioTransitionAudition(queueSavedPreview: false);
         ClearStudioTransitionDraftState();
         StopPlayback(true);
         RecordingEditHistorySnapshot currentState = CaptureRecordingEditHistorySnapshot();

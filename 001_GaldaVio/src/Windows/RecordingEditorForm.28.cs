@@ -166,8 +166,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 on ? "Subtitles are burned into the video." : "Subtitles hidden in the video; the .srt still has them.");
         };
         card.Controls.Add(_subtitleBurnIn);
-        _subtitleExportSrt = CreateSubtitleButton(card, "Save .srt…", "Save the subtitles as a SubRip file", () => ExportStudioSubtitlesAsync(webVtt: false));
-        _subtitleExportVtt = CreateSubtitleButton(card, "Save .vtt…", "Save the subtitles as a WebVTT file", () => ExportStudioSubtitlesAsync(webVtt: true));
+        _subtitleExportSrt = CreateSubtitleButton(card, "Save .srt…", "Save the subtitles as a SubRip file", () => ExportStudioSubtitlesAsync(vtt: false));
+        _subtitleExportVtt = CreateSubtitleButton(card, "Save .vtt…", "Save the subtitles as a WebVTT file", () => ExportStudioSubtitlesAsync(vtt: true));
         _subtitleReimport = CreateSubtitleButton(card, "Import…", "Replace the subtitles with an SRT or WebVTT file", ImportStudioSubtitlesAsync);
         _subtitleRemoveAll = CreateSubtitleButton(card, "Delete all", "Delete every subtitle cue", () =>
         {
@@ -183,7 +183,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // exclusive, so it is laid out only once per pass.
         return
         [
-            new CaptionCardRow(new Control[] { _subtitleSectionLabel }, _ => true, rows => rows.AddNote(_subtitleSectionLabel, top: 4)),
+            new CaptionCardRow(new Control[] { _subtitleSectionLabel }, _ => true, rows => rows.AddNote(_subtitleSectionLabel, 4, 18)),
             new CaptionCardRow(new Control[] { _subtitleGenerate }, context => !context.HasCues,
                 rows => rows.AddRow(null, _subtitleGenerate, 0, null, 6, 18, 28, -1, false)),
             new CaptionCardRow(new Control[] { _subtitleEmptyNote }, context => !context.HasCues, rows => rows.AddNote(_subtitleEmptyNote, 6, 20)),
@@ -223,7 +223,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             new CaptionCardRow(new Control[] { _subtitleGenerate }, context => context.HasCues,
                 rows => rows.AddRow(null, _subtitleGenerate, 0, null, 6, 18, 28, -1, false)),
             new CaptionCardRow(new Control[] { _subtitleStatus }, context => _subtitleStatus.Text.Length > 0,
-                rows => rows.AddNote(_subtitleStatus))
+                rows => rows.AddNote(_subtitleStatus, 6, 20))
         ];
     }
 

@@ -248,7 +248,7 @@ internal sealed partial class RecordingEditorForm
         return card;
     }
 
-    private ModernTextLabel AddInspectorCaption(Panel card, string text, int top, int width)
+    private ModernTextLabel AddInspectorCaption(Panel card, string text, int top = 0, int width = 0)
         => AddInspectorCaption(card, text, 14, top, width);
 
     private ModernTextLabel AddInspectorCaption(Panel card, string text, int left, int top, int width)

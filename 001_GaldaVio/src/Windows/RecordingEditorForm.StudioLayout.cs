@@ -423,10 +423,12 @@ internal sealed partial class RecordingEditorForm
         if (_subtitleFontFamily is not null)
         {
             string family = track.FontFamily ?? "Inter";
-            int index = _subtitleFontFamily.Items.Cast<object>()
-                .Select(item => RecordingIntroScene.NormalizeFontFamilyName(item?.ToString()))
-                .ToList()
-                .FindIndex(name => string.Equals(name, family, StringComparison.OrdinalIgnoreCase));
+            int index = -1;
+            for (int item = 0; item < _subtitleFontFamily.Items.Count && index < 0; item++)
+            {
+                string name = RecordingIntroScene.NormalizeFontFamilyName(_subtitleFontFamily.Items[item]?.ToString());
+                if (string.Equals(name, family, StringComparison.OrdinalIgnoreCase)) index = item;
+            }
             _subtitleFontFamily.SelectedIndex = index;
         }
         if (_subtitleLinesChips is not null)
@@ -510,7 +512,7 @@ internal sealed partial class RecordingEditorForm
             using Graphics graphics = Graphics.FromImage(swatch);
             graphics.Clear(DescribeStudioLegacyBackgroundColor(_state.Canvas.Background));
         }
-        else if (background.Kind is RecordingBackgroundKind.Transparent or RecordingBackgroundKind.None)
+        else if (background.Kind == RecordingBackgroundKind.Transparent)
         {
             using Graphics graphics = Graphics.FromImage(swatch);
             int cell = Math.Max(2, height / 3);

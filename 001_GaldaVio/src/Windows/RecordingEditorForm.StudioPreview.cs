@@ -129,7 +129,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         }
 
         var lighting = RecordingEditorPresentationRenderer.FlatLighting(state);
-        var backdrop = RecordingBackdrop.For(state, generateBackground: false);
+        var backdrop = RecordingBackdrop.For(state, gapFrame: false);
         var geometry = RecordingEditorPresentationRenderer.ResolveCardGeometry(
             width,
             height,
