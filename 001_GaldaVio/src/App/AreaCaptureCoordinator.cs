@@ -227,7 +227,7 @@ internal sealed class AreaCaptureCoordinator : IDisposable
                 action,
                 cancellation,
                 previewReady,
-                playSound: true)
+                applyBrandLook: true)
             .ConfigureAwait(false);
         _diagnostics.RecordCaptureResult(captured);
         return captured;

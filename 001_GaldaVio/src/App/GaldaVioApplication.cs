@@ -288,7 +288,7 @@ internal static class GaldaVioApplication
 
         // A bare launch carries an Unspecified intent and just brings up the tray; anything else
         // is handled as if it had been routed in.
-        if (intent.Kind != CaptureKind.Unspecified)
+        if (intent.Kind != CaptureIntentKind.None)
         {
             // Not awaited, so the message loop starts right away and can service any UI the intent
             // opens.

@@ -425,7 +425,7 @@ internal sealed class OcrCoordinator : IDisposable
             .ToArray();
         return mode switch
         {
-            OcrTextMode.RemoveLineBreaks => string.Join(' ', texts),
+            OcrTextMode.Normalized => string.Join(' ', texts),
             _ => string.Join(Environment.NewLine, texts)
         };
     }

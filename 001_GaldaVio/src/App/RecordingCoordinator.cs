@@ -440,7 +440,7 @@ internal sealed class RecordingCoordinator : IDisposable
         // Fan the per-display captures out in parallel: window picking needs
         // every display's frame.
         var (frames, failure) = await DisplayCaptureFanOut.CaptureAllAsync(
-            _displayCapture, displays, captureCursor: null, cancellation).ConfigureAwait(false);
+            _displayCapture, displays, started: null, cancellation).ConfigureAwait(false);
         if (failure is not null)
         {
             return SourceSelection.Failed(RecordingResult.Failure(failure.Kind, failure.Message, failure.DetailCode));

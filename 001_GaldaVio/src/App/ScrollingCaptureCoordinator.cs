@@ -183,7 +183,7 @@ internal sealed class ScrollingCaptureCoordinator : IDisposable
                     // ResourceLimit end the step at once since retrying cannot improve either.
                     await Task.Delay(260, captureCancellation).ConfigureAwait(false);
                     var automatic = await CaptureNormalizedFrameAsync(session, frameNormalizer, captureCancellation).ConfigureAwait(false);
-                    if (automatic.Kind is StitchStepKind.Accepted or StitchStepKind.ResourceLimit)
+                    if (automatic.Kind is StitchStepKind.Appended or StitchStepKind.ResourceLimit)
                         return automatic;
 
                     var lastAutomatic = automatic;
@@ -194,7 +194,7 @@ internal sealed class ScrollingCaptureCoordinator : IDisposable
                     {
                         await Task.Delay(delayMilliseconds, captureCancellation).ConfigureAwait(false);
                         lastAutomatic = await CaptureNormalizedFrameAsync(session, frameNormalizer, captureCancellation).ConfigureAwait(false);
-                        if (lastAutomatic.Kind is StitchStepKind.Accepted or StitchStepKind.ResourceLimit)
+                        if (lastAutomatic.Kind is StitchStepKind.Appended or StitchStepKind.ResourceLimit)
                             return lastAutomatic;
 
                         sawAlignmentFailure |= lastAutomatic.Kind == StitchStepKind.AlignmentFailed;
@@ -225,7 +225,7 @@ internal sealed class ScrollingCaptureCoordinator : IDisposable
 
                     await Task.Delay(320, captureCancellation).ConfigureAwait(false);
                     var fallback = await CaptureNormalizedFrameAsync(session, frameNormalizer, captureCancellation).ConfigureAwait(false);
-                    if (fallback.Kind is StitchStepKind.Accepted or StitchStepKind.ResourceLimit)
+                    if (fallback.Kind is StitchStepKind.Appended or StitchStepKind.ResourceLimit)
                         return fallback;
 
                     if (scrollAutomation.TryGetPosition(out var fallbackPosition))

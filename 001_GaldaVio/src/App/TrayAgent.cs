@@ -530,7 +530,7 @@ internal sealed class TrayAgent : IDisposable
                 : RecordingQualityPreset.Balanced;
             var recordingResolution = Enum.IsDefined(_settings.RecordingResolution)
                 ? _settings.RecordingResolution
-                : RecordingResolutionPreset.Maintain;
+                : RecordingResolutionPreset.Source;
             RecordingEditorHost.ShowProject(
                 entry.ProjectPath, _settings.EditorTheme, recordingQuality, recordingResolution, entry, _settings);
             return;
@@ -1104,7 +1104,7 @@ internal sealed class TrayAgent : IDisposable
         return intent.KnownWindow is null
             ? _windowCoordinator.CaptureAsync(
                 options, action, _shutdown.Token, previewReady,
-                allowPredraw: _settings.SelectorVisualStyle
+                animatedSelectorGlow: _settings.SelectorVisualStyle
                               == SelectorVisualStyle.AnimatedGlow)
             : _windowCoordinator.CaptureKnownWindowAsync(
                 intent.KnownWindow, options, action, _shutdown.Token, previewReady);
@@ -1180,10 +1180,10 @@ internal sealed class TrayAgent : IDisposable
                     intent.Region is { } region
                         ? await _areaCoordinator.CaptureRegionAsync(region, action, _shutdown.Token, previewReady).ConfigureAwait(false)
                         : await _areaCoordinator.CaptureAsync(false, action, _shutdown.Token, previewReady,
-                            allowPredraw: _settings.SelectorVisualStyle
+                            animatedSelectorGlow: _settings.SelectorVisualStyle
                                           == SelectorVisualStyle.AnimatedGlow).ConfigureAwait(false),
                 CaptureIntentKind.CapturePreviousArea =>
-                    await _areaCoordinator.CaptureAsync(true, action, _shutdown.Token, previewReady, allowPredraw: false).ConfigureAwait(false),
+                    await _areaCoordinator.CaptureAsync(true, action, _shutdown.Token, previewReady, animatedSelectorGlow: false).ConfigureAwait(false),
                 CaptureIntentKind.CaptureWindow =>
                     await CaptureWindowIntentAsync(intent, action, previewReady).ConfigureAwait(false),
                 CaptureIntentKind.CaptureScrolling =>
@@ -1616,7 +1616,7 @@ internal sealed class TrayAgent : IDisposable
             : RecordingQualityPreset.Balanced;
         var recordingResolution = Enum.IsDefined(_settings.RecordingResolution)
             ? _settings.RecordingResolution
-            : RecordingResolutionPreset.Maintain;
+            : RecordingResolutionPreset.Source;
         RecordingEditorHost.ShowProject(path, _settings.EditorTheme, recordingQuality, recordingResolution, settings: _settings);
     }
 
@@ -1671,7 +1671,7 @@ internal sealed class TrayAgent : IDisposable
                 || extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase)
                     ? ExportImageFormat.Jpeg
                     : extension.Equals(".webp", StringComparison.OrdinalIgnoreCase)
-                        ? ExportImageFormat.Webp
+                        ? ExportImageFormat.WebP
                         : ExportImageFormat.Png;
             // A file shown this way keeps its own size as both source and output, at 1x scale, and
             // goes through the Copy path.
@@ -2032,7 +2032,7 @@ internal sealed class TrayAgent : IDisposable
             : RecordingQualityPreset.Balanced;
         var resolution = Enum.IsDefined(_settings.RecordingResolution)
             ? _settings.RecordingResolution
-            : RecordingResolutionPreset.Maintain;
+            : RecordingResolutionPreset.Source;
         // The project opens at once; the help article is written afterwards
         // and announces itself as a notification.
         RecordingEditorHost.ShowProject(projectPath, _settings.EditorTheme, quality, resolution, settings: _settings);

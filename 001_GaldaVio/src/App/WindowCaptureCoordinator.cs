@@ -216,7 +216,7 @@ internal sealed class WindowCaptureCoordinator : IDisposable
             action,
             cancellation,
             previewReady,
-            recordHistory: true).ConfigureAwait(false);
+            applyBrandLook: true).ConfigureAwait(false);
         _diagnostics.RecordCaptureResult(result);
         return result;
     }

@@ -400,9 +400,9 @@ internal sealed partial class AutomationService : IDisposable
             // Collects the reasons a style cannot be resolved; they become the bad-intro message.
             List<string> miss = [];
             List<string> fix = [];
-            var introStyle = AgentIntro.ResolveStyle(intro, seedsEligible: false, miss, fix)
+            var introStyle = AgentIntro.ResolveStyle(intro, allowJson: false, miss, fix)
                 ?? throw new AutomationAbortException("bad-intro", string.Join(" ", miss));
-            var scene = AgentIntro.Build(introStyle, intro, state, seedsEligible: false, fix);
+            var scene = AgentIntro.Build(introStyle, intro, state, preview: false, fix);
             // The brand font applies only when the intro's font is missing or empty.
             if (brandKit?.FontFamily is { } titleFont && AgentIntro.Text(intro, "font") is not { Length: > 0 })
             {

@@ -232,7 +232,7 @@ internal sealed partial class AutomationService : IDisposable
 
     /// <summary>Domain-classified regions in frame pixels, classified on the frame's own analysis.</summary>
     private static ImagePixelRect[] SensitiveBoxes(CapturedTextAnalysis analysis, AcquiredFrame frame) =>
-        SensitiveTextClassifier.Classify(analysis, ImagePixelRect.WholeFrame(frame)).SelectMany(match => match.Boxes).ToArray();
+        SensitiveTextClassifier.Classify(analysis, ImagePixelRect.WholeFrame(frame), 0).SelectMany(match => match.Boxes).ToArray();
 
     private static AcquiredFrame DarkestChannel(AcquiredFrame frame)
     {

@@ -493,7 +493,7 @@ internal sealed partial class AutomationService : IDisposable
         if (step.Target is { } target)
         {
             var box = ArticleBox(target, recorded, scale, frame);
-            annotations.Add(new RectangleAnnotation(Guid.NewGuid(), ToAnnotationRect(box), strokeColorBgra: 0xFFFF5038u, stroke, fillColorBgra: 0, isFilled: false) { CornerRadius = 6 });
+            annotations.Add(new RectangleAnnotation(Guid.NewGuid(), ToAnnotationRect(box), StrokeBgra: 0xFFFF5038u, stroke, FillBgra: 0, Filled: false) { CornerRadius = 6 });
 
             // A drag: an arrow out of the box to where the drop lands.
             if (step.DropAt is { } drop)
@@ -504,7 +504,7 @@ internal sealed partial class AutomationService : IDisposable
                 var end = new AnnotationPoint(
                     Math.Clamp((((double)window.Left + drop.X) - recorded.Left) * scale, 0, frame.Width),
                     Math.Clamp((((double)window.Top + drop.Y) - recorded.Top) * scale, 0, frame.Height));
-                annotations.Add(new ArrowAnnotation(Guid.NewGuid(), start, end, strokeColorBgra: 0xFFFF5038u, stroke));
+                annotations.Add(new ArrowAnnotation(Guid.NewGuid(), start, end, StrokeBgra: 0xFFFF5038u, stroke));
             }
         }
 

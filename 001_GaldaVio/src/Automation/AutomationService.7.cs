@@ -261,10 +261,10 @@ sealed partial class AutomationService : IDisposable
                 };
                 // Only the arrow moves its anchor; every other shape keeps TopEnd.
                 var anchor = SketchAnchor.TopEnd;
-                var left = target.X;
-                var top = target.Y;
-                var right = target.X + target.Width;
-                var bottom = target.Y + target.Height;
+                double left = target.X;
+                double top = target.Y;
+                double right = target.X + target.Width;
+                double bottom = target.Y + target.Height;
                 switch (sketchShape)
                 {
                     case SketchShape.Circle:

@@ -341,11 +341,11 @@ internal sealed partial class AutomationService
     {
         var crop = new ImagePixelRect(offsetX, offsetY, offsetX + width, offsetY + height);
         var lines = analysis.Lines
-            .Where(line => line.NormalizedBounds.Intersect(crop) is not null)
+            .Where(line => Intersects(line.Bounds, crop))
             .Select(line =>
             {
-                var bounds = line.NormalizedBounds;
-                return line with { NormalizedBounds = new ImagePixelRect(
+                var bounds = line.Bounds;
+                return line with { Bounds = new ImagePixelRect(
                     bounds.Left - offsetX, bounds.Top - offsetY, bounds.Right - offsetX, bounds.Bottom - offsetY) };
             })
             .ToArray();
@@ -513,11 +513,9 @@ internal sealed partial class AutomationService
         {
             id = kit.Id,
             name = kit.Name,
-            isDefault = kit.IsDefault,
-            exportNameStem = kit.ExportNameStem,
-            captionPixelHeight = kit.CaptionPixelHeight,
-            editorText = kit.EditorText,
-            editorBackground = kit.EditorBackground
+            isDefault = kit.Id == _settings().DefaultBrandKitId,
+            fontFamily = kit.FontFamily,
+            background = kit.BackgroundKind.ToString()
         })
         .ToArray();
 

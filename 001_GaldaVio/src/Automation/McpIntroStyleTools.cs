@@ -388,7 +388,7 @@ internal static class McpIntroStyleTools
         {
             var rowErrors = new List<string>();
             var rowWarnings = new List<string>();
-            IntroStyle? style = AgentIntro.ResolveStyle(spec, allowMissing: true, rowErrors, rowWarnings);
+            IntroStyle? style = AgentIntro.ResolveStyle(spec, allowJson: true, rowErrors, rowWarnings);
             if (style is null)
             {
                 rows.Add(new JsonObject { ["label"] = label, ["errors"] = Strings(rowErrors), ["warnings"] = Strings(rowWarnings) });
@@ -396,7 +396,7 @@ internal static class McpIntroStyleTools
             }
 
             rowWarnings.AddRange(Lint(style));
-            RecordingIntroScene scene = AgentIntro.Build(style, spec, state, allowRecordingSlots: true, rowWarnings);
+            RecordingIntroScene scene = AgentIntro.Build(style, spec, state, preview: true, rowWarnings);
             JsonObject measured = IntroLint.Measure(style, scene, rowWarnings);
             scenes.Add((label ?? style.Name, scene));
             var row = new JsonObject
@@ -469,13 +469,13 @@ internal static class McpIntroStyleTools
 
         var errors = new List<string>();
         var warnings = new List<string>();
-        IntroStyle? style = AgentIntro.ResolveStyle(arguments, allowMissing: true, errors, warnings);
+        IntroStyle? style = AgentIntro.ResolveStyle(arguments, allowJson: true, errors, warnings);
         if (style is null)
         {
             return Failure("The style has errors.", errors, warnings);
         }
 
-        RecordingIntroScene scene = AgentIntro.Build(style, arguments, state, allowRecordingSlots: true, warnings).Normalize();
+        RecordingIntroScene scene = AgentIntro.Build(style, arguments, state, preview: true, warnings).Normalize();
         bool gif = string.Equals(Text(arguments, "format"), "gif", StringComparison.OrdinalIgnoreCase);
         // Any requested rate snaps to one of three: 25 becomes 30, 20 becomes 24, and 90 becomes
         // 60.
@@ -671,13 +671,13 @@ internal static class McpIntroStyleTools
         JsonObject? spec = AgentIntro.AsSpec(arguments["intro"]);
         if (spec is not null)
         {
-            IntroStyle? style = AgentIntro.ResolveStyle(spec, allowMissing: false, errors, warnings);
+            IntroStyle? style = AgentIntro.ResolveStyle(spec, allowJson: false, errors, warnings);
             if (style is null)
             {
                 return Failure("The intro was not set.", errors, warnings);
             }
 
-            intro = AgentIntro.Build(style, spec, state, allowRecordingSlots: false, warnings);
+            intro = AgentIntro.Build(style, spec, state, preview: false, warnings);
         }
 
         // The backup is taken before saving and replaced on every call, so only the state from
