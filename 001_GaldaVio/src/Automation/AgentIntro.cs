@@ -212,7 +212,7 @@ internal static class AgentIntro
                 ScreenPngs = existing?.ScreenPngs is { Count: > 0 } stills
                     ? stills
                     : project != null
-                        ? RecordingIntroScreenCapture.Capture(project, maxScreens: 3)
+                        ? RecordingIntroScreenCapture.Capture(project, count: 3)
                         : null,
             };
         }
@@ -283,7 +283,7 @@ internal static class AgentIntro
     public static RecordingEditState LoadProject(string path)
     {
         // Blocks on the async load; the callers here are synchronous.
-        var document = RecordingEditProjectStore.LoadAsync(path).GetAwaiter().GetResult();
+        var document = RecordingEditProjectStore.LoadAsync(path, CancellationToken.None).GetAwaiter().GetResult();
         // Analysis runs with balanced sensitivity, whatever the project used when it was recorded.
         var timeline = RecordingEditTimelineAnalyzer.Analyze(document.Source, RecordingAutoZoomSensitivity.Balanced);
         var project = RecordingEditState.Create(document.Source)

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using GaldaVio.Core;
 using GaldaVio.Windows;
@@ -97,7 +98,7 @@ internal sealed partial class AutomationService : IDisposable
         }
 
         return new AutomationStatus(
-            Application.ProductVersion,
+            typeof(AutomationService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "unknown",
             settings.AutomationMode.ToString(),
             _paths.OutputDirectory,
             approved || settings.AutomationMode == AutomationMode.Trusted || IsAlwaysAllowed(request, drive: false));

@@ -524,7 +524,7 @@ internal static class McpIntroStyleTools
             long time = frame * ticks;
             // The shutter is half a frame long (0.5 / fps), so at 30 fps each frame blurs over
             // about 16.7 ms.
-            GaldaVio.Imaging.RecordingAuthoredPresentationRenderer.RenderIntroFrameWithDecodedLogo(pixels, width, height, width * 4, time, scene, logo, 0.5 / fps, maxSamples);
+            GaldaVio.Imaging.RecordingAuthoredPresentationRenderer.RenderIntroFrameWithDecodedLogo(pixels, width, height, width * 4, time, scene, logo, 0.5 / fps, maxSamples, CancellationToken.None);
             writer.WriteFrame(pixels, time, ticks);
         }
 
@@ -564,8 +564,8 @@ internal static class McpIntroStyleTools
         ],
         new GaldaVio.Imaging.IntroSheetOptions(
             TileWidth: 1280,
-            MotionBlur: 0,
-            Times: [(timing.EntranceDuration100Nanoseconds + timing.HoldDuration100Nanoseconds / 2) / 10_000_000.0],
+            ShutterSeconds: 0,
+            MomentSeconds: [(timing.EntranceDuration100Nanoseconds + timing.HoldDuration100Nanoseconds / 2) / 10_000_000.0],
             Focus: null,
             Jpeg: true));
     }
@@ -718,7 +718,7 @@ internal static class McpIntroStyleTools
         {
             "gif" => GaldaVio.Windows.RecordingExportContainer.Gif,
             "webm" => GaldaVio.Windows.RecordingExportContainers.ProjectHasAlpha(state)
-                ? GaldaVio.Windows.RecordingExportContainer.WebMVp9Alpha : GaldaVio.Windows.RecordingExportContainer.WebMVp9,
+                ? GaldaVio.Windows.RecordingExportContainer.WebmAlpha : GaldaVio.Windows.RecordingExportContainer.Webm,
             "mp4" => GaldaVio.Windows.RecordingExportContainers.WithCodec(GaldaVio.Windows.RecordingExportContainer.Mp4, Text(arguments, "codec")),
             _ => null,
         };
@@ -745,7 +745,7 @@ internal static class McpIntroStyleTools
         string output = Path.GetFullPath(Text(arguments, "path")
             ?? Path.Combine(Path.GetDirectoryName(project)!, Path.GetFileNameWithoutExtension(project) + "." + format));
         RecordingEditExportResult result = GaldaVio.Windows.MediaFoundationRecordingExportSession
-            .ExportWithProgressAsync(state, output, container: container.Value).GetAwaiter().GetResult();
+            .ExportWithProgressAsync(state, output, null, container.Value, CancellationToken.None).GetAwaiter().GetResult();
         if (!result.Succeeded)
         {
             return Failure("The export failed: " + result.Message);
