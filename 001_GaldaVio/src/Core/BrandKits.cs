@@ -577,8 +577,4 @@ internal static class BrandKits
         string? ImagePngBase64);
 }
 
-/// <summary>One of GaldaVio's built-in backdrop pictures, bundled with the app.</summary>
-/// <param name="Id">The stable identifier of the picture.</param>
-/// <param name="Name">What a person sees on the card.</param>
-/// <param name="Mood">A few words on the picture.</param>
-internal sealed record BuiltInBackground(string Id, string Name, string Mood);
+// BuiltInBackground (Id, Name and a few words on the picture) is declared in GaldaVio.BuiltIn.cs.

@@ -12,4 +12,15 @@ internal sealed record DeviceModel(
     IReadOnlyList<DeviceAngle> Angles,
     IReadOnlyList<DeviceColour> Colours,
     DevicePanel? Panel,
-    bool Drawn);
+    bool Drawn)
+{
+    /// <summary>
+    /// The angle with this id, or the first angle when the id is unknown.
+    /// </summary>
+    public DeviceAngle Angle(string? id) => Angles.FirstOrDefault(angle => angle.Id == id) ?? Angles[0];
+
+    /// <summary>
+    /// The colour with this id, or the first colour when the id is unknown.
+    /// </summary>
+    public DeviceColour Colour(string? id) => Colours.FirstOrDefault(colour => colour.Id == id) ?? Colours[0];
+}

@@ -13,4 +13,10 @@ internal sealed record DevicePanel(
     IReadOnlyList<Vector2> Notch,
     float BottomCornerX,
     float BottomCornerY,
-    SKRect? Island = null);
+    SKRect? Island = null)
+{
+    /// <summary>
+    /// True when the screen has a notch or a camera island cut out of it.
+    /// </summary>
+    public bool HasCutout => Notch.Count > 0 || Island is not null;
+}

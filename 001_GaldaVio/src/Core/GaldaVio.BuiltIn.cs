@@ -4,7 +4,11 @@ using System.Reflection;
 
 namespace GaldaVio.Core;
 
-// BuiltInBackground (Id, Name and a few words on the picture) is declared in BrandKits.cs.
+/// <summary>One of GaldaVio's built-in backdrop pictures, bundled with the app.</summary>
+/// <param name="Id">The stable identifier of the picture.</param>
+/// <param name="Name">What a person sees on the card.</param>
+/// <param name="Description">A few words on the picture.</param>
+internal sealed record BuiltInBackground(string Id, string Name, string Description);
 
 /// <summary>
 /// Catalogue of bundled backgrounds. Each Id also names its embedded resources,
