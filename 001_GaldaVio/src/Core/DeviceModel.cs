@@ -12,4 +12,12 @@ internal sealed record DeviceModel(
     IReadOnlyList<DeviceAngle> Angles,
     IReadOnlyList<DeviceColour> Colours,
     DevicePanel? Panel,
-    bool Drawn);
+    bool Drawn)
+{
+    /// <summary>The angle with this id; an unknown id falls back to the first angle.</summary>
+    public DeviceAngle Angle(string id) => Angles.FirstOrDefault(angle => angle.Id == id) ?? Angles[0];
+
+    /// <summary>The colour with this id; an unknown id falls back to graphite, then the first colour.</summary>
+    public DeviceColour Colour(string id) => Colours.FirstOrDefault(colour => colour.Id == id)
+        ?? Colours.FirstOrDefault(colour => colour.Id == DeviceFrameSettings.DefaultColour) ?? Colours[0];
+}

@@ -95,7 +95,8 @@ internal static partial class AnnotationCompositor
                 normalized.Original.Width,
                 normalized.Original.Height,
                 normalized.CanvasStyle,
-                normalized.Original);
+                normalized.Original,
+                1);
             ShadePreviewRegion(rendered, crop, logicalCrop, normalized.CanvasStyle ?? CanvasVisualStyle.Default);
             if (presentCanvas)
             {

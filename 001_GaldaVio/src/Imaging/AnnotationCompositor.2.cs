@@ -94,10 +94,10 @@ static partial class AnnotationCompositor
         AnnotationNativeRenderResources resources,
         RenderQuality quality,
         AnnotationDecodedImageCache? decodedImages,
-        AnnotationSceneLight? light = null)
+        AnnotationSceneLight? annotationLight = null)
     {
         // Drop shadows paint first, beneath every object.
-        if (light is { } scene)
+        if (annotationLight is { } scene)
         {
             // Shadows are blended into the raw buffer before it is copied into the bitmap, so
             // every later object covers them.

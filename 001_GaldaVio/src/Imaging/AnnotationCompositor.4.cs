@@ -5,6 +5,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
+using FontStyle = Vortice.DirectWrite.FontStyle;
 using Vortice.Mathematics;
 using GaldaVio.Core;
 using GaldaVio.Imaging.Redaction;

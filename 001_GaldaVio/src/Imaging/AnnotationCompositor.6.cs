@@ -584,7 +584,7 @@ internal static partial class AnnotationCompositor
         // Objects that share lift, strength and softness cast one shadow together: their
         // silhouettes are drawn into one mask and blurred once, so overlapping shadows in a group
         // do not darken each other.
-        foreach (var group in document.Objects.Where(CastsSceneShadow).GroupBy(item => (SceneLift(item, lighting), item.ShadowStrength, item.ShadowSoftness)))
+        foreach (var group in document.Objects.Where(CastsSceneShadow).GroupBy(item => (SceneLift(item, lighting), ShadowStrength: item.Shadow3DOpacity, ShadowSoftness: item.Shadow3DSoftness)))
         {
             // Lift is capped at 80% of the light height, which keeps the denominator of k at least
             // 20% of the light height.

@@ -363,7 +363,7 @@ internal static partial class AnnotationCompositor
     }
 
     /// <summary>Paints a gradient or solid backdrop.</summary>
-    internal static void PaintDeviceBackdrop(SKCanvas canvas, int width, int height, DeviceBackdrop backdrop, uint custom)
+    internal static void PaintDeviceBackdrop(SKCanvas canvas, int width, int height, DeviceBackdrop backdrop, uint custom = 0)
     {
         // A URL backdrop uses the custom colour for both stops. Its kind matches neither gradient,
         // so it paints solid.

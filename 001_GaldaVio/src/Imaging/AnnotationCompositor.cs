@@ -16,9 +16,9 @@ internal static partial class AnnotationCompositor
         EditableProjectDocument document,
         ImagePixelRect requestedCrop)
     {
-        // The preview renderer is given null resources and never forces blur.
+        // The preview renderer is given no decoded-image cache.
         using var renderer = new PreviewRegionRenderer(null);
-        return renderer.Render(document, requestedCrop, forceBlur: false);
+        return renderer.Render(document, requestedCrop);
     }
 
     public static RenderedFrame Render(
@@ -307,9 +307,9 @@ internal static partial class AnnotationCompositor
             || document.CropBounds != ImagePixelRect.WholeFrame(original)
             || !IsNoOpCanvasStyle(document.CanvasStyle ?? CanvasVisualStyle.Default)
             || recipe.Scale != ExportScale.OneX
-            || recipe.ColorMode != OutputColorMode.Srgb
+            || recipe.ColorMode != ExportColorMode.SdrSrgb
             || recipe.TextFringeCleanup
-            || recipe.RenderVariant != RenderVariant.Processed
+            || recipe.RenderVariant != RenderVariant.Original
             || original.HasHighPrecisionPixels
             || !string.Equals(original.ColorSpace, "sRGB", StringComparison.OrdinalIgnoreCase))
         {

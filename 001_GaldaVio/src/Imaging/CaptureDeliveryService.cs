@@ -78,10 +78,10 @@ internal sealed class CaptureDeliveryService
         RenderedFrame rendered;
         try
         {
-            // The brand look needs settings and applies only to Clip, Save and Pin actions. Any
+            // The brand look needs settings and applies only to Copy, Save and Pin actions. Any
             // other action renders unstyled.
             var brandStyle = applyBrandLook && settings is not null
-                && action is PostCaptureAction.Clip or PostCaptureAction.Save or PostCaptureAction.Pin
+                && action is PostCaptureAction.Copy or PostCaptureAction.Save or PostCaptureAction.Pin
                 ? QuickCaptureBrand.Resolve(settings)
                 : null;
             rendered = QuickCaptureBrand.Render(renderGraph, recipe, brandStyle);
@@ -105,13 +105,13 @@ internal sealed class CaptureDeliveryService
                 () => _artifactStore.SaveTransientAsync(encoded, rendered, cancellation),
                 cancellation);
         var clipboardPublished = false;
-        if (action == PostCaptureAction.Clip)
+        if (action == PostCaptureAction.Copy)
         {
             try
             {
                 // The clipboard always gets PNG bytes. The encoded bytes are reused when they are
                 // already PNG; otherwise a second PNG encode runs.
-                var pngBytes = encoded.Format == ImageTransferFormat.Png
+                var pngBytes = encoded.Format == ExportImageFormat.Png
                     ? encoded.Bytes
                     : PngEncoder.Encode(rendered);
                 var clipboard = await ClipboardPublisher.PublishAsync(

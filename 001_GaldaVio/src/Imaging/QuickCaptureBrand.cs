@@ -27,7 +27,7 @@ internal static class QuickCaptureBrand
 
         try
         {
-            byte[]? background = BrandKits.LoadDefaultBackground(brand, new AppPaths(), true);
+            byte[]? background = BrandKits.LoadBackgroundPng(brand, new AppPaths(), true);
             return BrandKits.ToScreenshot(brand, CanvasVisualStyle.Default, background);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -12,6 +12,7 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using AlphaMode = Vortice.DCommon.AlphaMode;
 using MapFlags = Vortice.Direct3D11.MapFlags;
+using InterpolationMode = Vortice.Direct2D1.InterpolationMode;
 using BD2 = Vortice.Direct2D1.BitmapProperties;
 using BP2 = Vortice.Direct2D1.BitmapProperties1;
 

@@ -7,6 +7,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Matrix4x4 = System.Numerics.Matrix4x4;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace GaldaVio.Imaging;
 

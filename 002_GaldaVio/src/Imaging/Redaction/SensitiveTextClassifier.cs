@@ -247,7 +247,7 @@ internal static partial class SensitiveTextClassifier
         AddMatches(spans, TokenUrlRegex(), text, SensitiveTextKind.CredentialUrl, 0.96);
         AddMatches(spans, DatabaseUrlRegex(), text, SensitiveTextKind.CredentialUrl, 0.90);
         AddContextual(spans, CardRegex(), text, SensitiveTextKind.PaymentCard, 0.95);
-        AddValidated(spans, IbanRegex(), text, SensitiveTextKind.Iban, 0.97, IsIbanValid);
+        AddValidated(spans, IbanRegex(), text, SensitiveTextKind.Iban, 0.97, IsIbanChecksumValid);
         AddContextual(spans, Ipv4Regex(), text, SensitiveTextKind.IpAddress, 0.85);
         AddValidated(spans, Ipv6CandidateRegex(), text, SensitiveTextKind.IpAddress, 0.85, IsIpv6);
         AddPhones(spans, text);
