@@ -460,7 +460,7 @@ internal static class AeroBubbleLens
             }
             // Only the crop is uploaded, drawn and read back; the canvas is moved by the crop's
             // corner so draw keeps working in whole-frame coordinates.
-            SkiaGpu.Draw(cropped, crop.Width, crop.Height, cropStride, alphaType, transparent: true,
+            SkiaGpu.Draw(cropped, crop.Width, crop.Height, cropStride, alphaType, loadExisting: true,
                 canvas =>
                 {
                     canvas.Translate(-crop.Left, -crop.Top);

@@ -101,7 +101,7 @@ internal sealed partial class CapturedTextCandidateAnalyzer
             recognition,
             pixelEvidence,
             overall,
-            ReconstructionAccuracy: null,
+            RerenderSimilarity: null,
             conservativeOverall,
             readiness);
         return new CapturedTextCandidate(

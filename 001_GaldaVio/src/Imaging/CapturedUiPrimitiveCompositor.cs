@@ -73,9 +73,9 @@ internal static class CapturedUiPrimitiveCompositor
                 continue;
             }
 
-            // A horizontal rule restores the bands above and below it; other kinds restore the
+            // A horizontal separator restores the bands above and below it; other kinds restore the
             // bands left and right of it.
-            if (primitive.Kind == CapturedUiPrimitiveKind.HorizontalRule)
+            if (primitive.Kind == CapturedUiPrimitiveKind.HorizontalSeparator)
             {
                 ImagePixelRect leading = new(
                     primitive.RestorationBounds.Left,

@@ -1720,7 +1720,7 @@ internal static class RecordingCursorPresentationRenderer
                 if (SkiaGpu.InFrame(pixels))
                 {
                     SkiaGpu.Draw(pixels, _width, _height, stride, SKAlphaType.Unpremul,
-                        readPixels: true, PaintInto, false);
+                        loadExisting: true, PaintInto, false);
                     return;
                 }
 

@@ -66,7 +66,7 @@ internal static class RecordingEditorPresentationRenderer
     {
         canvasSettings = canvasSettings.Normalize();
         SkiaGpu.Draw(
-            destination, width, height, width * 4, SKAlphaType.Premul, chooseGpu: false,
+            destination, width, height, width * 4, SKAlphaType.Premul, loadExisting: false,
             canvas =>
             {
                 if (backdrop is { } settled) DrawBackdrop(canvas, settled, width, height);
@@ -94,7 +94,7 @@ internal static class RecordingEditorPresentationRenderer
         // shades no surface.
         if (lit is null || !SceneLightingMath.ShadesSurface(lit)) return false;
         SkiaGpu.Draw(
-            destination, width, height, width * 4, SKAlphaType.Premul, chooseGpu: false,
+            destination, width, height, width * 4, SKAlphaType.Premul, loadExisting: true,
             canvas =>
             {
                 // The clip is set before drawing, so the light stays inside the rounded card.
@@ -347,7 +347,7 @@ internal static class RecordingEditorPresentationRenderer
                 : frameInfo.WithAlphaType(SKAlphaType.Premul);
             // The pinned address is what the draw closure captures.
             var sourceAddress = (nint)sourcePixels;
-            SkiaGpu.Draw(destination, width, height, stride, canvasInfo.AlphaType, chooseGpu: false, canvas =>
+            SkiaGpu.Draw(destination, width, height, stride, canvasInfo.AlphaType, loadExisting: false, canvas =>
             {
                 using SKImage image = SkiaGpu.FrameImage(canvas, sourceInfo, sourceAddress, stride);
                 var videoSource = sourceZoom is { } zoom && !zoom.IsIdentity(width, height)

@@ -1156,7 +1156,7 @@ internal static class RecordingShortcutPresentationRenderer
             var stack = draw;
             // On the GPU path the stack is drawn directly with no scratch layer. The clip limits
             // it to the same rectangle the CPU path would touch.
-            SkiaGpu.Draw(pixels, width, height, stride, SKAlphaType.Unpremul, deferDowngrade: true, canvas =>
+            SkiaGpu.Draw(pixels, width, height, stride, SKAlphaType.Unpremul, loadExisting: true, canvas =>
             {
                 canvas.ClipRect(
                     SKRect.Create(left, top, layerWidth, layerHeight),

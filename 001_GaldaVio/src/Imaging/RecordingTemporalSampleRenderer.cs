@@ -1102,7 +1102,7 @@ internal static class RecordingTemporalSampleRenderer
                     SKColorType.RgbaF16,
                     SKAlphaType.Premul,
                     linearSpace);
-                // preclear is false because the offscreen result is drawn with Src over the whole
+                // loadExisting is set because the offscreen result is drawn with Src over the whole
                 // frame, replacing every destination pixel.
                 SkiaGpu.Draw(
                     destination,
@@ -1110,7 +1110,7 @@ internal static class RecordingTemporalSampleRenderer
                     height,
                     stride,
                     SKAlphaType.Unpremul,
-                    preclear: false,
+                    loadExisting: true,
                     draw: canvas =>
                     {
                         using var surface = SkiaGpu.CreateOffscreen(canvas, linearInfo);
@@ -1297,15 +1297,15 @@ internal static class RecordingTemporalSampleRenderer
                 }
 
                 // Plus blending with fractional alphas accumulates the views into an average, so
-                // preclear is false only if the GPU helper begins from an empty target; the alpha
-                // pass afterwards restores full opacity.
+                // the target starts empty (nothing is loaded); the alpha pass afterwards restores
+                // full opacity.
                 SkiaGpu.Draw(
                     destination,
                     width,
                     height,
                     stride,
                     SKAlphaType.Premul,
-                    preclear: false,
+                    loadExisting: false,
                     draw: canvas =>
                     {
                         using var paint = new SKPaint
@@ -1378,7 +1378,7 @@ internal static class RecordingTemporalSampleRenderer
                 height,
                 stride,
                 SKAlphaType.Unpremul,
-                preclear: true,
+                loadExisting: false,
                 draw: canvas =>
                 {
                     using var paint = new SKPaint { IsAntialias = true };

@@ -29,9 +29,9 @@ internal static class WindowImagePipeline
         // shadow.
         if (options.IncludeShadow) DrawShadow(output, width, height, margin, crop.Width, crop.Height);
         CopyWindowPixels(output, width, frame.BgraPixels.Span, frame.Width, crop, margin, window, options);
-        // KeepAlpha output is labelled straight alpha, and every other mode opaque.
+        // Transparent output is labelled straight alpha, and every other mode opaque.
         return new AcquiredFrame(output, width, height, frame.Source, frame.PixelFormat,
-            frame.ColorSpace, options.BackgroundMode == WindowBackgroundMode.KeepAlpha ? "straight" : "opaque",
+            frame.ColorSpace, options.BackgroundMode == WindowBackgroundMode.Transparent ? "straight" : "opaque",
             frame.CursorIncluded, frame.DurationMilliseconds, frame.CaptureScaleMetadata,
             CaptureSourceKind.Window, window, frame.CapturedBounds, options, frame.CaptureAdapter);
     }

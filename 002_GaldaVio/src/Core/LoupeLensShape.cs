@@ -11,10 +11,10 @@ internal enum LoupeLensShape
     RoundedPebble,
     SoftBlob,
     Droplet,
-    TearDrop = Droplet,
     Bean,
     Diamond,
     Dimple,
     Flower,
-    Computer
+    Computer,
+    TearDrop
 }
