@@ -1,52 +1,43 @@
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace GaldaVio.Windows;
 
 /// <summary>
-/// Per-monitor DPI helpers for windows whose layout is written in 96 dpi units (dips): scaling
-/// a built form once, pixel and font scale for a control, keeping a window on its monitor's
-/// working area, and batching the relayout a WM_DPICHANGED causes.
+/// DPI helpers for forms built in code. Forms lay their controls out in 96-DPI units (DIPs) and
+/// call <see cref="ApplyToBuiltForm"/> once every control exists, which scales the whole tree to
+/// the form's monitor in one pass.
 /// </summary>
 internal static class DpiLayout
 {
-    private const float BaselineDpi = 96f;
+    private const int WmDpiChanged = 0x02E0;
+    private const int WmDpiChangedBeforeParent = 0x02E2;
+    private const int WmDpiChangedAfterParent = 0x02E3;
+    private const int WmSetRedraw = 0x000B;
 
-    /// <summary>Dips to whole device pixels at the control's current DPI.</summary>
-    public static int Px(Control control, int dips) =>
-        (int)Math.Round(dips * Scale(control), MidpointRounding.AwayFromZero);
+    /// <summary>The scale of the control's monitor against 96 DPI; 1.5 at 144 DPI.</summary>
+    public static float FontScale(Control control) => Math.Max(1, control.DeviceDpi) / 96f;
 
-    /// <summary>The factor a size authored at 96 dpi is multiplied by for this control.</summary>
-    public static float FontScale(Control control) => Scale(control);
-
-    /// <summary>Gives a child control the same font object as its owner, so both scale together.</summary>
-    public static void ShareFont(Control source, Control target)
-    {
-        if (!ReferenceEquals(target.Font, source.Font))
-        {
-            target.Font = source.Font;
-        }
-    }
-
-    /// <summary>The font a control created on behalf of another (a menu, a popup) should start with.</summary>
-    public static Font FontForNewControl(Control owner) => owner.Font;
+    /// <summary>A DIP length in the control's device pixels, rounded to the nearest pixel.</summary>
+    public static int Px(Control control, int dip) => (int)MathF.Round(dip * FontScale(control));
 
     /// <summary>
-    /// Scales a form whose bounds were all set in dips to the DPI it will open at. Runs once,
-    /// after every control has been added.
+    /// Scales the form's client size, size limits, every control's bounds, padding and margin and
+    /// every pixel-unit font from 96 DPI to the form's DPI. Controls the filter picks are left as
+    /// they are, with their children. A form at 96 DPI is left unchanged.
     /// </summary>
-    public static void ApplyToBuiltForm(Form form)
+    public static void ApplyToBuiltForm(Form form, Func<Control, bool>? skip = null)
     {
-        float scale = Scale(form);
-        if (Math.Abs(scale - 1f) < 0.001f)
-        {
-            return;
-        }
-
+        ArgumentNullException.ThrowIfNull(form);
+        float scale = FontScale(form);
+        if (MathF.Abs(scale - 1) < 0.001f) return;
         form.SuspendLayout();
         try
         {
-            form.Scale(new SizeF(scale, scale));
+            Size client = form.ClientSize;
+            if (form.MinimumSize != Size.Empty) form.MinimumSize = ScaleSize(form.MinimumSize, scale);
+            if (form.MaximumSize != Size.Empty) form.MaximumSize = ScaleSize(form.MaximumSize, scale);
+            form.Padding = ScalePadding(form.Padding, scale);
+            form.Font = ScaleFont(form.Font, scale);
+            foreach (Control child in form.Controls) ScaleTree(child, scale, skip);
+            form.ClientSize = ScaleSize(client, scale);
         }
         finally
         {
@@ -54,10 +45,26 @@ internal static class DpiLayout
         }
     }
 
-    /// <summary>Shrinks and moves the form so the whole window lies on its monitor's working area.</summary>
-    public static void ClampToWorkingArea(Form form)
+    /// <summary>Centres the form on the working area of the screen it is on, or of the owner's screen.</summary>
+    public static void CenterOnScreen(Form form)
     {
-        Rectangle area = Screen.FromRectangle(form.Bounds).WorkingArea;
+        ArgumentNullException.ThrowIfNull(form);
+        Screen screen = form.Owner is { } owner ? Screen.FromControl(owner) : Screen.FromPoint(Cursor.Position);
+        Rectangle area = screen.WorkingArea;
+        form.StartPosition = FormStartPosition.Manual;
+        form.Location = new Point(
+            area.Left + Math.Max(0, (area.Width - form.Width) / 2),
+            area.Top + Math.Max(0, (area.Height - form.Height) / 2));
+    }
+
+    /// <summary>
+    /// Shrinks the form to the working area of the given screen (or of the screen it is on) and
+    /// moves it so that it lies wholly inside.
+    /// </summary>
+    public static void ClampToWorkingArea(Form form, Screen? screen = null)
+    {
+        ArgumentNullException.ThrowIfNull(form);
+        Rectangle area = (screen ?? Screen.FromRectangle(form.Bounds)).WorkingArea;
         int width = Math.Min(form.Width, area.Width);
         int height = Math.Min(form.Height, area.Height);
         int left = Math.Clamp(form.Left, area.Left, area.Right - width);
@@ -65,22 +72,26 @@ internal static class DpiLayout
         form.Bounds = new Rectangle(left, top, width, height);
     }
 
-    /// <summary>Centres the form on the working area of the monitor it is on.</summary>
-    public static void CenterOnScreen(Form form)
+    /// <summary>Gives the target the very font object of the source, so both scale together.</summary>
+    public static void ShareFont(Control source, Control target)
     {
-        Rectangle area = Screen.FromRectangle(form.Bounds).WorkingArea;
-        form.Location = new Point(
-            area.Left + Math.Max(0, (area.Width - form.Width) / 2),
-            area.Top + Math.Max(0, (area.Height - form.Height) / 2));
+        ArgumentNullException.ThrowIfNull(source);
+        ArgumentNullException.ThrowIfNull(target);
+        target.Font = source.Font;
     }
 
-    /// <summary>Runs a burst of size changes under one suspended layout pass.</summary>
-    public static void RunLayoutBatched(Control control, Action change)
+    /// <summary>The font a control created after <see cref="ApplyToBuiltForm"/> should use: its owner's, already scaled.</summary>
+    public static Font FontForNewControl(Control owner) => owner.Font;
+
+    /// <summary>Runs a relayout with layout suspended, so the control arranges itself once at the end.</summary>
+    public static void RunLayoutBatched(Control control, Action layout)
     {
+        ArgumentNullException.ThrowIfNull(control);
+        ArgumentNullException.ThrowIfNull(layout);
         control.SuspendLayout();
         try
         {
-            change();
+            layout();
         }
         finally
         {
@@ -88,54 +99,88 @@ internal static class DpiLayout
         }
     }
 
-    private static float Scale(Control control) => Math.Max(1, control.DeviceDpi) / BaselineDpi;
+    private static void ScaleTree(Control control, float scale, Func<Control, bool>? skip)
+    {
+        if (skip?.Invoke(control) == true) return;
+        control.SuspendLayout();
+        try
+        {
+            Rectangle bounds = control.Bounds;
+            control.Bounds = new Rectangle(
+                (int)MathF.Round(bounds.Left * scale),
+                (int)MathF.Round(bounds.Top * scale),
+                (int)MathF.Round(bounds.Width * scale),
+                (int)MathF.Round(bounds.Height * scale));
+            if (control.MinimumSize != Size.Empty) control.MinimumSize = ScaleSize(control.MinimumSize, scale);
+            if (control.MaximumSize != Size.Empty) control.MaximumSize = ScaleSize(control.MaximumSize, scale);
+            control.Padding = ScalePadding(control.Padding, scale);
+            control.Margin = ScalePadding(control.Margin, scale);
+            Font scaled = ScaleFont(control.Font, scale);
+            if (!ReferenceEquals(scaled, control.Font)) control.Font = scaled;
+            foreach (Control child in control.Controls) ScaleTree(child, scale, skip);
+        }
+        finally
+        {
+            control.ResumeLayout(false);
+        }
+    }
 
-    internal delegate void MessageHandler(ref Message message);
+    private static Size ScaleSize(Size size, float scale) =>
+        new((int)MathF.Round(size.Width * scale), (int)MathF.Round(size.Height * scale));
+
+    private static Padding ScalePadding(Padding padding, float scale) => padding == Padding.Empty
+        ? padding
+        : new Padding(
+            (int)MathF.Round(padding.Left * scale),
+            (int)MathF.Round(padding.Top * scale),
+            (int)MathF.Round(padding.Right * scale),
+            (int)MathF.Round(padding.Bottom * scale));
+
+    /// <summary>Point fonts already follow the DPI; only pixel fonts are scaled.</summary>
+    private static Font ScaleFont(Font font, float scale) => font.Unit == GraphicsUnit.Pixel
+        ? new Font(font.FontFamily, font.Size * scale, font.Style, GraphicsUnit.Pixel)
+        : font;
 
     /// <summary>
-    /// Handles WM_DPICHANGED for one window: the system's resize and the control rescaling run
-    /// with layout suspended, then the owner's own relayout runs once.
+    /// Turns a WM_DPICHANGED into one relayout: redraw is switched off while the base window
+    /// procedure applies the suggested bounds and the form's relayout runs, then the window is
+    /// repainted once.
     /// </summary>
-    internal sealed class DpiChangeLayoutBatch
+    internal sealed class DpiChangeLayoutBatch(Action relayout)
     {
-        private const int WmDpiChanged = 0x02E0;
-        private static readonly HashSet<Control> InProgress = new();
-        private readonly Action _relayout;
+        private static readonly HashSet<Control> InProgress = [];
 
-        public DpiChangeLayoutBatch(Action relayout)
+        internal delegate void BaseWindowProcedure(ref Message message);
+
+        public static bool IsDpiMessage(int message) =>
+            message is WmDpiChanged or WmDpiChangedBeforeParent or WmDpiChangedAfterParent;
+
+        public static bool IsInProgress(Control control)
         {
-            _relayout = relayout ?? throw new ArgumentNullException(nameof(relayout));
+            lock (InProgress) return InProgress.Contains(control);
         }
 
-        public static bool IsDpiMessage(int message) => message == WmDpiChanged;
-
-        /// <summary>True while the control's WM_DPICHANGED is being handled.</summary>
-        public static bool IsInProgress(Control control) => InProgress.Contains(control);
-
-        /// <summary>Returns true when the message was handled, so the caller's WndProc returns.</summary>
-        public bool Handle(Control owner, ref Message message, MessageHandler baseWndProc)
+        /// <summary>Returns true when it handled the message; only WM_DPICHANGED is batched.</summary>
+        public bool Handle(Form form, ref Message message, BaseWindowProcedure baseWindowProcedure)
         {
-            if (!IsDpiMessage(message.Msg) || !InProgress.Add(owner))
-            {
-                return false;
-            }
-
-            owner.SuspendLayout();
+            if (message.Msg != WmDpiChanged || !form.IsHandleCreated) return false;
+            lock (InProgress) InProgress.Add(form);
+            Message redrawOff = Message.Create(form.Handle, WmSetRedraw, IntPtr.Zero, IntPtr.Zero);
+            baseWindowProcedure(ref redrawOff);
+            form.SuspendLayout();
             try
             {
-                baseWndProc(ref message);
+                baseWindowProcedure(ref message);
+                relayout();
             }
             finally
             {
-                owner.ResumeLayout(false);
-                InProgress.Remove(owner);
+                form.ResumeLayout(true);
+                Message redrawOn = Message.Create(form.Handle, WmSetRedraw, new IntPtr(1), IntPtr.Zero);
+                baseWindowProcedure(ref redrawOn);
+                lock (InProgress) InProgress.Remove(form);
+                form.Invalidate(true);
             }
-
-            if (!owner.IsDisposed)
-            {
-                RunLayoutBatched(owner, _relayout);
-            }
-
             return true;
         }
     }
