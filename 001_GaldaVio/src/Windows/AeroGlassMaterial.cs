@@ -364,20 +364,7 @@ internal static class AeroGlass
         RectangleF bounds = spec.Bounds;
         bounds.Offset(offset);
         if (bounds.Width <= 0 || bounds.Height <= 0) return;
-        using var path = new GraphicsPath();
-        float diameter = Math.Min(spec.Radius * 2, Math.Min(bounds.Width, bounds.Height));
-        if (diameter <= 0.5f)
-        {
-            path.AddRectangle(bounds);
-        }
-        else
-        {
-            path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
-            path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
-            path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-            path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-            path.CloseFigure();
-        }
+        using GraphicsPath path = GaldaVioSurfacePanel.CreateRoundedPath(bounds, spec.Radius);
         SmoothingMode smoothing = graphics.SmoothingMode;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using var brush = new SolidBrush(spec.Kind == GlassPaneKind.Window ? spec.Tint : PanelFrost(spec.Tint));
