@@ -131,7 +131,7 @@ internal sealed partial class NvencH264Encoder
                 *(uint*)(config + RcMinQp) = minQp;
                 *(uint*)(config + RcMinQp + 4) = minQp;
                 *(uint*)(config + RcMinQp + 8) = minQp;
-                *(config + Av1FlagsByte) |= 0x04;
+                *(config + Av1FlagsByte) |= 0x20; // repeatSeqHdr, so every key frame can start playback
                 *(uint*)(config + Av1IdrPeriod) = gop;
                 *(uint*)(config + Av1ColourPrimaries) = 1;
                 *(uint*)(config + Av1Transfer) = 1;
