@@ -87,7 +87,7 @@ sealed partial class AutomationService : IDisposable
     /// sketches and captions — which is what makes it possible to change any of them afterwards
     /// rather than only at the moment the run shot it.
     /// </summary>
-    private sealed class MotionPlan
+    private sealed partial class MotionPlan
     {
         private readonly List<(long At, AutomationRect? Target, double Scale)> _zooms = [];
         private readonly List<(long At, string Shape, AutomationRect Target, uint Color, long Hold)> _sketches = [];
@@ -261,10 +261,10 @@ sealed partial class AutomationService : IDisposable
                 };
                 // Only the arrow moves its anchor; every other shape keeps TopEnd.
                 var anchor = SketchAnchor.TopEnd;
-                var left = target.X;
-                var top = target.Y;
-                var right = target.X + target.Width;
-                var bottom = target.Y + target.Height;
+                double left = target.X;
+                double top = target.Y;
+                double right = target.X + target.Width;
+                double bottom = target.Y + target.Height;
                 switch (sketchShape)
                 {
                     case SketchShape.Circle:

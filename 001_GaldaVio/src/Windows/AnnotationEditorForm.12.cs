@@ -12,7 +12,7 @@ sealed partial class AnnotationEditorForm : Form
     private void ApplyDeviceFramingLive(Func<DeviceFrameSettings, DeviceFrameSettings> update)
     {
         _devFramingDirty = true;
-        ApplyDevice(current => KeepDeviceFramingInView(update(current)), affectsHistory: true);
+        ApplyDevice(current => KeepDeviceFramingInView(update(current)), live: true);
         if (_devFramingCommitTimer is null)
         {
             _devFramingCommitTimer = new System.Windows.Forms.Timer { Interval = 350 };
@@ -38,7 +38,7 @@ sealed partial class AnnotationEditorForm : Form
             return;
         }
         _devFramingDirty = false;
-        ApplyDevice(settings => settings, affectsHistory: false);
+        ApplyDevice(settings => settings, live: false);
         SyncInspector();
         if (DeviceFramingActive)
         {
@@ -81,7 +81,7 @@ sealed partial class AnnotationEditorForm : Form
         {
             return;
         }
-        ApplyDevice(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, affectsHistory: false);
+        ApplyDevice(settings => settings with { Zoom = 1, OffsetX = 0, OffsetY = 0 }, live: false);
         SyncInspector();
         ShowDeviceFramingStatus();
     }
@@ -159,7 +159,7 @@ sealed partial class AnnotationEditorForm : Form
                 // A plain move is swallowed only when the middle button is up, no pan is running
                 // and the pan modifier is not held. Otherwise it falls through, so canvas panning
                 // still works while framing is active.
-                return (m.WParam & 0x10) == 0 && !_canvasPanning && CanvasPanModifierHeld(ref m);
+                return (m.WParam & 0x10) == 0 && !_canvasPanning && !CanvasPanModifierHeld(ref m);
             case 0x0202: // WM_LBUTTONUP
                 FinishDeviceFramingDrag();
                 break;

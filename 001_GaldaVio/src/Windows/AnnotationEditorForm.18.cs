@@ -373,7 +373,7 @@ internal sealed partial class AnnotationEditorForm : Form
             return;
         }
 
-        ReplaceObject(updated, record: true);
+        ReplaceObject(updated, syncInspector: true);
         QueuePreviewRender();
     }
 
@@ -416,11 +416,10 @@ internal sealed partial class AnnotationEditorForm : Form
             var t = (TextAnnotation)annotation;
             return t with
             {
-                FontFamily = dialog.SelectedFamily,
+                FontFamily = dialog.SelectedFamilyName,
                 FontSizePixels = sizePixels,
-                FontSize = sizePixels,
-                FontWeight = dialog.SelectedBold ? 700 : 400,
-                FontStyle = dialog.SelectedItalic ? TextFontStyle.Italic : TextFontStyle.Normal
+                FontWeight = dialog.Bold ? 700 : 400,
+                FontStyle = dialog.Italic ? TextFontStyle.Italic : TextFontStyle.Normal
             };
         });
         SetToolDefaultSize(EditorTool.Text, sizePixels);
@@ -609,7 +608,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _arrowPreviewAnnotation = null;
         _gestureKind = GestureKind.None;
         _arrowHandle = ArrowHandle.None;
-        UpdateToolStatus(null, force: true);
+        UpdateToolStatus(null, announce: true);
         SyncInspector();
         SyncModernToolSelection();
         if (wasSelected != _editorState.SelectedId || wasBase != _editorState.BaseImageSelected)

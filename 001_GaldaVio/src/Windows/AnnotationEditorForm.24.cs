@@ -261,7 +261,7 @@ internal sealed partial class AnnotationEditorForm : Form
         || _editorState.Tool == EditorTool.Privacy
         || _editorState.Tool is EditorTool.RedactArea or EditorTool.Pixelate
         || (_editorState.Tool == EditorTool.Select
-            && _gestureKind is GestureKind.Draw or GestureKind.Resize
+            && _gestureKind is GestureKind.Create or GestureKind.Resize
             && GetSelected() is PrivacyAnnotation or SpotlightAnnotation or LoupeAnnotation);
 
     bool TryClientToSourceContent(WinFormsPoint client, out AnnotationPoint point, bool clampToContentBounds)
@@ -610,7 +610,7 @@ internal sealed partial class AnnotationEditorForm : Form
         if (_lastNudgeSelectionVersion != _editorState.SelectionVersion || now - _lastNudgeTicks >= 600)
         {
             // New nudge sequence: one undo step for the whole burst.
-            RecordUndo(Snapshot(), selectionOnly: false);
+            RecordUndo(Snapshot(), pasteExpansionSynchronized: false);
         }
         _lastNudgeTicks = now;
         _lastNudgeSelectionVersion = _editorState.SelectionVersion;

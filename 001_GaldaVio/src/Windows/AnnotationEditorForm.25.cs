@@ -52,7 +52,7 @@ internal sealed partial class AnnotationEditorForm : Form
             ? "Object deleted"
             : $"{removedCount} objects deleted");
         RefreshLayersPanel(true);
-        QueuePreviewRender(fullQuality: true);
+        QueuePreviewRender(commit: true);
     }
 
     private EditorSnapshot Snapshot()
@@ -124,7 +124,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // when the drag began, drop the live preview, and release the mouse,
         // so a slipped drag can be cancelled without an Undo.
         if (_editorState.Tool is EditorTool.Select or EditorTool.Text &&
-            _gestureKind is GestureKind.DrawAnnotation or GestureKind.MoveAnnotation &&
+            _gestureKind is GestureKind.Create or GestureKind.Move &&
             _gestureBefore is { } before)
         {
             _document = _document with
@@ -135,7 +135,7 @@ internal sealed partial class AnnotationEditorForm : Form
             };
             CancelLivePreviewGesture();
             _canvas.Invalidate();
-            QueuePreviewRender(fullQuality: false);
+            QueuePreviewRender(commit: false);
         }
         else if (_livePreviewGestureActive)
         {

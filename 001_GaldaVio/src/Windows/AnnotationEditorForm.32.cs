@@ -113,8 +113,8 @@ internal sealed partial class AnnotationEditorForm : Form
     // never a copy of the preset.
     private void BuildTextEffectParameters(FlowLayoutPanel flow)
     {
-        _textEffectFillColor = CreateRedactionAction("Text color", OpenTextEffectFillColorPicker);
-        _textEffectAccentColor = CreateRedactionAction("Effect color", OpenTextEffectAccentColorPicker);
+        _textEffectFillColor = CreateRedactionAction("Text color", () => ChooseTextEffectColor(accent: false));
+        _textEffectAccentColor = CreateRedactionAction("Effect color", () => ChooseTextEffectColor(accent: true));
         flow.Controls.Add(_textEffectFillColor);
         flow.Controls.Add(_textEffectAccentColor);
         // Strength is a percent of the preset: 100 is the preset as designed, 250 exaggerates it.
@@ -414,7 +414,7 @@ internal sealed partial class AnnotationEditorForm : Form
             : row.Write(settings, value) with { Enabled = true, Preset = Tilt3DPresetId.Off }, live);
         // During a live drag, only the CPU path needs an explicit preview render.
         if (live && !Tilt3DGpuPreviewAvailable)
-            QueuePreviewRender(compareAfter: false);
+            QueuePreviewRender(commit: false);
         if (!live && !row.Number.ContainsFocus && row.Slider?.ContainsFocus != true)
             SyncInspector(); // snap to the clamped/step-rounded value; never under a live slider
     }

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using GaldaVio.Imaging;
 using GaldaVio.Capture;
-using GaldaVio.Media;
+using GaldaVio.Windows;
 using GaldaVio.Core;
 using WindowsTimer = System.Windows.Forms.Timer;
 
@@ -129,7 +129,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         }
 
         var lighting = RecordingEditorPresentationRenderer.FlatLighting(state);
-        var backdrop = RecordingBackdrop.For(state, generateBackground: false);
+        var backdrop = RecordingBackdrop.For(state, gapFrame: false);
         var geometry = RecordingEditorPresentationRenderer.ResolveCardGeometry(
             width,
             height,
