@@ -2,10 +2,8 @@ using System.Drawing.Imaging;
 using GaldaVio.Windows;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using GaldaVio.Capture;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Interop;
 using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace GaldaVio.Windows;

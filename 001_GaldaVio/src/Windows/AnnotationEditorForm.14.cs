@@ -3,14 +3,10 @@ using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using GaldaVio.Native.Imaging;
-using GaldaVio.Native.Input;
-using GaldaVio.Native.Interop;
 using SkiaSharp;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Core.Diagnostics;
-using GaldaVio.Core.Export;
+using GaldaVio.Diagnostics;
 using GaldaVio.Core.Services;
 using GaldaVio.Windows;
 

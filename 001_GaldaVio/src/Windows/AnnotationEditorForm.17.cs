@@ -15,11 +15,9 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
 using GaldaVio.Core;
-using GaldaVio.Capture;
 using GaldaVio.Imaging;
 using GaldaVio.Windows;
 using SkiaSharp;
-using static GaldaVio.Core.WindowsNative;
 
 namespace GaldaVio.Windows;
 

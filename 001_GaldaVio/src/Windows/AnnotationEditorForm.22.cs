@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using Windows.Graphics.Capture;
-using GaldaVio.Capture.Windows;
-using GaldaVio.Capture.Processing;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
 using GaldaVio.Rendering;

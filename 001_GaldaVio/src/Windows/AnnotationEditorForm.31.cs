@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using static GaldaVio.Windows.UiDrawing;
 
 namespace GaldaVio.Windows;
 

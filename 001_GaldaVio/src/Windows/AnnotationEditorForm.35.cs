@@ -1,7 +1,6 @@
 using System.Threading;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform;
 using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;

@@ -8,13 +8,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Windows.Forms;
-using GaldaVio.Capture;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using UiSvgIcon = GaldaVio.Windows.ModernSurfaceRenderer.SvgIcon;
-using UiSvgPath = GaldaVio.Windows.ModernSurfaceRenderer.SvgPath;
-using UiSvgShape = GaldaVio.Windows.ModernSurfaceRenderer.SvgShape;
-using UiSvgShapeKind = GaldaVio.Windows.ModernSurfaceRenderer.SvgShapeKind;
 
 namespace GaldaVio.Windows;
 internal sealed partial class AnnotationEditorForm

@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using GaldaVio.Native;
 
 namespace GaldaVio.Windows;
 
