@@ -235,7 +235,7 @@ internal sealed partial class AnnotationEditorForm
         bool objectTarget = selected is not null;
         // With nothing selected, the base image not selected and a tool active, the controls edit
         // that tool's defaults instead of an object.
-        bool defaultsTarget = selected is null && !_editorState.BaseImageSelected && _editorState.Tool != EditorTool.None;
+        bool defaultsTarget = selected is null && !_editorState.BaseImageSelected && _editorState.Tool != EditorTool.Select;
         PrivacyAnnotation? privacy = selected as PrivacyAnnotation;
 
         SyncInspectorColorAndOpacity(selected, objectTarget, defaultsTarget, privacy);

@@ -201,7 +201,7 @@ internal sealed partial class AnnotationEditorForm
             // Lighting or a shadow the user already chose is kept as it is.
             Lighting = style.Lighting.Enabled || style.Shadow
                 ? style.Lighting
-                : SceneLightPresets.Create(SceneLightPreset.Outdoor, null)
+                : SceneLightPresets.Create(SceneLightPreset.WindowLight, null)
         });
         SyncInspector();
         UpdateToolStatus("Auto Balance matched the presentation to the image edges.", true);

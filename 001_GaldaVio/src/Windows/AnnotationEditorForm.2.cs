@@ -505,7 +505,7 @@ internal sealed partial class AnnotationEditorForm : Form
         SyncInspector();
         // An empty picture only matters for image-based kinds; other kinds never had one.
         bool motifMissing = png.Length == 0
-            && kit.BackgroundKind is BrandKitBackgroundKind.Image or BrandKitBackgroundKind.RecolorImage;
+            && kit.BackgroundKind is BrandKitBackgroundKind.Image;
         UpdateToolStatus(motifMissing
             ? "Applied brand kit “" + kit.Name + "”; its background picture is missing, so its colour is used."
             : "Applied brand kit “" + kit.Name + "”.", announce: true);

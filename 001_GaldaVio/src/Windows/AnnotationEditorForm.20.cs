@@ -498,7 +498,7 @@ internal sealed partial class AnnotationEditorForm : Form
             return false;
         }
 
-        AddObject(new RectangleAnnotation(Guid.NewGuid(), rect, _editorState.DefaultColorBgra, GetToolDefaultSize(filled ? EditorTool.RectangleFilled : EditorTool.Rectangle, _editorState.DefaultStrokeWidth), _editorState.DefaultColorBgra, filled)
+        AddObject(new RectangleAnnotation(Guid.NewGuid(), rect, _editorState.DefaultColorBgra, GetToolDefaultSize(filled ? EditorTool.FilledRectangle : EditorTool.Rectangle, _editorState.DefaultStrokeWidth), _editorState.DefaultColorBgra, filled)
         {
             OpacityAlpha = _editorState.DefaultOpacityAlpha,
             FeatherRadius = _editorState.DefaultFeatherRadius,

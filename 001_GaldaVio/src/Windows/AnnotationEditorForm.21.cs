@@ -200,7 +200,7 @@ internal sealed partial class AnnotationEditorForm
         double fit = Math.Min(stage.Width / width, stage.Height / height);
         // Render at 2x when the crop will be enlarged by 1.4 or more to fit the stage, so small
         // text stays sharp in the preview.
-        var recipe = ExportRecipe.Default with { Scale = fit >= 1.4 ? ExportScale.DpiAwareTwoX : ExportScale.DpiAwareOneX };
+        var recipe = ExportRecipe.Default with { Scale = fit >= 1.4 ? ExportScale.TwoX : ExportScale.OneX };
         RenderedFrame rendered = AnnotationCompositor.Render(document, recipe);
         cancellation.ThrowIfCancellationRequested();
         return ToBitmap(rendered);

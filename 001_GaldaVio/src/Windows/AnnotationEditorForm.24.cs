@@ -259,7 +259,7 @@ internal sealed partial class AnnotationEditorForm : Form
     bool InteractionUsesSourceContentBounds() =>
         _editorState.Tool == EditorTool.Crop
         || _editorState.Tool == EditorTool.Privacy
-        || _editorState.Tool is EditorTool.RedactArea or EditorTool.Pixelate
+        || _editorState.Tool is EditorTool.RedactArea or EditorTool.Privacy
         || (_editorState.Tool == EditorTool.Select
             && _gestureKind is GestureKind.Create or GestureKind.Resize
             && GetSelected() is PrivacyAnnotation or SpotlightAnnotation or LoupeAnnotation);

@@ -555,7 +555,7 @@ internal sealed partial class AnnotationEditorForm : Form
         row.Text = device.Name;
         // The id prefix is matched ordinally and case-sensitively; every other device gets the
         // laptop icon.
-        row.Icon = device.Id.StartsWith("phone", StringComparison.Ordinal) ? GaldaVioIcon.Smartphone : GaldaVioIcon.Laptop;
+        row.Icon = device.Id.StartsWith("phone", StringComparison.Ordinal) ? GaldaVioIcon.Phone : GaldaVioIcon.Laptop;
         row.RowDetail = "Above: in front · below: behind";
         row.AccessibleName = "Layer: " + device.Name;
     }
@@ -583,7 +583,7 @@ internal sealed partial class AnnotationEditorForm : Form
 
     private Boolean LightGizmoVisible => !_presentationMode
         && _editorState.BaseImageSelected
-        && _editorState.Tool == EditorTool.Move
+        && _editorState.Tool == EditorTool.Select
         && GetCanvasStyle().Lighting.Enabled
         && !this.Tilt3DFramingActive;
 

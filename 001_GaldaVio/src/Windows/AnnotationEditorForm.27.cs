@@ -377,8 +377,7 @@ internal sealed partial class AnnotationEditorForm : Form
         {
           switch (this._editorState.Tool)
           {
-            case EditorTool.Selection:
-            case EditorTool.Move:
+            case EditorTool.Select:
             case EditorTool.RedactArea:
               break;
             default:

@@ -410,7 +410,7 @@ internal sealed partial class AnnotationEditorForm
 
         _redactionBusy = busy;
         _smartRedactButton.Enabled = !busy;
-        _smartRedactButton.Icon = busy ? GaldaVioIcon.Sparkles : GaldaVioIcon.ShieldCheck;
+        _smartRedactButton.Icon = busy ? GaldaVioIcon.Sparkle : GaldaVioIcon.SmartRedact;
         _smartRedactButton.AccessibleName = busy ? "Smart redact — working locally" : "Smart redact";
         _smartRedactButton.Text = busy ? "Detecting…" : "Smart redact";
         SetRailHelp(_smartRedactButton, _smartRedactButton.AccessibleName,

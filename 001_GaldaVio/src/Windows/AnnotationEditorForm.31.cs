@@ -658,18 +658,18 @@ internal sealed partial class AnnotationEditorForm : Form
                 TextEditZone zone = GetTextEditZone(editing, source);
                 cursor = zone == TextEditZone.Frame ? Cursors.SizeAll : zone == TextEditZone.Inside ? Cursors.IBeam : Cursors.Default;
             }
-            else if (_editorState.Tool == EditorTool.Pointer || _editorState.Tool == EditorTool.Text)
+            else if (_editorState.Tool == EditorTool.Select || _editorState.Tool == EditorTool.Text)
             {
                 // With the Text tool active, only a selected text block shows the rotate and
                 // resize grip cursors.
                 if ((IsMultiSelection ? null : GetSelected()) is { } selected &&
-                    (_editorState.Tool == EditorTool.Pointer ||
+                    (_editorState.Tool == EditorTool.Select ||
                      selected is GaldaVio.Core.TextAnnotation) &&
                     IsRotateHandleHit(selected, source))
                 {
                     cursor = Cursors.Hand;
                 }
-                else if (!IsMultiSelection && GetSelected() is { } selectedForGrip && selectedForGrip is not ArrowAnnotation && (_editorState.Tool == EditorTool.Pointer || selectedForGrip is GaldaVio.Core.TextAnnotation) && IsResizeHandleHit(selectedForGrip, source))
+                else if (!IsMultiSelection && GetSelected() is { } selectedForGrip && selectedForGrip is not ArrowAnnotation && (_editorState.Tool == EditorTool.Select || selectedForGrip is GaldaVio.Core.TextAnnotation) && IsResizeHandleHit(selectedForGrip, source))
                 {
                     cursor = Cursors.SizeNWSE;
                 }

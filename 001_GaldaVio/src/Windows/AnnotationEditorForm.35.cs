@@ -84,7 +84,7 @@ internal sealed partial class AnnotationEditorForm
 
             return Tilt3DGpuPreviewAvailable
                 || (_tilt3DObjectPeek && !_tilt3DFrameStale)
-                || (_editorState.Tool == EditorTool.Selection && GetSelected() is null);
+                || (_editorState.Tool == EditorTool.Select && GetSelected() is null);
         }
     }
 

@@ -48,7 +48,7 @@ internal sealed partial class AnnotationEditorForm : Form
     private static readonly Guid DeviceLayerId = new("5c1d0e7a-3b2f-4c8e-9a61-d3e2f0b7c4a9");
     private static readonly object DeviceLayerRowTag = new();
     private static readonly SceneShadowTint[] LightTints =
-        [SceneShadowTint.Neutral, SceneShadowTint.Warm, SceneShadowTint.Cool];
+        [SceneShadowTint.Neutral, SceneShadowTint.Background, SceneShadowTint.Custom];
     private static readonly LoupeLensShape[] LoupeShapes = Enum.GetValues<LoupeLensShape>();
     private static readonly int[] QuickFontSizes =
         [8, 10, 12, 14, 16, 18, 20, 24, 28, 32, 36, 40, 48, 56, 64, 72, 96, 128, 160, 200, 240, 320];

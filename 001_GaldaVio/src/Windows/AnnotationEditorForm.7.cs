@@ -415,8 +415,8 @@ internal sealed partial class AnnotationEditorForm : Form
             bool selected = button.Key == _editorState.Tool ||
                 (button.Key is EditorTool.Rectangle or EditorTool.FilledRectangle or EditorTool.Ellipse &&
                     _editorState.Tool is EditorTool.Rectangle or EditorTool.FilledRectangle or EditorTool.Ellipse) ||
-                (button.Key is EditorTool.Line or EditorTool.HighlightText or EditorTool.Spotlight or EditorTool.MarkerHighlight &&
-                    _editorState.Tool is EditorTool.Line or EditorTool.HighlightText or EditorTool.Spotlight or EditorTool.MarkerHighlight);
+                (button.Key is EditorTool.Line or EditorTool.HighlightText or EditorTool.Spotlight or EditorTool.Highlight &&
+                    _editorState.Tool is EditorTool.Line or EditorTool.HighlightText or EditorTool.Spotlight or EditorTool.Highlight);
             button.Value.BackColor = selected ? _editorTheme.ButtonActive : _editorTheme.Button;
             button.Value.ForeColor = selected ? _editorTheme.SelectedText : _editorTheme.IconText;
             if (button.Value is EditorVectorButton vector)

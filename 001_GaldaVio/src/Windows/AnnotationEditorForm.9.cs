@@ -651,7 +651,7 @@ internal sealed partial class AnnotationEditorForm : Form
         // not flicker.
         var duration = (int)Math.Round(220f * Math.Max(0.4f, distance));
         // Opening eases out and closing eases in.
-        var easing = target > from ? MotionEasing.EaseOut : MotionEasing.EaseIn;
+        var easing = target > from ? MotionEasing.Standard : MotionEasing.Linear;
         var runner = UiAnimation.Run(this, duration, easing, amount =>
         {
             _inspectorSpriteReveal = UiMotion.Lerp(from, target, amount);

@@ -389,7 +389,7 @@ internal sealed partial class AnnotationEditorForm : Form {
             Lighting=SceneLightPresets.Create(preset,style.Lighting),Shadow=false,
             // A light needs a float height to have anything to light; a preset sets one when
             // the canvas had none, rather than appearing to do nothing.
-            InsetPixels=preset!=SceneLightPreset.None&&style.InsetPixels<=0 ? 48 : style.InsetPixels});
+            InsetPixels=preset!=SceneLightPreset.Off&&style.InsetPixels<=0 ? 48 : style.InsetPixels});
         // The tilt frame's lighting is patched after the style change so the 3D preview shows the
         // new preset.
         PatchTilt3DFrameLighting();

@@ -91,7 +91,7 @@ internal sealed partial class AnnotationEditorForm
     private void AddOutputScaleMenuItem(ToolStripMenuItem parent, string text, int selectedIndex)
     {
         // Index 1 maps to 2× upscale; any other index maps to native scale.
-        var scale = selectedIndex == 1 ? ExportScale.Upscale2x : ExportScale.Native;
+        var scale = selectedIndex == 1 ? ExportScale.TwoX : ExportScale.OneX;
         var item = new ToolStripMenuItem(text) { Checked = _editorState.OutputScale == scale };
         item.Click += (_, _) =>
         {

@@ -627,8 +627,8 @@ internal sealed partial class AnnotationEditorForm
         foreach ((ArrangeAction action, _, string label) in ArrangeButtonSpecs)
         {
             // Distributing needs three objects to have a gap to even out; aligning needs two.
-            int minimum = action is ArrangeAction.DistributeHorizontally
-                or ArrangeAction.DistributeVertically ? 3 : 2;
+            int minimum = action is ArrangeAction.DistributeH
+                or ArrangeAction.DistributeV ? 3 : 2;
             commands.Add(new PaletteCommand(
                 label, "Arrange", string.Empty,
                 () => ApplyArrange(action),

@@ -364,7 +364,7 @@ internal sealed class QuickEffectGrid : Control
                     // One shared 120 ms animation drives every fading tile; a newly arrived tile
                     // restarts it, so tiles that arrived earlier keep repainting until their own
                     // fade has finished.
-                    _tileFade = UiAnimation.Run(this, 120, MotionEasing.StandardDecelerate, _ => InvalidateFadingTiles());
+                    _tileFade = UiAnimation.Run(this, 120, MotionEasing.Standard, _ => InvalidateFadingTiles());
                 }));
             }
             catch (InvalidOperationException)

@@ -11,13 +11,17 @@ internal enum SceneLightPreset : byte
     DeskLamp,
     WindowLight,
     Overhead,
-    Spotlight
+    Spotlight,
+    /// <summary>A preset's look the user has since changed by hand.</summary>
+    Custom
 }
 
 internal enum SceneShadowTint : byte
 {
     Background,
-    Custom
+    Custom,
+    /// <summary>A plain dark shadow with no colour cast.</summary>
+    Neutral
 }
 
 internal sealed record SceneLighting(
