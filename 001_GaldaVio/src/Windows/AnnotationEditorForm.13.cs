@@ -125,7 +125,7 @@ internal sealed partial class AnnotationEditorForm : Form
     private readonly PointF[] _t3Ring = new PointF[49];
     private PointF[] _t3Poly = new PointF[64];
     private Tilt3DSettings _t3FramingDragFrom = Tilt3DSettings.Off;
-    private (double, double) _t3ZoomAnchor = (0.5, 0.5);
+    private (double U, double V) _t3ZoomAnchor = (0.5, 0.5);
     private Tilt3DSettings _tilt3DDisplayPose = Tilt3DSettings.Off;
     /// <summary>
     /// Cancels workers tracked in _editorWorkers when the editor closes.

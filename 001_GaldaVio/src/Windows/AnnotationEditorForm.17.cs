@@ -160,7 +160,7 @@ internal sealed partial class AnnotationEditorForm
             return 0;
         for (var index = 0; index < BuiltInCanvasBackgrounds.Length; index++)
         {
-            if (BuiltInCanvasBackgrounds[index].Color == background.Value)
+            if (BuiltInCanvasBackgrounds[index].Value == background.Value)
                 return index + 1;
         }
 
@@ -173,7 +173,7 @@ internal sealed partial class AnnotationEditorForm
         // Undo the placeholder offset before indexing the built-in table.
         var index = _inspectorCanvasBackgroundPreset.SelectedIndex - 1;
         if (index < 0 || index >= BuiltInCanvasBackgrounds.Length) return;
-        var background = BuiltInCanvasBackgrounds[index].Color;
+        var background = BuiltInCanvasBackgrounds[index].Value;
         ApplyInspectorCanvas(style => WithCanvasBackgroundColor(style, background));
         SyncInspector();
     }
@@ -229,7 +229,7 @@ internal sealed partial class AnnotationEditorForm
 
         // No opaque edge sample: fall back to the first built-in background.
         if (count == 0)
-            return BuiltInCanvasBackgrounds[0].Color;
+            return BuiltInCanvasBackgrounds[0].Value;
 
         var measured_red = (double)red / count;
         var measured_green = (double)green / count;

@@ -216,10 +216,10 @@ internal sealed partial class AnnotationEditorForm : Form
             PasteExpandBottom = 0
         };
         var baseCanvas = baseStyle.ExpandCanvas(_document.CropBounds);
-        var unionLeft = baseCanvas.Left;
-        var unionTop = baseCanvas.Top;
-        var unionRight = baseCanvas.Right;
-        var unionBottom = baseCanvas.Bottom;
+        double unionLeft = baseCanvas.Left;
+        double unionTop = baseCanvas.Top;
+        double unionRight = baseCanvas.Right;
+        double unionBottom = baseCanvas.Bottom;
         // Take the union of the base canvas and every image layer's visual bounds. Non-image
         // annotations never grow the canvas.
         foreach (var annotation in _document.Objects)

@@ -221,7 +221,7 @@ internal sealed partial class AnnotationEditorForm : Form
     /// lane, with the device sitting between the two groups at the spot of the old background.
     /// Without a device the device row is absent and every layer renders above the image.
     /// </summary>
-    private List<(AnnotationObject Annotation, Boolean IsBackground)> LayerDisplayEntries()
+    private List<(AnnotationObject? Layer, Boolean Nested)> LayerDisplayEntries()
     {
         IReadOnlyList<AnnotationObject> objects = _document.Objects;
         List<(AnnotationObject, Boolean)> entries = new(objects.Count + 1);
@@ -405,7 +405,7 @@ internal sealed partial class AnnotationEditorForm : Form
             // clicked id.
             entry.Click += (_, _) =>
             {
-                _ = this.SelectLayerById(id);
+                this.SelectLayerById(id);
                 _ = this.MoveLayer(id, move);
             };
             _ = menu.Items.Add(entry);
@@ -462,7 +462,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.CopyObject();
             })
         { ShortcutKeyDisplayString = "Ctrl+C" });
@@ -471,7 +471,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.DuplicateSelectedObject();
             })
         { ShortcutKeyDisplayString = "Ctrl+D" });
@@ -482,7 +482,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.DeleteSelected();
             })
         { ShortcutKeyDisplayString = "Del" });

@@ -462,8 +462,8 @@ internal sealed partial class AnnotationEditorForm : Form
         primaryColor = this._editorState.DefaultColorBgra;
       }
       AnnotationEditorForm.QuickSize? quickSize = sizeTool.HasValue && sizeValue.HasValue ? AnnotationEditorForm.NearestQuickSize(sizeTool.GetValueOrDefault(), sizeValue.GetValueOrDefault()) : new AnnotationEditorForm.QuickSize?();
-      TextAnnotation text = this.QuickStyleText(list, selected);
-      AnnotationEditorForm.QuickTextState textState = text != null ? AnnotationEditorForm.BuildQuickTextState(text) : (AnnotationEditorForm.QuickTextState) null;
+      TextAnnotation text = AnnotationEditorForm.QuickStyleText(list, selected);
+      AnnotationEditorForm.QuickTextState textState = text != null ? this.BuildQuickTextState(text) : (AnnotationEditorForm.QuickTextState) null;
       bool changed = quickStyleBar.SetState(sizeTool.HasValue, quickSize, anyColor, AnnotationEditorForm.ToDrawingColor(primaryColor), textState);
       ((Control) quickStyleBar).Visible = sizeTool.HasValue || anyColor;
       if (!changed)
@@ -536,7 +536,7 @@ internal sealed partial class AnnotationEditorForm : Form
             EditorTool tool = nullable.GetValueOrDefault();
             // The new size can enlarge a loupe lens past the crop or make text overflow its box,
             // so each result is refitted before being compared with the original.
-            AnnotationObject annotationObject2 = this.FitEditedText(this.FitLoupeLensToCrop(this.ApplyUniversalObjectSize(annotationObject1, AnnotationEditorForm.QuickSizeValue(tool, size))));
+            AnnotationObject annotationObject2 = this.FitEditedText(this.FitLoupeLensToCrop(AnnotationEditorForm.ApplyUniversalObjectSize(annotationObject1, AnnotationEditorForm.QuickSizeValue(tool, size))));
             // Only objects whose value actually changed are replaced, so an empty dictionary means
             // no undo entry is recorded.
             if (annotationObject2 != annotationObject1)
@@ -672,7 +672,7 @@ internal sealed partial class AnnotationEditorForm : Form
       this._quickColorPopup = popup;
       this.HoldQuickTextEdit();
       bar.OpenCell = 3;
-      EditorPopupMotion.Attach((Control) popup);
+      EditorPopupMotion.Attach(popup);
       Rectangle rectangle = bar.CellBounds(3);
       popup.Show((Control) bar, new Point(rectangle.Left + rectangle.Width / 2 - ((Control) popup).PreferredSize.Width / 2, bar.Height + this.ScaleEditorMetric(6)));
     }

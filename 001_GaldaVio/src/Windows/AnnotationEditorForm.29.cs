@@ -171,8 +171,7 @@ internal sealed partial class AnnotationEditorForm
         var rect = cover.Rect;
         // Cover rects are in document coordinates. The sampler works in frame pixels with a stride
         // of Width * 4 bytes for BGRA.
-        rect.X -= pixels.OffsetX;
-        rect.Y -= pixels.OffsetY;
+        rect = rect with { X = rect.X - pixels.OffsetX, Y = rect.Y - pixels.OffsetY };
         var fill = RedactionFillResolver.Resolve(frame.BgraPixels.Span, frame.Width, frame.Height,
             frame.Width * 4, rect, cover.Mode);
         return cover with { FillStartBgra = fill.StartBgra, FillEndBgra = fill.EndBgra, GradientVertical = fill.Vertical };

@@ -128,7 +128,7 @@ internal sealed partial class AnnotationEditorForm
             (client.Y - _t3Image.Top) / _t3Sy);
         var image = default(Vector2);
         var plane = Tilt3DPlane(depth);
-        if (!Tilt3DMath.TryUnproject(ref plane, source, ref image))
+        if (!Tilt3DMath.TryUnproject(in plane, source, out image))
         {
             return false;
         }

@@ -177,11 +177,13 @@ internal sealed partial class AnnotationEditorForm
         // snapshot is taken.
         EditorSnapshot? beforeSnapshot = _inspectorEditBefore.HasValue ? null : Snapshot();
 
-        EditableProjectDocument baseDoc = _document with { };
-        baseDoc.CanvasStyle = style with
+        EditableProjectDocument baseDoc = _document with
         {
-            Tilt3D = next,
-            Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            CanvasStyle = style with
+            {
+                Tilt3D = next,
+                Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            }
         };
         _document = baseDoc;
 

@@ -168,7 +168,7 @@ internal sealed partial class AnnotationEditorForm : Form {
             Matrix4x4 world=Matrix4x4.CreateTranslation(0,0,(float)rig.BackdropDepth)*(rig.Tabletop?proj.Rotation*proj.WorldToOutput:proj.WorldToOutput);
             Vector2 output=new((client.X-_t3Image.Left)/_t3Sx,(client.Y-_t3Image.Top)/_t3Sy);
             Vector2 onBackdrop=default;
-            if(!Tilt3DMath.TryUnproject(ref world,output,ref onBackdrop)) return null;
+            if(!Tilt3DMath.TryUnproject(in world,output,out onBackdrop)) return null;
             // Dividing by the plate diagonal gives the same diagonal-relative units as the flat
             // path below.
             return onBackdrop/(float)proj.PlateDiagonal;
@@ -365,7 +365,7 @@ internal sealed partial class AnnotationEditorForm : Form {
     }
     static int IndexOfLightPreset(SceneLightPreset preset) {
         for(int index=0;index<SceneLightPresets.All.Count;index++)
-            if(SceneLightPresets.All[index].Preset==preset) return index;
+            if(SceneLightPresets.All[index].Id==preset) return index;
         return -1;
     }
     void SetLightingInspectorVisible(bool canvasTarget,CanvasVisualStyle style) {

@@ -315,7 +315,7 @@ internal sealed partial class AnnotationEditorForm
         EditableProjectDocument cleanDocument,
         ImagePixelRect crop,
         RenderedFrame? frame,
-        Rectangle cleanDestination,
+        RectangleF cleanDestination,
         CanvasVisualStyle style)
     {
         using var renderer = new AnnotationCompositor.PreviewRegionRenderer();

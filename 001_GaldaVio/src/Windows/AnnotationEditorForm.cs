@@ -108,8 +108,8 @@ internal sealed partial class AnnotationEditorForm : Form
     private EditorVectorButton? _beautifyHeaderButton;
     private Button? _headerOverflowButton;
     private Button? _copyCompositeButton;
-    private Button? _exportCompositeButton;
-    private Button? _toggleInspectorButton;
+    private EditorVectorButton? _exportCompositeButton;
+    private EditorVectorButton? _toggleInspectorButton;
     private Button? _settingsMenuButton;
     private Button? _newCaptureButton;
     private Button? _propertiesTabButton;

@@ -35,9 +35,10 @@ internal static class DpiLayout
     /// Scales a form whose bounds were all set in dips to the DPI it will open at. Runs once,
     /// after every control has been added.
     /// </summary>
-    public static void ApplyToBuiltForm(Form form)
+    public static void ApplyToBuiltForm(Form form, Form? owner = null)
     {
-        float scale = Scale(form);
+        // A dialog opens over its owner, so it takes the owner's DPI when it has one.
+        float scale = Scale(owner ?? (Control)form);
         if (Math.Abs(scale - 1f) < 0.001f)
         {
             return;
@@ -55,9 +56,9 @@ internal static class DpiLayout
     }
 
     /// <summary>Shrinks and moves the form so the whole window lies on its monitor's working area.</summary>
-    public static void ClampToWorkingArea(Form form)
+    public static void ClampToWorkingArea(Form form, Form? owner = null)
     {
-        Rectangle area = Screen.FromRectangle(form.Bounds).WorkingArea;
+        Rectangle area = (owner is { IsDisposed: false } ? Screen.FromControl(owner) : Screen.FromRectangle(form.Bounds)).WorkingArea;
         int width = Math.Min(form.Width, area.Width);
         int height = Math.Min(form.Height, area.Height);
         int left = Math.Clamp(form.Left, area.Left, area.Right - width);

@@ -13,7 +13,7 @@ internal static class EditorDialogChrome
     public const int FieldHeight = 34;
     public const int FooterButtonHeight = 32;
     private const uint WmNcLeftButtonDown = 0x00A1;
-    private const uint SwRestore = 9;
+    private const int SwRestore = 9;
     private const uint SwpNoMoveSizeActivate = 0x0001 | 0x0002 | 0x0010;
     private const uint FlashAllUntilForeground = 0x0F;
 
