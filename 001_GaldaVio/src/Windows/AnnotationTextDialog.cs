@@ -17,7 +17,7 @@ internal sealed record AnnotationTextChoice(
 
 // An effect changes the text panel itself: Style and font are locked while one is chosen, with the
 // reason stated in place.
-internal sealed class AnnotationTextDialog : Form
+internal sealed partial class AnnotationTextDialog : Form
 {
     /// <summary>
     /// Index i maps to CSS-style weight (i + 1) * 100, so Bold at index 6 is 700.
