@@ -516,15 +516,15 @@ internal sealed partial class RecordingEditorForm
                 _state.Background.IsLegacy ? null : _state.Background,
                 0,
                 0,
-                RecordingPresentationAnimation.KineticWords);
+                RecordingPresentationAnimation.KineticWords,
+                null);
         }
 
         // The active intro exists only once its switch is on, independent of the scene
         // checkbox the user may be toggling this very moment.
-        var projected = _state with { };
         // The with copy leaves _state untouched. The scene is forced on so ActiveIntro resolves it
         // even while the user's switch is off.
-        projected.Intro = intro with { IsEnabled = true };
+        var projected = _state with { Intro = intro with { IsEnabled = true } };
         var current = projected.ActiveIntro ?? intro;
         return new IntroThumbnailStyle(
             current.FontFamily,

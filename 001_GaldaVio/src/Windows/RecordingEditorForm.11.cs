@@ -598,7 +598,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             if (canvas.PaddingPixels == 0 && !_state.Uses3DStage)
             {
                 canvas = _state.Canvas;
-                canvas.PaddingPixels = 48;
+                canvas = canvas with { PaddingPixels = 48 };
                 _state = _state.WithCanvas(canvas);
                 _updatingStudioEditors = true;
                 try

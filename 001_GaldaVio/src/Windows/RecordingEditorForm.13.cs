@@ -143,7 +143,7 @@ sealed partial class RecordingEditorForm
         {
             CloseStudioPopover(restoreFocus: true);
         });
-        var viewport = new EditorScrollViewport(body, horizontalScroll: false)
+        var viewport = new EditorScrollViewport(body)
         {
             Dock = DockStyle.Fill,
             // The popover paints from its own background, so the viewport has to match: a

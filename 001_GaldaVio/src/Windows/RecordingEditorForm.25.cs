@@ -605,7 +605,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         RecordingFrameCompositionPlan plan = RecordingCompositionPlanner.Resolve(
             state,
             projectTimestamp100Nanoseconds,
-            sourceTimestamp100Nanoseconds);
+            sourceTimestamp100Nanoseconds,
+            RecordingRenderQualityPolicy.ResponsivePreview);
         int byteCount = checked(frame.Stride * frame.Height);
         // Intros with zero duration fall through to the video paths.
         if (plan.SceneKind == RecordingCompositionSceneKind.Intro &&

@@ -308,14 +308,16 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         // Identical text returns the same instance, which keeps word timings untouched.
         if (string.Equals(cue.Text, text, StringComparison.Ordinal)) return cue;
-        var updated = cue with { Text = text };
         var oldWords = cue.Words;
         // Keep per-word reveal timing when the same number of words is typed;
         // otherwise the cue falls back to timing the text uniformly.
-        updated.Words = oldWords is not null && oldWords.Count > 0 && oldWords.Count == RecordingSubtitleWordTiming.Tokenize(text).Count
-            ? oldWords
-            : null;
-        return updated;
+        return cue with
+        {
+            Text = text,
+            Words = oldWords is not null && oldWords.Count > 0 && oldWords.Count == RecordingSubtitleWordTiming.Tokenize(text).Count
+                ? oldWords
+                : null,
+        };
     }
 
     private void CloseStudioSubtitleEditGesture()

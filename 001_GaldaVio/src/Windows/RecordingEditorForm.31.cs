@@ -291,7 +291,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // transition. Removing a transition leaves the preview stopped.
         if (wasAuditioning && applied is not null)
         {
-            StartStudioTransitionAudition(target, continueProject: false);
+            StartStudioTransitionAudition(target, announce: false);
         }
         _status.Text = status;
     }
@@ -586,7 +586,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         if (_transitionAuditionActive)
         {
-            StopStudioTransitionAudition(restoreProject: true);
+            StopStudioTransitionAudition(queueSavedPreview: true);
             _status.Text = "Transition preview stopped.";
             RefreshStudioTransitionInspector();
             return;
@@ -596,6 +596,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             _status.Text = "Select a cut before previewing.";
             return;
         }
-        StartStudioTransitionAudition(target, continueProject: true);
+        StartStudioTransitionAudition(target, announce: true);
     }
 }

@@ -280,10 +280,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
         RecordingThemeRoles.SetThemeRole(help, RecordingThemeRole.Card, RecordingThemeRole.MutedText);
         card.Controls.Add(help);
         row.AddPairRow(startLabel, _trimStart, endLabel, _trimEnd,
-            captionTotalWidth: -1, captionHeight: FilterCaptionHeightDip, labelsGap: 0,
-            controlGap: 0, topGap: 8, bottomGap: 0,
-            labelsCentered: false, allowPopSplit: false);
-        row.AddNote(help, topGap: 6, bottomGap: 18);
+            gapBeforeDip: 8, captionMinimumHeightDip: FilterCaptionHeightDip);
+        row.AddNote(help, 6, 18);
         help.TextChanged += (_, _) => RelayoutStudioInspectorCards();
         row.Apply(card.Width);
         return card;
@@ -479,24 +477,24 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
             return null;
         }
         Panel card = CreateInspectorCard("Webcam", 900);
-        var row = new InspectorRowLayout(card, topPadding: 14, bottomPadding: 14, captionHeightDip: FilterCaptionHeightDip);
+        var row = new InspectorRowLayout(card, firstRowTopDip: 14, bottomPaddingDip: 14);
         _webcamRowLayout = row;
 
         _webcamVisible = AddWebcamToggle(card, "Show webcam", "Show the webcam recorded with this video",
-            spacing: 0, (layer, on) => layer with { Visible = on });
+            gapBeforeDip: 0, (layer, on) => layer with { Visible = on });
         AddWebcamNote(card, "Drag it on the video to put it anywhere. Auto corner keeps it out of the action's way.", 4, 34);
 
         // A negative SelectedIndex, meaning nothing is selected, is clamped to the first option
         // instead of producing an undefined enum value.
-        _webcamShape = AddWebcamChoice(card, "Shape", spacing: 12,
+        _webcamShape = AddWebcamChoice(card, "Shape", gapBeforeDip: 12,
             ["Circle", "Rounded square", "Wide 16:9"],
             () => SetStudioWebcam(_state.Webcam with { Shape = (RecordingWebcamShape)Math.Max(0, _webcamShape.SelectedIndex) }));
-        _webcamPosition = AddWebcamChoice(card, "Position", spacing: 8,
+        _webcamPosition = AddWebcamChoice(card, "Position", gapBeforeDip: 8,
             ["Bottom right", "Bottom left", "Top right", "Top left", "Custom"],
             SelectStudioWebcamCorner);
         _webcamAutoCorner = AddWebcamToggle(card, "Auto corner",
             "Move the webcam to another corner when the action needs its spot",
-            spacing: 6, (layer, on) => WithStudioWebcamAutoCorner(layer, on));
+            gapBeforeDip: 6, (layer, on) => WithStudioWebcamAutoCorner(layer, on));
 
         AddWebcamNumber(card, "Size %", 8, 8, 100, layer => (int)Math.Round(layer.Size * 100),
             (layer, value) => layer with { Size = value / 100.0 });
@@ -505,7 +503,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
         AddWebcamNumber(card, "Zoom %", 6, 100, 300, layer => (int)Math.Round(layer.Zoom * 100),
             (layer, value) => layer with { Zoom = value / 100.0 });
         _webcamMirror = AddWebcamToggle(card, "Mirror", "Show the webcam as in a mirror",
-            spacing: StudioCaptionResizeHandleSize, (layer, on) => layer with { Mirror = on });
+            gapBeforeDip: StudioCaptionResizeHandleSize, (layer, on) => layer with { Mirror = on });
 
         AddWebcamNumber(card, "Border · px at 1080", 14, 0, 24, layer => layer.BorderWidth,
             (layer, value) => layer with { BorderWidth = value });

@@ -304,7 +304,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         RefreshStudioZoomInspector();
         if (StudioPopoverOpen && _studioPopoverForSelection)
         {
-            CloseStudioPopover();
+            CloseStudioPopover(restoreFocus: false);
         }
 
         if (_editingZoomFocus)
@@ -315,7 +315,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             return;
         }
 
-        EditSelectedStudioZoomFocus(announce: false);
+        EditSelectedStudioZoomFocus(openSettings: false);
     }
 
     private void PauseStudioPlaybackForZoomEdit()

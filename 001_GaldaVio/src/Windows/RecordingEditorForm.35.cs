@@ -296,12 +296,12 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         rows.AddPairRow(
             startCaption, _zoomStart,
             endCaption, _zoomEnd,
-            tally: 6,
-            hairline: 8);
+            gapBeforeDip: 6,
+            columnGapDip: 8);
         rows.AddPairRow(
             easingCaption, _zoomEasing,
             cutTransitionCaption, _zoomCutTransition,
-            hairline: 8);
+            columnGapDip: 8);
         rows.AddRow(deviceTargetCaption, _zoomDeviceTarget);
         rows.AddEvenRow(
             [_zoomInDuration, _zoomHoldDuration, _zoomOutDuration],
@@ -320,8 +320,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         rows.AddPairRow(
             detailsCaption, _zoomAmount,
             modeCaption, _zoomMode,
-            tally: -1,
-            hairline: 8);
+            gapBeforeDip: -1,
+            columnGapDip: 8);
         rows.AddRow(speedCaption, _zoomSpeed, 0, null, -1);
         rows.AddRow(null, _deleteZoom, 0, null, -1);
 

@@ -30,7 +30,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         point = default;
         if (!TryLocateStudioAeroBubble(out bubble, out RectangleF frame)
-            || !TryMapPreviewPointToFrameNormalized(location, clamp: false, out double normalizedX, out double normalizedY))
+            || !TryMapPreviewPointToFrameNormalized(location, clampToFrame: false, out double normalizedX, out double normalizedY))
             return StudioAeroBubbleDrag.None;
 
         point = new SKPoint((float)(normalizedX * frame.Width), (float)(normalizedY * frame.Height));
@@ -100,7 +100,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // other tools.
         if (settings is null || !TryLocateStudioAeroBubble(out AeroBubbleOnFrame? located, out RectangleF frame)
             || located!.PrimaryKeyframeId != _aeroBubbleDragKeyframeId
-            || !TryMapPreviewPointToFrameNormalized(location, clamp: true, out double normalizedX, out double normalizedY))
+            || !TryMapPreviewPointToFrameNormalized(location, clampToFrame: true, out double normalizedX, out double normalizedY))
             return true;
 
         var point = new SKPoint((float)(normalizedX * frame.Width), (float)(normalizedY * frame.Height));

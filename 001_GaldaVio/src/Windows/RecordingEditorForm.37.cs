@@ -25,19 +25,19 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private GaldaVio.Core.RecordingAudioEditSettings WithStudioAudioGain(int value)
     {
         RecordingAudioEditSettings audio = _state.Audio;
-        audio.GainPercent = value;
+        audio = audio with { GainPercent = value };
         return audio;
     }
     private GaldaVio.Core.RecordingAudioEditSettings WithStudioVoiceGain(int value)
     {
         RecordingAudioEditSettings audio = _state.Audio;
-        audio.VoiceGainPercent = value;
+        audio = audio with { VoiceGainPercent = value };
         return audio;
     }
     private GaldaVio.Core.RecordingAudioEditSettings WithStudioSystemGain(int value)
     {
         RecordingAudioEditSettings audio = _state.Audio;
-        audio.SystemGainPercent = value;
+        audio = audio with { SystemGainPercent = value };
         return audio;
     }
     /// <summary>
@@ -47,7 +47,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private void ToggleStudioAudioMute()
     {
         RecordingAudioEditSettings audio = _state.Audio;
-        audio.Muted = !_state.Audio.Muted;
+        audio = audio with { Muted = !_state.Audio.Muted };
         ApplyStudioAudioFromLane(
             audio,
             _state.Audio.Muted ? "Sound on." : "Sound muted.");
@@ -58,7 +58,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private void ToggleStudioStereoDownmix()
     {
         RecordingAudioEditSettings audio = _state.Audio;
-        audio.DownmixStereoToMono = !_state.Audio.DownmixStereoToMono;
+        audio = audio with { DownmixStereoToMono = !_state.Audio.DownmixStereoToMono };
         ApplyStudioAudioFromLane(
             audio,
             _state.Audio.DownmixStereoToMono ? "Stereo kept." : "Stereo mixed down to mono in the export.");

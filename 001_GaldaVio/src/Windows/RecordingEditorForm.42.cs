@@ -768,7 +768,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
       RecordingAudioEditSettings audio = owner._state.Audio;
       // The audio settings are changed on the object read from state and then passed back in
       // through ApplyStudioAudioFromLane.
-      audio.VoiceCleanup = level;
+      audio = audio with { VoiceCleanup = level };
       owner.ApplyStudioAudioFromLane(
         audio,
         level == RecordingVoiceCleanupLevel.Off
@@ -788,7 +788,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     internal void Apply()
     {
       RecordingAudioEditSettings audio = owner._state.Audio;
-      audio.EdgeFadeMilliseconds = milliseconds;
+      audio = audio with { EdgeFadeMilliseconds = milliseconds };
       owner.ApplyStudioAudioFromLane(
         audio,
         milliseconds == 0 ? "Edge de-click off." : $"Edge de-click: {milliseconds} ms.");

@@ -181,16 +181,16 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         };
         _filterBypass.CheckedChanged+=(_,_)=>SetStudioFilters(_state.PostProcessing with{Bypass=_filterBypass.Checked});
         card.Controls.Add(_filterBypass);
-        rows.AddRow(null,_filterBypass,height:28);
+        rows.AddRow(null,_filterBypass);
         AddFilterNote(card,"Applies to the whole finished video, including titles and canvas. Original stays untouched.",gapBeforeDip:6,height:42);
         AddFilterCompareButton(card);
-        rows.AddRow(null,_filterCompareButton,gapBeforeDip:8,height:28);
+        rows.AddRow(null,_filterCompareButton,gapBeforeDip:8);
         AddFilterGrainChoice(card,14);
         AddFilterGrainPresetChoice(card,2);
         AddFilterNumber(card,"16mm-inspired grain · amount %",8,0,100,s=>s.GrainAmount,(s,v)=>s with{GrainAmount=v});
         AddFilterNumber(card,"Grain particle size %",6,50,250,s=>s.GrainSize,(s,v)=>s with{GrainSize=v});
         AddFilterNote(card,"50% finer · 100% standard · 250% coarser. Particles grow with export resolution to keep a similar look at 1080p and 4K. Captured pixels stay unchanged.",6,72);
-        rows.AddRow(null,AddFilterButton(card,"Reset grain only",ResetStudioGrain),gapBeforeDip:8,height:28);
+        rows.AddRow(null,AddFilterButton(card,"Reset grain only",ResetStudioGrain),gapBeforeDip:8);
         AddFilterNumber(card,"Halation · amount %",16,0,100,s=>s.HalationAmount,(s,v)=>s with{HalationAmount=v});
         AddFilterNumber(card,"Halation radius · px at 1080",6,2,40,s=>s.HalationRadius,(s,v)=>s with{HalationRadius=v});
         AddFilterNumber(card,"Bloom · amount %",6,0,100,s=>s.BloomAmount,(s,v)=>s with{BloomAmount=v});
@@ -206,7 +206,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         AddFilterNumber(card,"LUT strength %",6,0,100,s=>s.LutAmount,(s,v)=>s with{LutAmount=v});
         var lutNote=AddFilterNote(card,"SDR 3D .cube only · size 2–33. Use LUTs made for sRGB display input; log/HDR LUTs need conversion first.",gapBeforeDip:8,height:56);
         var resetButton=AddFilterButton(card,"Reset filters",()=>SetStudioFilters(RecordingPostProcessingSettings.Default));
-        rows.AddRow(null,resetButton,gapBeforeDip:16,height:28);
+        rows.AddRow(null,resetButton,gapBeforeDip:16);
         rows.Apply(card.Width);
         return card;
     }
@@ -225,7 +225,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
             SetStudioFilters(_state.PostProcessing with{GrainProfile=profile});
         };
         card.Controls.Add(_filterGrainProfile);
-        _filterRowLayout.AddRow(caption,_filterGrainProfile,gapBeforeDip:gapBeforeDip,captionHeight:FilterCaptionHeightDip,height:28);
+        _filterRowLayout.AddRow(caption,_filterGrainProfile,gapBeforeDip:gapBeforeDip,captionMinimumHeightDip:FilterCaptionHeightDip);
     }
     private void AddFilterGrainPresetChoice(Panel card,int gapBeforeDip)
     {
@@ -238,7 +238,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         _filterGrainPreset.SelectedIndex=RecordingGrainPresets.Match(_state.PostProcessing)+1;
         _filterGrainPreset.SelectedIndexChanged+=(_,_)=>SelectStudioGrainPreset();
         card.Controls.Add(_filterGrainPreset);
-        _filterRowLayout.AddRow(caption,_filterGrainPreset,gapBeforeDip:gapBeforeDip,captionHeight:FilterCaptionHeightDip,height:28);
+        _filterRowLayout.AddRow(caption,_filterGrainPreset,gapBeforeDip:gapBeforeDip,captionMinimumHeightDip:FilterCaptionHeightDip);
     }
     private void SelectStudioGrainPreset()
     {
@@ -270,7 +270,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         _filterLutPreset.SelectedIndex=FilterLutPresetIndex();
         _filterLutPreset.SelectedIndexChanged+=(_,_)=>SelectStudioFilterLutPreset();
         card.Controls.Add(_filterLutPreset);
-        _filterRowLayout.AddRow(caption,_filterLutPreset,gapBeforeDip:gapBeforeDip,captionHeight:FilterCaptionHeightDip,height:28);
+        _filterRowLayout.AddRow(caption,_filterLutPreset,gapBeforeDip:gapBeforeDip,captionMinimumHeightDip:FilterCaptionHeightDip);
     }
     private int FilterLutPresetIndex()
     {
@@ -315,7 +315,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         editor.Controls.Add(slider);
         editor.Controls.Add(number);
         card.Controls.Add(editor);
-        _filterRowLayout.AddRow(caption,editor,gapBeforeDip:gapBeforeDip,captionHeight:FilterCaptionHeightDip,height:28);
+        _filterRowLayout.AddRow(caption,editor,gapBeforeDip:gapBeforeDip,captionMinimumHeightDip:FilterCaptionHeightDip);
         _filterNumbers.Add((number,read));
         _filterSliders.Add((slider,read));
     }

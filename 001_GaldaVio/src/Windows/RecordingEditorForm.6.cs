@@ -390,7 +390,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         }
 
         _initialPreviewQueued = true;
-        QueuePreview(0, immediate: true, invalidateCache: false);
+        QueuePreview(0, cancelInFlight: true);
     }
 
     internal void QueueInitialPreviewOnHandleCreated()
@@ -421,7 +421,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // The filter compare is ended and the pending history gesture is committed first, so the
         // unsaved-edits check below sees the real edited state. Without this, a held compare or an
         // open gesture could hide or fake a change.
-        EndStudioFilterCompare(restore: true);
+        EndStudioFilterCompare();
         CommitRecordingEditHistoryGesture();
 
         // A running export blocks the close and is cancelled instead. The user must close again
@@ -467,7 +467,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // winds down instead of queuing new frames.
         _closing = true;
         _editorLifetime.Cancel();
-        StopPlayback(restorePreview: false);
+        StopPlayback(updateButton: false);
         CancelActiveExport();
         CancelPreviewDecode();
         _studioToolTip?.Dispose();
@@ -488,7 +488,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         if (_filterCompareHeld && eventArgs.KeyCode == Keys.Escape)
         {
-            EndStudioFilterCompare(restore: true);
+            EndStudioFilterCompare();
             eventArgs.Handled = true;
             eventArgs.SuppressKeyPress = true;
             return;

@@ -40,7 +40,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             CurrentPosition100Nanoseconds = 0
         };
         _studioTimeline = timeline;
-        timeline.ApplySnapshot(CreateStudioTimelineSnapshot());
+        timeline.ApplySnapshot(CreateStudioTimelineSnapshot(_studioSelection));
         timeline.ApplyTheme(_theme);
         timeline.SeekRequested += (_, eventArgs) =>
         {

@@ -366,19 +366,19 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 request.ForSelection ? "this part" : "this clip");
             menu.Items.Add(new ToolStripSeparator());
         }
-        var noise = AddStudioLaneMenuItem(menu.Items, "Noise removal");
+        var noise = AddStudioLaneMenuItem(menu.Items, "Noise removal", null);
         // Without the decoder, the reason shows instead of the levels.
         string? unavailable = RNNoiseInterop.Availability();
         if (unavailable != null)
         {
-            AddStudioLaneMenuItem(noise.DropDownItems, unavailable).Enabled = false;
+            AddStudioLaneMenuItem(noise.DropDownItems, unavailable, null).Enabled = false;
         }
         else
         {
             if (!StudioHasVoiceStems)
             {
                 AddStudioLaneMenuItem(noise.DropDownItems,
-                    "No separate mic track: cleans all of the sound").Enabled = false;
+                    "No separate mic track: cleans all of the sound", null).Enabled = false;
             }
             foreach (var level in Enum.GetValues<RecordingVoiceCleanupLevel>())
             {
@@ -397,11 +397,11 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         {
             AddStudioAudioVolumeMenu(menu.Items, "Voice volume",
                 StudioAudioTrackVolumeSteps, audio.VoiceGain,
-                step => _state.Audio with { VoiceGain = step },
+                step => _state.Audio with { VoiceGainPercent = step },
                 "Voice volume");
             AddStudioAudioVolumeMenu(menu.Items, "System sound volume",
                 StudioAudioTrackVolumeSteps, audio.SystemGain,
-                step => _state.Audio with { SystemGain = step },
+                step => _state.Audio with { SystemGainPercent = step },
                 "System sound volume");
         }
         AddStudioLaneMenuItem(menu.Items,
@@ -414,7 +414,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 () => ApplyStudioAudioFromLane(_state.Audio with { DownmixStereoToMono = !_state.Audio.DownmixStereoToMono },
                     "Mono downmix changed."))
             .Checked = audio.DownmixStereoToMono;
-        var edgeFade = AddStudioLaneMenuItem(menu.Items, "Edge de-click");
+        var edgeFade = AddStudioLaneMenuItem(menu.Items, "Edge de-click", null);
         // Checks use exact matches, so a stored value that is not 0, 3, 5 or 10 leaves every item
         // unchecked.
         foreach (var (name, milliseconds) in (ReadOnlySpan<(string Name, int Milliseconds)>)[
@@ -452,7 +452,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 () => ApplyStudioAudioFromLane(_state.Audio.WithPartGain(targets, 0),
                     "Sound muted in " + place + "."));
         }
-        var volume = AddStudioLaneMenuItem(menu.Items, "Volume for " + place);
+        var volume = AddStudioLaneMenuItem(menu.Items, "Volume for " + place, null);
         foreach (int step in StudioAudioVolumeSteps)
         {
             // The check mark appears only when every targeted part has exactly this gain.
@@ -467,7 +467,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private void AddStudioAudioVolumeMenu(ToolStripItemCollection items, string text, int[] steps,
         int current, Func<int, RecordingAudioEditSettings> change, string status)
     {
-        var volume = AddStudioLaneMenuItem(items, text);
+        var volume = AddStudioLaneMenuItem(items, text, null);
         foreach (int step in steps)
         {
             // A step of 0 is labelled "Off".

@@ -46,7 +46,7 @@ internal sealed partial class RecordingEditorForm
         layout.AddRow(styleLabel, _cursorStyle);
 
         ModernTextLabel sizeLabel = AddInspectorCaption(card, "Size");
-        _cursorSize = CreateNumberBox(_theme);
+        _cursorSize = CreateNumberBox(_theme, 0, 0, 112);
         _cursorSize.Minimum = 50;
         _cursorSize.Maximum = 400;
         _cursorSize.Increment = 5;
@@ -54,9 +54,9 @@ internal sealed partial class RecordingEditorForm
         _cursorSize.AccessibleName = "Rendered cursor size percent";
         _cursorSize.Enabled = cursorAvailable;
         card.Controls.Add(_cursorSize);
-        ModernTextLabel sizeUnitLabel = AddInspectorCaption(card, "%", widthDip: 28);
-        layout.AddRow(sizeLabel, _cursorSize, fieldWidth: 112,
-            trailingControl: sizeUnitLabel);
+        ModernTextLabel sizeUnitLabel = AddInspectorCaption(card, "%", 0, 28);
+        layout.AddRow(sizeLabel, _cursorSize, 112,
+            sizeUnitLabel);
 
         ModernTextLabel movementLabel = AddInspectorCaption(card, "Movement");
         _cursorSpeed = CreateChoice(_theme, 0, 0, 260, "Replacement cursor movement speed");
@@ -92,19 +92,19 @@ internal sealed partial class RecordingEditorForm
         RecordingThemeRoles.SetThemeRole(_cursorAvailability, RecordingThemeRole.Card,
             RecordingThemeRole.MutedText);
         card.Controls.Add(_cursorAvailability);
-        layout.AddNote(_cursorAvailability, minHeightDip: 22);
+        layout.AddNote(_cursorAvailability, -1, 22);
         // The note can change length when availability changes, so the cards are laid out again to
         // fit its new height.
         _cursorAvailability.TextChanged += (_, _) => RelayoutStudioInspectorCards();
 
-        _cursorHideWhenIdle = CreateToggle(_theme, "Hide cursor when idle");
+        _cursorHideWhenIdle = CreateToggle(_theme, "Hide cursor when idle", 0, 0, 260);
         _cursorHideWhenIdle.AccessibleName = "Hide cursor when not moving";
         _cursorHideWhenIdle.Checked = _state.Cursor.HideWhenIdle;
         _cursorHideWhenIdle.Enabled = cursorAvailable;
         card.Controls.Add(_cursorHideWhenIdle);
-        layout.AddRow(null, _cursorHideWhenIdle, gapTopDip: 2);
+        layout.AddRow(null, _cursorHideWhenIdle, gapBeforeDip: 2);
 
-        ModernTextLabel idleLabel = AddInspectorCaption(card, "Inactivity (seconds)", widthDip: 230);
+        ModernTextLabel idleLabel = AddInspectorCaption(card, "Inactivity (seconds)", 0, 230);
         _cursorIdleSeconds = CreateNumberBox(_theme, 0, 0, 124);
         _cursorIdleSeconds.Minimum = 0.5M;
         _cursorIdleSeconds.Maximum = 60M;
@@ -116,14 +116,14 @@ internal sealed partial class RecordingEditorForm
         _cursorIdleSeconds.AccessibleName = "Cursor inactivity seconds before fading out";
         _cursorIdleSeconds.Enabled = cursorAvailable && _state.Cursor.HideWhenIdle;
         card.Controls.Add(_cursorIdleSeconds);
-        layout.AddRow(idleLabel, _cursorIdleSeconds, fieldWidth: 124, gapTopDip: 12);
+        layout.AddRow(idleLabel, _cursorIdleSeconds, 124, gapBeforeDip: 12);
 
-        _cursorLoopToStart = CreateToggle(_theme, "Return to start at the end");
+        _cursorLoopToStart = CreateToggle(_theme, "Return to start at the end", 0, 0, 260);
         _cursorLoopToStart.AccessibleName = "Cursor glides back to its starting point at the end so the video loops";
         _cursorLoopToStart.Checked = _state.Cursor.LoopToStart;
         _cursorLoopToStart.Enabled = cursorAvailable;
         card.Controls.Add(_cursorLoopToStart);
-        layout.AddRow(null, _cursorLoopToStart, gapTopDip: 8);
+        layout.AddRow(null, _cursorLoopToStart, gapBeforeDip: 8);
         layout.Apply(card.Width);
 
         // Handlers are attached after the initial values are set, so building the card never

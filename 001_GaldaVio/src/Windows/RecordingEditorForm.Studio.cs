@@ -354,7 +354,7 @@ internal sealed partial class RecordingEditorForm
         }
         // The preview frame is kept one tick before the end, because a seek to the exact end has
         // no frame at that time.
-        QueuePreview(Math.Min(clamped, Math.Max(0, duration - 1)), showPreRoll: true);
+        QueuePreview(Math.Min(clamped, Math.Max(0, duration - 1)), cancelInFlight: true);
         RefreshStudioZoomToolHintForPlayhead();
     }
 

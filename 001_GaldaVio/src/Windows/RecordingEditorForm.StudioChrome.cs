@@ -501,7 +501,7 @@ internal sealed partial class RecordingEditorForm
         // without saving its volume and discards the draft.
         if (_transitionTargetBoundary.HasValue && _studioSelection != selection)
         {
-            StopStudioTransitionAudition(saveVolume: false);
+            StopStudioTransitionAudition(queueSavedPreview: false);
             ClearStudioTransitionDraftState();
         }
         _studioSelection = selection;

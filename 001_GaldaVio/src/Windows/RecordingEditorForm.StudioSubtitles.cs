@@ -30,7 +30,7 @@ internal sealed partial class RecordingEditorForm
         }
 
         ApplyStudioSubtitles(updated, "Cue split.");
-        SelectStudioSubtitleCue(createdId);
+        SelectStudioSubtitleCue(createdId, seek: false);
     }
 
     private void MergeSelectedStudioSubtitleCue()
@@ -69,7 +69,7 @@ internal sealed partial class RecordingEditorForm
         // If the track is now empty, nothing is selected.
         if (updated.Cues.Count > 0)
         {
-            SelectStudioSubtitleCue(updated.Cues[Math.Clamp(index, 0, updated.Cues.Count - 1)].Id);
+            SelectStudioSubtitleCue(updated.Cues[Math.Clamp(index, 0, updated.Cues.Count - 1)].Id, seek: false);
         }
     }
 
@@ -255,14 +255,14 @@ internal sealed partial class RecordingEditorForm
     {
         if (!_recordingEditingEnabled || _studioToolMode != RecordingEditorToolMode.Select
             || !TryGetVisibleStudioSubtitleBounds(out RectangleFNormalized bounds, out RecordingSubtitleCue? cue)
-            || !TryMapPreviewPointToFrameNormalized(eventArgs.Location, clampToFrame: false, out double pointX, out double pointY, preserveAspectRatio: true)
+            || !TryMapPreviewPointToFrameNormalized(eventArgs.Location, clampToFrame: false, out double pointX, out double pointY, front: true)
             || pointX < bounds.X || pointX > bounds.X + bounds.Width
             || pointY < bounds.Y || pointY > bounds.Y + bounds.Height)
         {
             return false;
         }
 
-        SelectStudioSubtitleCue(cue!.Id);
+        SelectStudioSubtitleCue(cue!.Id, seek: false);
         // On a double-click the cue is selected and its text is edited, with no drag or history
         // gesture.
         if (eventArgs.Clicks >= 2)
@@ -293,7 +293,7 @@ internal sealed partial class RecordingEditorForm
             // Hint the drag affordance while hovering the block with the Select tool.
             if (_studioToolMode == RecordingEditorToolMode.Select
                 && TryGetVisibleStudioSubtitleBounds(out RectangleFNormalized hoverBounds, out _)
-                && TryMapPreviewPointToFrameNormalized(point, clampToFrame: false, out double hoverX, out double hoverY, preserveAspectRatio: true)
+                && TryMapPreviewPointToFrameNormalized(point, clampToFrame: false, out double hoverX, out double hoverY, front: true)
                 && hoverX >= hoverBounds.X && hoverX <= hoverBounds.X + hoverBounds.Width
                 && hoverY >= hoverBounds.Y && hoverY <= hoverBounds.Y + hoverBounds.Height)
             {
@@ -306,7 +306,7 @@ internal sealed partial class RecordingEditorForm
 
         // The pointer is clamped here, unlike during hit testing, so dragging past the frame edge
         // cannot push the block beyond it.
-        if (!TryMapPreviewPointToFrameNormalized(point, clampToFrame: true, out _, out double pointY, preserveAspectRatio: true)
+        if (!TryMapPreviewPointToFrameNormalized(point, clampToFrame: true, out _, out double pointY, front: true)
             || _state.Subtitles is not { } track)
         {
             return true;
@@ -418,7 +418,7 @@ internal sealed partial class RecordingEditorForm
             }
         }
 
-        if (hasBounds && TryMapFrameNormalizedRectToPreview(bounds.X, bounds.Y, bounds.Width, bounds.Height, out RectangleF blockRect, preserveAspectRatio: true))
+        if (hasBounds && TryMapFrameNormalizedRectToPreview(bounds.X, bounds.Y, bounds.Width, bounds.Height, out RectangleF blockRect, front: true))
         {
             using Pen blockPen = new(_theme.Accent, 1.5f) { DashStyle = _subtitlePreviewDragging ? System.Drawing.Drawing2D.DashStyle.Solid : System.Drawing.Drawing2D.DashStyle.Dot };
             graphics.DrawRectangle(blockPen, blockRect.X, blockRect.Y, blockRect.Width, blockRect.Height);

@@ -30,7 +30,7 @@ internal sealed partial class RecordingEditorForm
             BackColor = _theme.Card,
         };
         holder.SetThemeRole(RecordingThemeRole.Card);
-        ModernNumberBox number = CreateNumberBox(_theme, 186);
+        ModernNumberBox number = CreateNumberBox(_theme, 0, 0, 186);
         number.Dock = DockStyle.Right;
         number.Minimum = row.Minimum;
         number.Maximum = row.Maximum;
@@ -84,7 +84,7 @@ internal sealed partial class RecordingEditorForm
         holder.Controls.Add(slider);
         holder.Controls.Add(number);
         card.Controls.Add(holder);
-        rows.AddRow(caption, holder, gap: 8, height: FilterCaptionHeightDip);
+        rows.AddRow(caption, holder, gapBeforeDip: 8, captionMinimumHeightDip: FilterCaptionHeightDip);
         row.Number = number;
         row.Slider = slider;
         _videoDeviceControls.Add(holder);

@@ -56,7 +56,7 @@ internal sealed partial class RecordingEditorForm
         // user toggles are written.
         toggle.CheckedChanged += (_, _) => SetStudioWebcam(write(_state.Webcam, toggle.Checked));
         card.Controls.Add(toggle);
-        _webcamRowLayout!.AddRow(null, toggle, inputHeight: 28, gapBeforeDip: gapBeforeDip);
+        _webcamRowLayout!.AddRow(null, toggle, gapBeforeDip: gapBeforeDip);
         return toggle;
     }
 
@@ -68,8 +68,8 @@ internal sealed partial class RecordingEditorForm
         choice.Items.AddRange(items);
         choice.SelectedIndexChanged += (_, _) => changed();
         card.Controls.Add(choice);
-        _webcamRowLayout!.AddRow(caption, choice, inputHeight: 28, gapBeforeDip: gapBeforeDip,
-            captionHeightDip: FilterCaptionHeightDip);
+        _webcamRowLayout!.AddRow(caption, choice, gapBeforeDip: gapBeforeDip,
+            captionMinimumHeightDip: FilterCaptionHeightDip);
         return choice;
     }
 
@@ -130,8 +130,8 @@ internal sealed partial class RecordingEditorForm
         control.Controls.Add(slider);
         control.Controls.Add(number);
         card.Controls.Add(control);
-        _webcamRowLayout!.AddRow(caption, control, inputHeight: 28, gapBeforeDip: gapBeforeDip,
-            captionHeightDip: FilterCaptionHeightDip);
+        _webcamRowLayout!.AddRow(caption, control, gapBeforeDip: gapBeforeDip,
+            captionMinimumHeightDip: FilterCaptionHeightDip);
         _webcamNumbers.Add((number, read));
         _webcamSliders.Add((slider, read));
         return control;
@@ -418,7 +418,7 @@ internal sealed partial class RecordingEditorForm
             return;
         }
 
-        var layer = _state.Webcam with { BorderColorBgra = BgraFromDrawingColor(dialog.SelectedColor) };
+        var layer = _state.Webcam with { BorderColorBgra = BgraFromDrawingColor(dialog.SelectedColor, 255) };
         // Picking a colour while the border width is 0 also sets the width to 4, so the chosen
         // colour becomes visible.
         SetStudioWebcam(layer.BorderWidth <= 0 ? layer with { BorderWidth = 4 } : layer);

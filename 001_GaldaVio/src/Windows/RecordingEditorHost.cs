@@ -68,8 +68,8 @@ internal static class RecordingEditorHost
                     var source = prepared.Source;
                     GaldaVioThemeCatalog.RefreshFontsIfIdle();
                     using var editor = new RecordingEditorForm(source, theme, themePreference,
-                        defaultOutputQuality, defaultOutputResolution, prepared: prepared.Analysis,
-                        brandPreset: brand);
+                        defaultOutputQuality, defaultOutputResolution, timelineAnalysis: prepared.Analysis,
+                        startingBrand: brand);
                     editor.ConfigureCursorIdleDefaults(settings.RecordingHideCursorWhenIdle, settings.RecordingCursorIdleSeconds);
                     editor.UseBrandKitLibrary(settings);
                     editor.UseAutoZoomPreferences(settings);
@@ -198,10 +198,10 @@ internal static class RecordingEditorHost
             try
             {
                 using var warmed = MediaFoundationRecordingReader.OpenPreviewDecoder(
-                    path, 1280, 720, preferHardware: true);
+                    path, 1280, 720, allowHardware: true);
                 // Reading frame 0 with gaps allowed primes the hardware decoder at a 1280x720
                 // preview size.
-                _ = warmed.ReadFrame(0, allowGap: true, CancellationToken.None);
+                _ = warmed.ReadFrame(0, forceSeek: true, CancellationToken.None);
             }
             catch (Exception exception)
             {

@@ -132,9 +132,7 @@ internal sealed class RecordingEditorMotionLabel : Label
                 new Rectangle(Point.Empty, bounds.Size),
                 color,
                 StringAlignment.Near,
-                StringAlignment.Center,
-                adjustFontSize: false,
-                ellipsis),
+                StringAlignment.Center, false, ellipsis),
             4f,
             200,
             EndTextSprite);

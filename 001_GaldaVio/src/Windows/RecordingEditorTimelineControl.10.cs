@@ -27,7 +27,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         _selection = normalized;
         EnsureSelectionVisible(normalized);
         // The tween is created on first use. Its rest value of 1 means fully shown.
-        _selectionTween ??= new UiTween(this, restValue: 1, frameRate: 18);
+        _selectionTween ??= new UiTween(this, initialValue: 1, response: 18);
         // A new selection fades in from 0 to 1, except during motion playback, where it snaps to
         // full so the highlight does not lag the playhead.
         if (normalized is not null && !_motionPlaybackActive)

@@ -72,7 +72,7 @@ internal sealed partial class RecordingEditorTimelineControl
             }
             if (right - labelLeft >= S(70f))
                 AppTypography.DrawText(graphics, WebcamCornerNames[Math.Clamp(position, 0, 3)], Font, Rectangle.Round(new RectangleF(
-                    labelLeft, block.Top, right - labelLeft - S(6f), block.Height)), palette.Text, StringAlignment.Near, StringAlignment.Center, clip: true);
+                    labelLeft, block.Top, right - labelLeft - S(6f), block.Height)), palette.Text, StringAlignment.Near, StringAlignment.Center, false, false);
         }
         // Restoring here undoes the segment clip, so later lanes are not clipped to this block.
         graphics.Restore(segmentState);
@@ -245,7 +245,7 @@ internal sealed partial class RecordingEditorTimelineControl
             if (bounds.Width >= S(44f))
                 AppTypography.DrawText(graphics, part.GainPercent == 0 ? "Muted" : $"{part.GainPercent} %",
                     Font, Rectangle.Round(new RectangleF(bounds.Left + S(4f), bounds.Top + S(1f), Math.Max(1f, bounds.Width - S(8f)), S(16f))),
-                    colors.Text, StringAlignment.Near, StringAlignment.Near, clip: true);
+                    colors.Text, StringAlignment.Near, StringAlignment.Near, false, false);
         }
         graphics.Restore(state);
     }
@@ -265,7 +265,7 @@ internal sealed partial class RecordingEditorTimelineControl
             block.Left + S(7f), block.Top + (block.Height - size) / 2f, size, size), color);
         if (block.Width >= S(80f)) AppTypography.DrawText(graphics, text, Font, Rectangle.Round(new RectangleF(
             block.Left + S(29f), block.Top, Math.Max(1f, block.Width - S(36f)), block.Height)),
-            color, StringAlignment.Near, StringAlignment.Center, clip: true);
+            color, StringAlignment.Near, StringAlignment.Center, false, false);
     }
 
     private void DrawLaneSelection(Graphics graphics, TimelineLayout layout, RecordingTimelinePartLane lane, TimelinePaintColors colors)

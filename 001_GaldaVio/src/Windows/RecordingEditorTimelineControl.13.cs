@@ -128,8 +128,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                     Rectangle.Round(RectangleF.Inflate(block, -S(5f), 0)),
                     selected ? colors.SelectedText : palette.Text,
                     StringAlignment.Near,
-                    StringAlignment.Center,
-                    ellipsis: true);
+                    StringAlignment.Center, false, true);
             }
             // The pill appears only after the drag passes its movement threshold, so a plain click
             // shows none.
@@ -156,7 +155,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         {
             graphics.FillPath(_paintCache.Brush(colors.Accent), path);
         }
-        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(pill), colors.SelectedText, StringAlignment.Center, StringAlignment.Center);
+        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(pill), colors.SelectedText, StringAlignment.Center, StringAlignment.Center, false, true);
     }
 
     private bool TryHitSubtitleCue(TimelineLayout layout, Point point, out RecordingSubtitleCue? cue, out SubtitleDragMode mode)
@@ -481,8 +480,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             Rectangle.Round(RectangleF.Inflate(bounds, -S(8f), 0)),
             Color.FromArgb(alpha, selected ? colors.SelectedText : colors.ShortcutText),
             StringAlignment.Near,
-            StringAlignment.Center,
-            ellipsis: true);
+            StringAlignment.Center, false, true);
     }
 
     private bool TryBeginTitleCardPointer(TimelineLayout layout, Point point)

@@ -74,7 +74,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         {
             // Scrolling to the selection passes notify: false so this step does not raise a second
             // round of events alongside the ones below.
-            EnsureSelectionVisible(normalizedSelection, notify: false);
+            EnsureSelectionVisible(normalizedSelection, refresh: false);
             AccessibilityNotifyClients(AccessibleEvents.Selection, -1);
             SelectionChanged?.Invoke(this, EventArgs.Empty);
             RaiseCompatibilitySelectionEvents(previousSelection, normalizedSelection);
@@ -337,7 +337,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             // The selected effect is scrolled into view because the new list can change lane rows
             // and move it off screen.
             if (SelectedRegionEffectId is { } effectId)
-                EnsureRegionEffectVisible(effectId, notify: true);
+                EnsureRegionEffectVisible(effectId, refresh: true);
         }
     }
 
@@ -508,7 +508,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             // timer keeps running for a control that is not visible.
             _settleAnimation?.Complete();
             EndSettleSprite();
-            EndLayoutMotion(completed: false);
+            EndLayoutMotion(repaint: false);
         }
     }
 
@@ -521,7 +521,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             _settleAnimation?.Cancel();
             _settleAnimation = null;
             EndSettleSprite();
-            EndLayoutMotion(completed: false);
+            EndLayoutMotion(repaint: false);
             _trackHeaderFont.Dispose();
             // The draw font may never have been created, so it is disposed conditionally.
             _trackHeaderDrawFont?.Dispose();

@@ -30,7 +30,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
             bounds.Top + S(1f),
             labelWidth,
             bounds.Height - S(7f))), colors.MutedText, System.Drawing.StringAlignment.Center,
-            System.Drawing.StringAlignment.Center);
+            System.Drawing.StringAlignment.Center, false, true);
         return labelLeft + labelWidth;
     }
     /// <summary>
@@ -128,8 +128,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
                     Rectangle.Round(System.Drawing.RectangleF.Inflate(bounds, -S(6f), 0f)),
                     selected ? colors.SelectedText : colors.Text,
                     System.Drawing.StringAlignment.Near,
-                    System.Drawing.StringAlignment.Center,
-                    trimming: true);
+                    System.Drawing.StringAlignment.Center, false, true);
             }
         }
     }
@@ -443,8 +442,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
                         drawBounds.Left + 29f, drawBounds.Top, Math.Max(1f, drawBounds.Width - S(36f)), drawBounds.Height)),
                     colors.VideoClipText,
                     System.Drawing.StringAlignment.Near,
-                    System.Drawing.StringAlignment.Center,
-                    trimming: true);
+                    System.Drawing.StringAlignment.Center, false, true);
             }
         }
         // Drop targets are drawn after every clip so they stay visible over the clips during a
@@ -480,7 +478,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
             if (bounds.Width >= 40f)
             {
                 AppTypography.DrawText(graphics, "Gap", Font, Rectangle.Round(System.Drawing.RectangleF.Inflate(bounds, -S(6f), 0f)),
-                    colors.MutedText, System.Drawing.StringAlignment.Near, System.Drawing.StringAlignment.Center, trimming: true);
+                    colors.MutedText, System.Drawing.StringAlignment.Near, System.Drawing.StringAlignment.Center, false, true);
             }
         }
     }
@@ -614,8 +612,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
                     Rectangle.Round(System.Drawing.RectangleF.Inflate(labelBounds, -S(6f), 0f)),
                     selected ? colors.SelectedText : colors.VideoClipText,
                     System.Drawing.StringAlignment.Near,
-                    System.Drawing.StringAlignment.Center,
-                    trimming: true);
+                    System.Drawing.StringAlignment.Center, false, true);
             }
         }
     }
@@ -677,8 +674,7 @@ internal sealed partial class RecordingEditorTimelineControl : System.Windows.Fo
             Rectangle.Round(System.Drawing.RectangleF.Inflate(bounds, -S(7f), 0f)),
             selected ? colors.SelectedText : colors.ShortcutText,
             System.Drawing.StringAlignment.Near,
-            System.Drawing.StringAlignment.Center,
-            trimming: true);
+            System.Drawing.StringAlignment.Center, false, true);
         // The resize affordance is drawn last so it sits above the label.
         DrawIntroResizeAffordance(graphics, bounds, selected, colors);
     }

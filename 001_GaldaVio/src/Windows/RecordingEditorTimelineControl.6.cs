@@ -12,7 +12,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         if (layout.CaptionBounds.Height <= 0 || _captions.Length == 0 || !graphics.IsVisible(layout.CaptionBounds)) return;
         var palette = ResolveCaptionLanePalette(colors);
         DrawSemanticLaneBackground(graphics, layout.CaptionBounds, palette.LaneFill, palette.Accent);
-        DrawLayoutGhosts(graphics, LayoutLane.Caption, layout.CaptionBounds, palette.Fill, selectedFill: colors.SelectedZoomFill);
+        DrawLayoutGhosts(graphics, LayoutLane.Caption, layout.CaptionBounds, palette.Fill, selectedColor: colors.SelectedZoomFill);
         // The selected caption sorts last so it paints over any overlapping captions.
         foreach (var caption in _captions.OrderBy(item => item.Id == SelectedCaptionId ? 1 : 0))
         {
@@ -104,7 +104,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             graphics.DrawPath(borderPen, trackPath);
         }
 
-        DrawLayoutGhosts(graphics, LayoutLane.Zoom, layout.ZoomBounds, colors.ZoomFill, selectedFill: colors.SelectedZoomFill);
+        DrawLayoutGhosts(graphics, LayoutLane.Zoom, layout.ZoomBounds, colors.ZoomFill, selectedColor: colors.SelectedZoomFill);
         DrawZoomSuggestions(graphics, layout, colors);
         var segments = BuildZoomSegments();
         if (segments.Count == 0)
@@ -327,7 +327,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                 Rectangle.Round(new RectangleF(textLeft, ghost.Top, textWidth + S(2), ghost.Height)),
                 hintColor,
                 StringAlignment.Near,
-                StringAlignment.Center);
+                StringAlignment.Center, false, true);
         }
 
         var addHovered = _hoveredSuggestionTarget == _zoomSuggestions.Length;
@@ -344,7 +344,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         {
             graphics.FillPath(_paintCache.Brush(addFill), path);
         }
-        AppTypography.DrawText(graphics, suggestions.AddAllText, tagFont, Rectangle.Round(suggestions.AddAll), addText, StringAlignment.Center, StringAlignment.Center);
+        AppTypography.DrawText(graphics, suggestions.AddAllText, tagFont, Rectangle.Round(suggestions.AddAll), addText, StringAlignment.Center, StringAlignment.Center, false, true);
         if (_hoveredSuggestionTarget == _zoomSuggestions.Length + 1)
         {
             using var path = CreateRoundedPath(suggestions.Dismiss, S(6));
@@ -459,7 +459,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             Rectangle.Round(new RectangleF(labelLeft, bounds.Top, labelWidth + S(2), bounds.Height)),
             textColor,
             StringAlignment.Near,
-            StringAlignment.Center);
+            StringAlignment.Center, false, true);
 
         // Aero Bubble takes precedence over the manual/auto tag.
         var tag = segment.AeroBubble is not null ? "Aero Bubble" : segment.IsManual ? "Manual" : "Auto";
@@ -490,7 +490,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             Rectangle.Round(tagBounds),
             colors.BlockTagText,
             StringAlignment.Center,
-            StringAlignment.Center);
+            StringAlignment.Center, false, true);
     }
 
     private IEnumerable<(PointF Position, RecordingCameraKeyframe Keyframe)> ResolveZoomCutJoins(

@@ -74,8 +74,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                 Rectangle.Round(new RectangleF(bounds.Left + 4, bounds.Top, Math.Max(1, bounds.Width - S(8)), bounds.Height)),
                 textColor,
                 StringAlignment.Near,
-                StringAlignment.Center,
-                noWrap: true);
+                StringAlignment.Center, false, true);
         }
     }
 
@@ -168,7 +167,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             if (bounds.Width >= 64)
             {
                 AppTypography.DrawText(graphics, sketch?.Shape.ToString() ?? effect.Kind.ToString(), Font,
-                     Rectangle.Round(RectangleF.Inflate(bounds, -S(6), 0)), colors.Text, StringAlignment.Near, StringAlignment.Center, noWrap: true);
+                     Rectangle.Round(RectangleF.Inflate(bounds, -S(6), 0)), colors.Text, StringAlignment.Near, StringAlignment.Center, false, true);
             }
         }
     }
@@ -223,7 +222,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         var textRight = bounds.Right - (hasAction ? S(36) : S(6));
         AppTypography.DrawText(graphics, text, TrackHeaderDrawFont(),
             Rectangle.Round(new RectangleF(textLeft, bounds.Top, Math.Max(1, textRight - textLeft), bounds.Height)),
-            colors.Text, StringAlignment.Near, StringAlignment.Center, noWrap: true);
+            colors.Text, StringAlignment.Near, StringAlignment.Center, false, true);
     }
 
     private static GaldaVioIcon EffectLaneIcon(RecordingRegionEffect? effect)
@@ -310,7 +309,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         using var labelBorder = new Pen(_dragFeedbackMagneticSnap ? colors.SelectedText : colors.Accent);
         graphics.FillRectangle(labelFill, labelBounds);
         graphics.DrawRectangle(labelBorder, Rectangle.Round(labelBounds));
-        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(labelBounds), colors.Text, StringAlignment.Center, StringAlignment.Center, noWrap: false);
+        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(labelBounds), colors.Text, StringAlignment.Center, StringAlignment.Center, true, true);
     }
 
     private string BuildEdgeDragFeedbackLabel(long timestamp)

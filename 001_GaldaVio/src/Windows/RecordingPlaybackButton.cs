@@ -142,8 +142,7 @@ internal sealed partial class RecordingPlaybackButton : Button, IThemedControl
             label,
             Font,
             Rectangle.Ceiling(labelBounds),
-            foreColor,
-            adjustFontSize: true);
+            foreColor);
 
         if (Focused)
         {
@@ -268,6 +267,12 @@ internal sealed partial class RecordingPlaybackButton : Button, IThemedControl
     private sealed partial class PlaybackButtonAccessibleObject : ControlAccessibleObject
     {
         private readonly RecordingPlaybackButton _owner;
+
+        public PlaybackButtonAccessibleObject(RecordingPlaybackButton owner)
+            : base(owner)
+        {
+            _owner = owner;
+        }
 
         /// <summary>
         /// Computed from the current state and matches the text SetPlaybackState assigns to

@@ -126,14 +126,14 @@ internal sealed class RecordingTransitionThumbnailCache : IDisposable
                 {
                     RecordingAuthoredPresentationRenderer.ComposeVideoBoundaryTransition(
                         composed, outgoing, incoming, width, height, stride,
-                        progress: frame / (double)(FrameCount - 1), edit);
+                        transitionProgress: frame / (double)(FrameCount - 1), edit);
                     baked.Add(BakeRounded(composed, width, height, radius));
                 }
             else
             {
                 RecordingAuthoredPresentationRenderer.ComposeVideoBoundaryTransition(
                     composed, outgoing, incoming, width, height, stride,
-                    progress: PosterProgress(recipe.Kind), edit);
+                    transitionProgress: PosterProgress(recipe.Kind), edit);
                 baked.Add(BakeRounded(composed, width, height, radius));
             }
         }
@@ -182,7 +182,7 @@ internal sealed class RecordingTransitionThumbnailCache : IDisposable
         var composed = new byte[stride * height];
         RecordingAuthoredPresentationRenderer.ComposeVideoBoundaryTransition(
             composed, outgoing, incoming, width, height, stride,
-            progress: PosterProgress(recipe.Kind), CreatePreviewEdit(recipe));
+            transitionProgress: PosterProgress(recipe.Kind), CreatePreviewEdit(recipe));
         return BakeRounded(composed, width, height, radius);
     }
 

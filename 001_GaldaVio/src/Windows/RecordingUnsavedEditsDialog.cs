@@ -33,7 +33,7 @@ internal sealed class RecordingUnsavedEditsDialog : Form
         Controls.Add(message);
 
         var export = EditorDialogChrome.CreateButton(
-            "Export", DialogResult.Yes, theme, primary: true);
+            "Export", DialogResult.Yes, theme, accent: true);
         // Each width is measured from its caption, so the row follows the rendered text size
         // rather than fixed pixels.
         int exportW = ModernFitTip.ButtonWidth("Export", 88, 28);
@@ -58,12 +58,12 @@ internal sealed class RecordingUnsavedEditsDialog : Form
         export.AccessibleName = "Export edited copy before closing";
         Controls.Add(export);
         var discard = EditorDialogChrome.CreateButton(
-            "Discard edits", DialogResult.No, theme, primary: false);
+            "Discard edits", DialogResult.No, theme, accent: false);
         discard.SetBounds(export.Right + 8, 154, discardW, 32);
         discard.AccessibleName = "Discard video edits and close";
         Controls.Add(discard);
         var keep = EditorDialogChrome.CreateButton(
-            "Keep editing", DialogResult.Cancel, theme, primary: false);
+            "Keep editing", DialogResult.Cancel, theme, accent: false);
         keep.SetBounds(discard.Right + 8, 154, keepW, 32);
         keep.AccessibleName = "Keep editing and leave the editor open";
         Controls.Add(keep);
