@@ -26,7 +26,7 @@ internal static class RecordingEditorAudioPreviewFile
         ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
         cancellation.ThrowIfCancellationRequested();
         var audio = state.Audio.Normalize();
-        var voiceCleanup = audio.VoiceCleanup != RecordingVoiceCleanupMode.Off;
+        var voiceCleanup = audio.VoiceCleanup != RecordingVoiceCleanupLevel.Off;
         // Null means no preview file. It is returned when no edit needs a rebuilt WAV, or when
         // audio is excluded from the recording.
         if (!NeedsFile(audio) || !state.IncludeAudio) return null;
@@ -216,7 +216,7 @@ internal static class RecordingEditorAudioPreviewFile
 
     public static bool NeedsFile(RecordingAudioEditSettings audio) =>
         audio.EdgeFadeMilliseconds > 0 ||
-        audio.VoiceCleanup != RecordingVoiceCleanupMode.Off ||
+        audio.VoiceCleanup != RecordingVoiceCleanupLevel.Off ||
         audio.HasStemMix ||
         audio.HasParts;
 

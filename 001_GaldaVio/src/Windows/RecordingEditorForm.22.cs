@@ -263,7 +263,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // selected keyframe.
         for (var itemIndex = 0; itemIndex < keyframes.Length; itemIndex++)
             if (segmentIds.Contains(keyframes[itemIndex].Id))
-                keyframes[itemIndex] = keyframes[itemIndex] with { Origin = manual ? RecordingCameraKeyframeOrigin.ManualNode : RecordingCameraKeyframeOrigin.AutomaticSuggestion };
+                keyframes[itemIndex] = keyframes[itemIndex] with { Origin = manual ? RecordingCameraKeyframeOrigin.Manual : RecordingCameraKeyframeOrigin.AutomaticPointer };
         keyframes[index] = keyframes[index] with { Easing = easing };
         RecordRecordingEditMutation();
         _state = _state.WithCameraKeyframes(keyframes);

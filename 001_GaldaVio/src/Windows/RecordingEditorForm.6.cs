@@ -123,8 +123,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         _studioBaseTheme = theme ?? throw new ArgumentNullException(nameof(theme));
         _theme = theme = StudioPalette(theme);
         _themePreference = themePreference;
-        EditorThemePalette.AppearanceChanged += ObservePaletteVersionBump;
-        FormClosed += (_, _) => EditorThemePalette.AppearanceChanged -= ObservePaletteVersionBump;
+        EditorThemePalette.AppearanceChanged += ApplyThemePreferenceChange;
+        FormClosed += (_, _) => EditorThemePalette.AppearanceChanged -= ApplyThemePreferenceChange;
         _timelineAnalysis = timelineAnalysis
             ?? RecordingEditTimelineAnalyzer.Analyze(source, RecordingAutoZoomSensitivity.Balanced);
         RecordingEditState initialState = RecordingEditState.Create(source)

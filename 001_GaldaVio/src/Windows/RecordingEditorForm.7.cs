@@ -494,7 +494,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // input mid-render.
         RecordingEditState stateForPreview = _state;
         CancellationToken cancellation = _editorLifetime.Token;
-        if (audio.VoiceCleanup != RecordingVoiceCleanupMode.Off)
+        if (audio.VoiceCleanup != RecordingVoiceCleanupLevel.Off)
         {
             _status.Text = "Cleaning up voice for the preview…";
         }

@@ -47,7 +47,7 @@ internal sealed partial class RecordingEditorForm
             Action<string> openSettings)
         {
             // Every size is written at 96 DPI and scaled to the given DPI.
-            int Scale(int value) => UiScale.Scale(value, dpi);
+            int Scale(int value) => GaldaVioDesign.Scale(value, dpi);
             int popoverWidth = Scale(312);
             int innerWidth = popoverWidth - Scale(28);
             _optionsChanged = optionsChanged;

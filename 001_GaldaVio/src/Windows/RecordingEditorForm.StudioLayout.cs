@@ -658,4 +658,38 @@ internal sealed partial class RecordingEditorForm
             StopPlayback(updateButton: true);
         }
     }
+
+    /// <summary>Inspector cards sit 8 DIP into the popover body; their headings 14 DIP further in.</summary>
+    private const int StudioInspectorCardXDip = 8;
+    private const int StudioInspectorHeadingXDip = 22;
+
+    /// <summary>The side padding of an inspector card's rows, in DIP.</summary>
+    private const int CardPadding = 14;
+
+    /// <summary>The zoom card's title keeps at least this much room beside its time range, in DIP.</summary>
+    private const int StudioZoomRangeHeaderLeadingMinimum = 72;
+
+    /// <summary>True when Delete has something on the timeline to remove.</summary>
+    private bool HasDeletableStudioTimelineSelection() =>
+        _selectedCaptionId.HasValue
+        || (_selectedIntroId is { } introId && _state.Intro?.Id == introId)
+        || _selectedTransitionId.HasValue
+        || GetSelectedStudioShortcutBadge() is not null
+        || _selectedRegionEffectId.HasValue
+        || _selectedZoomKeyframeId.HasValue
+        || (_selectedVideoClipId.HasValue && _state.VideoClips.Count > 1);
+
+    /// <summary>Adds one entry to the subtitle cue's context menu.</summary>
+    private void AddStudioSubtitleCueMenuItem(string text, Action action, bool enabled = true)
+    {
+        ToolStripMenuItem item = new(text) { Enabled = enabled };
+        item.Click += (_, _) => action();
+        _subtitleCueMenu!.Items.Add(item);
+    }
+
+    /// <summary>The audio lane menu's "Audio settings…" entry opens the audio card.</summary>
+    private void ShowStyledStudioAudioMenu() => ShowStudioInspectorCard(_audioInspectorCard);
+
+    private static string ArgbHex(Color color) => $"#{color.ToArgb():X8}";
 }
+

@@ -653,7 +653,7 @@ internal sealed partial class RecordingEditorForm
     // The audio lane gets the audio track menu; every other lane the webcam's.
     private void OnStudioLaneMenuRequested(RecordingTimelineLaneMenuRequestedEventArgs request)
     {
-        if (request.Lane == RecordingTimelineLane.Audio)
+        if (request.Lane == RecordingTimelinePartLane.Audio)
         {
             ShowStudioAudioTrackMenu(request);
             return;

@@ -541,7 +541,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                                     ? BuildSelectedShortcutAccessibleText(selectedShortcutId)
             : string.Empty
             : selectedSegment.PrimaryKeyframeId == Guid.Empty
-                ? $" Selected {(selectedKeyframe.Origin == ZoomKeyframeOrigin.Manual ? "manual" : "automatic")} zoom keyframe at {FormatTime(SourceToProjectTimestamp(selectedKeyframe.MediaTime100Nanoseconds))}, {selectedKeyframe.Scale:0.##}×."
+                ? $" Selected {(selectedKeyframe.Origin == RecordingCameraKeyframeOrigin.Manual ? "manual" : "automatic")} zoom keyframe at {FormatTime(SourceToProjectTimestamp(selectedKeyframe.MediaTime100Nanoseconds))}, {selectedKeyframe.Scale:0.##}×."
                 : $" Selected {(selectedSegment.IsManual ? "manual" : "automatic")} zoom from {FormatExactTimecode(SourceToProjectTimestamp(selectedSegment.Start100Nanoseconds))} to {FormatExactTimecode(SourceToProjectTimestamp(selectedSegment.End100Nanoseconds))}, duration {FormatExactTimecode(selectedSegment.End100Nanoseconds - selectedSegment.Start100Nanoseconds)}. Drag either edge to retime it.";
 
         // The row area is kept at least 1 px tall for controls shorter than the header.
