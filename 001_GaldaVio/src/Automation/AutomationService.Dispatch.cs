@@ -337,7 +337,7 @@ internal sealed partial class AutomationService : IDisposable
             {
                 settings.AutomationAlwaysAllowedDrive.Add(name);
             }
-        });
+        }, _paths);
     }
 
     private static string Refusal(AutomationConsent answer, string what) => answer == AutomationConsent.NoAnswer

@@ -510,8 +510,8 @@ internal static class AppDialog
             {
                 expiry.Stop();
                 // Setting DialogResult on a modal form closes it and makes ShowDialog return
-                // Cancel.
-                dialog.DialogResult = DialogResult.Cancel;
+                // Abort, which callers read as no answer.
+                dialog.DialogResult = DialogResult.Abort;
             };
             // The countdown starts only once the dialog is on screen, not while it is being built.
             dialog.Shown += delegate
