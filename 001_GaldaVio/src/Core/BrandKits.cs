@@ -64,6 +64,30 @@ internal static class BrandKits
         };
     }
 
+    /// <summary>The default kit's backdrop as PNG bytes, or null when it brings none. The last one
+    /// is kept, keyed by the kit, its backdrop and the stored file's write time, so captures and
+    /// editors opened one after another don't read or render it again.</summary>
+    public static byte[]? LoadDefaultBackground(BrandKit kit, AppPaths paths, bool renderGradient = false)
+    {
+        ArgumentNullException.ThrowIfNull(kit);
+        ArgumentNullException.ThrowIfNull(paths);
+        var stored = kit.ImageFileName is { } file ? System.IO.Path.Combine(Directory(paths), file) : null;
+        var key = string.Join('|', kit.Id, kit.BackgroundKind, kit.PictureId, kit.GradientId, renderGradient, stored,
+            stored is not null && System.IO.File.Exists(stored) ? System.IO.File.GetLastWriteTimeUtc(stored).Ticks : 0);
+        lock (BackgroundCacheGate)
+        {
+            if (_backgroundCache is { } cached && cached.Key == key)
+                return cached.Png;
+        }
+
+        var png = LoadBackgroundPng(kit, paths, renderGradient);
+        if (png.Length == 0)
+            return null;
+        lock (BackgroundCacheGate)
+            _backgroundCache = (key, png);
+        return png;
+    }
+
     private const int GradientPictureWidth = 1920;
     private const int GradientPictureHeight = 1200;
 

@@ -244,6 +244,16 @@ internal sealed record RecordingSubtitleTrack
     public RecordingSubtitleTrack ReplaceCue(RecordingSubtitleCue cue) =>
         this with { Cues = Cues.Select(item => item.Id == cue.Id ? cue : item).ToArray() };
 
+    /// <summary>The track with the cue at this index replaced; the order is kept as it is.</summary>
+    public RecordingSubtitleTrack WithCue(int index, RecordingSubtitleCue cue)
+    {
+        ArgumentOutOfRangeException.ThrowIfNegative(index);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, Cues.Count);
+        var cues = Cues.ToArray();
+        cues[index] = cue;
+        return this with { Cues = cues };
+    }
+
     public RecordingSubtitleTrack RemoveCue(Guid cueId) =>
         this with { Cues = Cues.Where(item => item.Id != cueId).ToArray() };
 

@@ -623,7 +623,7 @@ internal static class RecordingTransitionKindTraits
     /// <summary>
     /// This group is shared by UsesColor and UsesSoftness. A kind added here gains both settings.
     /// </summary>
-    public static bool IsColorShape(RecordingTransitionKind kind)
+    public static bool IsColorShape(this RecordingTransitionKind kind)
     {
         return kind is RecordingTransitionKind.ColorStripes
           or RecordingTransitionKind.ColorCircles
