@@ -240,7 +240,7 @@ internal sealed partial class RapidOcrEngine : IDisposable
         return ExtractBoxes(scores, cols, rows, (double)frame.Width / cols, (double)frame.Height / rows, frame.Width, frame.Height);
     }
 
-    private static List<ImagePixelRect> ExtractBoxes(float[] map, int width, int height,
+    internal static List<ImagePixelRect> ExtractBoxes(float[] map, int width, int height,
         double scaleX, double scaleY, int frameWidth, int frameHeight)
     {
         var boxes = new List<ImagePixelRect>();
