@@ -1,0 +1,8 @@
+namespace GaldaVio.Windows;
+
+internal enum TrayMenuEntryKind
+{
+    Command,
+    Separator,
+    Submenu
+}
