@@ -14,7 +14,7 @@ namespace GaldaVio.Windows;
 /// composed over it with the window's own painted content on top (Compose) and shown through the
 /// window's swap chain. Work happens on <see cref="GlassRenderThread"/> and only when the desktop
 /// under the window, the content, the panes or the size changed. Shader slots: t0 input, t1 frost,
-/// t2 content, t3 panes, u0 output, u1 change flags, b0 <see cref="GlassParams"/>, s0 clamp.
+/// t2 content, t3 panes, u0 output (RGBA, copied to the RGBA swap chain), u1 change flags, b0 <see cref="GlassParams"/>, s0 clamp.
 /// </summary>
 internal sealed class GlassWindowRenderer : IDisposable
 {
@@ -305,7 +305,7 @@ internal sealed class GlassWindowRenderer : IDisposable
             _up[index] = new Target(device, index == 0 ? size : _down[index - 1]!.Size);
         }
 
-        _output = new Target(device, size, Format.B8G8R8A8_UNorm);
+        _output = new Target(device, size, Format.R8G8B8A8_UNorm);
         _contentTexture = device.CreateTexture2D(new Texture2DDescription(
             Format.B8G8R8A8_UNorm, (uint)size.Width, (uint)size.Height, 1, 1,
             BindFlags.ShaderResource, ResourceUsage.Default, CpuAccessFlags.None));
@@ -318,7 +318,7 @@ internal sealed class GlassWindowRenderer : IDisposable
         {
             Width = (uint)size.Width,
             Height = (uint)size.Height,
-            Format = Format.B8G8R8A8_UNorm,
+            Format = Format.R8G8B8A8_UNorm,
             BufferCount = 2,
             BufferUsage = Usage.RenderTargetOutput,
             SampleDescription = new SampleDescription(1, 0),
