@@ -124,7 +124,8 @@ internal sealed partial class AnnotationEditorForm
             choice.FontFamily,
             choice.FontSizePixels,
             choice.FontWeight,
-            _editorState.DefaultColorBgra)
+            _editorState.DefaultColorBgra,
+            null)
         {
             FontStyle = choice.Italic ? TextFontStyle.Italic : TextFontStyle.Normal,
             Alignment = choice.Alignment,
@@ -186,12 +187,10 @@ internal sealed partial class AnnotationEditorForm
         {
             sourcePixels.Slice(((y + row) * source.Width + x) * 4, (int)width * 4).CopyTo(region.AsSpan(row * (int)width * 4, (int)width * 4));
         }
-        var cropped = new AcquiredFrame(region, (int)width, (int)height, source.Source)
-        {
-            PhysicalCaptureRect = source.PhysicalCaptureRect,
-            CropRect = source.CropRect,
-            WindowHandle = source.WindowHandle,
-        };
+        var cropped = new AcquiredFrame(region, (int)width, (int)height, source.Source,
+            source.PixelFormat, source.ColorSpace, source.AlphaMode, source.CursorIncluded, source.DurationMilliseconds,
+            source.CaptureScaleMetadata, source.SourceKind, source.Window, source.CapturedBounds, source.Presentation,
+            source.CaptureAdapter);
         var document = EditableProjectDocument.Create(cropped) with
         {
             Objects = new[] { annotation with { Rect = new AnnotationRect(bounds.X - x, bounds.Y - y, bounds.Width, bounds.Height) } },

@@ -399,8 +399,8 @@ sealed partial class AnnotationEditorForm : Form
         // A box within 2 px of its measured width counts as unwrapped. For example, measured 120
         // with a box of 119 takes the new text's width, while a box of 80 keeps 80 and only its
         // height changes.
-        double target = bounds.Width >= AnnotationCompositor.MeasureTextBlock(before).Width - 2
-            ? AnnotationCompositor.MeasureTextBlock(after).Width
+        double target = bounds.Width >= AnnotationCompositor.MeasureTextBlock(before, null).Width - 2
+            ? AnnotationCompositor.MeasureTextBlock(after, null).Width
             : bounds.Width;
         double height = AnnotationCompositor.MeasureTextBlock(after, target).Height;
         return after with { Rect = new AnnotationRect(bounds.Left, bounds.Top, target, height) };
@@ -564,6 +564,6 @@ sealed partial class AnnotationEditorForm : Form
         // document coordinates.
         return new(new(rendered.BgraPixels.ToArray(), crop.Width, crop.Height,
             source.Source, source.PixelFormat, source.ColorSpace, source.AlphaMode, false, 0, null,
-            CaptureAdapter: source.CaptureAdapter), crop.Left, crop.Top);
+            captureAdapter: source.CaptureAdapter), crop.Left, crop.Top);
     }
 }

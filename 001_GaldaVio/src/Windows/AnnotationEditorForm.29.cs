@@ -95,7 +95,7 @@ internal sealed partial class AnnotationEditorForm
                     "Smart redact: OCR unavailable or recognition failed. " + reason);
             }
 
-            var matches = RedactionTextReader.Classify(readings, fullFrame);
+            var matches = RedactionTextReader.Classify(readings, fullFrame, 4);
             cancellation.ThrowIfCancellationRequested();
             var entries = matches.Select(match => new RedactionReviewEntry(match.Kind.ToString(),
                 match.MaskedPreview,
@@ -113,7 +113,7 @@ internal sealed partial class AnnotationEditorForm
         // in frame pixels for text matching. CreateResolvedCover adds the offset back.
         var clickedBox = new ImagePixelRect(dragged.Left - frame.OffsetX, dragged.Top - frame.OffsetY,
             dragged.Right - frame.OffsetX, dragged.Bottom - frame.OffsetY);
-        var found = RedactionTextReader.SelectTextBoxes(readings, clickedBox, fullFrame);
+        var found = RedactionTextReader.SelectTextBoxes(readings, clickedBox, fullFrame, 4);
         var noText = found.Count == 0;
         // If no text line falls in the drag, the whole dragged rectangle is covered instead.
         var boxes = noText

@@ -270,7 +270,7 @@ internal sealed partial class AnnotationEditorForm
         });
         rail.Controls.Add(_toolsViewport);
         flow.SuspendLayout();
-        _editorToolTip = GaldaVioToolTip.Create(() => _editorTheme);
+        _editorToolTip = GaldaVioToolTip.Create(() => _editorTheme, 400, 8000);
         var visualsButton = CreateRailButton(null, "Visuals", "Visuals");
         visualsButton.Icon = GaldaVioIcon.Visuals;
         visualsButton.IconOnly = true;

@@ -280,9 +280,9 @@ internal sealed partial class AnnotationEditorForm : Form
         GaldaVio.Core.TextAnnotation sized = text with { FontSizePixels = size };
         double width = Math.Max(1, r.Width * ratio);
         // A block within 2 units of its natural width counts as non-wrapping.
-        if (r.Width >= AnnotationCompositor.MeasureTextBlock(text).Width - 2)
+        if (r.Width >= AnnotationCompositor.MeasureTextBlock(text, null).Width - 2)
         {
-            width = Math.Max(width, AnnotationCompositor.MeasureTextBlock(sized).Width);
+            width = Math.Max(width, AnnotationCompositor.MeasureTextBlock(sized, null).Width);
         }
 
         // Height is measured at the final width, so any wrapped lines are included.
@@ -302,11 +302,12 @@ internal sealed partial class AnnotationEditorForm : Form
             AnnotationTextDialog.LastFontFamily ?? "Inter",
             size,
             600,
-            _editorState.DefaultColorBgra)
+            _editorState.DefaultColorBgra,
+            null)
         {
             OpacityAlpha = _editorState.DefaultOpacityAlpha
         };
-        (double width, double height) = AnnotationCompositor.MeasureTextBlock(text);
+        (double width, double height) = AnnotationCompositor.MeasureTextBlock(text, null);
         // The block is vertically centered on the click point, with its left edge at the click.
         text = text with { Rect = new GaldaVio.Core.AnnotationRect(point.X, point.Y - (height / 2), width, height) };
         text = (GaldaVio.Core.TextAnnotation)OnPressedDevicePlane(text);
@@ -478,8 +479,8 @@ internal sealed partial class AnnotationEditorForm : Form
         // When not hugging, the block only widens up to the crop's right edge. For example, a
         // 100-wide block at x=900 with crop right at 1200 and natural width 450 becomes 300 wide
         // and wraps.
-        double width = _textEditHugs ? AnnotationCompositor.MeasureTextBlock(text).Width :
-            Math.Max(r.Width, Math.Min(AnnotationCompositor.MeasureTextBlock(text).Width, Math.Max(r.Width, _document.CropBounds.Right - r.Left)));
+        double width = _textEditHugs ? AnnotationCompositor.MeasureTextBlock(text, null).Width :
+            Math.Max(r.Width, Math.Min(AnnotationCompositor.MeasureTextBlock(text, null).Width, Math.Max(r.Width, _document.CropBounds.Right - r.Left)));
         double height = AnnotationCompositor.MeasureTextBlock(text, width).Height;
         return (GaldaVio.Core.TextAnnotation)KeepTurnAnchor(text, text with { Rect = new GaldaVio.Core.AnnotationRect(r.Left, r.Top, width, height) });
     }

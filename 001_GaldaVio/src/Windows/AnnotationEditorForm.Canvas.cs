@@ -608,7 +608,9 @@ internal sealed partial class AnnotationEditorForm
             new Rectangle(labelRect.Left + horizontalPadding, labelRect.Top, Math.Max(1, labelRect.Width - (horizontalPadding * 2)), labelRect.Height),
             _editorTheme.AccentText,
             StringAlignment.Near,
-            StringAlignment.Center);
+            StringAlignment.Center,
+            false,
+            true);
     }
 
     private void DrawArrowHandles(Graphics graphics, Rectangle imageRect, ArrowAnnotation arrow, float scale)

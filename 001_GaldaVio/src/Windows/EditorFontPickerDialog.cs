@@ -257,7 +257,9 @@ internal sealed class EditorFontPreview : Control
             Rectangle.Inflate(ClientRectangle, -14, -8),
             _theme.Text,
             StringAlignment.Near,
-            StringAlignment.Center);
+            StringAlignment.Center,
+            false,
+            true);
     }
 
     private Font CreatePreviewFont()

@@ -190,5 +190,7 @@ internal sealed class EditorNumberRoll : Control
             bounds,
             ForeColor,
             StringAlignment.Far,
-            StringAlignment.Center);
+            StringAlignment.Center,
+            false,
+            false);
 }

@@ -318,7 +318,7 @@ internal sealed class QuickEffectGrid : Control
             graphics.DrawPath(pen, ring);
         }
         AppTypography.DrawText(graphics, _items[index].Name, _labelFont, Rectangle.Round(LabelBounds(index)),
-            selected ? _theme.Text : UiMotion.Blend(_theme.MutedText, _theme.Text, hover), StringAlignment.Center, StringAlignment.Center);
+            selected ? _theme.Text : UiMotion.Blend(_theme.MutedText, _theme.Text, hover), StringAlignment.Center, StringAlignment.Center, false, true);
     }
 
     private void RequestTile(int index, Size size, float radius)
