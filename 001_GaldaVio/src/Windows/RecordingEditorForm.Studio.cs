@@ -248,7 +248,7 @@ internal sealed partial class RecordingEditorForm
         return card;
     }
 
-    private ModernTextLabel AddInspectorCaption(Panel card, string text, int top, int width)
+    private ModernTextLabel AddInspectorCaption(Panel card, string text, int top = 0, int width = 0)
         => AddInspectorCaption(card, text, 14, top, width);
 
     private ModernTextLabel AddInspectorCaption(Panel card, string text, int left, int top, int width)
@@ -354,7 +354,7 @@ internal sealed partial class RecordingEditorForm
         }
         // The preview frame is kept one tick before the end, because a seek to the exact end has
         // no frame at that time.
-        QueuePreview(Math.Min(clamped, Math.Max(0, duration - 1)), showPreRoll: true);
+        QueuePreview(Math.Min(clamped, Math.Max(0, duration - 1)), cancelInFlight: true);
         RefreshStudioZoomToolHintForPlayhead();
     }
 

@@ -11,17 +11,18 @@ internal enum SceneLightPreset : byte
     DeskLamp,
     WindowLight,
     Overhead,
-    Spotlight,
-    /// <summary>A preset's look the user has since changed by hand.</summary>
-    Custom
+    Spotlight
 }
 
 internal enum SceneShadowTint : byte
 {
     Background,
     Custom,
-    /// <summary>A plain dark shadow with no colour cast.</summary>
-    Neutral
+    Neutral,
+    Warm,
+    Cool,
+    Gray,
+    Blackest
 }
 
 internal sealed record SceneLighting(
