@@ -281,7 +281,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         var runs = BuildStudioZoomSuggestionRuns();
         // Accept takes only the run starting at the requested time; any other action takes every
         // visible run.
-        var accepted = request.Action == RecordingTimelineZoomSuggestionAction.Accept
+        var accepted = request.Action == RecordingTimelineZoomSuggestionAction.Add
             ? runs.Where(item => item.Suggestion.Start100Nanoseconds == request.Start100Nanoseconds).ToArray()
             : runs.ToArray();
         if (accepted.Length == 0)
@@ -311,13 +311,13 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             .WithCameraTrackEnabled(true)
             .WithHandledZoomSuggestions(handled);
         // A single accept selects the new zoom; accepting all keeps the current selection.
-        _selectedZoomKeyframeId = request.Action == RecordingTimelineZoomSuggestionAction.Accept
+        _selectedZoomKeyframeId = request.Action == RecordingTimelineZoomSuggestionAction.Add
             ? accepted[0].Segments[0].PrimaryKeyframeId
             : _selectedZoomKeyframeId;
         SynchronizeStudioZoomToggleFromState();
         UpdateStudioTimelineFromState();
         RefreshStudioZoomInspector();
-        if (request.Action == RecordingTimelineZoomSuggestionAction.Accept)
+        if (request.Action == RecordingTimelineZoomSuggestionAction.Add)
             ShowStudioSelectionInspector();
         QueueStudioPreview();
     }

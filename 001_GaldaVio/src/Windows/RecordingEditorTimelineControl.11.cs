@@ -603,6 +603,16 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         Invalidate();
     }
 
+    /// <summary>
+    /// Replaces the audio lane alone, for example once its waveform has been read, and keeps the
+    /// webcam lane as it is.
+    /// </summary>
+    public void SetAudioLane(RecordingTimelineAudioLane? audio)
+    {
+        ApplyLaneSnapshots(_webcamLane, audio);
+        Invalidate();
+    }
+
     // Installs the owning editor's part-lane snapshots. A snapshot switching
     // a lane off clears that lane's selection.
     private void ApplyLaneSnapshots(RecordingTimelineWebcamLane? webcam, RecordingTimelineAudioLane? audio)

@@ -98,8 +98,8 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         foreach (var cue in _subtitleCues)
         {
             var range = ResolveSubtitleDisplayRange(cue);
-            var startTicks = range.StartTicks;
-            var endTicks = range.EndTicks;
+            var startTicks = range.Start;
+            var endTicks = range.End;
             var block = ResolveSubtitleCueBounds(lane, startTicks, endTicks);
             // Cues wholly outside the clip rectangle are skipped; the lane check above only
             // rejects the whole lane.

@@ -320,7 +320,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         {
             if (neighbor.Id == transition.Id
                 || !TryResolveTransitionBoundary(neighbor, out var neighborBoundary)
-                || neighborBoundary.BoundaryKind == RecordingTransitionBoundaryKind.Validation
+                || neighborBoundary.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryVideoEntrance
                 || neighborBoundary.TransitionEndsAtBoundary == boundary.TransitionEndsAtBoundary
                 || (!neighborBoundary.TransitionEndsAtBoundary
                 ? neighborBoundary.IncomingClipId

@@ -1,3 +1,4 @@
+using GaldaVio.Core;
 using System.Drawing.Drawing2D;
 using static GaldaVio.Windows.EditorDialogChrome;
 

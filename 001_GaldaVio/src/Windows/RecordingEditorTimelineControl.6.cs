@@ -159,7 +159,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         var ghosts = _zoomSuggestions.Select(suggestion => new RectangleF(
             SourceTimestampToPosition(suggestion.Start100Nanoseconds, lane),
             lane.Top + inset,
-            Math.Max(S(24), SourceTimestampToPosition(suggestion.End100NanosecondsExclusive, lane) - SourceTimestampToPosition(suggestion.Start100Nanoseconds, lane)),
+            Math.Max(S(24), SourceTimestampToPosition(suggestion.End100Nanoseconds, lane) - SourceTimestampToPosition(suggestion.Start100Nanoseconds, lane)),
             Math.Max(S(16), lane.Height - inset * 2))).ToArray();
         var addText = _zoomSuggestions.Length switch
         {
@@ -300,7 +300,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             }
             var hit = _hoveredSuggestionTarget == i;
             var text = hit ? "Add" : "Suggested";
-            var icon = hit ? GaldaVioIcon.Plus : GaldaVioIcon.Scissors;
+            var icon = hit ? GaldaVioIcon.Plus : GaldaVioIcon.Cut;
             var hintColor = hit ? colors.Text : colors.MutedText;
             var iconSize = S(14);
             var content = RectangleF.Inflate(ghost, -S(10), 0);

@@ -104,7 +104,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             badge.Start100Nanoseconds,
             badge.VirtualKey,
             badge.Modifiers,
-            RecordingTimelineKeyState.Press));
+            RecordingTimelineKeyState.Down));
     }
 
     /// <summary>
@@ -416,7 +416,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         // overlapping neighbours. Only internal transitions with a resolvable project range can be
         // hit here.
         if (selectedId is not null && _transitions.FirstOrDefault(item => item.Id == selectedId) is { } selected
-            && selected.BoundaryKind == RecordingTransitionBoundaryKind.Internal
+            && selected.BoundaryKind != RecordingTransitionBoundaryKind.PrimaryVideoEntrance
             && TryResolveTransitionProjectRange(selected, out _, out _))
         {
             var selectedBounds = ExpandTimelineHitBounds(ResolveTransitionBounds(selected, layout.TransitionBounds), layout.TransitionBounds, S(24));
@@ -434,7 +434,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             var transition = _transitions[index];
             if (transition.Id == SelectedTransitionId)
                 continue;
-            if (transition.BoundaryKind != RecordingTransitionBoundaryKind.Internal || !TryResolveTransitionProjectRange(transition, out _, out _))
+            if (transition.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryVideoEntrance || !TryResolveTransitionProjectRange(transition, out _, out _))
                 continue;
             var bounds = ExpandTimelineHitBounds(ResolveTransitionBounds(transition, layout.TransitionBounds), layout.TransitionBounds, S(24));
             if (bounds.Contains(point))

@@ -60,7 +60,7 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
         // Outside the video lane, only Start-kind boundaries expose a handle, and it sits on the
         // transition lane. Any other boundary kind can be resized only through the video band
         // above.
-        if (boundary.BoundaryKind != GaldaVio.Core.RecordingResolvedTransitionBoundaryKind.Start || !layout.TransitionBounds.Contains((Sd.PointF)point) || !this.TryResolveTransitionProjectRange(transitionEdit, out long projectStart, out long projectEnd))
+        if (boundary.BoundaryKind != RecordingTransitionBoundaryKind.PrimaryVideoEntrance || !layout.TransitionBounds.Contains((Sd.PointF)point) || !this.TryResolveTransitionProjectRange(transitionEdit, out long projectStart, out long projectEnd))
         {
             return false;
         }
@@ -75,7 +75,7 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
         // Only Start boundaries get this far, so this always yields the intro duration. The
         // project lane places an intro transition against the end of the intro rather than at a
         // source timestamp.
-        anchor100Nanoseconds = boundary.BoundaryKind == GaldaVio.Core.RecordingResolvedTransitionBoundaryKind.Start ? this._projectTimeline.IntroDuration : this.SourceToProjectTimestamp(boundary.SourceTimestamp100Nanoseconds);
+        anchor100Nanoseconds = boundary.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryVideoEntrance ? this._projectTimeline.IntroDuration : this.SourceToProjectTimestamp(boundary.SourceTimestamp100Nanoseconds);
         maximumDuration100Nanoseconds = Math.Max(1L, boundary.MaximumDuration100Nanoseconds);
         resizesFromStart = boundary.TransitionEndsAtBoundary;
         usesVideoLane = false;
@@ -107,7 +107,7 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
         // Resizing from the start moves the visible edge left of the anchor, so it is floored at
         // zero. Resizing from the end adds the duration with saturation so a long transition
         // cannot overflow past long.MaxValue.
-        long feedbackTimestamp = this._draggingTransitionResizesFromStart ? Math.Max(0L, this._draggingTransitionAnchor100Nanoseconds - duration) : this.SaturatingAddTimestamp(this._draggingTransitionAnchor100Nanoseconds, duration);
+        long feedbackTimestamp = this._draggingTransitionResizesFromStart ? Math.Max(0L, this._draggingTransitionAnchor100Nanoseconds - duration) : SaturatingAddTimestamp(this._draggingTransitionAnchor100Nanoseconds, duration);
         // Feedback is always stored in project time. A video-lane drag works in source time and is
         // converted here, so the drawing code only has to handle one timebase.
         this._dragFeedbackTimestamp100Nanoseconds = new System.Nullable<long>(this._draggingTransitionUsesVideoLane ? this.SourceToProjectTimestamp(feedbackTimestamp) : feedbackTimestamp);
@@ -164,7 +164,7 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
         {
             // Start boundaries are skipped because a transition cannot be moved onto the intro
             // boundary.
-            if (current.BoundaryKind != GaldaVio.Core.RecordingResolvedTransitionBoundaryKind.Start)
+            if (current.BoundaryKind != RecordingTransitionBoundaryKind.PrimaryVideoEntrance)
             {
                 float position = SourceTimestampToPosition(current.SourceTimestamp100Nanoseconds, layout.VideoBounds);
                 float distance = Math.Abs(point.X - position);
@@ -242,7 +242,7 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
         {
             // The hit area is widened by ten scaled pixels, clipped to the lane, so that short
             // zoom segments can still be grabbed.
-            return this.ExpandTimelineHitBounds(this.ResolveSegmentBounds(segment, layout.ZoomBounds), layout.ZoomBounds, S(10f)).Contains((Sd.PointF)point);
+            return ExpandTimelineHitBounds(this.ResolveSegmentBounds(segment, layout.ZoomBounds), layout.ZoomBounds, S(10f)).Contains((Sd.PointF)point);
         }
         return false;
     }

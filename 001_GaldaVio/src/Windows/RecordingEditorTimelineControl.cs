@@ -361,7 +361,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
     /// </summary>
     private const long KeyboardPageSeekStep100Nanoseconds = 50_000_000;
     private RecordingIntroScene? _introScene;
-    private RecordingProjectTimeline? _projectTimeline;
+    private RecordingProjectTimeline _projectTimeline;
     private Font? _trackHeaderDrawFont;
     private float _trackHeaderDrawScale;
     private int _trackHeaderWidthCache;

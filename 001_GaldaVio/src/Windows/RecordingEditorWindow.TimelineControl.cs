@@ -274,7 +274,7 @@ namespace GaldaVio.Windows
         private bool TryMoveSelectedTransitionBoundaryByKeyboard(bool forward)
         {
             if (SelectedTransitionId is not { } transitionId
-                || _transitions.FirstOrDefault(item => item.Id == transitionId) is not { BoundaryKind: not RecordingTransitionBoundaryKind.Manual } transition)
+                || _transitions.FirstOrDefault(item => item.Id == transitionId) is not { BoundaryKind: not RecordingTransitionBoundaryKind.PrimaryVideoEntrance } transition)
             {
                 return false;
             }
@@ -282,7 +282,7 @@ namespace GaldaVio.Windows
             // The extra sort keys give boundaries at the same timestamp a fixed order, so repeated
             // presses step through them the same way each time.
             var boundaries = _timelineIndex.Boundaries
-                .Where(item => item.BoundaryKind != RecordingTransitionBoundaryKind.Manual)
+                .Where(item => item.BoundaryKind != RecordingTransitionBoundaryKind.PrimaryVideoEntrance)
                 .OrderBy(item => item.SourceTimestamp100Nanoseconds)
                 .ThenBy(item => item.BoundaryKind)
                 .ThenBy(item => item.TargetClipId)
