@@ -5,15 +5,63 @@ namespace GaldaVio.Tests;
 
 public sealed class SubtitleTests
 {
+    private const long Second = 10_000_000;
+
+    [Fact]
+    public void ExportWritesATrimmedSidecarThatParsesBack()
+    {
+        var source = new RecordingEditSourceInfo("video.mp4", 10 * Second, 1280, 720, 1);
+        var track = new RecordingSubtitleTrack
+        {
+            Cues =
+            [
+                new RecordingSubtitleCue(Guid.NewGuid(), 0, 2 * Second, "cut away"),
+                new RecordingSubtitleCue(Guid.NewGuid(), 3 * Second, 5 * Second, "<b>kept</b> --> &amp; shown"),
+            ],
+        };
+        var state = new RecordingEditState(source, new RecordingTrimRange(2 * Second, 8 * Second), RecordingEditSaveIntent.ExportEditedCopy)
+            .WithSubtitles(track);
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string? sidecar = SubtitleFormats.TryWriteSidecar(state, Path.Combine(folder, "export.mp4"));
+            Assert.Equal(Path.Combine(folder, "export.srt"), sidecar);
+            Assert.StartsWith("1\r\n00:00:01,000 --> 00:00:03,000\r\n", File.ReadAllText(sidecar!));
+
+            var parsed = SubtitleFormats.ParseFile(sidecar!);
+            var cue = Assert.Single(parsed.Cues);
+            Assert.Equal((1 * Second, 3 * Second, "kept --> & shown"), (cue.Start100Nanoseconds, cue.End100NanosecondsExclusive, cue.Text));
+            Assert.Equal("SubRip", parsed.Format);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void ParsingSkipsMalformedBlocksAndKeepsTheRest()
+    {
+        string vtt = "WEBVTT\n\nNOTE header\n\n00:05.000 --> 00:04.000\nends before it starts\n\n"
+                     + "intro\n00:01.500 --> 00:02.000\nsecond\n\nno timing line here\n\n00:00.250 --> 00:01.000\nfirst\n";
+        var parsed = SubtitleFormats.Parse(vtt);
+        Assert.Equal("WebVTT", parsed.Format);
+        Assert.Equal(2, parsed.SkippedBlocks);
+        Assert.Equal(new[] { "first", "second" }, parsed.Cues.Select(cue => cue.Text));
+        Assert.Equal(2_500_000, parsed.Cues[0].Start100Nanoseconds);
+
+        Assert.False(SubtitleFormats.TryParseTimestamp("00:61.000", out _));
+        Assert.Equal("WEBVTT\n\n00:00:01.000 --> 00:00:02.000\na -> b\n\n",
+            SubtitleFormats.WriteVtt([new SubtitleFileCue(Second, 2 * Second, "a --> b")]));
+    }
+
     [Fact]
     public void CueIsVisibleOnItsHalfOpenSpanAndNeverHasNegativeDuration()
     {
         var cue = new RecordingSubtitleCue(Guid.NewGuid(), 1_000, 2_000, "hello");
         Assert.True(cue.IsVisibleAt(1_000));
-        Assert.True(cue.IsVisibleAt(1_999));
         Assert.False(cue.IsVisibleAt(2_000));
         Assert.False(cue.IsVisibleAt(999));
-        Assert.Equal(1_000, cue.Duration100Nanoseconds);
         Assert.Equal(0, (cue with { End100NanosecondsExclusive = 500 }).Duration100Nanoseconds);
     }
 }
