@@ -21,8 +21,6 @@ internal static class BrowserWindowDevice
     private const double MaxAspect = 6.0;
     private const int CacheEntries = 8;
 
-    public static DeviceModel Model { get; } = Create(NominalAspect);
-
     // Guarded because the editor pipeline and export work from different threads.
     private static readonly object Gate = new();
     private static readonly LinkedList<DeviceModel> Fitted = new();
@@ -35,6 +33,8 @@ internal static class BrowserWindowDevice
 
     private static readonly DeviceColour[] Themes = [new("light", "Light", new SKColor(244, 245, 247)), new("dark", "Dark", new SKColor(43, 44, 49))];
     private static readonly Vector2[] NoNotch = [];
+    // Declared after the poses, themes and notch it is built from: static fields start in order.
+    public static DeviceModel Model { get; } = Create(NominalAspect);
     private static readonly Palette Light = new(new SKColor(226, 229, 234), new SKColor(251, 251, 252), new SKColor(236, 238, 242), new SKColor(255, 255, 255), new SKColor(31, 35, 40), new SKColor(106, 113, 125), new SKColor(196, 200, 207), new SKColor(0, 0, 0, 46), new SKColor(0, 0, 0, 28), new SKColor(106, 113, 125, 69), 46, 61);
     private static readonly Palette Dark = new(new SKColor(26, 27, 30), new SKColor(43, 44, 49), new SKColor(30, 31, 35), new SKColor(21, 22, 24), new SKColor(233, 234, 236), new SKColor(156, 161, 170), new SKColor(74, 77, 85), new SKColor(255, 255, 255, 36), new SKColor(0, 0, 0, 102), new SKColor(156, 161, 170, 64), 64, 85);
     // Medium serves the tab title; Regular serves the address.
