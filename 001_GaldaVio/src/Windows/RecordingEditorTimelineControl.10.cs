@@ -27,7 +27,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         _selection = normalized;
         EnsureSelectionVisible(normalized);
         // The tween is created on first use. Its rest value of 1 means fully shown.
-        _selectionTween ??= new UiTween(this, restValue: 1, frameRate: 18);
+        _selectionTween ??= new UiTween(this, initialValue: 1, response: 18);
         // A new selection fades in from 0 to 1, except during motion playback, where it snaps to
         // full so the highlight does not lag the playhead.
         if (normalized is not null && !_motionPlaybackActive)
@@ -541,7 +541,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                                     ? BuildSelectedShortcutAccessibleText(selectedShortcutId)
             : string.Empty
             : selectedSegment.PrimaryKeyframeId == Guid.Empty
-                ? $" Selected {(selectedKeyframe.Origin == ZoomKeyframeOrigin.Manual ? "manual" : "automatic")} zoom keyframe at {FormatTime(SourceToProjectTimestamp(selectedKeyframe.MediaTime100Nanoseconds))}, {selectedKeyframe.Scale:0.##}×."
+                ? $" Selected {(selectedKeyframe.Origin == RecordingCameraKeyframeOrigin.Manual ? "manual" : "automatic")} zoom keyframe at {FormatTime(SourceToProjectTimestamp(selectedKeyframe.MediaTime100Nanoseconds))}, {selectedKeyframe.Scale:0.##}×."
                 : $" Selected {(selectedSegment.IsManual ? "manual" : "automatic")} zoom from {FormatExactTimecode(SourceToProjectTimestamp(selectedSegment.Start100Nanoseconds))} to {FormatExactTimecode(SourceToProjectTimestamp(selectedSegment.End100Nanoseconds))}, duration {FormatExactTimecode(selectedSegment.End100Nanoseconds - selectedSegment.Start100Nanoseconds)}. Drag either edge to retime it.";
 
         // The row area is kept at least 1 px tall for controls shorter than the header.
