@@ -166,11 +166,11 @@ internal static class PngEncoder
             var left = index < 4 ? 0 : raw[index - 4];
             var top = above[index];
             var upperLeft = index < 4 ? 0 : above[index - 4];
-            none += Math.Abs((sbyte)value);
-            sub += Math.Abs((sbyte)(value - left));
-            up += Math.Abs((sbyte)(value - top));
-            average += Math.Abs((sbyte)(value - ((left + top) >> 1)));
-            paeth += Math.Abs((sbyte)(value - Paeth(left, top, upperLeft)));
+            none += Math.Abs((int)(sbyte)value);
+            sub += Math.Abs((int)(sbyte)(value - left));
+            up += Math.Abs((int)(sbyte)(value - top));
+            average += Math.Abs((int)(sbyte)(value - ((left + top) >> 1)));
+            paeth += Math.Abs((int)(sbyte)(value - Paeth(left, top, upperLeft)));
         }
         var filter = 0;
         var best = none;
