@@ -55,7 +55,8 @@ internal enum RecordingTimelineEasing : byte
 {
     Linear = 1,
     EaseOutCubic = 2,
-    EaseInOutCubic = 3
+    EaseInOutCubic = 3,
+    Cinematic = 4
 }
 
 /// <summary>

@@ -90,7 +90,7 @@ namespace GaldaVio.Imaging
             // exists.
             uint textColor = normalized.TextColorBgra >> 24 != 0
                 ? normalized.TextColorBgra
-                : styleBackground ? 0 : ResolveContrastingText(introBackground is not null ? RecordingIntroBackgroundFill.MeanBgra(introBackground, width, height) : normalized.BackgroundColorBgra);
+                : styleBackground ? 0 : (uint)ResolveContrastingText(introBackground is not null ? RecordingIntroBackgroundFill.MeanBgra(introBackground, width, height) : normalized.BackgroundColorBgra);
             // A non-null result means the background is a single opaque colour. The per-frame fill
             // is then skipped and the renderer clears to that colour itself, which is also why the
             // simple path below is told to clear.
@@ -402,9 +402,9 @@ namespace GaldaVio.Imaging
             var normalized = transition.Normalize();
             if (
                 normalized.BoundaryKind is not (
-                    RecordingTransitionBoundaryKind.EntranceOutro or
-                    RecordingTransitionBoundaryKind.ConsecutiveVideos or
-                    RecordingTransitionBoundaryKind.ExitIntro
+                    RecordingTransitionBoundaryKind.PrimaryVideoEntrance or
+                    RecordingTransitionBoundaryKind.VideoClipEntrance or
+                    RecordingTransitionBoundaryKind.VideoClipExit
                 )
             )
                 throw new ArgumentException("Only supported video-boundary transitions can be composed.", nameof(transition));

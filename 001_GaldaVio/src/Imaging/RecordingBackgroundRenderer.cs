@@ -166,7 +166,7 @@ internal static class RecordingBackgroundRenderer
         // checked() turns an oversized stage into an OverflowException instead of a wrapped,
         // too-small allocation.
         var pixels = new byte[checked(width * 4 * height)];
-        if (background.Kind == RecordingBackgroundKind.Transparent || background.Kind == RecordingBackgroundKind.None)
+        if (background.Kind == RecordingBackgroundKind.Transparent)
         {
             return pixels;
         }

@@ -412,8 +412,8 @@ internal static class RecordingEditorPresentationRenderer
         DrawEffects(
             canvas,
             activeEffects,
-            target => target.DrawImage(
-                video, videoSource, contentRect, new SKSamplingOptions(SKCubicResampler.CatmullRom), paint),
+            (target, effectPaint) => target.DrawImage(
+                video, videoSource, contentRect, new SKSamplingOptions(SKCubicResampler.CatmullRom), effectPaint ?? paint),
             videoBelow: true,
             width, height, contentRect,
             cameraTransform,

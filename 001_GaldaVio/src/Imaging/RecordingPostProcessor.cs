@@ -68,8 +68,8 @@ internal sealed class RecordingPostProcessor
                     var color = RecordingFilterColor.Read(source, offset);
                     // Halation is the highlights' luminance in a red-led
                     // tint; bloom keeps the highlights' own colour.
-                    var halation = RecordingFilterColor.Luminance(glow.Far?.Sample(rowU, rowV) ?? Vector3.Zero);
-                    var passWide = glow.Wide?.Sample(rowU, rowV) ?? Vector3.Zero;
+                    var halation = RecordingFilterColor.Luminance(glow.Halation?.Sample(rowU, rowV) ?? Vector3.Zero);
+                    var passWide = glow.Bloom?.Sample(rowU, rowV) ?? Vector3.Zero;
                     // Halation is scaled by HalationAmount and bloom by BloomAmount, both as
                     // percentages.
                     var highlights = (new Vector3(1f, 0.18f, 0.025f)

@@ -1160,7 +1160,7 @@ internal static class RecordingShortcutPresentationRenderer
             {
                 canvas.ClipRect(
                     SKRect.Create(left, top, layerWidth, layerHeight),
-                    SKClipOperation.Intersect, doAntiAlias: false);
+                    SKClipOperation.Intersect, antialias: false);
                 stack.Draw(canvas);
             });
             return;

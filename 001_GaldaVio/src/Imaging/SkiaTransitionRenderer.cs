@@ -186,7 +186,7 @@ internal static class SkiaTransitionRenderer
             byte[] outgoing, byte[] incoming, int width, int height, int stride)
         {
             var palette = transition.ColorMode is RecordingTransitionColorMode.AutoPalette
-                || (transition.ColorMode == RecordingTransitionColorMode.SolidColor && transition.ColorBgra == 0xFF000000)
+                || (transition.ColorMode == RecordingTransitionColorMode.LegacyAutoWhenBlack && transition.ColorBgra == 0xFF000000)
                 ? TransitionColorStats.ClipPalette(outgoing, incoming, width, height, stride, StatsColumns, StatsRows)
                 : TransitionColorStats.HarmonyPalette(transition.ColorBgra);
             if (transition.Kind == RecordingTransitionKind.LightLeak)
