@@ -20,7 +20,8 @@ internal enum RecordingTimelineBakedPresentation : byte
     Cursor = 1,
     MouseClicks = 2,
     CommandKeys = 4,
-    MotionBlur = 8
+    MotionBlur = 8,
+    All = Cursor | MouseClicks | CommandKeys | MotionBlur
 }
 
 internal enum RecordingTimelineButtonState : byte
@@ -93,7 +94,8 @@ internal enum RecordingTimelinePresentationIntentFlags : byte
 {
     None = 0,
     Cursor = 1,
-    MouseClicks = 2
+    MouseClicks = 2,
+    KnownFlags = Cursor | MouseClicks
 }
 
 internal enum RecordingTimelineSegmentReason : byte

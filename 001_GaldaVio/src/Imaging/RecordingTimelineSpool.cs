@@ -471,7 +471,7 @@ internal sealed partial class RecordingTimelineSpool : IDisposable
         // bits may be set.
         if (key.VirtualKey is <= 0 or > ushort.MaxValue ||
             !Enum.IsDefined(key.State) ||
-            (key.Modifiers & ~(RecordingOverlayKeyModifiers.Control | RecordingOverlayKeyModifiers.Alt | RecordingOverlayKeyModifiers.Shift | RecordingOverlayKeyModifiers.Win)) != 0)
+            (key.Modifiers & ~(RecordingOverlayKeyModifiers.Control | RecordingOverlayKeyModifiers.Alt | RecordingOverlayKeyModifiers.Shift | RecordingOverlayKeyModifiers.Windows)) != 0)
         {
             throw new InvalidDataException("Recording timeline keystroke event is invalid.");
         }
