@@ -15,11 +15,9 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
 using GaldaVio.Core;
-using GaldaVio.Capture;
 using GaldaVio.Imaging;
 using GaldaVio.Windows;
 using SkiaSharp;
-using static GaldaVio.Core.WindowsNative;
 
 namespace GaldaVio.Windows;
 
@@ -162,7 +160,7 @@ internal sealed partial class AnnotationEditorForm
             return 0;
         for (var index = 0; index < BuiltInCanvasBackgrounds.Length; index++)
         {
-            if (BuiltInCanvasBackgrounds[index].Color == background.Value)
+            if (BuiltInCanvasBackgrounds[index].Value == background.Value)
                 return index + 1;
         }
 
@@ -175,7 +173,7 @@ internal sealed partial class AnnotationEditorForm
         // Undo the placeholder offset before indexing the built-in table.
         var index = _inspectorCanvasBackgroundPreset.SelectedIndex - 1;
         if (index < 0 || index >= BuiltInCanvasBackgrounds.Length) return;
-        var background = BuiltInCanvasBackgrounds[index].Color;
+        var background = BuiltInCanvasBackgrounds[index].Value;
         ApplyInspectorCanvas(style => WithCanvasBackgroundColor(style, background));
         SyncInspector();
     }
@@ -203,7 +201,7 @@ internal sealed partial class AnnotationEditorForm
             // Lighting or a shadow the user already chose is kept as it is.
             Lighting = style.Lighting.Enabled || style.Shadow
                 ? style.Lighting
-                : SceneLightPresets.Create(SceneLightPreset.Outdoor, null)
+                : SceneLightPresets.Create(SceneLightPreset.WindowLight, null)
         });
         SyncInspector();
         UpdateToolStatus("Auto Balance matched the presentation to the image edges.", true);
@@ -231,7 +229,7 @@ internal sealed partial class AnnotationEditorForm
 
         // No opaque edge sample: fall back to the first built-in background.
         if (count == 0)
-            return BuiltInCanvasBackgrounds[0].Color;
+            return BuiltInCanvasBackgrounds[0].Value;
 
         var measured_red = (double)red / count;
         var measured_green = (double)green / count;

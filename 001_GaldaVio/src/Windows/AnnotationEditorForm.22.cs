@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using Windows.Graphics.Capture;
-using GaldaVio.Capture.Windows;
-using GaldaVio.Capture.Processing;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
 using GaldaVio.Rendering;
@@ -338,7 +336,7 @@ internal sealed partial class AnnotationEditorForm : Form
     {
         if (GetSelected() is { } selected)
         {
-            MoveLayer(selected.Id, toFront ? LayerMove.Front : LayerMove.Back);
+            MoveLayer(selected.Id, toFront ? LayerMove.ToFront : LayerMove.ToBack);
         }
     }
 

@@ -1,7 +1,6 @@
 using System.Threading;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform;
 using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
@@ -85,7 +84,7 @@ internal sealed partial class AnnotationEditorForm
 
             return Tilt3DGpuPreviewAvailable
                 || (_tilt3DObjectPeek && !_tilt3DFrameStale)
-                || (_editorState.Tool == EditorTool.Selection && GetSelected() is null);
+                || (_editorState.Tool == EditorTool.Select && GetSelected() is null);
         }
     }
 
@@ -140,7 +139,7 @@ internal sealed partial class AnnotationEditorForm
 
     /// <summary>Applies a canvas 3D tilt change. Outside a continuous inspector edit the change
     /// records its own undo step; the preview re-renders only when no usable frame exists.</summary>
-    public void ApplyTilt3D(Func<Tilt3DSettings, Tilt3DSettings> update, bool live)
+    public void ApplyTilt3D(Func<Tilt3DSettings, Tilt3DSettings> update, bool live = false)
     {
         // Changes made by the code that fills the inspector must not feed back as edits.
         if (_syncingInspector)
@@ -178,11 +177,13 @@ internal sealed partial class AnnotationEditorForm
         // snapshot is taken.
         EditorSnapshot? beforeSnapshot = _inspectorEditBefore.HasValue ? null : Snapshot();
 
-        EditableProjectDocument baseDoc = _document with { };
-        baseDoc.CanvasStyle = style with
+        EditableProjectDocument baseDoc = _document with
         {
-            Tilt3D = next,
-            Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            CanvasStyle = style with
+            {
+                Tilt3D = next,
+                Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            }
         };
         _document = baseDoc;
 
@@ -255,7 +256,7 @@ internal sealed partial class AnnotationEditorForm
 
     /// <summary>Applies per-object 3D properties to the selected depth-capable objects. Live edits
     /// patch the prepared frame when possible; release re-renders once if depth changed.</summary>
-    public void ApplyObjectTilt3D(Func<AnnotationObject, AnnotationObject> update, bool live)
+    public void ApplyObjectTilt3D(Func<AnnotationObject, AnnotationObject> update, bool live = false)
     {
         if (_syncingInspector)
         {

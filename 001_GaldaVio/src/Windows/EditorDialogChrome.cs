@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using GaldaVio.Native;
 
 namespace GaldaVio.Windows;
 
@@ -14,7 +13,7 @@ internal static class EditorDialogChrome
     public const int FieldHeight = 34;
     public const int FooterButtonHeight = 32;
     private const uint WmNcLeftButtonDown = 0x00A1;
-    private const uint SwRestore = 9;
+    private const int SwRestore = 9;
     private const uint SwpNoMoveSizeActivate = 0x0001 | 0x0002 | 0x0010;
     private const uint FlashAllUntilForeground = 0x0F;
 
@@ -316,7 +315,7 @@ internal static class EditorDialogChrome
         string text,
         DialogResult result,
         EditorThemePalette theme,
-        bool accent)
+        bool accent = false)
     {
         var fill = accent ? theme.Accent : theme.Button;
         return new ModernDialogButton
@@ -457,7 +456,7 @@ internal static class EditorDialogChrome
         TextBox editor,
         Rectangle bounds,
         EditorThemePalette theme,
-        bool multiline)
+        bool multiline = false)
     {
         var frame = new GlassPanel
         {

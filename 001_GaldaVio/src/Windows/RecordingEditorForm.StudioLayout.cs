@@ -423,10 +423,12 @@ internal sealed partial class RecordingEditorForm
         if (_subtitleFontFamily is not null)
         {
             string family = track.FontFamily ?? "Inter";
-            int index = _subtitleFontFamily.Items.Cast<object>()
-                .Select(item => RecordingIntroScene.NormalizeFontFamilyName(item?.ToString()))
-                .ToList()
-                .FindIndex(name => string.Equals(name, family, StringComparison.OrdinalIgnoreCase));
+            int index = -1;
+            for (int item = 0; item < _subtitleFontFamily.Items.Count && index < 0; item++)
+            {
+                string name = RecordingIntroScene.NormalizeFontFamilyName(_subtitleFontFamily.Items[item]?.ToString());
+                if (string.Equals(name, family, StringComparison.OrdinalIgnoreCase)) index = item;
+            }
             _subtitleFontFamily.SelectedIndex = index;
         }
         if (_subtitleLinesChips is not null)
@@ -510,7 +512,7 @@ internal sealed partial class RecordingEditorForm
             using Graphics graphics = Graphics.FromImage(swatch);
             graphics.Clear(DescribeStudioLegacyBackgroundColor(_state.Canvas.Background));
         }
-        else if (background.Kind is RecordingBackgroundKind.Transparent or RecordingBackgroundKind.None)
+        else if (background.Kind == RecordingBackgroundKind.Transparent)
         {
             using Graphics graphics = Graphics.FromImage(swatch);
             int cell = Math.Max(2, height / 3);
@@ -656,4 +658,38 @@ internal sealed partial class RecordingEditorForm
             StopPlayback(updateButton: true);
         }
     }
+
+    /// <summary>Inspector cards sit 8 DIP into the popover body; their headings 14 DIP further in.</summary>
+    private const int StudioInspectorCardXDip = 8;
+    private const int StudioInspectorHeadingXDip = 22;
+
+    /// <summary>The side padding of an inspector card's rows, in DIP.</summary>
+    private const int CardPadding = 14;
+
+    /// <summary>The zoom card's title keeps at least this much room beside its time range, in DIP.</summary>
+    private const int StudioZoomRangeHeaderLeadingMinimum = 72;
+
+    /// <summary>True when Delete has something on the timeline to remove.</summary>
+    private bool HasDeletableStudioTimelineSelection() =>
+        _selectedCaptionId.HasValue
+        || (_selectedIntroId is { } introId && _state.Intro?.Id == introId)
+        || _selectedTransitionId.HasValue
+        || GetSelectedStudioShortcutBadge() is not null
+        || _selectedRegionEffectId.HasValue
+        || _selectedZoomKeyframeId.HasValue
+        || (_selectedVideoClipId.HasValue && _state.VideoClips.Count > 1);
+
+    /// <summary>Adds one entry to the subtitle cue's context menu.</summary>
+    private void AddStudioSubtitleCueMenuItem(string text, Action action, bool enabled = true)
+    {
+        ToolStripMenuItem item = new(text) { Enabled = enabled };
+        item.Click += (_, _) => action();
+        _subtitleCueMenu!.Items.Add(item);
+    }
+
+    /// <summary>The audio lane menu's "Audio settings…" entry opens the audio card.</summary>
+    private void ShowStyledStudioAudioMenu() => ShowStudioInspectorCard(_audioInspectorCard);
+
+    private static string ArgbHex(Color color) => $"#{color.ToArgb():X8}";
 }
+
