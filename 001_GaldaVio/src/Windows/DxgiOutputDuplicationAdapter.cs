@@ -292,7 +292,7 @@ internal sealed partial class DxgiOutputDuplicationAdapter : IDisplayCapture
             ResourceOptionFlags.None);
         using var staging = device.CreateTexture2D(stagingDescription);
         context.CopyResource(staging, sourceTexture);
-        var mapped = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        var mapped = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             // RowPitch may exceed width*4 because of driver padding, so rows are copied one at a

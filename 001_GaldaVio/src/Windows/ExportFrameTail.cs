@@ -362,7 +362,7 @@ internal sealed class ExportFrameTail : IDisposable
     /// </summary>
     private RecordingSemanticPresentationPlan? FrontPlan(Job job)
     {
-        if (!_state.CaptionsInFront || _state.OutputAspect != VideoOutputAspect.SourcePreserving || job.SourceTime is null)
+        if (!_state.CaptionsInFront || _state.OutputAspect != RecordingOutputAspect.Source || job.SourceTime is null)
         {
             return null;
         }

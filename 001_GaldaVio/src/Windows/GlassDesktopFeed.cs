@@ -142,7 +142,7 @@ internal sealed class GlassDesktopFeed : IDisposable
          if (!NativeMethods.GetMonitorInfo(_monitor, ref info))
             return false;
          Bounds = Rectangle.FromLTRB(info.Monitor.Left, info.Monitor.Top, info.Monitor.Right, info.Monitor.Bottom);
-         _item = GraphicsCaptureAdapter.CreateCaptureItem(_monitor, includeCursor: false);
+         _item = GraphicsCaptureAdapter.CreateCaptureItem(_monitor, window: false);
          if (_item is null)
             return false;
          global::Windows.Graphics.SizeInt32 size = _item.Size;
@@ -152,7 +152,7 @@ internal sealed class GlassDesktopFeed : IDisposable
          _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(_gpu.WinRtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, size);
          _pool.FrameArrived += OnFrameArrived;
          _session = _pool.CreateCaptureSession(_item);
-         CaptureSessionCompat.Configure(_session, includeCursor: false);
+         CaptureSessionCompat.Configure(_session, captureCursor: false);
          if (DirtyRegionsSupported)
             _session.DirtyRegionMode = GraphicsCaptureDirtyRegionMode.ReportOnly;
          if (MinUpdateIntervalSupported)

@@ -158,7 +158,7 @@ internal sealed partial class GraphicsCaptureAdapter : IDisplayCapture, IWindowC
             stage = "capture-session-create";
             using var session = framePool.CreateCaptureSession(item);
             // The cursor is excluded so that the still image shows only the content.
-            CaptureSessionCompat.Configure(session, includeCursor: false);
+            CaptureSessionCompat.Configure(session, captureCursor: false);
 
             framePool.FrameArrived += HandleFrameArrived;
             try

@@ -1494,7 +1494,7 @@ internal static partial class GraphicsRecordingSession
         RecordingResult? Failure);
 
     private static RecordingResult? GetAudioFailure(RecordingAudioSession? audio) =>
-        audio is not null && audio.TryGetFailure(out RecordingAudioFailure? failure)
+        audio is not null && audio.TryGetFailure(out RecordingAudioFailure failure)
             ? RecordingResult.Failure(failure.Kind, failure.Message, failure.DetailCode)
             : null;
 
@@ -1681,7 +1681,7 @@ internal static partial class GraphicsRecordingSession
     {
         if (audio is null) return;
         audio.StopCapture();
-        audio.DrainTo(maximumEndTime100Nanoseconds, isFinal: true, writer.WriteAudio);
+        audio.DrainTo(maximumEndTime100Nanoseconds, final: true, writer.WriteAudio);
     }
 
     /// <summary>
@@ -2084,7 +2084,7 @@ internal static partial class GraphicsRecordingSession
         byte[] destination)
     {
         context.CopyResource(staging, source);
-        MappedSubresource mapped = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        MappedSubresource mapped = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             int rowBytes = checked(contentWidth * 4);

@@ -156,9 +156,9 @@ internal sealed class MediaFoundationRecordingEncoderBackend : IRecordingEncoder
                 "recording-encoder-chroma-not-supported");
         }
 
-        // Any preference other than Auto is rejected, including one that would match what the
+        // Any preference other than the hardware-with-fallback default is rejected, including one that would match what the
         // encoder does.
-        if (settings.HardwareAccelerationPreference != RecordingHardwareAccelerationPreference.Auto)
+        if (settings.HardwareAccelerationPreference != RecordingHardwareAccelerationPreference.PreferHardwareWithSoftwareFallback)
         {
             throw new RecordingEncoderStartupException(
                 "The current Media Foundation recording path supports hardware-preferred encoding with software fallback only.",

@@ -8,7 +8,7 @@ namespace GaldaVio.Windows;
 /// GPU video decoding through Media Foundation with a shared D3D11 device and DXGI device manager.
 /// Once it fails, it is turned off for the rest of the process.
 /// </summary>
-internal static class MediaFoundationHardwareDecode
+internal static partial class MediaFoundationHardwareDecode
 {
     private static readonly object Gate = new();
     private static ID3D11Device? _device;

@@ -333,8 +333,8 @@ internal sealed class MediaFoundationMp4Writer : IRecordingEncoderSession, IReco
             settings.VideoBitrate,
             uncompressed: false);
         if (settings.QualityPreset is
-            RecordingQualityPreset.BetterQuality or
-            RecordingQualityPreset.SourceQuality)
+            RecordingQualityPreset.High or
+            RecordingQualityPreset.Ultra)
         {
             outputType.Set(MediaTypeAttributeKeys.Mpeg2Profile, 100u);
             outputType.Set(MediaTypeAttributeKeys.Mpeg2Level, 52u);

@@ -32,7 +32,7 @@ internal sealed class RecordingCameraPreviewForm : ModernChromeForm
         ForeColor = theme.Text;
         // The camera starts as soon as the form is built, before it is shown, so the preview has
         // frames by first paint.
-        _session = RecordingCameraSession.CreateAndStart(initial);
+        _session = RecordingCameraSession.CreateAndStart(initial, 1280, 720);
         _canvas = new CameraPreviewCanvas(_session, initial, theme)
         {
             Dock = DockStyle.Fill,

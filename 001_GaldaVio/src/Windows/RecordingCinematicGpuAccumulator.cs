@@ -678,7 +678,7 @@ internal sealed partial class RecordingCinematicGpuAccumulator : IDisposable
 
     private void Dispatch(int width, int height)
     {
-        _context.CSSetShader(_shader, [], 0);
+        _context.CSSetShader(_shader);
         _context.CSSetShaderResources(0, MaximumFrames, _boundSourceViews);
         _context.CSSetUnorderedAccessViews(0, 1, [_outputView!], []);
         _context.CSSetConstantBuffers(0, 1, [_constantBuffer]);
@@ -694,12 +694,12 @@ internal sealed partial class RecordingCinematicGpuAccumulator : IDisposable
         _context.CSSetShaderResources(0, MaximumFrames, _emptySourceViews);
         _context.CSSetUnorderedAccessViews(0, 1, [null], []);
         _context.CSSetConstantBuffers(0, 1, [null]);
-        _context.CSSetShader(null, [], 0);
+        _context.CSSetShader(null);
     }
 
     private void DispatchCamera(int width, int height)
     {
-        _context.CSSetShader(_cameraShader, [], 0);
+        _context.CSSetShader(_cameraShader);
         _context.CSSetShaderResources(0, MaximumFrames, _boundSourceViews);
         _context.CSSetUnorderedAccessViews(0, 1, [_outputView!], []);
         _context.CSSetSamplers(0, 1, [_linearClampSampler]);
@@ -713,7 +713,7 @@ internal sealed partial class RecordingCinematicGpuAccumulator : IDisposable
         _context.CSSetUnorderedAccessViews(0, 1, [null], []);
         _context.CSSetSamplers(0, 1, [null]);
         _context.CSSetConstantBuffers(0, 1, [null]);
-        _context.CSSetShader(null, [], 0);
+        _context.CSSetShader(null);
     }
 
     private unsafe void ReadBack(byte[] destination, int width, int height, int destinationStride)
@@ -721,7 +721,7 @@ internal sealed partial class RecordingCinematicGpuAccumulator : IDisposable
         // The output texture has no CPU access, so its pixels are copied into the staging texture,
         // which is the one that can be mapped for reading.
         _context.CopyResource(_stagingTexture!, _outputTexture!);
-        var mapped = _context.Map(_stagingTexture!, 0, MapMode.Read, MapFlags.None);
+        var mapped = _context.Map(_stagingTexture!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             byte* source = (byte*)mapped.DataPointer;

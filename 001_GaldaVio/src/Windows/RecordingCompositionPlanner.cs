@@ -16,7 +16,7 @@ internal static class RecordingCompositionPlanner
         var timeline = state.ProjectTimeline;
         var introScene = state.ActiveIntro;
         // Outro is checked first, so once the project time reaches the outro start the outro wins
-        // over every other scene. It reuses the IntroScene kind, and the intro timestamp is
+        // over every other scene. It reuses the Intro kind, and the intro timestamp is
         // rebased so the outro plays from zero, e.g. project 95s with outro at 90s gives 5s.
         if (state.OutroStart100Nanoseconds is { } outroStart &&
             projectTimestamp100Nanoseconds >= outroStart)
@@ -24,7 +24,7 @@ internal static class RecordingCompositionPlanner
             return CreatePlan(
                     state,
                     qualityPolicy,
-                    RecordingCompositionSceneKind.IntroScene,
+                    RecordingCompositionSceneKind.Intro,
                     projectTimestamp100Nanoseconds,
                     null,
                     null,
@@ -44,7 +44,7 @@ internal static class RecordingCompositionPlanner
             return CreatePlan(
                 state,
                 qualityPolicy,
-                RecordingCompositionSceneKind.IntroScene,
+                RecordingCompositionSceneKind.Intro,
                 projectTimestamp100Nanoseconds,
                 null,
                 null,
@@ -235,8 +235,10 @@ internal static class RecordingCompositionPlanner
         var semanticPresentation = ResolveSemanticPresentation(state, sourceTimestamp100Nanoseconds);
         // Set before the captions-in-front swap, so the bubble flag is never moved to the front
         // layer.
-        semanticPresentation.RenderAeroBubble =
-            RecordingAeroBubbleRenderer.IsActive(state, sourceTimestamp100Nanoseconds);
+        semanticPresentation = semanticPresentation with
+        {
+            RenderAeroBubble = RecordingAeroBubbleRenderer.IsActive(state, sourceTimestamp100Nanoseconds),
+        };
 
         // When captions are in front, captions and shortcuts move to the front layer, and their
         // back-layer flags are cleared so neither is drawn twice.
@@ -262,7 +264,7 @@ internal static class RecordingCompositionPlanner
             semanticPresentation)
         {
             BypassesDevice = state.Device.Enabled &&
-                sceneKind is RecordingCompositionSceneKind.IntroScene or
+                sceneKind is RecordingCompositionSceneKind.Intro or
                     RecordingCompositionSceneKind.RetainedVideo
         };
         return plan;

@@ -181,23 +181,23 @@ internal sealed partial class RecordingPostProcessingGpuSession : IDisposable
     {
         var size = RecordingOrganicGrain.Dimensions(width, height, settings.GrainSize);
         var frame = RecordingOrganicGrain.FrameIndex(timestamp);
-        var key = (size.width, size.height, frame, settings.Seed);
-        _parameters.FieldGeometry.Z = (float)size.width;
-        _parameters.FieldGeometry.W = (float)size.height;
+        var key = (size.Width, size.Height, frame, settings.Seed);
+        _parameters.FieldGeometry.Z = (float)size.Width;
+        _parameters.FieldGeometry.W = (float)size.Height;
         // Organic grain depends only on size, frame index and seed, so a matching key skips
         // regeneration entirely.
         if (_organicValid && _organicKey == key) return;
         // Cleared first so that a cancellation or failure midway leaves the cache invalid.
         _organicValid = false;
-        var current = Buffer("grain", checked(size.width * size.height), sizeof(float) * 3);
-        var horizontal = Buffer("grain-horizontal", checked(size.width * size.height), sizeof(float) * 3);
+        var current = Buffer("grain", checked(size.Width * size.Height), sizeof(float) * 3);
+        var horizontal = Buffer("grain-horizontal", checked(size.Width * size.Height), sizeof(float) * 3);
         _parameters.GrainSeed = unchecked((uint)settings.Seed);
         // The 64-bit frame index is split into two 32-bit halves for the constant buffer.
         _parameters.GrainFrameLow = unchecked((uint)frame);
         _parameters.GrainFrameHigh = unchecked((uint)(frame >> 32));
         _parameters.GrainSize = settings.GrainSize;
         cancellation.ThrowIfCancellationRequested();
-        Dispatch("GrainFill", size.width, size.height, current, null);
+        Dispatch("GrainFill", size.Width, size.Height, current, null);
         // A separable 3-tap blur, horizontal then vertical, with weights 0.125, 0.75 and 0.125
         // that sum to 1; the second pass writes back into grain and applies a gain of 1.6842105.
         Convolve(current, horizontal, new[] { new Vector3(-1, 0, .125f), new Vector3(0, 0, .75f), new Vector3(1, 0, .125f) }, cancellation, grainSpace: true);

@@ -168,7 +168,7 @@ internal sealed partial class RecordingPreviewSourceMotionGpu : IDisposable
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Default,
                 BindFlags = BindFlags.ShaderResource,
-                CpuAccessFlags = CpuAccessFlags.None,
+                CPUAccessFlags = CpuAccessFlags.None,
                 MiscFlags = ResourceOptionFlags.None
             });
             _frameViews[i] = _device.CreateShaderResourceView(_frames[i]!);
@@ -186,7 +186,7 @@ internal sealed partial class RecordingPreviewSourceMotionGpu : IDisposable
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource,
-            CpuAccessFlags = CpuAccessFlags.None,
+            CPUAccessFlags = CpuAccessFlags.None,
             MiscFlags = ResourceOptionFlags.None
         });
         _outputView = _device.CreateUnorderedAccessView(_output);

@@ -658,20 +658,20 @@ internal sealed class RecordingStartBarForm : Form
     {
         List<RecordingStartMenuRow> rows =
         [
-            new RecordingStartMenuRow(null, "Microphone", null, null, Heading: true),
+            new RecordingStartMenuRow(null, "Microphone", null, null, Caption: true),
             new RecordingStartMenuRow(new AudioPick(AudioPickKind.MicrophoneOff), "No microphone")
         ];
         if (_endpoints is null)
         {
             // Null means not enumerated yet, which is different from an empty list meaning nothing
             // is connected.
-            rows.Add(new RecordingStartMenuRow(null, "Finding microphones…", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "Finding microphones…", null, null, Caption: false));
             return rows;
         }
         List<WasapiAudioEndpoint> microphones = Microphones.ToList();
         if (microphones.Count == 0)
         {
-            rows.Add(new RecordingStartMenuRow(null, "No microphone is connected", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "No microphone is connected", null, null, Caption: false));
         }
         else
         {
@@ -695,7 +695,7 @@ internal sealed class RecordingStartBarForm : Form
     {
         List<RecordingStartMenuRow> rows =
         [
-            new RecordingStartMenuRow(null, "System audio", null, null, Heading: true),
+            new RecordingStartMenuRow(null, "System audio", null, null, Caption: true),
             new RecordingStartMenuRow(new AudioPick(AudioPickKind.SystemOff), "No system audio"),
             new RecordingStartMenuRow(new AudioPick(AudioPickKind.SystemAll), "All system audio")
         ];
@@ -703,10 +703,10 @@ internal sealed class RecordingStartBarForm : Form
         {
             return rows;
         }
-        rows.Add(new RecordingStartMenuRow(null, "Only one app", null, null, Heading: true));
+        rows.Add(new RecordingStartMenuRow(null, "Only one app", null, null, Caption: true));
         if (_apps is null)
         {
-            rows.Add(new RecordingStartMenuRow(null, "Finding apps…", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "Finding apps…", null, null, Caption: false));
             return rows;
         }
         string? saved = _app;
@@ -723,7 +723,7 @@ internal sealed class RecordingStartBarForm : Form
         // Only when there are no apps and no saved app row; otherwise the list is not empty.
         if (_apps.Count == 0 && _app is null)
         {
-            rows.Add(new RecordingStartMenuRow(null, "No apps are open", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "No apps are open", null, null, Caption: false));
         }
         return rows;
     }
@@ -1069,17 +1069,17 @@ internal sealed class RecordingStartBarForm : Form
     {
         List<RecordingStartMenuRow> rows =
         [
-            new(null, "Camera", null, null, Heading: true),
+            new(null, "Camera", null, null, Caption: true),
             new(new CameraPick(CameraPickKind.Off), "No camera")
         ];
         if (_cameras is null)
         {
-            rows.Add(new RecordingStartMenuRow(null, "Finding cameras…", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "Finding cameras…", null, null, Caption: false));
             return rows;
         }
         if (_cameras.Count == 0)
         {
-            rows.Add(new RecordingStartMenuRow(null, "No camera is connected", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "No camera is connected", null, null, Caption: false));
         }
         rows.AddRange(_cameras.Select(camera => new RecordingStartMenuRow(new CameraPick(CameraPickKind.Device, camera.Id), camera.DisplayName)));
         string? saved = _camera.DeviceId;
@@ -1092,11 +1092,11 @@ internal sealed class RecordingStartBarForm : Form
         {
             return rows;
         }
-        rows.Add(new RecordingStartMenuRow(null, "Size and frame rate", null, null, Heading: true));
+        rows.Add(new RecordingStartMenuRow(null, "Size and frame rate", null, null, Caption: true));
         rows.Add(new RecordingStartMenuRow(new CameraPick(CameraPickKind.Automatic), "Automatic", "1080p · 30 fps"));
         if (!_cameraFormats.TryGetValue(camera2.Id, out IReadOnlyList<RecordingCameraFormat>? formats))
         {
-            rows.Add(new RecordingStartMenuRow(null, "Reading the camera…", null, null, Heading: false));
+            rows.Add(new RecordingStartMenuRow(null, "Reading the camera…", null, null, Caption: false));
             return rows;
         }
         rows.AddRange(MenuFormats(formats).Select(format => new RecordingStartMenuRow(new CameraPick(CameraPickKind.Format, Format: format), FormatLabel(format), $"{format.FrameRate} fps")));

@@ -57,6 +57,18 @@ internal sealed class WasapiAudioPacketSource : IDisposable
     /// <summary>Set when capture stopped on an error after a good start (device unplugged, ...).</summary>
     public Exception? Failure { get; private set; }
 
+    /// <summary>False before Start, after Stop, and once capture ended on its own (device lost).</summary>
+    public bool IsRunning => _thread is { IsAlive: true } && !_stopping && Failure is null;
+
+    /// <summary>Stops capture and waits for the capture thread; the source can then be disposed.</summary>
+    public void Stop()
+    {
+        if (_thread is null || _stopping) return;
+        _stopping = true;
+        _packetEvent.Set();
+        _thread.Join(TimeSpan.FromSeconds(2));
+    }
+
     /// <summary>Opens the device and starts capture; throws when either fails.</summary>
     public void Start()
     {
@@ -294,10 +306,8 @@ internal sealed class WasapiAudioPacketSource : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
+        Stop();
         _disposed = true;
-        _stopping = true;
-        _packetEvent.Set();
-        _thread?.Join(TimeSpan.FromSeconds(2));
         _packetEvent.Dispose();
         _started.Dispose();
     }
