@@ -259,7 +259,7 @@ internal sealed class ExportGpuTiltWriter : IRecordingVideoFrameWriter
                 try
                 {
                     _writer.WriteTexture(_encoderContext, ring.Encoded,
-                        sourceX: 0, sourceY: 0, frame.Width, frame.Height,
+                        cropLeft: 0, cropTop: 0, frame.Width, frame.Height,
                         frame.Time, frame.Duration);
                 }
                 finally

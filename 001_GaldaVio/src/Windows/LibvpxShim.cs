@@ -11,7 +11,7 @@ namespace GaldaVio.Windows;
 /// Without the file, every caller degrades to "encoder unavailable". The shim is loaded by FULL PATH
 /// from the application folder and SHA-256-verified first.
 /// </summary>
-internal static unsafe class LibvpxShim
+internal static unsafe partial class LibvpxShim
 {
     public const string FileName = "galdavio_vpx.dll";
 

@@ -22,7 +22,7 @@ internal static partial class MediaFoundationHardwareDecode
             IMFDXGIDeviceManager? manager = null;
             try
             {
-                D3D11CreateDevice(
+                D3D11.D3D11CreateDevice(
                     IntPtr.Zero,
                     DriverType.Hardware,
                     DeviceCreationFlags.VideoSupport | DeviceCreationFlags.BgraSupport,

@@ -1,3 +1,5 @@
+using GaldaVio.Imaging;
+
 namespace GaldaVio.Windows;
 
 internal sealed partial class RecordingCinematicGpuAccumulator

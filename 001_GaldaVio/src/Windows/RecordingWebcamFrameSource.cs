@@ -39,7 +39,7 @@ internal sealed class RecordingWebcamFrameSource : IDisposable
 
         try
         {
-            _decoder ??= MediaFoundationRecordingReader.OpenPreviewDecoder(next, _maximumWidth, _maximumHeight, convertToRgb: true);
+            _decoder ??= MediaFoundationRecordingReader.OpenPreviewDecoder(next, _maximumWidth, _maximumHeight, allowHardware: false);
             // A seek is needed when going backwards in time or after a failed read; moving forward
             // reads on from where the decoder stopped.
             bool seek = _needsSeek || _last is not null && sourceTime100Nanoseconds < _last.Timestamp100Nanoseconds;
