@@ -163,8 +163,8 @@ internal sealed class RecordingCameraSession : IDisposable
         Interlocked.Exchange(ref _acceptFrames, 0);
         ClearLatestFrame();
         // An Unavailable status is kept so the recorded failure stays visible instead of being
-        // replaced by Ending.
-        if (Status != GaldaVio.Core.RecordingCameraStatus.Unavailable) Volatile.Write(ref _status, (int)GaldaVio.Core.RecordingCameraStatus.Ending);
+        // replaced by Disabled.
+        if (Status != GaldaVio.Core.RecordingCameraStatus.Unavailable) Volatile.Write(ref _status, (int)GaldaVio.Core.RecordingCameraStatus.Disabled);
         try { _stop.Cancel(); } catch (ObjectDisposedException) { }
     }
 

@@ -144,9 +144,8 @@ internal sealed class WhisperTranscriptionRun
 
         if (_options.BeamSearch)
         {
-            // The cast relies on WithBeamSearchSamplingStrategy returning a beam-search builder;
-            // ParentBuilder returns to the main builder chain.
-            builder = ((BeamSearchSamplingStrategyBuilder)builder.WithBeamSearchSamplingStrategy()).WithBeamSize(5).ParentBuilder;
+            // Beam search with five beams, configured through the strategy callback.
+            builder = builder.WithBeamSearchSamplingStrategy(beam => beam.WithBeamSize(5));
         }
 
         var processor = builder.Build();
