@@ -249,13 +249,13 @@ sealed partial class AnnotationEditorForm : Form
         string[] catalogFamilies;
         try
         {
-            catalogFamilies = await TextFontCatalog.LoadFamiliesAsync();
+            catalogFamilies = await EditorFontPickerDialog.InstalledFamilies();
         }
         catch (Exception exception)
         {
             UiWorkJournal.Report("quick-font-catalog", exception);
             // A failed catalog still offers the default family, so the popup is never empty.
-            catalogFamilies = [TextOverlayDefaults.FontFamily];
+            catalogFamilies = [AppTypography.BodyFamilyName];
         }
         // The form may have closed or the bar gone away during the catalog load.
         if (_closing || IsDisposed || _quickStyleBar is not { } bar) return;

@@ -134,7 +134,7 @@ internal sealed partial class AnnotationEditorForm : Form
             if (_syncingInspector) return;
             // The clamp keeps a -1 (no selection) or an out-of-range index from casting to an
             // undefined TextWarp value.
-            TextWarp warp = (TextWarp)Math.Clamp(_textEffectWarp.SelectedIndex, 0, TextWarpLabels.Length - 1);
+            TextWarpKind warp = (TextWarpKind)Math.Clamp(_textEffectWarp.SelectedIndex, 0, TextWarpLabels.Length - 1);
             ApplyTextEffectParameters(p => p with { Warp = warp });
         };
         flow.Controls.Add(_textEffectWarp);
@@ -153,7 +153,7 @@ internal sealed partial class AnnotationEditorForm : Form
             // Index 0 is None, so the built-in background for index i is All[i - 1]. Index -1 also
             // yields null.
             string? textureId = index > 0 ? BuiltInBackgrounds.All[index - 1].Id : null;
-            ApplyTextEffectParameters(p => p with { PictureTextureId = textureId });
+            ApplyTextEffectParameters(p => p with { FillTextureId = textureId });
         };
         flow.Controls.Add(_textEffectPicture);
         // Returning null clears EffectParameters, so the text renders its preset as designed.
@@ -212,7 +212,8 @@ internal sealed partial class AnnotationEditorForm : Form
         uint wanted = ToOpaqueBgra(dialog.SelectedColor);
         ApplyTextEffectParameters(p => p with
         {
-            Fills = accent ? p.Fills : [new CanvasColorStop(0d, wanted)],
+            FillBgra = accent ? p.FillBgra : wanted,
+            FillEndBgra = accent ? p.FillEndBgra : wanted,
             AccentBgra = accent ? wanted : p.AccentBgra,
         });
     }
@@ -284,7 +285,7 @@ internal sealed partial class AnnotationEditorForm : Form
         _textEffectDirection.Value = ((angle % 360) + 360) % 360;
         _textEffectWarp.SelectedIndex = (int)style.Warp;
         _textEffectWarpAmount.Value = Math.Clamp((int)MathF.Round(style.WarpAmount * 100f), -100, 100);
-        _textEffectWarpAmount.Enabled = style.Warp != TextWarp.None; // a dead control reads as broken
+        _textEffectWarpAmount.Enabled = style.Warp != TextWarpKind.None; // a dead control reads as broken
         string? textureId = style.FillTextureId;
         // An unknown texture id gives -1 as well, so it shows as None after the +1 below.
         int pictureIndex = textureId is null ? -1 : BuiltInBackgrounds.All.ToList().FindIndex(item => item.Id == textureId);
@@ -351,7 +352,7 @@ internal sealed partial class AnnotationEditorForm : Form
                     OnTilt3DRowChanged(captured, live: false);
                     // Without the GPU preview, the final drag value needs a CPU preview render.
                     if (!Tilt3DGpuPreviewAvailable)
-                        QueuePreviewRender(compareAfter: false);
+                        QueuePreviewRender(commit: false);
                 };
             }
         }

@@ -58,7 +58,7 @@ internal sealed partial class AnnotationEditorForm : Form
             Icon = GaldaVioIcon.More,
             Left = 140,
             Top = 3,
-            Width = ModernFitTip.ButtonWidth("Quick tools", 116, minimum: 56),
+            Width = ModernFitTip.ButtonWidth("Quick tools", 116, padding: 56),
             Height = 34,
             FlatStyle = FlatStyle.Flat,
             Cursor = Cursors.Hand,
@@ -134,7 +134,7 @@ internal sealed partial class AnnotationEditorForm : Form
         {
             Text = "New capture",
             Icon = GaldaVioIcon.Plus,
-            Width = ModernFitTip.ButtonWidth("New capture", 132, minimum: 56),
+            Width = ModernFitTip.ButtonWidth("New capture", 132, padding: 56),
             Height = 32,
             FlatStyle = FlatStyle.Flat,
             Cursor = Cursors.Hand,

@@ -384,7 +384,7 @@ internal sealed partial class AnnotationEditorForm : Form {
         // Changes made during sync, with no base image, or with the selection cleared are ignored,
         // so presets never fire feedback loops.
         if(_syncingInspector||!_editorState.BaseImageSelected||_lightPresets!.SelectedIndex<0) return;
-        SceneLightPreset preset=SceneLightPresets.All[_lightPresets.SelectedIndex].Preset;
+        SceneLightPreset preset=SceneLightPresets.All[_lightPresets.SelectedIndex].Id;
         ApplyInspectorCanvas(style=>style with{
             Lighting=SceneLightPresets.Create(preset,style.Lighting),Shadow=false,
             // A light needs a float height to have anything to light; a preset sets one when

@@ -9,7 +9,7 @@ internal sealed partial class AnnotationEditorForm
     /// <summary>
     /// The editor's renderer: one set of native text and effect resources and one decoded-image
     /// cache kept for the editor's lifetime, so repeated previews do not rebuild them. One render
-    /// holds the shared set at a time; a render that arrives while it is in use gets a throwaway
+    /// holds the native set at a time; a render that arrives while it is in use gets a throwaway
     /// set instead of waiting, so a gesture on the UI thread never queues behind a worker.
     /// </summary>
     private sealed class AnnotationRenderingSession : IDisposable
@@ -59,16 +59,9 @@ internal sealed partial class AnnotationEditorForm
                 }
             }
 
+            // The decoded-image cache is a thread-safe weak table, so the throwaway render shares it.
             using var resources = new AnnotationNativeRenderResources();
-            var decoded = new AnnotationDecodedImageCache();
-            try
-            {
-                return render(resources, decoded);
-            }
-            finally
-            {
-                (decoded as IDisposable)?.Dispose();
-            }
+            return render(resources, _decodedImages);
         }
 
         public void Dispose()
@@ -82,7 +75,6 @@ internal sealed partial class AnnotationEditorForm
 
                 _disposed = true;
                 _resources.Dispose();
-                (_decodedImages as IDisposable)?.Dispose();
             }
         }
     }

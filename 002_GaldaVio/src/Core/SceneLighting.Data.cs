@@ -11,7 +11,9 @@ internal enum SceneLightPreset : byte
     DeskLamp,
     WindowLight,
     Overhead,
-    Spotlight
+    Spotlight,
+    /// <summary>A preset's look the user has since changed by hand.</summary>
+    Custom
 }
 
 internal enum SceneShadowTint : byte
