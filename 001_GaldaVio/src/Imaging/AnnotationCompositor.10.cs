@@ -618,8 +618,4 @@ internal static partial class AnnotationCompositor
             source.ColorSpace,
             BuildAnnotationTransformLabel(source, document) + ";tilt3d:" + preset);
     }
-
-    internal sealed record RenderedPreviewRegion(
-        ReadOnlyMemory<byte> BgraPixels,
-        ImagePixelRect Bounds);
 }

@@ -263,9 +263,8 @@ sealed partial class AnnotationEditorForm : Form
             name, name, false, UiFontWeight.Regular, name))];
         QuickListView list = new(_editorTheme, bar.DeviceDpi, items, items.FindIndex(item =>
             string.Equals((string)item.Value, family, StringComparison.Ordinal)),
-            width: 196, minVisible: 10, accessibleName: "Font family",
-            searchPlaceholder: "Type a font", onCustom: null,
-            initialFilter: family);
+            widthDip: 196, visibleRows: 10, name: "Font family",
+            searchHint: "Type a font", custom: null);
         QuickPopup popup = new(_editorTheme, list, bar.DeviceDpi, "Choose font");
         list.ItemChosen += item =>
         {
@@ -298,8 +297,8 @@ sealed partial class AnnotationEditorForm : Form
         List<QuickListItem> items = [.. faces.Select(face => new QuickListItem(
             face.Label, face, false, QuickLabelWeight(face.Weight), null))];
         QuickListView list = new(_editorTheme, bar.DeviceDpi, items, Array.IndexOf(faces, current),
-            width: 196, minVisible: 10, accessibleName: family + " styles", searchPlaceholder: null,
-            onCustom: null);
+            widthDip: 196, visibleRows: 10, name: family + " styles", searchHint: null,
+            custom: null);
         QuickPopup popup = new(_editorTheme, list, bar.DeviceDpi, "Choose font style");
         list.ItemChosen += item =>
         {
@@ -323,15 +322,15 @@ sealed partial class AnnotationEditorForm : Form
         int highlight = items.FindIndex(item =>
             Math.Abs((double)item.Value - text.FontSizePixels) < 0.05);
         QuickListView list = new(_editorTheme, bar.DeviceDpi, items, highlight,
-            width: 128, minVisible: 10, accessibleName: "Font sizes",
-            searchPlaceholder: "Type a size",
-            onCustom: query => double.TryParse(query, NumberStyles.Float, CultureInfo.CurrentCulture, out double size)
+            widthDip: 128, visibleRows: 10, name: "Font sizes",
+            searchHint: "Type a size",
+            custom: query => double.TryParse(query, NumberStyles.Float, CultureInfo.CurrentCulture, out double size)
                 && size is >= 8 and <= 320
                 ? new QuickListItem(size.ToString("0.#", CultureInfo.CurrentCulture) + " px", size,
                     false, UiFontWeight.Medium, null)
                 : null,
             // An off-scale size highlights the nearest standard size.
-            initialHighlight: highlight < 0 ? QuickNearestSizeIndex(text.FontSizePixels) : -1);
+            nearest: highlight < 0 ? QuickNearestSizeIndex(text.FontSizePixels) : -1);
         QuickPopup popup = new(_editorTheme, list, bar.DeviceDpi, "Choose font size");
         list.ItemChosen += item =>
         {

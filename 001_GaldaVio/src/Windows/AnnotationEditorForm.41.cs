@@ -194,30 +194,25 @@ internal sealed partial class AnnotationEditorForm : Form
             // The first entries, as many as there are bundled families, get no group label; later
             // ones are labelled Installed. This assumes the bundled families come first in the
             // list.
-            var items = entries.Select((f, i) => new QuickListItem(f, i < bundled ? null : "Installed", f, i, f)).ToList();
-            var selected = items.FindIndex(i => string.Equals(i.Value, current, StringComparison.OrdinalIgnoreCase));
+            var items = entries.Select((f, i) => new QuickListItem(f, f, DividerAfter: i == bundled - 1, PreviewFamily: f)).ToList();
+            var selected = items.FindIndex(i => string.Equals((string)i.Value, current, StringComparison.OrdinalIgnoreCase));
             var list = new QuickListView(_editorTheme, bar.DeviceDpi, items, selected, 252, 11, "Fonts", "Search fonts");
             var popup = new QuickPopup(_editorTheme, list, bar.DeviceDpi, "Choose font");
             list.ItemChosen += item =>
             {
-                if (text.Deleted || text.ReadOnly || !QuickControlsValid(text))
+                if (!QuickControlsValid(text))
                 {
                     return;
                 }
                 // The snapshot is taken before the font changes so FinishChange can record an
                 // undoable "Change Font" step.
                 var old = Snapshot();
-                text.FontFamilyName = item.Value;
+                var live = (TextAnnotation)_document.Objects.First(annotation => annotation.Id == text.Id);
+                ReplaceObject(live with { FontFamily = (string)item.Value }, false);
                 popup.Close();
                 RemoveQuickStylePopup();
-                if (_quickStyleBar?.FindByKey("family") is QuickButton button)
-                {
-                    button.Text = item.Value;
-                    button.RebuildLayout(this.CreateGraphics());
-                    this.ActiveControl ??= this;
-                }
-                // Inflated by 8 so glyphs drawn just past the bounds are repainted as well.
-                Invalidate(Rectangle.Inflate(text.Bounds.ToRectangleF().ToRectangle(), 8, 8));
+                RefreshQuickStyleBar();
+                _canvas.Invalidate();
                 RefreshLayersPanel();
                 SyncInspector();
                 FinishChange(old, "Change Font");
