@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using GaldaVio.Capture;
+using GaldaVio.Windows;
 using GaldaVio.Core;
 
 namespace GaldaVio.Windows;

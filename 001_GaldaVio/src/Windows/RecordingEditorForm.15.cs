@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform.Windows;
+using GaldaVio.Windows;
 using GaldaVio.Windows;
 using WinFormsFileDialog = System.Windows.Forms.FileDialog;
 using CaptionExportVocabulary = GaldaVio.Core.RecordingCaptionEdit;

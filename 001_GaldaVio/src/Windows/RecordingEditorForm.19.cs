@@ -13,7 +13,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Collections.Concurrent;
 using GaldaVio.App;
-using GaldaVio.Capture;
+using GaldaVio.Windows;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
 using GaldaVio.Windows;

@@ -1,6 +1,6 @@
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform;
+using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
 

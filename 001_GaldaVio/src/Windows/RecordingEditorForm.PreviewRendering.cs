@@ -2,7 +2,7 @@ using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform;
+using GaldaVio.Windows;
 using SkiaSharp;
 
 namespace GaldaVio.Windows;

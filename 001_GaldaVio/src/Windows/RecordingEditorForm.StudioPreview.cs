@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using GaldaVio.Imaging;
-using GaldaVio.Capture;
+using GaldaVio.Windows;
 using GaldaVio.Windows;
 using GaldaVio.Core;
 using WindowsTimer = System.Windows.Forms.Timer;
