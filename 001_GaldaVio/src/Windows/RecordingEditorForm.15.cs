@@ -191,7 +191,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         };
         _shortcutStyleGrid.SetItems(RecordingKeycapStyles.All
             .Select(style => new SwatchItem(
-                style.Key, $"{style.Label}. {style.Description}", style.Label)));
+                style.Id, $"{style.DisplayName}. {style.Description}", style.DisplayName)));
         RecordingThemeRoles.SetThemeRole(_shortcutStyleGrid, RecordingThemeRole.Card);
         _shortcutStyleGrid.ApplyTheme(_theme, _theme.Card);
         _shortcutStyleTiles = new SwatchBitmapTiles(_shortcutStyleGrid,

@@ -235,7 +235,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     }
 
     // Smallest sketch size: twice the stroke thickness scaled to the source height, at least 8 pixels.
-    private (double X, double Y) MinimumSketchExtent()
+    private (double Width, double Height) MinimumSketchExtent()
     {
         // For thickness 6 the minimum is 6·2·1080/1080 = 12 pixels on a 1080-high source, and 24
         // pixels on a 2160-high source. Below 8 pixels the 8-pixel floor applies. Max(1, …) keeps

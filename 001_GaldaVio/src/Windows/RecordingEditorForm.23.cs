@@ -610,8 +610,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         => mode switch
         {
             RecordingEditorToolMode.Caption or
-            RecordingEditorToolMode.Comment or
-            RecordingEditorToolMode.Sketch => true,
+            RecordingEditorToolMode.Draw => true,
             _ => false
         };
 
@@ -629,7 +628,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             BeginRecordingEditHistoryGesture();
             _draggingCaptionId = caption.Id;
             _captionInteractionMode = resize
-                ? StudioCaptionInteractionMode.Resize
+                ? StudioCaptionInteractionMode.ResizeBottomRight
                 : StudioCaptionInteractionMode.Move;
             // The offset from the caption's anchor keeps the caption from jumping to the pointer.
             // If the press lands in the letterbox the mapping fails and the earlier offset is

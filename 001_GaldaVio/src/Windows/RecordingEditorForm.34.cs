@@ -423,7 +423,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     graphics.SmoothingMode = SmoothingMode.AntiAlias;
     // Alternate fill with the frame and area as two polygons dims only the ring between them,
     // leaving the zoom area itself undimmed.
-    using (var outside = new GraphicsPath(FillMode.Alternate))
+    using (var outside = new GraphicsPath(System.Drawing.Drawing2D.FillMode.Alternate))
     {
       outside.AddPolygon(frame);
       outside.AddPolygon(corners);

@@ -254,7 +254,7 @@ internal sealed partial class RecordingEditorForm
         var look = keyframe?.Tilt3DPreset ?? Tilt3DPresetId.Custom;
         // A look not found in ZoomTilt3DLooks falls back to the first entry instead of leaving
         // nothing selected.
-        _zoomTilt3DLook.SelectedIndex = Math.Max(0, Array.FindIndex(ZoomTilt3DLooks, option => option.Look == look));
+        _zoomTilt3DLook.SelectedIndex = Math.Max(0, Array.FindIndex(ZoomTilt3DLooks, option => option.Id == look));
         // The picker is enabled only when 3D is on. Without 3D, the look would have no effect.
         _zoomTilt3DLook.Enabled = keyframe is not null && _state.Tilt3D.Enabled;
         _zoomTilt3DLook.AccessibleDescription = _state.Tilt3D.Enabled
@@ -265,7 +265,7 @@ internal sealed partial class RecordingEditorForm
     private void UpdateSelectedStudioZoomTilt3DLook()
     {
         if (_updatingStudioEditors || _zoomTilt3DLook is null || GetSelectedStudioZoomSegment() is not { } seg || _zoomTilt3DLook.SelectedIndex < 0) return;
-        var look = ZoomTilt3DLooks[_zoomTilt3DLook.SelectedIndex].Look;
+        var look = ZoomTilt3DLooks[_zoomTilt3DLook.SelectedIndex].Id;
         // Custom is stored as null, which means the zoom follows the video's own 3D preset.
         Tilt3DPresetId? look3 = look == Tilt3DPresetId.Custom ? null : look; var inside = seg.KeyframeIds.ToHashSet();
         // Only zoomed-in keys take the look, so zoom-out keys play with the video's preset.

@@ -20,7 +20,7 @@ internal sealed partial class RecordingEditorForm
         // preview has focus. Otherwise false lets normal key handling run. Ctrl or Alt
         // combinations are left alone.
         if (!_recordingEditingEnabled
-            || _studioToolMode != RecordingEditorToolMode.Selection
+            || _studioToolMode != RecordingEditorToolMode.Select
             || _studioPreviewHost?.ContainsFocus != true
             || eventArgs.Control
             || eventArgs.Alt
@@ -309,7 +309,7 @@ internal sealed partial class RecordingEditorForm
             EndStudioZoomFocusEdit();
         }
         _studioToolMode = mode;
-        _preview.Cursor = mode is RecordingEditorToolMode.Selection or RecordingEditorToolMode.Transition ? Cursors.Default : CrosshairCursor.For(_preview);
+        _preview.Cursor = mode is RecordingEditorToolMode.Select or RecordingEditorToolMode.Transition ? Cursors.Default : CrosshairCursor.For(_preview);
         _interactionStart = null;
         _preview.Invalidate();
         SyncSketchRows();

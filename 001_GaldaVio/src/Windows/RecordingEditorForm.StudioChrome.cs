@@ -663,7 +663,7 @@ internal sealed partial class RecordingEditorForm
             .Where(keyframe => !blockedGeneratedIds.Contains(keyframe.Id));
         // Manual and kept generated keyframes are normalized together, so the count reflects how
         // the segments merge.
-        RecordingCameraTrack merged = new(
+        RecordingCameraTrack merged = new RecordingCameraTrack(
             Enabled: true,
             manual.Concat(generated).ToArray()).Normalize(duration);
         return merged.BuildSegments(duration).Count(segment => !segment.IsManual);

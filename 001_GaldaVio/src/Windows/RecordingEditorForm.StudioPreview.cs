@@ -220,9 +220,9 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                     plan.SemanticPresentation,
                     cameraContext,
                     renderSession,
-                    background: true,
+                    inputExclusive: true,
                     cancellation,
-                    pictureBackdrop: plan.SemanticPresentation.RenderAeroBubble
+                    aeroBubblePicture: plan.SemanticPresentation.RenderAeroBubble
                         ? new AeroBubblePicture(pictureBackdrop, cameraView.Width / Math.Max(1f, geometry.Card.Width))
                         : null));
             semantic = CompletePreviewOverlay(pixels, width, height, premultiply: true);

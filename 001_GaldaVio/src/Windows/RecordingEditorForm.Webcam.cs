@@ -403,7 +403,7 @@ internal sealed partial class RecordingEditorForm
         var imported = await PickStudioLutAsync();
         if (imported is { } lut)
         {
-            SetStudioWebcam(_state.Webcam with { LutCube = lut.Content, LutName = lut.Name });
+            SetStudioWebcam(_state.Webcam with { LutCube = lut.Cube, LutName = lut.Name });
         }
     }
 
@@ -450,7 +450,7 @@ internal sealed partial class RecordingEditorForm
             {
                 // Values are clamped to each control's range, because a layer value may lie
                 // outside what the control accepts.
-                pair.Number.Value = Math.Clamp(pair.Read(layer), pair.Number.Minimum, pair.Number.Maximum);
+                pair.Editor.Value = Math.Clamp(pair.Read(layer), pair.Editor.Minimum, pair.Editor.Maximum);
             }
 
             foreach (var pair in _webcamSliders)

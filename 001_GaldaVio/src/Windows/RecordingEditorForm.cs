@@ -23,7 +23,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     /// Key stored next to _aspectGuideTrack. Tuple equality compares the two object slots with
     /// their own Equals, which is reference equality unless those types override it.
     /// </summary>
-    private (object, object, RecordingCanvasEditSettings?, RecordingOutputAspect, RecordingTrimRange) _aspectGuideKey;
+    private (object Cursor, object Camera, RecordingCanvasEditSettings? Canvas, RecordingOutputAspect Aspect, RecordingTrimRange Trim) _aspectGuideKey;
 
     private readonly ModernToggle _audioMute;
     private readonly ModernNumberBox _audioVolume;
@@ -664,8 +664,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private StudioZoomAreaPart _zoomAreaDrag;
     private Guid _zoomAreaDragKeyframeId;
     private bool _zoomAreaDragChanged;
-    private (double, double) _zoomAreaDragOffset;
-    private (double, double) _zoomAreaDragAnchor;
+    private (double X, double Y) _zoomAreaDragOffset;
+    private (double X, double Y) _zoomAreaDragAnchor;
     private Point _zoomAreaPanStart;
     private bool? _studioZoomHintAtZoom;
     private InspectorRowLayout _zoomRowLayout;
@@ -700,6 +700,6 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private SKPoint _aeroBubbleDragOffset;
     private AeroBubbleOnFrame _aeroBubbleDragStart;
     private float _aeroBubbleDragStartReach;
-    private (IReadOnlyList<RecordingVideoClip>, RecordingTrimRange, RecordingAutoZoomSensitivity)? _zoomSuggestionKey;
+    private (IReadOnlyList<RecordingVideoClip> Clips, RecordingTrimRange Trim, RecordingAutoZoomSensitivity Sensitivity)? _zoomSuggestionKey;
     private RecordingCameraTrack? _zoomSuggestionTrack;
 }

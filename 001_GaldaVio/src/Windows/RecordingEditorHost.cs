@@ -186,7 +186,7 @@ internal static class RecordingEditorHost
             try
             {
                 _ = SkiaGpu.Available;
-                _ = GaldaVio.Imaging.NvencH264Encoder.SupportsAv1;
+                _ = NvencH264Encoder.SupportsAv1;
             }
             catch (Exception exception)
             {

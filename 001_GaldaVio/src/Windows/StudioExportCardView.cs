@@ -17,7 +17,7 @@ internal sealed class StudioExportCardView : Control
 
     private readonly ToolTip _toolTip = new() { InitialDelay = 400, ShowAlways = true };
     private readonly List<(string Label, Action Raise, Rectangle Bounds)> _actions = new();
-    private readonly EditorThemePalette _theme;
+    private EditorThemePalette _theme;
     private readonly Font _titleFont;
     private readonly Font _detailFont;
     private StudioExportCardState _state;
@@ -58,6 +58,14 @@ internal sealed class StudioExportCardView : Control
         _toolTip.SetToolTip(this, _explanation ?? string.Empty);
         _hoverAction = -1;
         LayoutActions();
+        Invalidate();
+    }
+
+    public void ApplyTheme(EditorThemePalette theme)
+    {
+        ArgumentNullException.ThrowIfNull(theme);
+        _theme = theme;
+        BackColor = theme.Card;
         Invalidate();
     }
 
