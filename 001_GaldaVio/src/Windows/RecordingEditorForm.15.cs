@@ -549,8 +549,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         var style = RecordingKeycapStyles.All[grid.SelectedIndex];
         // Picking a style also turns key presses on, so the choice is visible right away.
         ApplyStudioShortcutPresentation(
-            settings => settings with { KeycapStyle = style.Key, Enabled = true },
-            $"Keycaps: {style.Label}.");
+            settings => settings with { KeycapStyle = style.Id, Enabled = true },
+            $"Keycaps: {style.DisplayName}.");
     }
 
     private void OnStudioShortcutAnimationChosen()

@@ -386,7 +386,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         if (!_state.Uses3DStage || _previewTilt3D is not { } stage) return true;
         var point = new System.Numerics.Vector2((float)(x * stage.Width), (float)(y * stage.Height));
         var matrix = stage.PlateToOutput;
-        if (!Tilt3DMath.TryUnproject(ref matrix, point, ref point)) return false;
+        if (!Tilt3DMath.TryUnproject(ref matrix, point, out point)) return false;
         // The plate is offset by 2 pixels on each axis before projection, and
         // TryTiltPreviewNormalized adds the same 2, so a point untilted here and tilted back lands
         // where it started.

@@ -211,7 +211,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         // The cache is keyed on the clip list by reference and on trim and sensitivity by value,
         // so an edit must produce a new clip list for suggestions to be replanned.
-        var key = (_state.VideoClips, _state.Trim, _autoZoomSensitivity);
+        var key = (Clips: _state.VideoClips, _state.Trim, Sensitivity: _autoZoomSensitivity);
         if (_zoomSuggestionKey is { } cached &&
             ReferenceEquals(cached.Clips, key.Clips) &&
             cached.Trim == key.Trim &&

@@ -643,10 +643,10 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             using SaveFileDialog dialog = new()
             {
                 AddExtension = true,
-                DefaultExt = RecordingEditProjectStore.FileExtension.TrimStart('.'),
-                Filter = "GaldaVio Video Project (*" + RecordingEditProjectStore.FileExtension + ")|*" +
-                    RecordingEditProjectStore.FileExtension,
-                FileName = Path.GetFileNameWithoutExtension(_source.FilePath) + RecordingEditProjectStore.FileExtension,
+                DefaultExt = RecordingEditProjectStore.Extension.TrimStart('.'),
+                Filter = "GaldaVio Video Project (*" + RecordingEditProjectStore.Extension + ")|*" +
+                    RecordingEditProjectStore.Extension,
+                FileName = Path.GetFileNameWithoutExtension(_source.FilePath) + RecordingEditProjectStore.Extension,
                 InitialDirectory = Path.GetDirectoryName(_source.FilePath),
                 OverwritePrompt = true,
                 RestoreDirectory = true,
@@ -788,8 +788,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         using OpenFileDialog dialog = new()
         {
             CheckFileExists = true,
-            Filter = "GaldaVio Video Project (*" + RecordingEditProjectStore.FileExtension + ")|*" +
-                RecordingEditProjectStore.FileExtension,
+            Filter = "GaldaVio Video Project (*" + RecordingEditProjectStore.Extension + ")|*" +
+                RecordingEditProjectStore.Extension,
             InitialDirectory = _recordingProjectPath is null
                 ? Path.GetDirectoryName(_source.FilePath)
                 : Path.GetDirectoryName(_recordingProjectPath),
