@@ -35,7 +35,7 @@ wine_bin="$(command -v wine || command -v wine64)"
 
 if [ "${GALDAVIO_SKIP_PUBLISH:-0}" != 1 ]; then
   echo "start-wine: publishing for $rid into $publish"
-  dotnet publish "$root/GaldaVio.csproj" -c Release -r "$rid" --self-contained true -o "$publish" -v q -nologo
+  dotnet publish "$root/GaldaVio.csproj" -c Release -r "$rid" --self-contained true -o "$publish" -v q -nologo -clp:ErrorsOnly
 fi
 [ -f "$publish/GaldaVio.exe" ] || { echo "start-wine: $publish/GaldaVio.exe is missing (does Program.cs build yet?)" >&2; exit 1; }
 
