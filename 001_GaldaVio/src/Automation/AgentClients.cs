@@ -14,6 +14,9 @@ namespace GaldaVio.Automation;
 /// </summary>
 internal static class AgentClients
 {
+    /// <summary>The argument the setup writes for the app to start GaldaVio Pro as its MCP server with.</summary>
+    public const string McpArgument = "--mcp";
+
     private const string ServerName = "galdavio-pro";
     private const string SkillFolderName = "galdavio-pro";
 
@@ -143,7 +146,7 @@ internal static class AgentClients
     private static JsonObject Entry() => new()
     {
         ["command"] = ServerCommand,
-        ["args"] = new JsonArray(McpStdioServer.Argument),
+        ["args"] = new JsonArray(McpArgument),
     };
 
     private static string Label(AgentClientKind kind) => kind switch
@@ -262,7 +265,7 @@ internal static class AgentClients
 
             lines.Add($"[mcp_servers.{ServerName}]");
             lines.Add($"command = {QuoteToml(ServerCommand)}");
-            lines.Add($"args = [{QuoteToml(McpStdioServer.Argument)}]");
+            lines.Add($"args = [{QuoteToml(McpArgument)}]");
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);

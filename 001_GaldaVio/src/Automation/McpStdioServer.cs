@@ -15,7 +15,7 @@ namespace GaldaVio.Automation;
 internal static class McpStdioServer
 {
     /// <summary>The argument the setup snippet writes for the agent to start this server with.</summary>
-    public const string Argument = "--mcp";
+    public const string Argument = AgentClients.McpArgument;
 
     private const string ServerName = "galdavio-pro";
     private const string DefaultProtocolVersion = "2025-06-18";
