@@ -41,4 +41,47 @@ internal sealed record EnhancedRenderGraph(
         ArgumentNullException.ThrowIfNull(textAnalysis);
         return this with { TextAnalysis = textAnalysis };
     }
+
+    /// <summary>
+    /// Takes the results of the stages after text analysis (candidates, typography,
+    /// reconstruction). The accepted nodes become the UI primitives found beside the text plus one
+    /// text node per word whose reconstruction was proposed; rejected words keep their pixels.
+    /// </summary>
+    public EnhancedRenderGraph WithTextStages(
+        CapturedTextCandidateAnalysisResult candidates,
+        CapturedTextTypographyAnalysisResult typography,
+        CapturedTextReconstructionAnalysisResult reconstruction,
+        IReadOnlyList<CapturedUiPrimitiveRenderNode> uiPrimitives)
+    {
+        ArgumentNullException.ThrowIfNull(candidates);
+        ArgumentNullException.ThrowIfNull(typography);
+        ArgumentNullException.ThrowIfNull(reconstruction);
+        ArgumentNullException.ThrowIfNull(uiPrimitives);
+        var locale = TextAnalysis.Analysis?.RecognizerLanguage ?? string.Empty;
+        var textNodes = (reconstruction.Analysis?.Proposals ?? [])
+            .Where(proposal => proposal.Readiness == CapturedTextReconstructionReadiness.Proposed)
+            .Select(proposal => new CapturedTextRenderNode(
+                proposal.RestorationBounds,
+                proposal.Word.RefinedBounds,
+                proposal.Word.Source.Text,
+                proposal.Word.BaselineY,
+                proposal.AlignmentOffsetXPixels,
+                proposal.AlignmentOffsetYPixels,
+                proposal.Font.FontFamily,
+                proposal.Font.FontWeight,
+                proposal.Font.FontStyle,
+                proposal.Font.FontSizeDips,
+                proposal.Font.EstimatedTrackingPixels,
+                locale,
+                proposal.Word.EstimatedForegroundBgra,
+                proposal.Word.EstimatedBackgroundBgra,
+                proposal.FinalConfidence));
+        return this with
+        {
+            TextCandidates = candidates,
+            TextTypography = typography,
+            TextReconstruction = reconstruction,
+            AcceptedNodes = [.. uiPrimitives, .. textNodes]
+        };
+    }
 }

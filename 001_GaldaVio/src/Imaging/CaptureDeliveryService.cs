@@ -73,6 +73,15 @@ internal sealed class CaptureDeliveryService
             textAnalysis = await _textAnalyzer.AnalyzeAsync(renderGraph.Original, cancellation)
                 .ConfigureAwait(false);
             renderGraph = renderGraph.WithTextAnalysis(textAnalysis);
+            // The later stages each take the one before: candidates, typography, reconstruction.
+            var language = textAnalysis.Analysis?.RecognizerLanguage ?? string.Empty;
+            var candidates = _textCandidateAnalyzer.Analyze(renderGraph.Original, textAnalysis, cancellation);
+            var typography = _textTypographyMatcher.Match(renderGraph.Original, candidates, language, cancellation);
+            renderGraph = renderGraph.WithTextStages(
+                candidates,
+                typography,
+                _textReconstructionEvaluator.Evaluate(renderGraph.Original, typography, language, cancellation),
+                CapturedUiPrimitiveAnalyzer.Analyze(renderGraph.Original, textAnalysis, cancellation));
         }
         EncodedImage encoded;
         RenderedFrame rendered;
