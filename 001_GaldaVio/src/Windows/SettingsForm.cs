@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GaldaVio.Core;
+using GaldaVio.Imaging;
 
 namespace GaldaVio.Windows;
 
