@@ -132,8 +132,8 @@ internal static class AeroGlass
         Color.FromArgb((int)Math.Round(color.A * FrostOpacity), color.R, color.G, color.B);
 
     /// <summary>A frosted fill whose alpha also follows an emphasis amount (0 to 1), as hover and press fills do.</summary>
-    public static Color FrostFill(Color color, float amount = 1f) =>
-        Color.FromArgb((int)Math.Round(Frost(color).A * Math.Clamp(amount, 0, 1)), color.R, color.G, color.B);
+    public static Color FrostFill(Color color, float strokeAlpha = 1f) =>
+        Color.FromArgb((int)Math.Round(Frost(color).A * Math.Clamp(strokeAlpha, 0, 1)), color.R, color.G, color.B);
 
     /// <summary>A panel fill on glass: more opaque than a control fill, so text on it stays legible.</summary>
     public static Color PanelFrost(Color color)

@@ -1,0 +1,28 @@
+using GaldaVio.Windows;
+using Xunit;
+
+namespace GaldaVio.Tests.WindowsShell;
+
+public sealed class PickerOptionTests
+{
+    [Fact]
+    public void NormalizeKeepsOnlyFiniteAspectRatiosStrictlyBetweenATenthAndTen()
+    {
+        foreach (double kept in new[] { 0.1001, 1.0, 16.0 / 9.0, 9.999 })
+            Assert.Equal(kept, (AreaPickerOptions.Default with { AspectRatio = kept }).Normalize().AspectRatio);
+        foreach (double dropped in new[] { 0.1, 10.0, 0.0, -1.5, double.NaN, double.PositiveInfinity })
+            Assert.Null((AreaPickerOptions.Default with { AspectRatio = dropped }).Normalize().AspectRatio);
+        Assert.Null((AreaPickerOptions.Default with { AspectRatio = null }).Normalize().AspectRatio);
+    }
+
+    [Fact]
+    public void DipScalingRoundsHalvesToEvenAndNeverShrinksBelowNinetySixDpi()
+    {
+        Assert.Equal(15, GaldaVioDesign.Scale(10, 144));
+        // 10 * 120 / 96 = 12.5, and a half rounds to the even 12.
+        Assert.Equal(12, GaldaVioDesign.Scale(10, 120));
+        Assert.Equal(14, GaldaVioDesign.Scale(11, 120));
+        Assert.Equal(10, GaldaVioDesign.Scale(10, 72));
+        Assert.Equal(7.5f, GaldaVioDesign.Scale(5f, 144));
+    }
+}
