@@ -221,7 +221,7 @@ internal sealed partial class AnnotationEditorForm : Form
     /// lane, with the device sitting between the two groups at the spot of the old background.
     /// Without a device the device row is absent and every layer renders above the image.
     /// </summary>
-    private List<(AnnotationObject Annotation, Boolean IsBackground)> LayerDisplayEntries()
+    private List<(AnnotationObject? Layer, Boolean Nested)> LayerDisplayEntries()
     {
         IReadOnlyList<AnnotationObject> objects = _document.Objects;
         List<(AnnotationObject, Boolean)> entries = new(objects.Count + 1);
@@ -405,7 +405,7 @@ internal sealed partial class AnnotationEditorForm : Form
             // clicked id.
             entry.Click += (_, _) =>
             {
-                _ = this.SelectLayerById(id);
+                this.SelectLayerById(id);
                 _ = this.MoveLayer(id, move);
             };
             _ = menu.Items.Add(entry);
@@ -462,7 +462,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.CopyObject();
             })
         { ShortcutKeyDisplayString = "Ctrl+C" });
@@ -471,7 +471,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.DuplicateSelectedObject();
             })
         { ShortcutKeyDisplayString = "Ctrl+D" });
@@ -482,7 +482,7 @@ internal sealed partial class AnnotationEditorForm : Form
             null,
             (_, _) =>
             {
-                _ = this.SelectLayerById(targetId);
+                this.SelectLayerById(targetId);
                 this.DeleteSelected();
             })
         { ShortcutKeyDisplayString = "Del" });
@@ -555,7 +555,7 @@ internal sealed partial class AnnotationEditorForm : Form
         row.Text = device.Name;
         // The id prefix is matched ordinally and case-sensitively; every other device gets the
         // laptop icon.
-        row.Icon = device.Id.StartsWith("phone", StringComparison.Ordinal) ? GaldaVioIcon.Smartphone : GaldaVioIcon.Laptop;
+        row.Icon = device.Id.StartsWith("phone", StringComparison.Ordinal) ? GaldaVioIcon.Phone : GaldaVioIcon.Laptop;
         row.RowDetail = "Above: in front · below: behind";
         row.AccessibleName = "Layer: " + device.Name;
     }
@@ -583,7 +583,7 @@ internal sealed partial class AnnotationEditorForm : Form
 
     private Boolean LightGizmoVisible => !_presentationMode
         && _editorState.BaseImageSelected
-        && _editorState.Tool == EditorTool.Move
+        && _editorState.Tool == EditorTool.Select
         && GetCanvasStyle().Lighting.Enabled
         && !this.Tilt3DFramingActive;
 

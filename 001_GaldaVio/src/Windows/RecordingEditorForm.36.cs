@@ -30,7 +30,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     {
         point = default;
         if (!TryLocateStudioAeroBubble(out bubble, out RectangleF frame)
-            || !TryMapPreviewPointToFrameNormalized(location, clamp: false, out double normalizedX, out double normalizedY))
+            || !TryMapPreviewPointToFrameNormalized(location, clampToFrame: false, out double normalizedX, out double normalizedY))
             return StudioAeroBubbleDrag.None;
 
         point = new SKPoint((float)(normalizedX * frame.Width), (float)(normalizedY * frame.Height));
@@ -100,7 +100,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         // other tools.
         if (settings is null || !TryLocateStudioAeroBubble(out AeroBubbleOnFrame? located, out RectangleF frame)
             || located!.PrimaryKeyframeId != _aeroBubbleDragKeyframeId
-            || !TryMapPreviewPointToFrameNormalized(location, clamp: true, out double normalizedX, out double normalizedY))
+            || !TryMapPreviewPointToFrameNormalized(location, clampToFrame: true, out double normalizedX, out double normalizedY))
             return true;
 
         var point = new SKPoint((float)(normalizedX * frame.Width), (float)(normalizedY * frame.Height));
@@ -281,7 +281,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         var runs = BuildStudioZoomSuggestionRuns();
         // Accept takes only the run starting at the requested time; any other action takes every
         // visible run.
-        var accepted = request.Action == RecordingTimelineZoomSuggestionAction.Accept
+        var accepted = request.Action == RecordingTimelineZoomSuggestionAction.Add
             ? runs.Where(item => item.Suggestion.Start100Nanoseconds == request.Start100Nanoseconds).ToArray()
             : runs.ToArray();
         if (accepted.Length == 0)
@@ -311,13 +311,13 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             .WithCameraTrackEnabled(true)
             .WithHandledZoomSuggestions(handled);
         // A single accept selects the new zoom; accepting all keeps the current selection.
-        _selectedZoomKeyframeId = request.Action == RecordingTimelineZoomSuggestionAction.Accept
+        _selectedZoomKeyframeId = request.Action == RecordingTimelineZoomSuggestionAction.Add
             ? accepted[0].Segments[0].PrimaryKeyframeId
             : _selectedZoomKeyframeId;
         SynchronizeStudioZoomToggleFromState();
         UpdateStudioTimelineFromState();
         RefreshStudioZoomInspector();
-        if (request.Action == RecordingTimelineZoomSuggestionAction.Accept)
+        if (request.Action == RecordingTimelineZoomSuggestionAction.Add)
             ShowStudioSelectionInspector();
         QueueStudioPreview();
     }
