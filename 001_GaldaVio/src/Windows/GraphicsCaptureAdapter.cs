@@ -273,7 +273,7 @@ internal sealed partial class GraphicsCaptureAdapter : IDisplayCapture, IWindowC
             {
                 // The window is re-read after the copy so that a window that closed or resized
                 // while the frame was in flight is rejected instead of returned stale.
-                if (!WindowEnumerator.TryRefresh(request.Window!, request.Display, out var refreshed))
+                if (!WindowEnumerator.TryRefresh(request.Window!, DisplayEnumerator.GetDisplays(), out var refreshed))
                 {
                     return CaptureResult.Failure(
                         CaptureResultKind.UnsupportedSource,
