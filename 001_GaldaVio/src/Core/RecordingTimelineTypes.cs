@@ -20,7 +20,8 @@ internal enum RecordingTimelineBakedPresentation : byte
     Cursor = 1,
     MouseClicks = 2,
     CommandKeys = 4,
-    MotionBlur = 8
+    MotionBlur = 8,
+    All = Cursor | MouseClicks | CommandKeys | MotionBlur
 }
 
 internal enum RecordingTimelineButtonState : byte
@@ -55,7 +56,8 @@ internal enum RecordingTimelineEasing : byte
 {
     Linear = 1,
     EaseOutCubic = 2,
-    EaseInOutCubic = 3
+    EaseInOutCubic = 3,
+    Cinematic = 4
 }
 
 /// <summary>
@@ -92,7 +94,8 @@ internal enum RecordingTimelinePresentationIntentFlags : byte
 {
     None = 0,
     Cursor = 1,
-    MouseClicks = 2
+    MouseClicks = 2,
+    KnownFlags = Cursor | MouseClicks
 }
 
 internal enum RecordingTimelineSegmentReason : byte
