@@ -1091,7 +1091,7 @@ internal sealed class GaldaVioExportDialog : Form
             return;
         }
 
-        int resolution = RecordingExportContainers.EffectiveResolution(
+        RecordingResolutionPreset resolution = RecordingExportContainers.EffectiveResolution(
             container,
             SelectedResolution(),
             _videoSource!.Width,

@@ -211,9 +211,9 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     };
     private static string DescribeStudioLight(SceneLighting lighting) => lighting.Preset switch
     {
-        SceneLightPreset.Neutral => "Off",
+        SceneLightPreset.Off => "Off",
         SceneLightPreset.DeskLamp => "Desk lamp",
-        SceneLightPreset.WindowDaylight => "Window",
+        SceneLightPreset.WindowLight => "Window",
         SceneLightPreset.Overhead => "Overhead",
         SceneLightPreset.Spotlight => "Spotlight",
         _ => "Custom"

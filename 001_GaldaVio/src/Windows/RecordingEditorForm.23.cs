@@ -187,7 +187,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
                 // that clip still exists.
                 if (deletedTransition.BoundaryKind is
                         RecordingTransitionBoundaryKind.VideoClipExit or
-                        RecordingTransitionBoundaryKind.NextVideoClipEntrance)
+                        RecordingTransitionBoundaryKind.VideoClipEntrance)
                 {
                     var targetClipId = deletedTransition.TargetClipId;
                     if (targetClipId is { } selectedTargetClip &&

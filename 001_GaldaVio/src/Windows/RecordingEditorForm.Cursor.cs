@@ -228,7 +228,7 @@ internal sealed partial class RecordingEditorForm
         _cursorIdleSeconds.Enabled = canReplaceCursor && _state.Cursor.HideWhenIdle;
         QueueStudioPreview();
         _status.Text = $"Cursor: {GetChoiceText(_cursorStyle)} • {_state.Cursor.SizePercent}%" +
-            (_state.Cursor.ClickEffect == RecordingClickEffectStyle.Off ? " • click effect off." : " • " + GetChoiceText(_cursorClickEffect) + " click effect.");
+            (_state.Cursor.ClickEffect == RecordingClickEffectStyle.None ? " • click effect off." : " • " + GetChoiceText(_cursorClickEffect) + " click effect.");
     }
 
     [MemberNotNullWhen(true, nameof(_cursorStyle), nameof(_cursorSize), nameof(_cursorSpeed),

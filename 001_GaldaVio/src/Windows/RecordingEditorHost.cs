@@ -48,7 +48,7 @@ internal static class RecordingEditorHost
                 : RecordingQualityPreset.High;
             RecordingResolutionPreset defaultOutputResolution = Enum.IsDefined(settings.RecordingResolution)
                 ? settings.RecordingResolution
-                : RecordingResolutionPreset.Original;
+                : RecordingResolutionPreset.Source;
 
             var sensitivity = settings.RecordingAutoZoomSensitivity;
             // Source preparation and brand loading run on the pool before any window exists. A
