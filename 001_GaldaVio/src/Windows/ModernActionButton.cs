@@ -25,6 +25,23 @@ internal sealed class ModernActionButton : Button, IThemedControl
     private string _fadeFromText = string.Empty;
     private GaldaVioIcon? _fadeFromIcon;
 
+    [SetsRequiredMembers]
+    public ModernActionButton(EditorThemePalette theme, bool accent = false)
+    {
+        _accent = accent;
+        FlatStyle = FlatStyle.Flat;
+        FlatAppearance.BorderSize = 0;
+        UseVisualStyleBackColor = false;
+        Cursor = Cursors.Hand;
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint
+            | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
+        _hoverAnimation = new UiTween(this, 0, 20);
+        _pressAnimation = new UiTween(this, 0, 28);
+        _focusAnimation = new UiTween(this, 0, 22);
+        AeroGlass.RegisterPane(this, DescribeGlassPane);
+        ApplyTheme(theme);
+    }
+
     public GaldaVioIcon? Icon
     {
         get => _icon;
