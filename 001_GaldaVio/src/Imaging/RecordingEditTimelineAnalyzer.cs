@@ -22,9 +22,7 @@ internal static class RecordingEditTimelineAnalyzer
         if (string.IsNullOrWhiteSpace(source.TimelinePath) || !File.Exists(source.TimelinePath)) return RecordingEditTimelineAnalysis.Empty;
         try
         {
-            // Checksums are not verified, so reading favors loading speed over detecting corrupted
-            // blocks.
-            using var spool = RecordingTimelineSpool.OpenRead(source.TimelinePath, verifyChecksums: false);
+            using var spool = RecordingTimelineSpool.OpenRead(source.TimelinePath);
             spool.BeginRead();
             // Capacities are capped so a large event count does not preallocate a huge list for
             // every category.

@@ -243,7 +243,7 @@ internal static class RecordingShortcutPresentationRenderer
         var sample = new RecordingShortcutBadgeEdit(
             Guid.Empty, 0, 0x43, RecordingOverlayKeyModifiers.Control,
             0, TimeSpan.FromSeconds(10).Ticks,
-            Pinned: false)
+            Hidden: false)
         {
             PressSpans100Nanoseconds = pressed ? [0L, 50_000_000L] : LegacyPressSpans,
         };

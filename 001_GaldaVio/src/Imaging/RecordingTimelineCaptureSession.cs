@@ -89,8 +89,7 @@ internal sealed class RecordingTimelineCaptureSession : IDisposable
                 ?? throw new InvalidOperationException("The recording output path does not have a parent directory."),
                 descriptor,
                 67_108_864L,
-                500_000,
-                inheritHandle: false);
+                500_000);
             return new RecordingTimelineCaptureSession(
                 finalPath,
                 spool,
@@ -103,7 +102,7 @@ internal sealed class RecordingTimelineCaptureSession : IDisposable
         {
             // Startup failure still yields a session. It has no spool and is never enabled, so the
             // video capture continues.
-            diagnostics?.RecordRecordingInput("recording-timeline-startup-failed", durationMs: 0, resultCode: exception.HResult);
+            diagnostics?.RecordRecordingInput("recording-timeline-startup-failed", count: 0, nativeError: exception.HResult);
             return new RecordingTimelineCaptureSession(
                 finalPath,
                 spool: null,
@@ -288,7 +287,7 @@ internal sealed class RecordingTimelineCaptureSession : IDisposable
             // Finalization failure is reported through FailureDetailCode, and the temporary file
             // is removed.
             _failureDetailCode = "recording-timeline-finalize-failed";
-            _diagnostics?.RecordRecordingInput(_failureDetailCode, durationMs: 0, resultCode: exception.HResult);
+            _diagnostics?.RecordRecordingInput(_failureDetailCode, count: 0, nativeError: exception.HResult);
             spool.Dispose();
             TryDelete(active);
             return null;
@@ -393,7 +392,7 @@ internal sealed class RecordingTimelineCaptureSession : IDisposable
                 ? "recording-timeline-budget-reached"
                 : "recording-timeline-write-failed";
             // The event count at the point of failure is passed in the duration slot.
-            _diagnostics?.RecordRecordingInput(_failureDetailCode, durationMs: spool.EventCount, resultCode: exception.HResult);
+            _diagnostics?.RecordRecordingInput(_failureDetailCode, count: spool.EventCount, nativeError: exception.HResult);
         }
     }
 
