@@ -290,7 +290,7 @@ namespace GaldaVio.Imaging
         {
             // One weight per shutter sample, in the same order as the sample index used to
             // position time below.
-            float[] weights = RecordingTemporalSampleRenderer.ResolveShutterWeights(samples, monotonic: false);
+            float[] weights = RecordingTemporalSampleRenderer.ResolveShutterWeights(samples);
             // The leading background layers of the style are drawn once into the still; the motion
             // pass renders from that layer index onward.
             int still = IntroMotion.LeadingBackgroundCount(style);
