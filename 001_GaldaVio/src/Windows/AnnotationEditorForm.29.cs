@@ -95,7 +95,7 @@ internal sealed partial class AnnotationEditorForm
                     "Smart redact: OCR unavailable or recognition failed. " + reason);
             }
 
-            var matches = RedactionTextReader.Classify(readings, fullFrame);
+            var matches = RedactionTextReader.Classify(readings, fullFrame, 4);
             cancellation.ThrowIfCancellationRequested();
             var entries = matches.Select(match => new RedactionReviewEntry(match.Kind.ToString(),
                 match.MaskedPreview,
@@ -113,7 +113,7 @@ internal sealed partial class AnnotationEditorForm
         // in frame pixels for text matching. CreateResolvedCover adds the offset back.
         var clickedBox = new ImagePixelRect(dragged.Left - frame.OffsetX, dragged.Top - frame.OffsetY,
             dragged.Right - frame.OffsetX, dragged.Bottom - frame.OffsetY);
-        var found = RedactionTextReader.SelectTextBoxes(readings, clickedBox, fullFrame);
+        var found = RedactionTextReader.SelectTextBoxes(readings, clickedBox, fullFrame, 4);
         var noText = found.Count == 0;
         // If no text line falls in the drag, the whole dragged rectangle is covered instead.
         var boxes = noText
@@ -171,8 +171,7 @@ internal sealed partial class AnnotationEditorForm
         var rect = cover.Rect;
         // Cover rects are in document coordinates. The sampler works in frame pixels with a stride
         // of Width * 4 bytes for BGRA.
-        rect.X -= pixels.OffsetX;
-        rect.Y -= pixels.OffsetY;
+        rect = rect with { X = rect.X - pixels.OffsetX, Y = rect.Y - pixels.OffsetY };
         var fill = RedactionFillResolver.Resolve(frame.BgraPixels.Span, frame.Width, frame.Height,
             frame.Width * 4, rect, cover.Mode);
         return cover with { FillStartBgra = fill.StartBgra, FillEndBgra = fill.EndBgra, GradientVertical = fill.Vertical };
@@ -410,7 +409,7 @@ internal sealed partial class AnnotationEditorForm
 
         _redactionBusy = busy;
         _smartRedactButton.Enabled = !busy;
-        _smartRedactButton.Icon = busy ? GaldaVioIcon.Sparkles : GaldaVioIcon.ShieldCheck;
+        _smartRedactButton.Icon = busy ? GaldaVioIcon.Sparkle : GaldaVioIcon.SmartRedact;
         _smartRedactButton.AccessibleName = busy ? "Smart redact — working locally" : "Smart redact";
         _smartRedactButton.Text = busy ? "Detecting…" : "Smart redact";
         SetRailHelp(_smartRedactButton, _smartRedactButton.AccessibleName,

@@ -1,7 +1,6 @@
 using System.Threading;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform;
 using GaldaVio.Windows;
 
 namespace GaldaVio.Windows;
@@ -85,7 +84,7 @@ internal sealed partial class AnnotationEditorForm
 
             return Tilt3DGpuPreviewAvailable
                 || (_tilt3DObjectPeek && !_tilt3DFrameStale)
-                || (_editorState.Tool == EditorTool.Selection && GetSelected() is null);
+                || (_editorState.Tool == EditorTool.Select && GetSelected() is null);
         }
     }
 
@@ -178,11 +177,13 @@ internal sealed partial class AnnotationEditorForm
         // snapshot is taken.
         EditorSnapshot? beforeSnapshot = _inspectorEditBefore.HasValue ? null : Snapshot();
 
-        EditableProjectDocument baseDoc = _document with { };
-        baseDoc.CanvasStyle = style with
+        EditableProjectDocument baseDoc = _document with
         {
-            Tilt3D = next,
-            Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            CanvasStyle = style with
+            {
+                Tilt3D = next,
+                Device = next.Enabled ? style.Device with { Enabled = false } : style.Device,
+            }
         };
         _document = baseDoc;
 

@@ -318,7 +318,7 @@ internal sealed class QuickEffectGrid : Control
             graphics.DrawPath(pen, ring);
         }
         AppTypography.DrawText(graphics, _items[index].Name, _labelFont, Rectangle.Round(LabelBounds(index)),
-            selected ? _theme.Text : UiMotion.Blend(_theme.MutedText, _theme.Text, hover), StringAlignment.Center, StringAlignment.Center);
+            selected ? _theme.Text : UiMotion.Blend(_theme.MutedText, _theme.Text, hover), StringAlignment.Center, StringAlignment.Center, false, true);
     }
 
     private void RequestTile(int index, Size size, float radius)
@@ -364,7 +364,7 @@ internal sealed class QuickEffectGrid : Control
                     // One shared 120 ms animation drives every fading tile; a newly arrived tile
                     // restarts it, so tiles that arrived earlier keep repainting until their own
                     // fade has finished.
-                    _tileFade = UiAnimation.Run(this, 120, MotionEasing.StandardDecelerate, _ => InvalidateFadingTiles());
+                    _tileFade = UiAnimation.Run(this, 120, MotionEasing.Standard, _ => InvalidateFadingTiles());
                 }));
             }
             catch (InvalidOperationException)

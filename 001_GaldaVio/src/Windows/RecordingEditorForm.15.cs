@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using GaldaVio.Core;
 using GaldaVio.Imaging;
-using GaldaVio.Platform.Windows;
+using GaldaVio.Windows;
 using GaldaVio.Windows;
 using WinFormsFileDialog = System.Windows.Forms.FileDialog;
 using CaptionExportVocabulary = GaldaVio.Core.RecordingCaptionEdit;
@@ -191,7 +191,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         };
         _shortcutStyleGrid.SetItems(RecordingKeycapStyles.All
             .Select(style => new SwatchItem(
-                style.Key, $"{style.Label}. {style.Description}", style.Label)));
+                style.Id, $"{style.DisplayName}. {style.Description}", style.DisplayName)));
         RecordingThemeRoles.SetThemeRole(_shortcutStyleGrid, RecordingThemeRole.Card);
         _shortcutStyleGrid.ApplyTheme(_theme, _theme.Card);
         _shortcutStyleTiles = new SwatchBitmapTiles(_shortcutStyleGrid,
@@ -549,8 +549,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         var style = RecordingKeycapStyles.All[grid.SelectedIndex];
         // Picking a style also turns key presses on, so the choice is visible right away.
         ApplyStudioShortcutPresentation(
-            settings => settings with { KeycapStyle = style.Key, Enabled = true },
-            $"Keycaps: {style.Label}.");
+            settings => settings with { KeycapStyle = style.Id, Enabled = true },
+            $"Keycaps: {style.DisplayName}.");
     }
 
     private void OnStudioShortcutAnimationChosen()

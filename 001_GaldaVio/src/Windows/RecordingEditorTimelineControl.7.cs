@@ -74,8 +74,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                 Rectangle.Round(new RectangleF(bounds.Left + 4, bounds.Top, Math.Max(1, bounds.Width - S(8)), bounds.Height)),
                 textColor,
                 StringAlignment.Near,
-                StringAlignment.Center,
-                noWrap: true);
+                StringAlignment.Center, false, true);
         }
     }
 
@@ -105,7 +104,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             badge.Start100Nanoseconds,
             badge.VirtualKey,
             badge.Modifiers,
-            RecordingTimelineKeyState.Press));
+            RecordingTimelineKeyState.Down));
     }
 
     /// <summary>
@@ -168,7 +167,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             if (bounds.Width >= 64)
             {
                 AppTypography.DrawText(graphics, sketch?.Shape.ToString() ?? effect.Kind.ToString(), Font,
-                     Rectangle.Round(RectangleF.Inflate(bounds, -S(6), 0)), colors.Text, StringAlignment.Near, StringAlignment.Center, noWrap: true);
+                     Rectangle.Round(RectangleF.Inflate(bounds, -S(6), 0)), colors.Text, StringAlignment.Near, StringAlignment.Center, false, true);
             }
         }
     }
@@ -223,7 +222,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         var textRight = bounds.Right - (hasAction ? S(36) : S(6));
         AppTypography.DrawText(graphics, text, TrackHeaderDrawFont(),
             Rectangle.Round(new RectangleF(textLeft, bounds.Top, Math.Max(1, textRight - textLeft), bounds.Height)),
-            colors.Text, StringAlignment.Near, StringAlignment.Center, noWrap: true);
+            colors.Text, StringAlignment.Near, StringAlignment.Center, false, true);
     }
 
     private static GaldaVioIcon EffectLaneIcon(RecordingRegionEffect? effect)
@@ -310,7 +309,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         using var labelBorder = new Pen(_dragFeedbackMagneticSnap ? colors.SelectedText : colors.Accent);
         graphics.FillRectangle(labelFill, labelBounds);
         graphics.DrawRectangle(labelBorder, Rectangle.Round(labelBounds));
-        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(labelBounds), colors.Text, StringAlignment.Center, StringAlignment.Center, noWrap: false);
+        AppTypography.DrawText(graphics, label, Font, Rectangle.Round(labelBounds), colors.Text, StringAlignment.Center, StringAlignment.Center, true, true);
     }
 
     private string BuildEdgeDragFeedbackLabel(long timestamp)
@@ -417,7 +416,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
         // overlapping neighbours. Only internal transitions with a resolvable project range can be
         // hit here.
         if (selectedId is not null && _transitions.FirstOrDefault(item => item.Id == selectedId) is { } selected
-            && selected.BoundaryKind == RecordingTransitionBoundaryKind.Internal
+            && selected.BoundaryKind != RecordingTransitionBoundaryKind.PrimaryVideoEntrance
             && TryResolveTransitionProjectRange(selected, out _, out _))
         {
             var selectedBounds = ExpandTimelineHitBounds(ResolveTransitionBounds(selected, layout.TransitionBounds), layout.TransitionBounds, S(24));
@@ -435,7 +434,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             var transition = _transitions[index];
             if (transition.Id == SelectedTransitionId)
                 continue;
-            if (transition.BoundaryKind != RecordingTransitionBoundaryKind.Internal || !TryResolveTransitionProjectRange(transition, out _, out _))
+            if (transition.BoundaryKind == RecordingTransitionBoundaryKind.PrimaryVideoEntrance || !TryResolveTransitionProjectRange(transition, out _, out _))
                 continue;
             var bounds = ExpandTimelineHitBounds(ResolveTransitionBounds(transition, layout.TransitionBounds), layout.TransitionBounds, S(24));
             if (bounds.Contains(point))
