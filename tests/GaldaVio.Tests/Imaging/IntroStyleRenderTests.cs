@@ -1,0 +1,41 @@
+using GaldaVio.Core;
+using GaldaVio.Imaging;
+using SkiaSharp;
+using Xunit;
+
+namespace GaldaVio.Tests.Imaging;
+
+public sealed class IntroStyleRenderTests
+{
+    [Fact]
+    public void TheDefaultStyleDrawsItsBackgroundAndTheHeadline()
+    {
+        var style = IntroStyleLibrary.Resolve(IntroStyleLibrary.DefaultId);
+        var clock = new IntroPhaseClock(1, 2, 1);
+
+        using var hello = Render(style, clock, "Hello", 2.0);
+        using var world = Render(style, clock, "World", 2.0);
+        using var early = Render(style, clock, "Hello", 0.05);
+
+        // The style's background covers the frame, so the corners are opaque.
+        Assert.Equal(255, hello.GetPixel(0, 0).Alpha);
+        Assert.Equal(255, hello.GetPixel(319, 179).Alpha);
+        Assert.True(Distinct(hello) > 1);
+        // The headline is drawn: another headline changes the frame, and so does another moment.
+        Assert.NotEqual(hello.Bytes, world.Bytes);
+        Assert.NotEqual(hello.Bytes, early.Bytes);
+    }
+
+    private static SKBitmap Render(IntroStyle style, IntroPhaseClock clock, string headline, double time)
+    {
+        var inputs = new IntroRenderInputs(headline, "", "", "", 0, 0, 0, null!, 1, null!, [], true);
+        var bitmap = new SKBitmap(new SKImageInfo(320, 180, SKColorType.Bgra8888, SKAlphaType.Premul));
+        using var canvas = new SKCanvas(bitmap);
+        canvas.Clear(SKColors.Transparent);
+        IntroStyleRenderer.Render(canvas, 320, 180, style, inputs, clock, time);
+        canvas.Flush();
+        return bitmap;
+    }
+
+    private static int Distinct(SKBitmap bitmap) => bitmap.Pixels.Distinct().Count();
+}
