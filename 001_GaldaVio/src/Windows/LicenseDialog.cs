@@ -417,7 +417,7 @@ internal sealed class LicenseDialog : Form
         try
         {
             using var client = new PolarLicenseClient();
-            outcome = await client.ActivateAsync(_key.Text);
+            outcome = await client.ActivateAsync(_key.Text, CancellationToken.None);
         }
         finally
         {

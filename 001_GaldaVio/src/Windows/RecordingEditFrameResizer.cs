@@ -299,6 +299,16 @@ internal sealed class RecordingEditFrameResizer
         }
     }
 
+    /// <summary>The output resolutions the editor and the export dialog offer, in list order.</summary>
+    public static ReadOnlySpan<GaldaVio.Core.RecordingResolutionPreset> ResolutionChoices =>
+    [
+        GaldaVio.Core.RecordingResolutionPreset.Source,
+        GaldaVio.Core.RecordingResolutionPreset.Max2160p,
+        GaldaVio.Core.RecordingResolutionPreset.Max1440p,
+        GaldaVio.Core.RecordingResolutionPreset.Max1080p,
+        GaldaVio.Core.RecordingResolutionPreset.Max720p
+    ];
+
     /// <summary>
     /// With scene sizing, a preset is shown as an exact target and Source is shown as Auto. Without
     /// it, presets are shown as upper bounds.

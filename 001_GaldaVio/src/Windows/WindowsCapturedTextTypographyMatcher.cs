@@ -71,7 +71,7 @@ internal sealed class WindowsCapturedTextTypographyMatcher : ICapturedTextTypogr
     private static CapturedTextFontMatch[] MatchCandidate(IDWriteFactory factory, IDWriteFontCollection collection, IReadOnlyList<string> installedFamilies,
         OriginalCapture original, CapturedTextCandidate candidate, string recognizerLanguage)
     {
-        if (candidate.Confidence.Readiness == CapturedTextCandidateReadiness.NotReady || string.IsNullOrWhiteSpace(candidate.Source.Text))
+        if (candidate.Confidence.Readiness == CapturedTextCandidateReadiness.Rejected || string.IsNullOrWhiteSpace(candidate.Source.Text))
             return Array.Empty<CapturedTextFontMatch>();
         // Converts device pixels to DIPs relative to 96 DPI and holds the scale between 0.5 and 8.
         var pixelsPerDip = Math.Clamp(original.Frame.Source.DpiX / 96.0, 0.5, 8.0);
