@@ -50,4 +50,9 @@ internal sealed record WindowCaptureOptions(
         RouteName: "capture-window-card");
 
     public WindowCaptureOptions WithPadding(int padding) => this with { Padding = padding };
+
+    /// <summary>The name the window picker shows for these options: content, frame or card.</summary>
+    public string PresentationLabel => BackgroundMode == WindowBackgroundMode.Solid
+        ? "Card"
+        : BoundsMode == WindowBoundsMode.Content ? "Content" : "Frame";
 }

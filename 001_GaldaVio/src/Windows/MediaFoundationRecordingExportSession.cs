@@ -1632,7 +1632,8 @@ internal static partial class MediaFoundationRecordingExportSession
     private static RecordingTransitionEdit? ResolvePrimaryVideoEntranceTransition(RecordingEditState state)
     {
         var transition = state.ResolveTransitionAtBoundary(
-            RecordingTransitionBoundaryKind.PrimaryVideoEntrance);
+            RecordingTransitionBoundaryKind.PrimaryVideoEntrance,
+            null);
         if (transition is null || transition.Duration100Nanoseconds <= 0)
         {
             return null;

@@ -36,7 +36,7 @@ internal sealed class OcrResultForm : ModernChromeForm
         ForeColor = theme.Text;
         Font = AppTypography.Create(9f, UiFontWeight.Regular, GraphicsUnit.Point, UiFontRole.Body);
 
-        ModernTextLabel title = new() { Left = 18, Top = 16, Width = hasRecognitionDetails ? 664 : 620, Height = 28, Text = result.Mode == OcrOutputMode.PreserveLineBreaks ? "OCR — preserve line breaks" : "OCR — normalized text", Font = AppTypography.CreateDisplay(12f, UiFontWeight.SemiBold, GraphicsUnit.Point), ForeColor = theme.Text, BackColor = theme.PanelBottom, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+        ModernTextLabel title = new() { Left = 18, Top = 16, Width = hasRecognitionDetails ? 664 : 620, Height = 28, Text = result.Mode == OcrTextMode.PreserveLineBreaks ? "OCR — preserve line breaks" : "OCR — normalized text", Font = AppTypography.CreateDisplay(12f, UiFontWeight.SemiBold, GraphicsUnit.Point), ForeColor = theme.Text, BackColor = theme.PanelBottom, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         Controls.Add(title);
         ModernTextLabel meta = new() { Left = 18, Top = 46, Width = hasRecognitionDetails ? 664 : 620, Height = 24, Text = $"{result.Provider ?? "OCR"} • {result.Language ?? "automatic language"} • {result.LineCount} lines • {result.WordCount} words • {result.RecognizedCodes.Count} codes", ForeColor = theme.MutedText, BackColor = theme.PanelBottom, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         Controls.Add(meta);
