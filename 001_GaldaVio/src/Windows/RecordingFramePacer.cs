@@ -1,6 +1,3 @@
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
-
 namespace GaldaVio.Windows;
 
 /// <summary>
@@ -10,24 +7,14 @@ namespace GaldaVio.Windows;
 /// </summary>
 internal sealed class RecordingFramePacer : IDisposable
 {
-    private const uint CreateWaitableTimerHighResolution = 0x00000002;
-    private const uint TimerAllAccess = 0x1F0003;
 
     private readonly AutoResetEvent _frameArrived = new(false);
-    private readonly TimerHandle? _timer;
+    private readonly HighResolutionWaitableTimer? _timer;
     private bool _disposed;
 
     public RecordingFramePacer()
     {
-        var handle = CreateWaitableTimerExW(IntPtr.Zero, null, CreateWaitableTimerHighResolution, TimerAllAccess);
-        if (!handle.IsInvalid)
-        {
-            _timer = new TimerHandle(handle);
-        }
-        else
-        {
-            handle.Dispose();
-        }
+        _timer = HighResolutionWaitableTimer.TryCreate();
     }
 
     /// <summary>Called from the capture thread for each delivered frame.</summary>
@@ -44,8 +31,7 @@ internal sealed class RecordingFramePacer : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (duration100Nanoseconds <= 0) return;
-        var dueTime = -duration100Nanoseconds;
-        if (_timer is not null && SetWaitableTimer(_timer.SafeWaitHandle, ref dueTime, 0, IntPtr.Zero, IntPtr.Zero, false))
+        if (_timer is not null && _timer.Start(-duration100Nanoseconds))
         {
             if (promptFrameArrival) WaitHandle.WaitAny([_timer, _frameArrived]);
             else _timer.WaitOne();
@@ -65,22 +51,4 @@ internal sealed class RecordingFramePacer : IDisposable
         _timer?.Dispose();
         _frameArrived.Dispose();
     }
-
-    private sealed class TimerHandle : WaitHandle
-    {
-        public TimerHandle(SafeWaitHandle handle) => SafeWaitHandle = handle;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern SafeWaitHandle CreateWaitableTimerExW(IntPtr attributes, string? name, uint flags, uint access);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWaitableTimer(
-        SafeWaitHandle timer,
-        ref long dueTime,
-        int period,
-        IntPtr completionRoutine,
-        IntPtr completionArgument,
-        [MarshalAs(UnmanagedType.Bool)] bool resume);
 }

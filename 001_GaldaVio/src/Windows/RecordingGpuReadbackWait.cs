@@ -1,6 +1,3 @@
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
-
 namespace GaldaVio.Windows;
 
 /// <summary>
@@ -11,31 +8,20 @@ namespace GaldaVio.Windows;
 /// </summary>
 internal sealed class RecordingGpuReadbackWait : IDisposable
 {
-    private const uint CreateWaitableTimerHighResolution = 0x00000002;
-    private const uint TimerAllAccess = 0x1F0003;
     /// <summary>Relative due time in 100 ns units: -2500 is 250 µs from now.</summary>
     private const long PauseDueTime = -2_500;
 
-    private readonly TimerHandle? _timer;
+    private readonly HighResolutionWaitableTimer? _timer;
 
     public RecordingGpuReadbackWait()
     {
-        var handle = CreateWaitableTimerExW(IntPtr.Zero, null, CreateWaitableTimerHighResolution, TimerAllAccess);
-        if (!handle.IsInvalid)
-        {
-            _timer = new TimerHandle(handle);
-        }
-        else
-        {
-            handle.Dispose();
-        }
+        _timer = HighResolutionWaitableTimer.TryCreate();
     }
 
     public void Pause(CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();
-        var dueTime = PauseDueTime;
-        if (_timer is not null && SetWaitableTimer(_timer.SafeWaitHandle, ref dueTime, 0, IntPtr.Zero, IntPtr.Zero, false))
+        if (_timer is not null && _timer.Start(PauseDueTime))
         {
             WaitHandle.WaitAny([_timer, cancellation.WaitHandle]);
         }
@@ -48,22 +34,4 @@ internal sealed class RecordingGpuReadbackWait : IDisposable
     }
 
     public void Dispose() => _timer?.Dispose();
-
-    private sealed class TimerHandle : WaitHandle
-    {
-        public TimerHandle(SafeWaitHandle handle) => SafeWaitHandle = handle;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern SafeWaitHandle CreateWaitableTimerExW(IntPtr attributes, string? name, uint flags, uint access);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWaitableTimer(
-        SafeWaitHandle timer,
-        ref long dueTime,
-        int period,
-        IntPtr completionRoutine,
-        IntPtr completionArgument,
-        [MarshalAs(UnmanagedType.Bool)] bool resume);
 }
