@@ -377,7 +377,7 @@ internal sealed class QuickListView : Control
             const string empty = "No matches";
             AppTypography.DrawText(graphics, empty, UiFont(UiFontWeight.Regular), Rectangle.Round(
                 new RectangleF(0, ListTop, Width, Math.Min(ViewportHeight, Row * 2))),
-                _theme.MutedText, StringAlignment.Center, StringAlignment.Center, false, allowUppercase: true);
+                _theme.MutedText, StringAlignment.Center, StringAlignment.Center, false);
         }
 
         PaintThumb(graphics);
@@ -409,12 +409,12 @@ internal sealed class QuickListView : Control
         if (_query.Length == 0)
         {
             AppTypography.DrawText(graphics, _searchHint, font, Rectangle.Round(textArea),
-                _theme.MutedText, StringAlignment.Near, StringAlignment.Center, false, allowUppercase: true);
+                _theme.MutedText, StringAlignment.Near, StringAlignment.Center, false);
             return;
         }
 
         AppTypography.DrawText(graphics, _query, font, Rectangle.Round(textArea),
-            _theme.Text, StringAlignment.Near, StringAlignment.Center, false, allowUppercase: true);
+            _theme.Text, StringAlignment.Near, StringAlignment.Center, false);
 
         // Measuring with generic-typographic metrics leaves the bar sitting just
         // past the last character, kept inside the text area.
@@ -459,7 +459,7 @@ internal sealed class QuickListView : Control
         // The label stops SearchDip short of the right edge, which leaves room for the check mark.
         var label = new RectangleF(cell.Left + 10 * _scale, cell.Top, cell.Width - SearchDip * _scale, cell.Height);
         AppTypography.DrawText(graphics, item.Label, rendered, Rectangle.Round(label),
-            _theme.Text, StringAlignment.Near, StringAlignment.Center, false, allowUppercase: true);
+            _theme.Text, StringAlignment.Near, StringAlignment.Center, false);
 
         if (selected)
         {

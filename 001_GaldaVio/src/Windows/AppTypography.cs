@@ -218,16 +218,14 @@ internal static partial class AppTypography
             _ => _bodyRegular,
         };
 
-    public static void DrawLabel(Graphics graphics, string text, Font font, Rectangle bounds, Color color, bool centered = false) => DrawText(
-        graphics,
-        text,
-        font,
-        bounds,
-        color,
-        centered ? StringAlignment.Center : StringAlignment.Near,
-        StringAlignment.Center,
-        wrap: false,
-        ellipsis: true);
+    public static void DrawLabel(Graphics graphics, string text, Font font, Rectangle bounds, Color color, bool centered = false, bool clipToBounds = false)
+    {
+        // A clipped label never paints past its bounds, even where a glyph overhangs them.
+        var state = clipToBounds ? graphics.Save() : null;
+        if (clipToBounds) graphics.IntersectClip(bounds);
+        DrawText(graphics, text, font, bounds, color, centered ? StringAlignment.Center : StringAlignment.Near, StringAlignment.Center, wrap: false, ellipsis: true);
+        if (state is not null) graphics.Restore(state);
+    }
 
     // The single source of an unwrapped line's measured size.
     public static Size MeasureSingleLine(Graphics graphics, string text, Font font)
@@ -281,8 +279,11 @@ internal static partial class AppTypography
         Color color,
         StringAlignment alignment,
         StringAlignment lineAlignment,
-        bool wrap,
-        bool ellipsis)
+        bool wrap = false,
+        bool ellipsis = true,
+        bool preserveSingleLine = false,
+        bool hotkeyPrefix = false,
+        bool noClip = false)
     {
         var previousTextRenderingHint = graphics.TextRenderingHint;
         var previousCompositingQuality = graphics.CompositingQuality;
@@ -308,12 +309,14 @@ internal static partial class AppTypography
         {
             // Empty text is not measured, and wrapped text keeps its full bounds for line
             // breaking.
+            // A wrapping text that fits on one line may keep the single-line path and its snapping.
+            if (wrap && preserveSingleLine && !string.IsNullOrEmpty(text) && !text.Contains('\n') && MeasureSingleLine(graphics, text, font).Width <= bounds.Width) wrap = false;
             if (!wrap && !string.IsNullOrEmpty(text)) bounds = SnapSingleLine(graphics, text, font, bounds, ref alignment, ref lineAlignment);
-            // One cached format per distinct (alignment, lineAlignment, wrap, ellipsis) on each thread.
-            var key = (alignment, lineAlignment, wrap, ellipsis);
+            // One cached format per distinct (alignment, lineAlignment, wrap, ellipsis, hotkeyPrefix, noClip) on each thread.
+            var key = (alignment, lineAlignment, wrap, ellipsis, hotkeyPrefix, noClip);
             if (!_textFormats.TryGetValue(key, out var format))
             {
-                format = new StringFormat() { Alignment = alignment, LineAlignment = lineAlignment, Trimming = ellipsis ? StringTrimming.EllipsisCharacter : StringTrimming.None, FormatFlags = wrap ? StringFormatFlags.None : StringFormatFlags.NoWrap };
+                format = new StringFormat() { Alignment = alignment, LineAlignment = lineAlignment, Trimming = ellipsis ? StringTrimming.EllipsisCharacter : StringTrimming.None, FormatFlags = (wrap ? 0 : StringFormatFlags.NoWrap) | (noClip ? StringFormatFlags.NoClip : 0), HotkeyPrefix = hotkeyPrefix ? HotkeyPrefix.Show : HotkeyPrefix.None };
                 _textFormats.Add(key, format);
             }
             graphics.DrawString(text, font, _textPaint.Brush(color), bounds, format);
@@ -331,7 +334,7 @@ internal static partial class AppTypography
     private static UiPaintCache? _textPaint;
 
     [ThreadStatic]
-    private static Dictionary<(StringAlignment, StringAlignment, bool, bool), StringFormat>? _textFormats;
+    private static Dictionary<(StringAlignment, StringAlignment, bool, bool, bool, bool), StringFormat>? _textFormats;
 
     [ThreadStatic]
     private static StringFormat? _measureFormat;
@@ -597,6 +600,29 @@ internal static partial class AppTypography
             return found;
         }
         finally { NativeMethods.ReleaseDC(0, dc); }
+    }
+
+    // The family name GDI will register a font file under, read from its 'name' table; null when the file has none.
+    private static string? ReadGdiFamilyName(string path)
+    {
+        try
+        {
+            var font = File.ReadAllBytes(path).AsSpan();
+            // A collection names its fonts through the first font's table directory.
+            var start = font.Length >= 16 && font[..4].SequenceEqual("ttcf"u8) ? (int)BinaryPrimitives.ReadUInt32BigEndian(font[12..]) : 0;
+            var tables = BinaryPrimitives.ReadUInt16BigEndian(font[(start + 4)..]);
+            for (var index = 0; index < tables; index++)
+            {
+                var record = font.Slice(start + 12 + 16 * index, 16);
+                if (!record[..4].SequenceEqual("name"u8)) continue;
+                var offset = (int)BinaryPrimitives.ReadUInt32BigEndian(record[8..]);
+                var length = (int)BinaryPrimitives.ReadUInt32BigEndian(record[12..]);
+                return FamilyFromNameTable(font.Slice(offset, length));
+            }
+            return null;
+        }
+        // A truncated or malformed file reads as nameless; AddFont then reports it when GDI+ rejects it.
+        catch (Exception exception) when (exception is ArgumentOutOfRangeException or IOException or UnauthorizedAccessException) { return null; }
     }
 
     private static string? FamilyFromNameTable(ReadOnlySpan<byte> table)

@@ -210,7 +210,7 @@ internal static class GaldaVioToolTile
             blockTop + iconSize + gap,
             Math.Max(1f, size.Width - horizontalPadding * 2f),
             labelHeight + scale));
-        AppTypography.DrawLabel(graphics, text, font, labelBounds, color, singleLine: true);
+        AppTypography.DrawLabel(graphics, text, font, labelBounds, color);
     }
 
     private static Color ResolveFill(Color parentBackColor, EditorThemePalette theme, ToolTileState state)

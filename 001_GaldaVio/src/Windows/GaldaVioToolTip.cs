@@ -120,8 +120,8 @@ internal static class GaldaVioToolTip
             theme.Text,
             StringAlignment.Near,
             StringAlignment.Near,
-            singleLine: true,
-            allowEllipsis: false);
+            wrap: false,
+            ellipsis: false);
     }
 
     private static GraphicsPath CreatePopupPath(Rectangle bounds, float cornerRadius)

@@ -458,6 +458,8 @@ sealed partial class ModernChipRow : Control, IThemedControl
     {
         ModernChipRow _owner;
 
+        public ChipRowAccessibleObject(ModernChipRow owner) : base(owner) => _owner = owner;
+
         public override int GetChildCount() => _owner._items.Count;
         public override AccessibleObject GetChild(int index) =>
             index < 0 || index >= _owner._items.Count ? null! : new ChipAccessibleObject(this, _owner, index);

@@ -117,11 +117,11 @@ internal sealed class SensitiveDataDialog : Form
         // from its width; with a 470 width Redact starts at 140, Copy anyway at 238 and Cancel at
         // 360.
         int actionTop = ClientSize.Height - 48;
-        ModernDialogButton redact = EditorDialogChrome.CreateButton("Redact", DialogResult.Yes, theme, primary: true);
+        ModernDialogButton redact = EditorDialogChrome.CreateButton("Redact", DialogResult.Yes, theme, accent: true);
         redact.SetBounds(ClientSize.Width - 330, actionTop, 90, 32);
-        ModernDialogButton copy = EditorDialogChrome.CreateButton("Copy anyway", DialogResult.No, theme, primary: false);
+        ModernDialogButton copy = EditorDialogChrome.CreateButton("Copy anyway", DialogResult.No, theme, accent: false);
         copy.SetBounds(ClientSize.Width - 232, actionTop, 114, 32);
-        ModernDialogButton cancel = EditorDialogChrome.CreateButton("Cancel", DialogResult.Cancel, theme, primary: false);
+        ModernDialogButton cancel = EditorDialogChrome.CreateButton("Cancel", DialogResult.Cancel, theme, accent: false);
         cancel.SetBounds(ClientSize.Width - 110, actionTop, 92, 32);
         Controls.Add(redact);
         Controls.Add(copy);
