@@ -163,7 +163,7 @@ internal sealed partial class AreaPickerSession : IDisposable
         {
             return new SelectionPickResult(SelectionPickResultKind.Cancelled, null, "The picked window is not on a display.");
         }
-        return target.Kind == AreaTargetKind.Screen
+        return target.Kind == AreaTargetKind.Display
             ? new SelectionPickResult(SelectionPickResultKind.Selected, selection, "Screen picked.", Display: target.Display)
             : new SelectionPickResult(SelectionPickResultKind.Selected, selection, "Window picked.", Window: target.Window);
     }

@@ -241,8 +241,8 @@ internal sealed class CaptureHistoryForm : ModernChromeForm
         _rowSizer.ImageSize = new Size(1, _rowHeight);
         _list.SmallImageList = _rowSizer;
         _dividerPen = new Pen(_theme.Divider);
-        _hover = new HoverHighlight(_list, 20f, onChange: null);
-        _selection = new HoverHighlight(_list, 18f, onChange: null);
+        _hover = new HoverHighlight(_list, 20f, itemBounds: null);
+        _selection = new HoverHighlight(_list, 18f, itemBounds: null);
         _list.MouseMove += (_, mouseEvent) => _hover.Set(RowAt(mouseEvent.Location));
         _list.MouseLeave += (_, _) => _hover.Set(-1);
         _list.Columns.Add("Captured", 150);

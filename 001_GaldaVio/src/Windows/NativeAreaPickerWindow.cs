@@ -676,7 +676,7 @@ internal sealed partial class NativeAreaPickerWindow : IDisposable
         // The menu anchors to the dock geometry, so it needs the dock laid out on this display in
         // the same pass. That is why ComputeDock runs before ComputeMenu.
         if (dock is null || dock.Menu == AreaDockMenu.None || _dockGeometry is null || layout.Dock.Right <= layout.Dock.Left) return;
-        var anchor = _dockGeometry.Bounds(dock.Menu == AreaDockMenu.Timer ? AreaDockItem.TimerButton : AreaDockItem.AudioButton);
+        var anchor = _dockGeometry.Bounds(dock.Menu == AreaDockMenu.Timer ? AreaDockItem.Timer : AreaDockItem.Aspect);
         string key = dock.MenuKey;
         if (_menuSprite.Content != key || _menuGeometry is null)
         {
@@ -714,7 +714,7 @@ internal sealed partial class NativeAreaPickerWindow : IDisposable
             // -1 is inside the menu but on no option, reported as the backdrop.
             if (option != -2)
             {
-                return new AreaDockHit(option >= 0 ? AreaDockItem.Option : AreaDockItem.MenuBackdrop, option);
+                return new AreaDockHit(option >= 0 ? AreaDockItem.Option : AreaDockItem.Panel, option);
             }
         }
         if (_dockGeometry is not null && _layout.Dock.Right > _layout.Dock.Left)

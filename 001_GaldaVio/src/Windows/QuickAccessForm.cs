@@ -105,7 +105,7 @@ internal sealed class QuickAccessForm : ModernChromeForm, IQuickAccessPopup
         _settings = settings;
         _theme = EditorThemePalette.Resolve(settings.EditorTheme);
         _renderGraph = preview.RenderGraph;
-        _actionToolTip = GaldaVioToolTip.Create(() => _theme);
+        _actionToolTip = GaldaVioToolTip.Create(() => _theme, 400, 8000);
         Text = "GaldaVio Pro — Quick Access";
         ShowInTaskbar = false;
         TopMost = true;
@@ -1643,7 +1643,7 @@ internal sealed class QuickAccessForm : ModernChromeForm, IQuickAccessPopup
             "The in-memory capture is ready.",
             _capture.Frame,
             artifact,
-            PostCaptureAction: action,
+            DeliveryAction: action,
             RenderGraph: _renderGraph);
     }
 
@@ -1968,7 +1968,7 @@ internal sealed class QuickAccessForm : ModernChromeForm, IQuickAccessPopup
             var host = _operationStatus.Parent;
             if (host is not null)
             {
-                UiReveal.RiseIn(host, _operationStatus, 4, 220, 45);
+                UiReveal.RiseIn(host, [_operationStatus], 4, 220, 45);
             }
         }
     }

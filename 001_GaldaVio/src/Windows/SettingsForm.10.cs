@@ -33,6 +33,24 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         public bool Expanded { get; set; }
 
         public CompositionSprite? Transition { get; set; }
+
+        /// <summary>The group's own face: the glass behind its panel, or the panel colour.</summary>
+        public void PaintBackground(Graphics graphics)
+        {
+            if (!AeroGlass.PaintBehind(Content, graphics))
+                graphics.Clear(Content.BackColor);
+        }
+
+        /// <summary>
+        /// The backdrop of the rows inside the group: its face with a guide line down the left
+        /// inset that ties the rows to the Advanced toggle above them.
+        /// </summary>
+        public void PaintConnectors(Graphics graphics)
+        {
+            PaintBackground(graphics);
+            using var pen = new Pen(Color.FromArgb(64, Toggle.ForeColor), 1f);
+            graphics.DrawLine(pen, DisclosureInset, 0, DisclosureInset, Math.Max(0, Content.Height - RowGap));
+        }
     }
 
     private readonly record struct SettingsRowHost(Control Parent, int OriginX);
@@ -148,6 +166,11 @@ internal sealed class SettingsDivider : Control
 
 internal sealed class SettingsSectionCard : Panel
 {
+    public SettingsSectionCard(EditorThemePalette theme)
+    {
+        ApplyTheme(theme);
+    }
+
     public void ApplyTheme(EditorThemePalette theme)
     {
         ArgumentNullException.ThrowIfNull(theme);

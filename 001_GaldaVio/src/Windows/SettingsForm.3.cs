@@ -17,7 +17,7 @@ namespace GaldaVio.Windows;
 internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
 {
     private readonly WhisperModelManager _speechModels = new(new AppPaths());
-    private readonly Dictionary<AgentClientKind, (ModernActionButton, ModernActionButton, ModernTextLabel)> _agentRows = new();
+    private readonly Dictionary<AgentClientKind, (ModernActionButton Connect, ModernActionButton Remove, ModernTextLabel Status)> _agentRows = new();
     private readonly int _resetButtonWidth = FitButtonWidth("Reset to defaults", 128);
     private readonly int _customButtonWidth = FitButtonWidth("Custom…", 92);
     private int _navigationWidth = 204;

@@ -119,7 +119,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter {
             : originalChildren.Max(control => control.Bottom) + 28;
         Label[] sectionHeadings = originalChildren
             .OfType<Label>()
-            .Where(label => label.Name.StartsWith("section-card:", StringComparison.Ordinal))
+            .Where(label => label.Name.StartsWith("settings-section:", StringComparison.Ordinal))
             .OrderBy(label => label.Top)
             .ToArray();
         _sectionCards.Clear();
@@ -149,7 +149,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter {
             // A later heading with the same key replaces the earlier card in the dictionary. Its
             // children have still been moved into the card that was replaced.
             _sectionCards[sectionKey] = card;
-            foreach (SettingsAdvancedGroup group in _advancedGroups.Where(group => SettingsSectionKey(group.Title) == sectionKey)) group.OwnerCard = card;
+            foreach (SettingsAdvancedGroup group in _advancedGroups.Where(group => group.SectionKey == sectionKey)) group.OwnerCard = card;
 
             // Children are selected by their original Top, which is taken from the original layout
             // and does not depend on any section processed before this one. ToArray runs before
@@ -281,7 +281,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter {
         // Glass registration runs last, because it needs the final control tree and the surfaces
         // collected above.
         foreach (Control surface in _glassSurfaces) AeroGlass.RegisterSurface(surface);
-        foreach (Control descendant in EnumerateControls(settingsShell).Where(control => control is Label or SettingsOptionButton))
+        foreach (Control descendant in EnumerateControls(settingsShell).Where(control => control is Label or SettingsNavigationButton))
             AeroGlass.RegisterForeground(descendant);
         foreach (SettingsAdvancedGroup line in _advancedGroups) {
             // The local copy gives each lambda its own captured group.

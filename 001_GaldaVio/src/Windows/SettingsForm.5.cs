@@ -308,7 +308,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         _autoSaveTimer.Stop();
         // Invalid shortcut text does not block saving. The other settings are saved with the last
         // valid shortcut set, and the status then asks for the shortcut to be fixed.
-        bool hotkeysValid = TryReadHotkeys(validateRestricted: false, out Dictionary<HotkeyAction, string> hotkeys);
+        bool hotkeysValid = TryReadHotkeys(showValidation: false, out Dictionary<HotkeyAction, string> hotkeys);
         if (hotkeysValid) _lastValidHotkeys = hotkeys;
         _saveStatus.Text = "Saving…"; _saveStatus.ForeColor = _theme.MutedText;
         PositionSaveStatus();

@@ -33,13 +33,13 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
             ScrollingMemoryBudgetMegabytes = decimal.ToInt32(_scrollingMemoryBudget.Value),
             ScrollingMaximumDimension = decimal.ToInt32(_scrollingMaximumDimension.Value),
             SelectorVisualStyle = _selectorVisualStyle.SelectedIndex ==
-                (int)SelectorVisualStyle.ConceptA
-                ? SelectorVisualStyle.ConceptA
-                : SelectorVisualStyle.Legacy,
+                (int)SelectorVisualStyle.AnimatedGlow
+                ? SelectorVisualStyle.AnimatedGlow
+                : SelectorVisualStyle.White,
             AreaCaptureStyle = _areaCaptureStyle.SelectedIndex ==
-                (int)AreaCaptureStyle.BrightFocus
-                ? AreaCaptureStyle.BrightFocus
-                : AreaCaptureStyle.Dim,
+                (int)AreaCaptureStyle.Dock
+                ? AreaCaptureStyle.Dock
+                : AreaCaptureStyle.Magnetic,
             ExportFormat = SelectedOptionValue(_exportFormat, ExportImageFormat.Png),
             ExportScale = _exportScale.SelectedIndex == 1
                 ? ExportScale.TwoX
@@ -62,9 +62,9 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
             },
             QuickAccessEnabled = _quickAccessEnabled.Checked,
             QuickAccessLayout = _quickAccessLayout.SelectedIndex ==
-                (int)QuickAccessLayout.CompactOrb
-                ? QuickAccessLayout.CompactOrb
-                : QuickAccessLayout.Card,
+                (int)QuickAccessLayout.Compact
+                ? QuickAccessLayout.Compact
+                : QuickAccessLayout.Full,
             QuickAccessAutoCloseSeconds = decimal.ToInt32(_autoCloseSeconds.Value),
             QuickAccessCorner = SelectedOptionValue(
                 _corner,
@@ -161,9 +161,9 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
             RecordingRetainMouseInteractionTimeline =
                 _recordingRetainMouseInteractionTimeline.Checked,
             RecordingShowCommandKeys = _recordingShowCommandKeys.Checked,
-            OcrProvider = _ocrProvider.SelectedIndex == (int)OcrProviderBackend.OnDeviceAi
-                ? OcrProviderBackend.OnDeviceAi
-                : OcrProviderBackend.WindowsOcr,
+            OcrProvider = _ocrProvider.SelectedIndex == (int)OcrProviderBackend.RapidOcrPpOcr
+                ? OcrProviderBackend.RapidOcrPpOcr
+                : OcrProviderBackend.WindowsInstalled,
             OcrLanguage = (SelectedChoiceItem(_ocrLanguage)
                 as OcrLanguageOption)?.LanguageTag ?? "auto",
             OcrPreviewBeforeClipboard = _ocrPreviewBeforeClipboard.Checked,

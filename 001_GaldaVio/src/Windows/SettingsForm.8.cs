@@ -386,8 +386,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, WForms.IMessageFi
         return toggle;
     }
 
-    private ModernTextLabel AddHelper(SettingsRowHost host, string text, ref int y, bool underField,
-        int minimumLines = 1, string? sizingText = null, string tag = "settings-helper")
+    private ModernTextLabel AddHelper(SettingsRowHost host, string text, ref int y, bool underField = true,
+        int helperLines = 1, string? knownText = null, string tag = "settings-helper")
     {
         int left = underField ? FieldLeft : RowLeft;
         int width = underField ? FieldWidth : RowRight - RowLeft - 56;
@@ -397,8 +397,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, WForms.IMessageFi
         // Pre-size to the longest text the caller will bind to this label, so
         // content later assigned to the label does not outgrow its original
         // height and overlap the next row.
-        string measured = string.IsNullOrEmpty(sizingText) || sizingText.Length < text.Length ? text : sizingText;
-        int height = MeasureWrappedHeight(measured, helperFont, width, minimumLines);
+        string measured = string.IsNullOrEmpty(knownText) || knownText.Length < text.Length ? text : knownText;
+        int height = MeasureWrappedHeight(measured, helperFont, width, helperLines);
         var label = new ModernTextLabel
         {
             Text = text,
@@ -538,9 +538,9 @@ internal sealed partial class SettingsForm : ModernChromeForm, WForms.IMessageFi
         return AppTypography.MeasureSingleLine(graphics, text, control.Font).Width > available ? text : null;
     }
 
-    private void AddGroupHeading(SettingsRowHost host, string text, ref int y, bool divider = true)
+    private void AddGroupHeading(SettingsRowHost host, string text, ref int y, bool showRule = true)
     {
-        if (divider)
+        if (showRule)
         {
             // The divider flag only adds 16 pixels of space above the heading.
             y += 16;

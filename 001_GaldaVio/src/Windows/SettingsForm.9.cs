@@ -184,7 +184,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         SelectSettingsSection(key);
     }
 
-    private void ApplyThemeRecursive(Control root, Button primaryButton)
+    private void ApplyThemeRecursive(Control root, Button? primaryButton = null)
     {
         foreach (Control control in root.Controls)
         {
@@ -201,7 +201,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         }
     }
 
-    private void ApplyStandardSettingsTheme(Control control, Button primaryButton)
+    private void ApplyStandardSettingsTheme(Control control, Button? primaryButton)
     {
         switch (control)
         {

@@ -46,7 +46,7 @@ internal sealed partial class SettingsForm
         _speechLanguage = AddChoiceRow(rows, "Spoken language", ref y);
         foreach (var language in SpeechLanguages)
         {
-            _speechLanguage.Items.Add(Option(language.Value, language.Label));
+            _speechLanguage.Items.Add(Option(language.Tag, language.Label));
         }
         // An unknown saved language gives -1 from the lookup, so the first entry is selected
         // instead.

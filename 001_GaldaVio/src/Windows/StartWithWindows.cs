@@ -61,6 +61,23 @@ internal static class StartWithWindows
         }
     }
 
+    /// <summary>
+    /// The packaged startup task's state: whether it runs at sign-in, and whether the user or
+    /// policy turned it off in Windows, where the app may not turn it back on.
+    /// </summary>
+    public static (bool Enabled, bool Blocked) PackagedStatus()
+    {
+        var task = Task.Run(async () => await global::Windows.ApplicationModel.StartupTask.GetAsync(TaskId)).GetAwaiter().GetResult();
+        return task.State switch
+        {
+            global::Windows.ApplicationModel.StartupTaskState.Enabled or
+                global::Windows.ApplicationModel.StartupTaskState.EnabledByPolicy => (true, false),
+            global::Windows.ApplicationModel.StartupTaskState.DisabledByUser or
+                global::Windows.ApplicationModel.StartupTaskState.DisabledByPolicy => (false, true),
+            _ => (false, false)
+        };
+    }
+
     // Registry Run values do not expire. Refresh only an exact enabled value so
     // startup still follows the Velopack-owned release folder after an update.
     public static void SyncAtStartup(bool enabled)
