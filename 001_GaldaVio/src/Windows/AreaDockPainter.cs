@@ -296,7 +296,8 @@ internal static class AreaDockPainter
                     new RectangleF(
                         bounds.Left + 0.5f, bounds.Top + 0.5f, bounds.Width - 1f, bounds.Height - 1f),
                     radius - 0.5f,
-                    chrome.Border);
+                    chrome.Border,
+                    1f);
             }
             foreground = purpose ? chrome.AccentText : chrome.Text;
         }

@@ -55,6 +55,6 @@ internal static class CaptureTextCopy {
         // The frame describes a synthetic 96-DPI display at the origin sized to the bitmap, with
         // no real monitor handle.
         var display = new DisplayDescriptor(IntPtr.Zero, name, bounds, 96, 96, 1, true, null, DisplayRotation.Unknown);
-        return new AcquiredFrame(pixels, width, height, display, "B8G8R8A8_UNORM", "sRGB", "straight", false, 0, "1", CaptureSourceKind.Display, DesktopPhysicalRect: bounds, SessionId: "copy-text");
+        return new AcquiredFrame(pixels, width, height, display, "B8G8R8A8_UNORM", "sRGB", "straight", false, 0, "1", CaptureSourceKind.Display, capturedBounds: bounds, captureAdapter: "copy-text");
     }
 }
