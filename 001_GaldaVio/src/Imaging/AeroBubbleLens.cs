@@ -368,6 +368,119 @@ internal static class AeroBubbleLens
         return bounds;
     }
 
+    /// <summary>How far sample <paramref name="index"/>'s outline travels while it shows: the mean step between the
+    /// centres of its neighbours, none for a lone sample.</summary>
+    private static SKPoint Sweep(ReadOnlySpan<Sample> samples, int index)
+    {
+        var before = Math.Max(0, index - 1);
+        var after = Math.Min(samples.Length - 1, index + 1);
+        // Each sample stands for one step of the shutter, so its edge sweeps one step's distance.
+        if (after == before)
+        {
+            return SKPoint.Empty;
+        }
+        var span = samples[after].Center - samples[before].Center;
+        return new SKPoint(span.X / (after - before), span.Y / (after - before));
+    }
+
+    /// <summary>
+    /// Draws the lens at each sample onto <paramref name="canvas"/>, in frame coordinates, reading the picture from
+    /// <paramref name="detail"/>. Several samples are the positions across one frame's shutter: each adds its share
+    /// of <paramref name="opacity"/> into one layer, so the frame shows their average.
+    /// </summary>
+    public static void Draw(SKCanvas canvas, in Detail detail, ReadOnlySpan<Sample> samples, float radiusX, float radiusY,
+        float zoom, LoupeLensShape shape, in Look look, float opacity, Cut? cut = null)
+    {
+        ArgumentNullException.ThrowIfNull(canvas);
+        if (samples.Length == 0 || detail.Image is null || opacity <= 0f || radiusX <= 0f || radiusY <= 0f)
+        {
+            return;
+        }
+
+        var outline = Outlines[Enum.IsDefined(shape) ? (int)shape : 0];
+        var magnification = Math.Clamp(zoom, 1f, 8f);
+        var linear = new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None);
+        using var soft = Shrink(canvas, detail.Image);
+        using var cubicShader = detail.Image.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp,
+            new SKSamplingOptions(SKCubicResampler.CatmullRom));
+        using var linearShader = detail.Image.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, linear);
+        using var softShader = soft.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, linear);
+
+        var builder = new SKRuntimeShaderBuilder(Effect.Value);
+        using var uniforms = builder.Uniforms;
+        using var children = builder.Children;
+        children["uDetailCubic"] = cubicShader;
+        children["uDetailLinear"] = linearShader;
+        children["uDetailSoft"] = softShader;
+        uniforms["uRadius"] = new[] { radiusX, radiusY };
+        // The middle shows the picture magnified by the zoom; the outline reaches as far as EdgeReach allows.
+        uniforms["uBend"] = 1f / magnification;
+        uniforms["uEdge"] = EdgeReach(magnification);
+        uniforms["uFringe"] = look.Chromatic * 0.06f;
+        uniforms["uRimBlur"] = RimSoftening(radiusX, radiusY);
+        uniforms["uSharpen"] = Sharpen;
+        uniforms["uSoft"] = 1f / SoftDivisor;
+        uniforms["uDetail"] = new[] { detail.Scale, detail.Scale, detail.Offset.X, detail.Offset.Y };
+        uniforms["uA0"] = outline.A0;
+        uniforms["uHarm"] = outline.Harmonics;
+        uniforms["uHarmCount"] = (float)outline.Count;
+        uniforms["uVeil"] = look.Veil;
+        uniforms["uBand"] = look.Band > 0f ? look.Band : DefaultBand;
+        uniforms["uFeather"] = look.FeatherPixels;
+        uniforms["uBorder"] = look.BorderPixels;
+        var borderAlpha = (look.BorderBgra >> 24) / 255f;
+        uniforms["uBorderColor"] = new[]
+        {
+            ((look.BorderBgra >> 16) & 0xFF) / 255f * borderAlpha, ((look.BorderBgra >> 8) & 0xFF) / 255f * borderAlpha,
+            (look.BorderBgra & 0xFF) / 255f * borderAlpha, borderAlpha,
+        };
+        uniforms["uTint"] = new[]
+        {
+            ((look.TintBgra >> 16) & 0xFF) / 255f, ((look.TintBgra >> 8) & 0xFF) / 255f, (look.TintBgra & 0xFF) / 255f,
+        };
+        uniforms["uShadow"] = new[] { look.ShadowAlpha, look.ShadowSigma, look.ShadowDrop };
+        // Each sample adds its share, so a lone sample draws at the full opacity.
+        uniforms["uOpacity"] = Math.Clamp(opacity, 0f, 1f) / samples.Length;
+        // Without a cut the box is far larger than any frame, so nothing is cut off.
+        uniforms["uCut"] = cut is { } box
+            ? new[] { box.Box.MidX, box.Box.MidY, box.Box.Width / 2f, box.Box.Height / 2f }
+            : new[] { 0f, 0f, 1e7f, 1e7f };
+        uniforms["uCutRadius"] = cut is { } rounded
+            ? Math.Clamp(rounded.CornerRadius, 0f, Math.Min(rounded.Box.Width, rounded.Box.Height) / 2f)
+            : 0f;
+
+        var layered = samples.Length > 1;
+        if (layered)
+        {
+            canvas.SaveLayer();
+        }
+        try
+        {
+            for (var i = 0; i < samples.Length; i++)
+            {
+                var sample = samples[i];
+                var sweep = Sweep(samples, i);
+                uniforms["uLens"] = new[] { sample.Center.X, sample.Center.Y, sample.Spot.X, sample.Spot.Y };
+                uniforms["uHeld"] = new[] { sample.Held.X, sample.Held.Y };
+                uniforms["uSweep"] = new[] { sweep.X, sweep.Y };
+                using var shader = builder.Build();
+                using var paint = new SKPaint
+                {
+                    Shader = shader,
+                    BlendMode = layered ? SKBlendMode.Plus : SKBlendMode.SrcOver,
+                };
+                canvas.DrawRect(SampleBounds(sample, sweep, radiusX, radiusY, look), paint);
+            }
+        }
+        finally
+        {
+            if (layered)
+            {
+                canvas.Restore();
+            }
+        }
+    }
+
     private static SKRectI SampleBounds(Sample sample, SKPoint sweep, float radiusX, float radiusY, in Look look)
     {
         // The sweep widens each side by half its total length along both axes, which is enough for

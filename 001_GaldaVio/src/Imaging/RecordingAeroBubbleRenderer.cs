@@ -358,8 +358,7 @@ internal static partial class RecordingAeroBubbleRenderer
 
         AeroBubbleLens.Look look = AeroBubbleLens.Look.Create(radiusX, radiusY, Chromatic, ClearGlass,
             borderWidth * unit, BorderColor, (int)settings.Shadow, 0F);
-        look.Band = BandFor((float)settings.Fill);
-        return look;
+        return look with { Band = BandFor((float)settings.Fill) };
     }
 
     /// <summary>
@@ -609,6 +608,62 @@ internal static partial class RecordingAeroBubbleRenderer
         // Spot is moved only bend of the way towards the glass, while Held keeps the full shift,
         // so drawing and reading can lag by different amounts.
         return new AeroBubbleLens.Sample(desired, new SKPoint(held.X + shift.X * s.bend, held.Y + shift.Y * s.bend), shift);
+    }
+
+    /// <summary>
+    /// Places the lens on a frame: one sample at the frame's instant, or with <paramref name="spread"/> one per slot of
+    /// the shutter share of the frame around it (all of <paramref name="samples"/> for a final render, four for a
+    /// preview). Returns how many were written; a glass that stays put across the shutter is one sample.
+    /// </summary>
+    private static int ResolveSamples(RecordingEditState state, Section section, RecordingAeroBubbleSettings settings,
+        long timestamp, RecordingOverlayFrameMapping mapping, float radiusX, float radiusY, float zoom, bool spread,
+        bool finalQuality, Span<AeroBubbleLens.Sample> samples)
+    {
+        // Without a pointer track there is nothing for the springs to follow.
+        if (samples.Length == 0 || state.CursorSamples.Count == 0)
+        {
+            return 0;
+        }
+
+        int count = 1;
+        long shutter = 0;
+        if (spread && state.MotionBlur.Normalize().Enabled)
+        {
+            count = finalQuality ? samples.Length : Math.Min(4, samples.Length);
+            shutter = (long)(10_000_000D / Math.Clamp(state.OutputFrameRate, 10, 120) * BlurShare);
+        }
+
+        Span<long> at = stackalloc long[count];
+        for (int index = 0; index < count; index++)
+        {
+            // Each sample sits at the middle of its slot of the shutter, centred on the frame's instant and kept
+            // inside the section.
+            long time = timestamp - shutter / 2 + (long)(shutter * ((index + .5) / count));
+            at[index] = count == 1 ? timestamp : Math.Clamp(time, section.Start, section.End - 1);
+        }
+
+        Resolution s = new()
+        {
+            content = mapping.ContentRect,
+            radiusX = radiusX,
+            radiusY = radiusY,
+            // The spot follows the glass by the share the magnification leaves, so the picture at the outline
+            // meets the picture beside it.
+            bend = 1F / Math.Max(1F, zoom),
+            state = state,
+            mapping = mapping
+        };
+        Span<(double X, double Y)> glass = stackalloc (double X, double Y)[count];
+        Span<(double X, double Y)> pointer = stackalloc (double X, double Y)[count];
+        PlaceSamples(at, samples, glass, pointer, ref s);
+        if (count > 1 && SKPoint.Distance(samples[0].Center, samples[count - 1].Center) < .5F
+            && SKPoint.Distance(samples[0].Spot, samples[count - 1].Spot) < .5F)
+        {
+            samples[0] = samples[count / 2];
+            return 1;
+        }
+
+        return count;
     }
 
     /// <summary>

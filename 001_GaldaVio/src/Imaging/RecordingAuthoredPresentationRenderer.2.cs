@@ -128,10 +128,10 @@ namespace GaldaVio.Imaging
                 // Authored text animates only by word stagger or not at all. Block-level motion
                 // for authored captions comes from the lower-third transform applied above.
                 RecordingPresentationAnimation authoredAnimation = kinetic ? RecordingPresentationAnimation.KineticWords : RecordingPresentationAnimation.None;
-                if (caption.Treatment is RecordingCaptionTreatment.Plain or RecordingCaptionTreatment.Minimal)
+                if (caption.Treatment is RecordingCaptionTreatment.AccentRule or RecordingCaptionTreatment.Minimal)
                 {
                     canvas.Save();
-                    // Plain and minimal treatments draw an offset copy in a contrasting colour at
+                    // Accent-rule and minimal treatments draw an offset copy in a contrasting colour at
                     // 68% of the opacity first, as a drop shadow, since they have no panel behind
                     // the text.
                     float shadowOffset = Math.Max(1f, 1.5f * outputScale);

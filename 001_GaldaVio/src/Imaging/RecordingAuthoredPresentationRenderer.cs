@@ -444,9 +444,6 @@ namespace GaldaVio.Imaging
                 case RecordingTransitionKind.Slide:
                     ComposeSlide(destination, outgoing, incoming, width, height, stride, progress, normalized.Direction, cancellation);
                     break;
-                case RecordingTransitionKind.Iris:
-                    ComposeIris(destination, outgoing, incoming, width, height, stride, progress, normalized.Direction, normalized.FeatherPercent, cancellation);
-                    break;
                 case RecordingTransitionKind.DipToColor:
                     ComposeDipToColor(destination, outgoing, incoming, width, height, stride, progress, ToSkColor(normalized.ColorBgra), cancellation);
                     break;
@@ -471,12 +468,8 @@ namespace GaldaVio.Imaging
                 case RecordingTransitionKind.MaskReveal:
                     ComposeMaskReveal(destination, outgoing, incoming, width, height, stride, progress, normalized.FeatherPercent, cancellation);
                     break;
-                case RecordingTransitionKind.Rotate:
-                case RecordingTransitionKind.RectangleWipe:
-                case RecordingTransitionKind.SplitWipe:
-                case RecordingTransitionKind.Shutter:
+                case RecordingTransitionKind.Split:
                 case RecordingTransitionKind.Blinds:
-                case RecordingTransitionKind.Plugin:
                     if (!TryComposeShapeTransition(destination, outgoing, incoming, width, height, stride, progress, normalized, cancellation))
                         throw new ArgumentException("The requested video-boundary transition type is not supported.", nameof(transition));
                     break;

@@ -196,8 +196,7 @@ internal static class RecordingCursorHoverSync
             using var decoder = Windows.MediaFoundationRecordingReader.OpenPreviewDecoder(
                 videoPath,
                 AnalysisMaximumWidth,
-                AnalysisMaximumHeight,
-                includesAudio: false);
+                AnalysisMaximumHeight);
             Core.RecordingPreviewFrame? previous = null;
             var span = samples[^1].ActiveTime100Nanoseconds;
             // Decoding starts at the first sample and steps on the fixed grid up to the last
@@ -208,7 +207,7 @@ internal static class RecordingCursorHoverSync
                 Core.RecordingPreviewFrame frame;
                 try
                 {
-                    frame = decoder.ReadFrame(time, includesAudio: false, CancellationToken.None);
+                    frame = decoder.ReadFrame(time, forceSeek: false, CancellationToken.None);
                 }
                 catch (InvalidOperationException)
                 {

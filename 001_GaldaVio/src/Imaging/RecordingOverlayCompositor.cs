@@ -184,6 +184,88 @@ internal sealed partial class RecordingOverlayCompositor
     }
 
     /// <summary>
+    /// Draws the queued key badges in a row at the keystroke anchor, oldest first. Each badge fades
+    /// out over the last quarter of its visible time.
+    /// </summary>
+    private void DrawKeystrokes(Span<byte> pixels, int width, int height, int stride, TimeSpan activeElapsed)
+    {
+        if (_activeKeys.Count == 0)
+        {
+            return;
+        }
+
+        var scale = _options.KeystrokeScale;
+        var padding = 8 * scale;
+        var gap = 4 * scale;
+        var margin = 12 * scale;
+        using var font = new SKFont(KeystrokeTypeface.Value ?? SKTypeface.Default, 11f * scale);
+        var badgeHeight = (int)Math.Ceiling(font.Size * 1.9f);
+        var labels = new string[_activeKeys.Count];
+        var widths = new int[_activeKeys.Count];
+        Span<char> buffer = stackalloc char[64];
+        var totalWidth = gap * (labels.Length - 1);
+        for (var index = 0; index < labels.Length; index++)
+        {
+            labels[index] = new string(buffer[..FormatKeyLabel(_activeKeys[index], buffer)]);
+            widths[index] = (int)Math.Ceiling(font.MeasureText(labels[index])) + padding * 2;
+            totalWidth += widths[index];
+        }
+
+        var (left, top) = ResolveBadgeOrigin(width, height, totalWidth, badgeHeight, margin);
+        var duration = Math.Max(1, _options.KeystrokeVisibleDuration.TotalMilliseconds);
+        for (var index = 0; index < labels.Length; index++)
+        {
+            var progress = Math.Clamp((activeElapsed - _activeKeys[index].ActiveElapsed).TotalMilliseconds / duration, 0, 1);
+            var fade = progress < 0.75 ? 1 : (1 - progress) / 0.25;
+            DrawRoundedRectangle(pixels, width, height, stride, left, top, widths[index], badgeHeight,
+                badgeHeight / 3, ScaleAlpha(_options.KeystrokeBackground, fade));
+            DrawLabel(pixels, width, height, stride, left, top, widths[index], badgeHeight, labels[index], font,
+                ScaleAlpha(_options.KeystrokeForeground, fade));
+            left += widths[index] + gap;
+        }
+    }
+
+    /// <summary>
+    /// Rasterizes the label's coverage centred in the badge and blends the colour through it.
+    /// </summary>
+    private static void DrawLabel(
+        Span<byte> pixels,
+        int width,
+        int height,
+        int stride,
+        int left,
+        int top,
+        int badgeWidth,
+        int badgeHeight,
+        string label,
+        SKFont font,
+        GaldaVio.Core.RecordingOverlayColor color)
+    {
+        using var coverage = new SKBitmap(new SKImageInfo(badgeWidth, badgeHeight, SKColorType.Alpha8, SKAlphaType.Premul));
+        coverage.Erase(SKColors.Transparent);
+        using (var canvas = new SKCanvas(coverage))
+        using (var paint = new SKPaint { Color = SKColors.White, IsAntialias = true })
+        {
+            var metrics = font.Metrics;
+            var baseline = badgeHeight / 2f - (metrics.Ascent + metrics.Descent) / 2f;
+            canvas.DrawText(label, badgeWidth / 2f, baseline, SKTextAlign.Center, font, paint);
+        }
+
+        var alpha = coverage.GetPixelSpan();
+        for (var y = Math.Max(0, -top); y < badgeHeight && top + y < height; y++)
+        {
+            for (var x = Math.Max(0, -left); x < badgeWidth && left + x < width; x++)
+            {
+                var covered = alpha[y * coverage.RowBytes + x];
+                if (covered > 0)
+                {
+                    BlendPixel(pixels, stride, left + x, top + y, ScaleAlpha(color, covered / 255.0));
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Scales desktop physical pixels into output pixels. Example: origin 0, source 1920, output
     /// 1280, coordinate 960 gives 640.
     /// </summary>

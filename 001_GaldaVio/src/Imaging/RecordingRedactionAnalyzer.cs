@@ -62,8 +62,7 @@ internal static class RecordingRedactionAnalyzer
         using var decoder = MediaFoundationRecordingReader.OpenPreviewDecoder(
             sourcePath,
             MaximumAnalysisWidth,
-            MaximumAnalysisHeight,
-            prefetchSequentially: true);
+            MaximumAnalysisHeight);
 
         RedactionTracker? tracker = null;
         RecordingPreviewFrame? grid = null;
@@ -84,7 +83,7 @@ internal static class RecordingRedactionAnalyzer
                 cancellation.ThrowIfCancellationRequested();
                 // Only a segment's first read asks for the exact start frame; later reads follow
                 // the sequential prefetch.
-                var frame = decoder.ReadFrame(at, exactStartFrame: first, cancellation);
+                var frame = decoder.ReadFrame(at, forceSeek: first, cancellation);
                 progress?.Report(Math.Clamp(
                     (double)(playedBefore + (at - clip.Start100Nanoseconds)) / totalTicks,
                     0d,

@@ -271,6 +271,62 @@ internal static partial class RecordingSourceMotionField
     }
 
     /// <summary>
+    /// Runs <see cref="StreakEffect"/> over the frame: the field goes up as a small float picture, one
+    /// pixel per cell, and the streaks are drawn over what <paramref name="destination"/> already
+    /// holds, so a cell that held still (the shader leaves it clear) keeps the blend under it.
+    /// </summary>
+    private static unsafe void Streak(
+        byte[] destination,
+        byte[] previous,
+        byte[] current,
+        int width,
+        int height,
+        int stride,
+        Field field,
+        float shutter,
+        bool film)
+    {
+        var frameInfo = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        var nearest = new SKSamplingOptions(SKFilterMode.Nearest, SKMipmapMode.None);
+        fixed (byte* previousPixels = previous)
+        fixed (byte* currentPixels = current)
+        fixed (float* cells = field.Cells)
+        {
+            using var previousImage = SKImage.FromPixels(frameInfo, (nint)previousPixels, stride)
+                ?? throw new InvalidOperationException("Could not map the previous frame for source motion blur.");
+            using var currentImage = SKImage.FromPixels(frameInfo, (nint)currentPixels, stride)
+                ?? throw new InvalidOperationException("Could not map the current frame for source motion blur.");
+            // Four floats a cell, read back unchanged: the picture has no colour space to convert from.
+            using var motionImage = SKImage.FromPixels(
+                    new SKImageInfo(field.Columns, field.Rows, SKColorType.RgbaF32, SKAlphaType.Unpremul),
+                    (nint)cells, field.Columns * 16)
+                ?? throw new InvalidOperationException("Could not map the motion field for source motion blur.");
+            using var previousShader = previousImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, nearest);
+            using var currentShader = currentImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, nearest);
+            using var motionShader = motionImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, nearest);
+            var effect = StreakEffect.Value;
+            using var uniforms = new SKRuntimeEffectUniforms(effect)
+            {
+                ["cellSize"] = (float)field.CellSize,
+                ["grid"] = new[] { (float)field.Columns, field.Rows },
+                ["size"] = new[] { (float)width, height },
+                ["shutter"] = shutter,
+                ["film"] = film ? 1f : 0f,
+            };
+            using var children = new SKRuntimeEffectChildren(effect)
+            {
+                ["previous"] = previousShader,
+                ["current"] = currentShader,
+                ["motion"] = motionShader,
+            };
+            using var shader = effect.ToShader(uniforms, children);
+            using var paint = new SKPaint { Shader = shader, BlendMode = SKBlendMode.SrcOver };
+            SkiaGpu.Draw(destination, width, height, stride, SKAlphaType.Premul, loadExisting: true,
+                canvas => canvas.DrawRect(new SKRect(0, 0, width, height), paint));
+        }
+    }
+
+    /// <summary>
     /// The reduction to a picture about <see cref="TargetWidth"/> pixels wide, or null while that is
     /// smaller than one correlation window.
     /// </summary>

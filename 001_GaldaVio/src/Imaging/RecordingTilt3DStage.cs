@@ -170,6 +170,35 @@ internal sealed partial class RecordingTilt3DStage : IDisposable
         DrawSample(sample, device: device);
         _drawing.EndDraw().CheckError();
     }
+    private void RenderAccumulated(ReadOnlySpan<Tilt3DVideoCameraSample> samples, DeviceSceneLayers? device)
+    {
+        // Each sample is drawn on its own and folded into the accumulation at its shutter weight over the weight so
+        // far, a running weighted average; the middle sample's projection is the one kept.
+        var weights = RecordingTemporalSampleRenderer.ResolveShutterWeights(samples.Length, FilmShutter);
+        var full = new RawRectF(0, 0, _width, _height);
+        var middle = samples.Length / 2;
+        float total = 0;
+        for (int i = 0; i < samples.Length; i++)
+        {
+            _drawing!.Target = _sampleTarget;
+            _drawing.BeginDraw();
+            _drawing.Clear(new Color4(0, 0, 0, 0));
+            DrawSample(samples[i], i == middle, device);
+            _drawing.EndDraw().CheckError();
+            total += weights[i];
+            _drawing.Target = _accumulation;
+            _drawing.BeginDraw();
+            if (i == 0) _drawing.Clear(new Color4(0, 0, 0, 0));
+            _drawing.DrawBitmap(_sampleTarget!, full, total > 0 ? weights[i] / total : 1f,
+                InterpolationMode.NearestNeighbor, full, null);
+            _drawing.EndDraw().CheckError();
+        }
+        _drawing!.Target = _target;
+        _drawing.BeginDraw();
+        _drawing.Clear(new Color4(0, 0, 0, 0));
+        _drawing.DrawBitmap(_accumulation!, full, 1f, InterpolationMode.NearestNeighbor, full, null);
+        _drawing.EndDraw().CheckError();
+    }
     private void DrawFront(RecordingGpuOverlay front, int width, int height)
     {
         var rect = front.Bounds;
