@@ -296,9 +296,10 @@ internal static partial class RecordingSourceMotionField
                 ?? throw new InvalidOperationException("Could not map the previous frame for source motion blur.");
             using var currentImage = SKImage.FromPixels(frameInfo, (nint)currentPixels, stride)
                 ?? throw new InvalidOperationException("Could not map the current frame for source motion blur.");
-            // Four floats a cell, read back unchanged: the picture has no colour space to convert from.
+            // Four floats a cell, read back unchanged: opaque, so the fourth is no alpha to multiply by, and with no
+            // colour space to convert from.
             using var motionImage = SKImage.FromPixels(
-                    new SKImageInfo(field.Columns, field.Rows, SKColorType.RgbaF32, SKAlphaType.Unpremul),
+                    new SKImageInfo(field.Columns, field.Rows, SKColorType.RgbaF32, SKAlphaType.Opaque),
                     (nint)cells, field.Columns * 16)
                 ?? throw new InvalidOperationException("Could not map the motion field for source motion blur.");
             using var previousShader = previousImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, nearest);
