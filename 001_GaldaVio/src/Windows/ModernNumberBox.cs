@@ -3,7 +3,7 @@ using System.Drawing.Drawing2D;
 
 namespace GaldaVio.Windows;
 
-internal sealed class ModernNumberBox : UserControl
+internal sealed partial class ModernNumberBox : UserControl
 {
     private const uint WmLButtonDown = 0x0201;
     private const int MkLButton = 0x0001;
