@@ -107,4 +107,36 @@ public class EditorRecoveryTests
             Assert.True(File.Exists(live.Manifest) && File.Exists(live.Project));
         });
     }
+
+    [Fact]
+    public void AnAutosaveSessionWritesItsSnapshotBesideItsManifestAndClearsThemWhenDeleted()
+    {
+        WithDataRoot(paths =>
+        {
+            using var session = EditorRecoverySession.Create(EditorRecoveryKind.Screenshot);
+            var written = new ManualResetEventSlim();
+            session.QueueSave(async (path, cancellation) =>
+            {
+                await File.WriteAllBytesAsync(path, new byte[42], cancellation);
+                written.Set();
+            }, "Shot", @"C:\shots\shot.galdavio");
+            Assert.True(written.Wait(TimeSpan.FromSeconds(10)));
+
+            string manifestPath = EditorRecovery.ManifestPathFor(paths, session.SessionId);
+            Assert.Equal(EditorRecovery.ProjectPathFor(paths, session.SessionId, EditorRecoveryKind.Screenshot), session.ProjectPath);
+            Assert.Equal(42, new FileInfo(session.ProjectPath).Length);
+            string manifest = File.ReadAllText(manifestPath);
+            Assert.Contains("\"Kind\":\"Screenshot\"", manifest);
+            Assert.Contains("\"DisplayName\":\"Shot\"", manifest);
+            Assert.Contains("\"ProcessId\":" + Environment.ProcessId, manifest);
+
+            // The session is still alive in this process, so the launch scan leaves it alone.
+            Assert.Empty(EditorRecovery.FindLeftovers(paths));
+            Assert.True(File.Exists(manifestPath) && File.Exists(session.ProjectPath));
+
+            session.DeleteFiles();
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(manifestPath) && !File.Exists(session.ProjectPath), TimeSpan.FromSeconds(10)));
+            Assert.False(session.HasFiles);
+        });
+    }
 }
