@@ -485,6 +485,63 @@ internal static class RecordingEditorPresentationRenderer
         return picture;
     }
 
+    /// <summary>
+    /// Draws only the region effects visible at the timestamp onto a cleared straight-alpha
+    /// overlay for the GPU preview scene, clipped to the card. Blurs and sketches redraw the video
+    /// from <paramref name="sourceView"/>: the tightly packed source pixels and the camera's view
+    /// of them, placed on the card as the video layer shows it.
+    /// </summary>
+    public static unsafe void RenderEffectsLayer(
+        byte[] destination,
+        int width,
+        int height,
+        long timestamp100Nanoseconds,
+        IReadOnlyList<RecordingRegionEffect> regionEffects,
+        RecordingZoomTransform cameraTransform,
+        SceneLighting lighting,
+        RecordingCardGeometry geometry,
+        CancellationToken cancellation,
+        (byte[] Pixels, SKRect View) sourceView)
+    {
+        ArgumentNullException.ThrowIfNull(destination);
+        ArgumentNullException.ThrowIfNull(regionEffects);
+        ArgumentNullException.ThrowIfNull(sourceView.Pixels);
+        if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width));
+        int stride = checked(width * 4);
+        int bufferLength = checked(stride * height);
+        if (destination.Length < bufferLength || sourceView.Pixels.Length < bufferLength)
+            throw new ArgumentException("Recording effects layer buffers are smaller than the declared BGRA frame.");
+        RecordingRegionEffect[] activeEffects = regionEffects
+            .Where(item => item.IsVisibleAt(timestamp100Nanoseconds))
+            .ToArray();
+        cancellation.ThrowIfCancellationRequested();
+        fixed (byte* sourcePixels = sourceView.Pixels)
+        {
+            var sourceInfo = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Opaque);
+            var sourceAddress = (nint)sourcePixels;
+            SkiaGpu.Draw(destination, width, height, stride, SKAlphaType.Unpremul, loadExisting: false, canvas =>
+            {
+                canvas.Clear(SKColors.Transparent);
+                using SKImage video = SkiaGpu.FrameImage(canvas, sourceInfo, sourceAddress, stride);
+                ClipToCard(canvas, geometry);
+                DrawEffects(
+                    canvas,
+                    activeEffects,
+                    (target, paint) => target.DrawImage(
+                        video, sourceView.View, geometry.Card,
+                        new SKSamplingOptions(SKCubicResampler.CatmullRom), paint),
+                    videoBelow: false,
+                    width, height, geometry.Card,
+                    cameraTransform,
+                    timestamp100Nanoseconds,
+                    lighting is { Enabled: true } ? lighting : null,
+                    cancellation);
+                canvas.Flush();
+            });
+        }
+        cancellation.ThrowIfCancellationRequested();
+    }
+
     public static bool DrawsFrame(
         RecordingCanvasEditSettings canvasSettings,
         IReadOnlyList<RecordingRegionEffect> regionEffects,

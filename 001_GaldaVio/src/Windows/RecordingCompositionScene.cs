@@ -33,7 +33,9 @@ internal enum RecordingCompositionScratchKind
     AuthoredOutgoing,
     PostProcessing,
     Tilt3D,
-    Webcam
+    Webcam,
+    CameraGap,
+    AuxiliaryCameraGap
 }
 
 internal enum RecordingRenderQualityPolicy

@@ -685,8 +685,8 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private static void SyncShortcutReducedMotion()
     {
         var reduced = MotionPolicy.Level == MotionLevel.Off
-            || MotionPolicy.Preference is AnimationPreference.Always
-                or AnimationPreference.Medium;
+            || MotionPolicy.Preference is AnimationPreference.Reduced
+                or AnimationPreference.Off;
         // This is a static flag on the renderer, so it affects every keycap render in the process,
         // not only this editor.
         RecordingShortcutPresentationRenderer.ReducedMotion = reduced;

@@ -95,7 +95,7 @@ internal sealed partial class RecordingEditorForm
         rows.AddRow(backgroundCaption, _canvasBackground, 0, null, 6, StudioPopoverBeakWidthDip, 28, -1, false);
 
         var swatchesCaption = AddInspectorCaption(card, "Gradients and pictures", 0, 0);
-        _backgroundSwatches = BackgroundSwatchGrid.Create(imagesOnly: true, "Video background gradients and built-in pictures");
+        _backgroundSwatches = BackgroundSwatchGrid.Create(includeGradients: true, "Video background gradients and built-in pictures");
         _backgroundSwatches.Width = StudioExportCardMinWidthDip;
         RecordingThemeRoles.SetThemeRole(_backgroundSwatches, RecordingThemeRole.Card);
         _backgroundSwatches.ApplyTheme(_theme, _theme.Card);

@@ -160,11 +160,11 @@ internal sealed partial class RecordingEditorForm
             ? RecordingCompositionScratchKind.AuxiliarySourceMotion
             : RecordingCompositionScratchKind.SourceMotion;
         RecordingCompositionScratchKind cameraKind = auxiliary
-            ? RecordingCompositionScratchKind.AuxiliaryTemporalAccumulator
-            : RecordingCompositionScratchKind.PrimaryTemporalAccumulator;
+            ? RecordingCompositionScratchKind.AuxiliaryCamera
+            : RecordingCompositionScratchKind.Camera;
         RecordingCompositionScratchKind authoredKind = auxiliary
-            ? RecordingCompositionScratchKind.AuxiliaryAuthoredSource
-            : RecordingCompositionScratchKind.AuthoredSource;
+            ? RecordingCompositionScratchKind.AuxiliaryPresentation
+            : RecordingCompositionScratchKind.Presentation;
         // Source motion blur needs a usable previous frame. After a seek, a resize or a clip
         // change, the frame is rendered without history.
         if (state.MotionBlur.Enabled &&
@@ -462,8 +462,8 @@ internal sealed partial class RecordingEditorForm
         {
             byte[] authored = renderSession.GetScratch(
                 auxiliary
-                    ? RecordingCompositionScratchKind.AuxiliaryAuthoredSource
-                    : RecordingCompositionScratchKind.AuthoredSource,
+                    ? RecordingCompositionScratchKind.AuxiliaryPresentation
+                    : RecordingCompositionScratchKind.Presentation,
                 checked(frame.Stride * frame.Height));
             // No flat lighting: the gap is the plain backdrop with no captured content to light.
             RecordingEditorPresentationRenderer.Render(

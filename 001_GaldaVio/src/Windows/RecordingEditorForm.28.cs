@@ -13,7 +13,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     private IReadOnlyList<CaptionCardRow> BuildSubtitleInspectorRows(Panel card)
     {
         _subtitleSectionLabel = CreateCaptionSectionLabel(card, "SUBTITLES");
-        _subtitleGenerate = new ModernActionButton(_theme, primary: true) { Height = 36, Text = "Generate captions", AccessibleName = "Generate subtitles from the recording's speech on this computer" };
+        _subtitleGenerate = new ModernActionButton(_theme, accent: true) { Height = 36, Text = "Generate captions", AccessibleName = "Generate subtitles from the recording's speech on this computer" };
         // ConfigureAwait(true) keeps the continuation on the UI thread, since the handler goes on
         // to touch controls after the await.
         _subtitleGenerate.Click += async (_, _) => await GenerateStudioSubtitlesAsync().ConfigureAwait(true);
@@ -89,7 +89,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         var highlightCaption = AddInspectorCaption(card, "Word highlight");
         _subtitleHighlightChips = CreateSubtitleChips(card, "Spoken word highlight", "Off", "Color", "Pill", "Pop");
         _subtitleHighlightChips.SelectedIndexChanged += (_, _) => OnStudioSubtitleHighlightChosen();
-        _subtitleMoreButton = new ModernActionButton(_theme, primary: false) { Height = 30, Text = "More style options ▸", AccessibleName = "Show or hide font, color and line options for subtitles" };
+        _subtitleMoreButton = new ModernActionButton(_theme, accent: false) { Height = 30, Text = "More style options ▸", AccessibleName = "Show or hide font, color and line options for subtitles" };
         _subtitleMoreButton.Click += (_, _) =>
         {
             // Only flips the flag. The refresh re-evaluates the MoreOpen row predicates and shows
@@ -252,7 +252,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
     /// </summary>
     private ModernActionButton CreateSubtitleButton(Panel card, string text, string accessibleName, Func<Task> action)
     {
-        var button = new ModernActionButton(_theme, primary: false)
+        var button = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = text,

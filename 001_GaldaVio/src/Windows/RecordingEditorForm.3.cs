@@ -203,7 +203,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             hasSubtitleCues,
             _subtitleMoreOpen,
             caption is not null,
-            caption is not null && caption.Treatment != CaptionTreatment.Subtitle);
+            caption is not null && caption.Treatment != RecordingCaptionTreatment.Legacy);
     }
 
     private void OnStudioCaptionMotionChosen()
@@ -255,7 +255,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         if (_captionMotionChips is not null && _selectedCaptionId is { } motionCaptionId)
         {
             var caption = _state.Captions.FirstOrDefault(item => item.Id == motionCaptionId);
-            if (caption is not null && caption.Treatment != CaptionTreatment.Subtitle)
+            if (caption is not null && caption.Treatment != RecordingCaptionTreatment.Legacy)
             {
                 // Selecting the chip here must not fire OnStudioCaptionMotionChosen, which would
                 // overwrite the caption's durations with a preset.

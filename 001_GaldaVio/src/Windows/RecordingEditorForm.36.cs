@@ -110,13 +110,13 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             double start = _aeroBubbleDragStart.Settings.ResolvedDiameter;
             // Reach is measured against the bubble at drag start, not the live one, so each update
             // scales from the original size instead of compounding.
-            next = settings.Value with { Diameter = start * _aeroBubbleDragStart.Reach(point) / _aeroBubbleDragStartReach };
+            next = settings with { Diameter = start * _aeroBubbleDragStart.Reach(point) / _aeroBubbleDragStartReach };
         }
         else
         {
             (double spotX, double spotY) = located.SpotAt(new SKPoint(
                 point.X - _aeroBubbleDragOffset.X, point.Y - _aeroBubbleDragOffset.Y));
-            next = settings.Value with { SpotX = spotX, SpotY = spotY };
+            next = settings with { SpotX = spotX, SpotY = spotY };
         }
 
         // Only a change that survives normalization is applied, so moves that clamp to the same

@@ -67,12 +67,12 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 
     private void OnFilterGrainProfileChanged(object? sender, EventArgs e)
     {
-        // Only index 0 enables strong film grain; every other index turns grain off.
+        // Index 0 is the fine 16mm density grain; every other index keeps the legacy look.
         var post = _state.PostProcessing with
         {
             GrainProfile = _filterGrainProfile.SelectedIndex == 0
-                ? RecordingGrainProfile.FilmStrong
-                : RecordingGrainProfile.Off,
+                ? RecordingGrainProfile.Fine16mmDensity
+                : RecordingGrainProfile.LegacyGaussianAr,
         };
         SetStudioFilters(post);
     }

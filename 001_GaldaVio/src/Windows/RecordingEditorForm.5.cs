@@ -221,7 +221,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         {
             var profile=_filterGrainProfile.SelectedIndex==0
                 ?RecordingGrainProfile.Fine16mmDensity
-                :RecordingGrainProfile.LegacyLuma;
+                :RecordingGrainProfile.LegacyGaussianAr;
             SetStudioFilters(_state.PostProcessing with{GrainProfile=profile});
         };
         card.Controls.Add(_filterGrainProfile);

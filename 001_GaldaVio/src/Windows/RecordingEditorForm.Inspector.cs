@@ -161,7 +161,7 @@ internal sealed partial class RecordingEditorForm
         // An empty picture here means the load failed or found nothing; for gradient kits the
         // status tells the user the kit's colour stands in for the missing picture.
         var noPicture = background.Length == 0
-            && preset.BackgroundKind is BrandKitBackgroundKind.GradientLinear or BrandKitBackgroundKind.GradientRadial;
+            && preset.BackgroundKind is BrandKitBackgroundKind.Gradient;
         AfterStudioBackgroundChanged(
             noPicture
                 ? $"Applied brand kit “{preset.Name}”; its background picture is missing, so its colour is used"

@@ -19,7 +19,7 @@ internal sealed partial class RecordingEditorForm
         Panel card = CreateInspectorCard("Intro", 934);
         _introCard = card;
 
-        _introAddRemove = new ModernActionButton(_theme, isPrimary: false) { Height = 32, Text = "Add intro", AccessibleName = "Add or remove the project-start intro" };
+        _introAddRemove = new ModernActionButton(_theme, accent: false) { Height = 32, Text = "Add intro", AccessibleName = "Add or remove the project-start intro" };
         _introAddRemove.Click += (_, _) => ToggleStudioIntro();
         card.Controls.Add(_introAddRemove);
 
@@ -56,7 +56,7 @@ internal sealed partial class RecordingEditorForm
         _introStyleLibraryVersion = IntroStyleLibrary.Version;
         WatchIntroStyleLibrary();
 
-        _introScreensButton = new ModernActionButton(_theme, isPrimary: false)
+        _introScreensButton = new ModernActionButton(_theme, accent: false)
         {
             Height = 30,
             Text = "Retake recording frames",
@@ -65,7 +65,7 @@ internal sealed partial class RecordingEditorForm
         _introScreensButton.Click += (_, _) => RetakeStudioIntroScreens();
         card.Controls.Add(_introScreensButton);
 
-        _introMoreStylesButton = new ModernActionButton(_theme, isPrimary: false)
+        _introMoreStylesButton = new ModernActionButton(_theme, accent: false)
         {
             Height = 30,
             Text = "More styles ▸",
@@ -101,7 +101,7 @@ internal sealed partial class RecordingEditorForm
         };
         card.Controls.Add(_introPlacementChips);
 
-        _introLogoImport = new ModernActionButton(_theme, isPrimary: false)
+        _introLogoImport = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Choose logo…",
@@ -237,7 +237,7 @@ internal sealed partial class RecordingEditorForm
         _introPaceChips.SelectedIndexChanged += (_, _) => OnStudioIntroPaceChanged();
         card.Controls.Add(_introPaceChips);
 
-        _introTimingDetailsButton = new ModernActionButton(_theme, isPrimary: false)
+        _introTimingDetailsButton = new ModernActionButton(_theme, accent: false)
         {
             Height = 30,
             Text = "Timing details ▸",
@@ -270,7 +270,7 @@ internal sealed partial class RecordingEditorForm
         _introBackgroundSource.Items.AddRange(IntroBackgroundSourceItems);
         _introBackgroundSource.SelectedIndexChanged += (_, _) => OnStudioIntroBackgroundSourceChanged();
         card.Controls.Add(_introBackgroundSource);
-        _introBackgroundSwatches = BackgroundSwatchGrid.Create(includePlatformBackdrops: true, accessibleName: "Intro background gradients and built-in pictures");
+        _introBackgroundSwatches = BackgroundSwatchGrid.Create(includeGradients: true, accessibleName: "Intro background gradients and built-in pictures");
         _introBackgroundSwatches.Width = StudioExportCardMinWidthDip;
         RecordingThemeRoles.SetThemeRole(_introBackgroundSwatches, RecordingThemeRole.Card);
         _introBackgroundSwatches.ApplyTheme(_theme, _theme.Card);
@@ -280,7 +280,7 @@ internal sealed partial class RecordingEditorForm
         // the call is skipped.
         _introBackgroundSwatches.SizeChanged += (_, _) => _introRowLayout?.Apply(card.Width);
         card.Controls.Add(_introBackgroundSwatches);
-        _introBackgroundColor = new ModernActionButton(_theme, isPrimary: false)
+        _introBackgroundColor = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Color",
@@ -288,7 +288,7 @@ internal sealed partial class RecordingEditorForm
         };
         _introBackgroundColor.Click += (_, _) => ChooseStudioIntroBackgroundColor();
         card.Controls.Add(_introBackgroundColor);
-        _introBackgroundImageButton = new ModernActionButton(_theme, isPrimary: false)
+        _introBackgroundImageButton = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Choose image…",
@@ -300,7 +300,7 @@ internal sealed partial class RecordingEditorForm
         card.Controls.Add(_introBackgroundImageButton);
 
         ModernTextLabel textColorCaption = AddInspectorCaption(card, "Text color");
-        _introTextColor = new ModernActionButton(_theme, isPrimary: false)
+        _introTextColor = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Auto",
@@ -308,7 +308,7 @@ internal sealed partial class RecordingEditorForm
         };
         _introTextColor.Click += (_, _) => ChooseStudioIntroTextColor();
         card.Controls.Add(_introTextColor);
-        _introTextColorAuto = new ModernActionButton(_theme, isPrimary: false)
+        _introTextColorAuto = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Reset",
@@ -318,7 +318,7 @@ internal sealed partial class RecordingEditorForm
         _introTextColorAuto.Click += (_, _) => SetStudioIntro(intro => intro with { TextColorBgra = 0 }, "Intro text color • automatic contrast.");
         card.Controls.Add(_introTextColorAuto);
 
-        _introAccentColor = new ModernActionButton(_theme, isPrimary: false)
+        _introAccentColor = new ModernActionButton(_theme, accent: false)
         {
             Height = 32,
             Text = "Accent · Auto",
@@ -482,7 +482,7 @@ internal sealed partial class RecordingEditorForm
                 rows => rows.AddRow(null, _introBackgroundColor, 0, null, 8, StudioPopoverBeakWidthDip, 28, -1, false)),
             new(
                 [_introBackgroundSwatches],
-                static intro => intro?.ResolveRenderBackground()?.Kind is RecordingBackgroundKind.Gradient or RecordingBackgroundKind.Platform,
+                static intro => intro?.ResolveRenderBackground()?.Kind is RecordingBackgroundKind.Gradient or RecordingBackgroundKind.Image,
                 rows => rows.AddRow(null, _introBackgroundSwatches, 0, null, 8, StudioPopoverBeakWidthDip, 28, -1, false)),
             new(
                 [_introBackgroundImageButton],

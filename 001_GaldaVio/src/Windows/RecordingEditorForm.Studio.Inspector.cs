@@ -363,7 +363,7 @@ internal sealed partial class RecordingEditorForm
         // Easing in keeps at least the In time the cut already plays.
         updated[index] = primary with
         {
-            Continuity = instant ? RecordingCameraContinuity.TransitionInstant : RecordingCameraContinuity.TransitionLinear,
+            Continuity = instant ? RecordingCameraContinuity.Discontinuous : RecordingCameraContinuity.LinkedHandoff,
             TransitionDuration100Nanoseconds = instant ? primary.TransitionDuration100Nanoseconds : Math.Max(primary.TransitionDuration100Nanoseconds, primary.EffectiveTransitionDuration100Nanoseconds)
         };
         CommitRecordingEditHistoryGesture();

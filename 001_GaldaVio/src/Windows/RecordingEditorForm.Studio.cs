@@ -91,11 +91,9 @@ internal sealed partial class RecordingEditorForm
         // channels change.
         byte alpha = (byte)((current >> 24) & 0xFF);
         uint selectedColor = BgraFromDrawingColor(dialog.SelectedColor, alpha);
-        // Picking a color by hand turns off automatic tuning of that color so it is not
-        // overridden.
         var updated = background
-            ? caption with { BackgroundColorBgra = selectedColor, TuneBackgroundColor = false }
-            : caption with { TextColorBgra = selectedColor, TuneTextColor = false };
+            ? caption with { BackgroundColorBgra = selectedColor }
+            : caption with { TextColorBgra = selectedColor };
         RecordRecordingEditMutation();
         _state = _state.WithCaptions(_state.Captions
             .Select(item => item.Id == captionId ? updated : item)

@@ -63,7 +63,7 @@ internal sealed partial class RecordingEditorForm
             // sticks out on one side; this is skipped when reduced motion is preferred.
             Opened += delegate
             {
-                if (UiMotion.PreferReducedMotion)
+                if (!UiMotion.MovementEnabled)
                 {
                     return;
                 }

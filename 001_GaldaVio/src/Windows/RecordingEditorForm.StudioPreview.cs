@@ -253,7 +253,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             Semantic = semantic,
             Front = front,
             Tilt = state.Device.Enabled
-                ? RecordingDeviceScene.Resolve(state, width, height, generateStage: false) is { } deviceScene
+                ? RecordingDeviceScene.Resolve(state, width, height, final: false) is { } deviceScene
                     ? new RecordingGpuSceneTilt(
                         renderSession.ResolveTilt3DCameraSamples(state, sourceTimestamp, cameraContext.Evaluator, width, height, deviceScene),
                         state.StageBackground,
