@@ -86,6 +86,8 @@ internal sealed class ModernActionButton : Button, IThemedControl
     public GaldaVioIcon TrailingIcon { get; init; } = GaldaVioIcon.ChevronDown;
     public bool RailTile { get; init; }
     public bool Disclosure { get; init; }
+    /// <summary>The corner radius, in DIP, the button is painted with: 8, or half the height for an accent pill.</summary>
+    public float CornerRadiusDip => _accent ? Height / 2f / (DeviceDpi / 96f) : 8f;
     public string? DisclosureSummary
     {
         get => _disclosureSummary;
