@@ -241,7 +241,8 @@ internal enum RecordingRecoveryOutcome
     PartialMissing,
     PartialUnrecoverableRemoved,
     InvalidJournalRemoved,
-    RecoveryDeferred
+    RecoveryDeferred,
+    DiscardCompleted
 }
 
 internal enum RecordingRegionEffectKind

@@ -44,7 +44,7 @@ internal static class AeroGlassRenderer
         // Size is clamped to at least 1x1 so a minimised or zero-sized window still yields a
         // bitmap; checked makes an oversized area throw rather than wrap.
         var pixels = new byte[checked(width * height * 4)];
-        SkiaGpu.Draw(pixels, width, height, width * 4, SKAlphaType.Premul, preferSoftware: false, canvas =>
+        SkiaGpu.Draw(pixels, width, height, width * 4, SKAlphaType.Premul, loadExisting: false, canvas =>
         {
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
             using var background = CreateBackground(canvas, info, capture, captureWidth, captureHeight, palette);

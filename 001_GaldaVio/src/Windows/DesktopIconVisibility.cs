@@ -8,8 +8,8 @@ namespace GaldaVio.Windows;
 /// </summary>
 internal static class DesktopIconVisibilityController
 {
-    private const uint SwHide = 0;
-    private const uint SwShow = 5;
+    private const int SwHide = 0;
+    private const int SwShow = 5;
 
     public static DesktopIconVisibilityLease HideTemporarily()
     {
@@ -157,6 +157,6 @@ internal sealed class DesktopIconVisibilityLease : IDisposable
         // 5 and 0 match the show and hide commands used by the controller.
         NativeMethods.ShowWindow(
             view,
-            _restoreVisible ? 5u : 0u);
+            _restoreVisible ? 5 : 0);
     }
 }

@@ -318,8 +318,8 @@ internal sealed partial class GraphicsCaptureAdapter : IDisplayCapture, IWindowC
                     request.Window!.Display,
                     pixels.PixelFormat,
                     pixels.ColorSpace,
-                    AlphaMode: "opaque",
-                    AlphaExcludedFromScreenshot: false,
+                    alphaMode: "opaque",
+                    cursorIncluded: false,
                     stopwatch.ElapsedMilliseconds,
                     request.Window.Display.CaptureScale.ToString("0.###", CultureInfo.InvariantCulture),
                     CaptureSourceKind.Window,
@@ -327,7 +327,7 @@ internal sealed partial class GraphicsCaptureAdapter : IDisplayCapture, IWindowC
                     captureBounds,
                     request.Options,
                     "windows-graphics-capture",
-                    LinearRgba16FloatPixels: pixels.LinearRgba16FloatPixels);
+                    linearRgba16FloatPixels: pixels.LinearRgba16FloatPixels);
                 // For window frames the capture scale is formatted with at most three decimals in
                 // invariant culture, so 1.5 becomes "1.5".
                 return new CaptureResult(CaptureResultKind.Success, "Window frame acquired.", windowFrame, null, false, null);
@@ -341,16 +341,16 @@ internal sealed partial class GraphicsCaptureAdapter : IDisplayCapture, IWindowC
                 request.Display,
                 pixels.PixelFormat,
                 pixels.ColorSpace,
-                AlphaMode: "opaque",
-                AlphaExcludedFromScreenshot: false,
+                alphaMode: "opaque",
+                cursorIncluded: false,
                 stopwatch.ElapsedMilliseconds,
                 null,
                 CaptureSourceKind.Display,
                 null,
                 null,
                 null,
-                BackendName: "windows-graphics-capture",
-                LinearRgba16FloatPixels: pixels.LinearRgba16FloatPixels);
+                captureAdapter: "windows-graphics-capture",
+                linearRgba16FloatPixels: pixels.LinearRgba16FloatPixels);
 
             return new CaptureResult(CaptureResultKind.Success, "Frame acquired.", frameResult, null, false, null);
         }

@@ -54,7 +54,7 @@ internal static class RecordingBeautify
                 Motion = state.Tilt3D.Motion with { Enabled = true },
                 ZoomTarget = Tilt3DZoomTarget.SceneContents
             });
-            applied.Add("3D " + (Tilt3DPresets.All.FirstOrDefault(item => item.Preset == preset).Label
+            applied.Add("3D " + (Tilt3DPresets.All.FirstOrDefault(item => item.Id == preset).Label
                 ?? "camera"));
         }
 
@@ -169,7 +169,7 @@ internal static class RecordingBeautify
             {
                 name = label;
                 return new RecordingBackground(RecordingBackgroundKind.Image,
-                    BackgroundOptions.Default.PaintArgb, "aurora") { BuiltInId = token[2..], ImagePng = png };
+                    0xFF1B1D24, "aurora") { BuiltInId = token[2..], ImagePng = png };
             }
         }
         // Fallback after eight unsuccessful attempts.

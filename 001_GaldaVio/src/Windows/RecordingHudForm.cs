@@ -155,7 +155,7 @@ internal sealed class RecordingHudForm : ModernChromeForm
             Height = 24,
             TabStop = false
         };
-        _statusDot.SetState(_theme.StatusDanger, animating: true);
+        _statusDot.SetState(_theme.StatusDanger, pulsing: true);
 
         _elapsedLabel = new ModernTextLabel
         {
@@ -556,7 +556,7 @@ internal sealed class RecordingHudForm : ModernChromeForm
 
         bool finalizing = _control.StopRequested || _control.DiscardRequested;
         // While finishing, the dot stays lit without pulsing. While paused, it stops animating.
-        _statusDot.SetState(statusColor, animating: finalizing || !_control.IsPaused, still: finalizing);
+        _statusDot.SetState(statusColor, pulsing: !finalizing && !_control.IsPaused);
     }
 
     private void PositionHud() => PositionHud(glide: false);
@@ -877,7 +877,7 @@ internal sealed class RecordingHudForm : ModernChromeForm
             _statusLabel.Text = "Finishing recording…";
             _statusLabel.AccessibleName = "Recording status: Finishing recording";
             _statusLabel.ForeColor = _theme.StatusWarning;
-            _statusDot.SetState(_theme.StatusWarning, animating: false);
+            _statusDot.SetState(_theme.StatusWarning, pulsing: false);
             return;
         }
 

@@ -275,17 +275,17 @@ internal static class RecordingRecoveryManager
             journalValue is null)
         {
             // An unreadable journal is dropped without touching any media. If it cannot be
-            // deleted, the outcome is CleanupDeferred.
+            // deleted, the outcome is RecoveryDeferred.
             bool journalDeleted = TryDeleteFile(journalPath);
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: journalDeleted
-                    ? RecordingRecoveryOutcome.Invalid
-                    : RecordingRecoveryOutcome.CleanupDeferred,
+                    ? RecordingRecoveryOutcome.InvalidJournalRemoved
+                    : RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: null,
                 OutputFileName: null,
-                PartialSizeBytes: 0,
-                JournalDeleted: journalDeleted,
+                PartialBytes: 0,
+                JournalCleared: journalDeleted,
                 DetailCode: journalDeleted
                     ? failureDetailCode
                     : "recording-recovery-invalid-journal-delete-failed");
@@ -302,14 +302,14 @@ internal static class RecordingRecoveryManager
         {
             bool journalDeleted = TryDeleteFile(journalPath);
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: journalDeleted
-                    ? RecordingRecoveryOutcome.Invalid
-                    : RecordingRecoveryOutcome.CleanupDeferred,
+                    ? RecordingRecoveryOutcome.InvalidJournalRemoved
+                    : RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: null,
                 OutputFileName: null,
-                PartialSizeBytes: 0,
-                JournalDeleted: journalDeleted,
+                PartialBytes: 0,
+                JournalCleared: journalDeleted,
                 DetailCode: journalDeleted
                     ? "recording-recovery-journal-invalid"
                     : "recording-recovery-invalid-journal-delete-failed");
@@ -333,12 +333,12 @@ internal static class RecordingRecoveryManager
             if (!journalDeleted || !partialDeleted)
             {
                 return new RecordingRecoveryResult(
-                    JournalExisted: true,
+                    JournalFound: true,
                     Outcome: RecordingRecoveryOutcome.RecoveryDeferred,
                     OutputPath: outputPath,
                     OutputFileName: outputFileName,
-                    PartialSizeBytes: GetFileLength(partialPath),
-                    JournalDeleted: journalDeleted,
+                    PartialBytes: GetFileLength(partialPath),
+                    JournalCleared: journalDeleted,
                     PartialRemoved: partialDeleted,
                     DetailCode: journalDeleted
                         ? "recording-recovery-stale-partial-delete-failed"
@@ -346,12 +346,12 @@ internal static class RecordingRecoveryManager
             }
 
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: RecordingRecoveryOutcome.FinalAlreadyPresent,
                 OutputPath: outputPath,
                 OutputFileName: outputFileName,
-                PartialSizeBytes: 0,
-                JournalDeleted: true,
+                PartialBytes: 0,
+                JournalCleared: true,
                 PartialRemoved: true,
                 DetailCode: "recording-recovery-final-already-present");
         }
@@ -360,14 +360,14 @@ internal static class RecordingRecoveryManager
         {
             bool journalDeleted = TryDeleteFile(journalPath);
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: journalDeleted
-                    ? RecordingRecoveryOutcome.NothingRecovered
-                    : RecordingRecoveryOutcome.CleanupDeferred,
+                    ? RecordingRecoveryOutcome.PartialMissing
+                    : RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: outputPath,
                 OutputFileName: outputFileName,
-                PartialSizeBytes: 0,
-                JournalDeleted: journalDeleted,
+                PartialBytes: 0,
+                JournalCleared: journalDeleted,
                 PartialRemoved: false,
                 DetailCode: journalDeleted
                     ? "recording-recovery-partial-missing"
@@ -418,12 +418,12 @@ internal static class RecordingRecoveryManager
             exception is UnauthorizedAccessException)
         {
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: outputPath,
                 OutputFileName: outputFileName,
-                PartialSizeBytes: partialBytes,
-                JournalDeleted: false,
+                PartialBytes: partialBytes,
+                JournalCleared: false,
                 PartialRemoved: false,
                 DetailCode: "recording-recovery-final-move-failed");
         }
@@ -432,14 +432,14 @@ internal static class RecordingRecoveryManager
         // present, which the next run reports as FinalAlreadyPresent.
         bool deleted = TryDeleteFile(journalPath);
         return new RecordingRecoveryResult(
-            JournalExisted: true,
+            JournalFound: true,
             Outcome: deleted
-                ? RecordingRecoveryOutcome.Recovered
-                : RecordingRecoveryOutcome.CleanupDeferred,
+                ? RecordingRecoveryOutcome.PartialRecovered
+                : RecordingRecoveryOutcome.RecoveryDeferred,
             OutputPath: outputPath,
             OutputFileName: outputFileName,
-            PartialSizeBytes: partialBytes,
-            JournalDeleted: deleted,
+            PartialBytes: partialBytes,
+            JournalCleared: deleted,
             PartialRemoved: true,
             DetailCode: deleted
                 ? "recording-recovery-partial-playable"
@@ -464,26 +464,26 @@ internal static class RecordingRecoveryManager
         if (!cleanup.Succeeded)
         {
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: outputPath,
                 OutputFileName: outputFileName,
-                PartialSizeBytes: partialSizeBytes,
-                JournalDeleted: false,
+                PartialBytes: partialSizeBytes,
+                JournalCleared: false,
                 PartialRemoved: cleanup.PartialRemoved,
                 DetailCode: cleanup.DetailCode);
         }
 
         bool journalDeleted = TryDeleteFile(journalPath);
         return new RecordingRecoveryResult(
-            JournalExisted: true,
+            JournalFound: true,
             Outcome: journalDeleted
                 ? RecordingRecoveryOutcome.DiscardCompleted
-                : RecordingRecoveryOutcome.CleanupDeferred,
+                : RecordingRecoveryOutcome.RecoveryDeferred,
             OutputPath: outputPath,
             OutputFileName: outputFileName,
-            PartialSizeBytes: partialSizeBytes,
-            JournalDeleted: journalDeleted,
+            PartialBytes: partialSizeBytes,
+            JournalCleared: journalDeleted,
             PartialRemoved: true,
             DetailCode: journalDeleted
                 ? outputWasPresent
@@ -580,26 +580,26 @@ internal static class RecordingRecoveryManager
         if (!TryDeleteOwnedMediaFile(partialPath))
         {
             return new RecordingRecoveryResult(
-                JournalExisted: true,
+                JournalFound: true,
                 Outcome: RecordingRecoveryOutcome.RecoveryDeferred,
                 OutputPath: outputPath,
                 OutputFileName: outputFileName,
-                PartialSizeBytes: partialBytes,
-                JournalDeleted: false,
+                PartialBytes: partialBytes,
+                JournalCleared: false,
                 PartialRemoved: false,
                 DetailCode: "recording-recovery-unrecoverable-partial-delete-failed");
         }
 
         bool journalDeleted = TryDeleteFile(journalPath);
         return new RecordingRecoveryResult(
-            JournalExisted: true,
+            JournalFound: true,
             Outcome: journalDeleted
-                ? RecordingRecoveryOutcome.Unrecoverable
-                : RecordingRecoveryOutcome.CleanupDeferred,
+                ? RecordingRecoveryOutcome.PartialUnrecoverableRemoved
+                : RecordingRecoveryOutcome.RecoveryDeferred,
             OutputPath: outputPath,
             OutputFileName: outputFileName,
-            PartialSizeBytes: partialBytes,
-            JournalDeleted: journalDeleted,
+            PartialBytes: partialBytes,
+            JournalCleared: journalDeleted,
             PartialRemoved: true,
             DetailCode: journalDeleted
                 ? detailCode

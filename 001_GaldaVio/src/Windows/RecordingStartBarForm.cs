@@ -540,7 +540,7 @@ internal sealed class RecordingStartBarForm : Form
                 DrawAudioItem(graphics, item == Item.Microphone, bounds, s);
                 break;
             case Item.Camera:
-                DrawMenuItem(graphics, _camera.Enabled ? GaldaVioIcon.CameraVideo : GaldaVioIcon.CameraVideoOff,
+                DrawMenuItem(graphics, _camera.Enabled ? GaldaVioIcon.Camera : GaldaVioIcon.MutedCamera,
                     _camera.Enabled ? "Camera" : "No camera", CameraDetail(), _camera.Enabled, bounds, s);
                 break;
             case Item.Settings:
@@ -558,8 +558,8 @@ internal sealed class RecordingStartBarForm : Form
     {
         bool on = microphone ? _microphone : _systemAudio;
         GaldaVioIcon icon = microphone
-            ? on ? GaldaVioIcon.Microphone : GaldaVioIcon.MicrophoneOff
-            : on ? GaldaVioIcon.System : GaldaVioIcon.SystemOff;
+            ? on ? GaldaVioIcon.Microphone : GaldaVioIcon.MutedMicrophone
+            : on ? GaldaVioIcon.Audio : GaldaVioIcon.MutedAudio;
         string label = microphone
             ? on ? "Microphone" : "No microphone"
             : on ? "System audio" : "No system audio";

@@ -51,6 +51,46 @@ internal static unsafe class RNNoiseInterop
         }
     }
 
+    /// <summary>
+    /// Denoises 48 kHz mono samples (16-bit scale) in place, one 480-sample frame at a time.
+    /// The input is followed by <see cref="LatencySamples"/> of silence and the output is read
+    /// that far ahead, so each cleaned sample stays at the index of the sample it came from.
+    /// </summary>
+    public static void DenoiseInPlace(float[] samples, CancellationToken cancellation)
+    {
+        string? unavailable = Availability();
+        if (unavailable is not null) throw new NotSupportedException(unavailable);
+        nint state = _create(0);
+        if (state == 0) throw new InvalidOperationException("RNNoise could not create a denoise state.");
+        try
+        {
+            float* input = stackalloc float[FrameSize];
+            float* output = stackalloc float[FrameSize];
+            long total = (long)samples.Length + LatencySamples;
+            for (long position = 0; position < total; position += FrameSize)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                for (int i = 0; i < FrameSize; i++)
+                {
+                    long source = position + i;
+                    input[i] = source < samples.Length ? samples[source] : 0f;
+                }
+                _process(state, output, input);
+                // Written indices trail the read position by the latency, so no sample is
+                // overwritten before it has been read.
+                for (int i = 0; i < FrameSize; i++)
+                {
+                    long target = position + i - LatencySamples;
+                    if (target >= 0 && target < samples.Length) samples[target] = output[i];
+                }
+            }
+        }
+        finally
+        {
+            _destroy(state);
+        }
+    }
+
     private static string? TryLoad()
     {
         string dll = Path.Combine(AppContext.BaseDirectory, FileName);
