@@ -42,7 +42,7 @@ internal static partial class AppTypography
     public const string BodyFamilyName = "Inter";
     public const string DisplayFamilyName = "Inter";
     private const string InterMediumFamilyName = "Inter Medium";
-    private const string InterSemiBoldFamilyName = "Inter SemiBold";
+    private const string InterSemiBoldFamilyName = "Inter Semi Bold";
 
     // Prefix given to a bundled family whose name collides with an installed one.
     private const string RenamePrefix = "GaldaVio";
