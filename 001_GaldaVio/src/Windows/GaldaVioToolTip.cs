@@ -11,7 +11,7 @@ internal static class GaldaVioToolTip
     private const float CornerRadiusDip = 6f;
     private const float OverhangSafetyDip = 2f;
 
-    public static ToolTip Create(Func<EditorThemePalette> theme, int initialDelay, int autoPopDelay)
+    public static ToolTip Create(Func<EditorThemePalette> theme, int initialDelay = 400, int autoPopDelay = 8000)
     {
         ArgumentNullException.ThrowIfNull(theme);
         EditorThemePalette palette = theme();

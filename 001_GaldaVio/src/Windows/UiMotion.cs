@@ -468,7 +468,7 @@ internal sealed class UiPaintCache : IDisposable
         return pen;
     }
 
-    public Font Font(Font source, float size, UiFontWeight weight)
+    public Font Font(Font source, float size, UiFontWeight weight = UiFontWeight.Regular)
     {
         // A new source font invalidates every cached derived font; source identity is compared by
         // reference, not by value.
