@@ -4,6 +4,8 @@ using Xunit;
 
 namespace GaldaVio.Tests.AnnotationEditor;
 
+// These tests point XDG_DATA_HOME at their own folder while AppPaths is made: one at a time.
+[Collection("XDG_DATA_HOME")]
 public class EditorRecoveryTests
 {
     // AppPaths reads the per-user data folder, which on Linux follows XDG_DATA_HOME (an existing

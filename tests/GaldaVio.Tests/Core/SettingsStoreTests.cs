@@ -3,6 +3,8 @@ using Xunit;
 
 namespace GaldaVio.Tests.Core;
 
+// These tests point XDG_DATA_HOME at their own folder while AppPaths is made: one at a time.
+[Collection("XDG_DATA_HOME")]
 public sealed class SettingsStoreTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "galdavio-settings-" + Guid.NewGuid().ToString("N"));

@@ -5,6 +5,8 @@ using Xunit;
 
 namespace GaldaVio.Tests.Imaging;
 
+// These tests point XDG_DATA_HOME at their own folder while AppPaths is made: one at a time.
+[Collection("XDG_DATA_HOME")]
 public sealed class CaptureDeliveryTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "galdavio-delivery-" + Guid.NewGuid().ToString("N"));
