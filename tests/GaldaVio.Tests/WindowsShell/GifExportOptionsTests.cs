@@ -24,4 +24,18 @@ public sealed class GifExportOptionsTests
         Assert.Equal(342_681, GifExportOptions.Default.EstimateBytes(640, 360, 10_000_000, framePolicyActive: false));
         Assert.Equal(0, GifExportOptions.Default.EstimateBytes(640, 360, 0, framePolicyActive: false));
     }
+
+    [Fact]
+    public void OnlyTheBoundingBoxOfChangedPaletteIndicesIsWrittenForALaterFrame()
+    {
+        byte[] previous = new byte[6 * 4];
+        byte[] current = (byte[])previous.Clone();
+        Assert.True(GifExportFrameWriter.ChangedRect(previous, current, 6, 4).IsEmpty);
+
+        current[1 * 6 + 4] = 3;
+        current[2 * 6 + 1] = 7;
+        Assert.Equal(new GifFrameRect(1, 1, 4, 2), GifExportFrameWriter.ChangedRect(previous, current, 6, 4));
+        current[3 * 6 + 5] = 1;
+        Assert.Equal(new GifFrameRect(1, 1, 5, 3), GifExportFrameWriter.ChangedRect(previous, current, 6, 4));
+    }
 }
