@@ -120,8 +120,10 @@ internal static class GaldaVioToolTip
             theme.Text,
             StringAlignment.Near,
             StringAlignment.Near,
-            wrap: false,
-            ellipsis: false);
+            // Measure wraps past the width cap, so text does too; one that fits stays a single line.
+            wrap: true,
+            ellipsis: false,
+            preserveSingleLine: true);
     }
 
     private static GraphicsPath CreatePopupPath(Rectangle bounds, float cornerRadius)
