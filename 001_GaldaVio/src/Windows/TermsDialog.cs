@@ -147,7 +147,8 @@ internal sealed class TermsDialog : Form
                 controlWidth, TextHeight(detailText, detailFont, controlWidth)),
             ForeColor = _theme.MutedText,
             Font = detailFont,
-            TextAlign = ContentAlignment.TopLeft
+            TextAlign = ContentAlignment.TopLeft,
+            WrapText = true
         };
         Controls.Add(detail);
 
@@ -230,7 +231,8 @@ internal sealed class TermsDialog : Form
             ForeColor = _theme.MutedText,
             Font = explanationFont,
             TextAlign = ContentAlignment.TopLeft,
-            Cursor = Cursors.Hand
+            Cursor = Cursors.Hand,
+            WrapText = true
         };
         Controls.Add(detail);
 
