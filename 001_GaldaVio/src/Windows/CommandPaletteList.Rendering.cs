@@ -113,7 +113,7 @@ internal sealed partial class CommandPaletteList {
     private int Scale(int value) => (int)Math.Round(value * _dpi / 96.0);
 
     private void DrawEmptyState(Graphics graphics) {
-        Font font = _cache.Font(Font, 9.5f * DpiLayout.FontScale(this), UiFontWeight.Regular);
+        Font font = _cache.Font(Font, 9.5f * DpiLayout.FontScale(this));
         AppTypography.DrawLabel(graphics, "No matching commands", font, new Rectangle(Scale(10), 0, Width - Scale(20), _rowHeight), _theme.TextSecondary);
     }
 
@@ -133,8 +133,8 @@ internal sealed partial class CommandPaletteList {
         Color primary = chosen && highContrast ? SystemColors.HighlightText : _theme.TextPrimary;
         Color secondary = chosen && highContrast ? SystemColors.HighlightText : _theme.TextSecondary;
         int left = Scale(12);
-        Font font = _cache.Font(Font, 9.5f * DpiLayout.FontScale(this), UiFontWeight.Regular);
-        Font small = _cache.Font(Font, 8f * DpiLayout.FontScale(this), UiFontWeight.Regular);
+        Font font = _cache.Font(Font, 9.5f * DpiLayout.FontScale(this));
+        Font small = _cache.Font(Font, 8f * DpiLayout.FontScale(this));
         // Font identity tracks DPI and size changes, so columns are re-measured only when the
         // cached small font changes or Bind/SetMetrics cleared it.
         if (!ReferenceEquals(_columnsFont, small)) {
