@@ -188,9 +188,11 @@ internal static partial class IntentRouter
             },
             _ => throw new InvalidOperationException("The Capture Intent is not serializable as a capture route.")
         };
-        // A null action serializes as the enum's default value, so it cannot be told apart from an
-        // explicit default action when the message is parsed back.
-        var action = intent.Action.GetValueOrDefault().ToString().ToLowerInvariant();
+        // A null action is left out, so the owner applies its own default action as it does for a
+        // capture started in place.
+        var actionToken = intent.Action.HasValue
+            ? ";action=" + intent.Action.Value.ToString().ToLowerInvariant()
+            : string.Empty;
         var displayToken = intent.DisplayIndex.HasValue
             ? $";display={intent.DisplayIndex.Value}"
             : string.Empty;
@@ -205,7 +207,7 @@ internal static partial class IntentRouter
             : string.Empty;
         // This form is read back by ParseSerializedCapture. Its keys must stay in that method's
         // field list, or the round trip will reject the message.
-        return $"capture;mode={mode};action={action};timer={intent.TimerSeconds}{displayToken}{regionToken}{scrollingToken}";
+        return $"capture;mode={mode}{actionToken};timer={intent.TimerSeconds}{displayToken}{regionToken}{scrollingToken}";
     }
 
     public static IntentParseResult ParsePipeMessage(string message)
