@@ -11,7 +11,7 @@ internal static class GaldaVioToolTip
     private const float CornerRadiusDip = 6f;
     private const float OverhangSafetyDip = 2f;
 
-    public static ToolTip Create(Func<EditorThemePalette> theme, int initialDelay, int autoPopDelay)
+    public static ToolTip Create(Func<EditorThemePalette> theme, int initialDelay = 400, int autoPopDelay = 8000)
     {
         ArgumentNullException.ThrowIfNull(theme);
         EditorThemePalette palette = theme();
@@ -120,8 +120,10 @@ internal static class GaldaVioToolTip
             theme.Text,
             StringAlignment.Near,
             StringAlignment.Near,
-            wrap: false,
-            ellipsis: false);
+            // Measure wraps past the width cap, so text does too; one that fits stays a single line.
+            wrap: true,
+            ellipsis: false,
+            preserveSingleLine: true);
     }
 
     private static GraphicsPath CreatePopupPath(Rectangle bounds, float cornerRadius)
