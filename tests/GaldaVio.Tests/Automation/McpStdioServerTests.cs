@@ -62,21 +62,23 @@ public sealed class McpStdioServerTests
             new Dictionary<OcrProviderBackend, IUserOcrProvider>(), new AppPaths(), () => new AppSettings { AutomationMode = AutomationMode.Off });
         using var pipe = new AutomationPipeServer(service);
         pipe.Start();
-        var input = new StringReader(string.Join('\n',
-            """{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"status","arguments":{}}}""",
-            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"list_windows","arguments":{}}}""",
-            ""));
-        var output = new StringWriter();
+        // One call a run: on Linux a pipe client that connects while the server is between two
+        // listening instances is reset, which Windows never does.
+        JsonNode Call(string tool)
+        {
+            var output = new StringWriter();
+            var call = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = tool } };
+            Assert.Equal(0, McpStdioServer.Run(new StringReader(call.ToJsonString() + "\n"), output));
+            return JsonNode.Parse(output.ToString())!["result"]!;
+        }
 
-        Assert.Equal(0, McpStdioServer.Run(input, output));
-
-        var replies = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonNode.Parse(line)!.AsObject()).ToList();
-        JsonNode Result(int id) => replies.Single(reply => (int)reply["id"]! == id)["result"]!;
         // The tray's answer becomes the tool result: its status, and its refusal as the tool's error.
-        Assert.False((bool)Result(1)["isError"]!);
-        Assert.Equal("Off", (string?)JsonNode.Parse((string)Result(1)["content"]![0]!["text"]!)!["automationMode"]);
-        Assert.True((bool)Result(2)["isError"]!);
-        Assert.Contains("[automation-off]", (string)Result(2)["content"]![0]!["text"]!);
+        var status = Call("status");
+        Assert.False((bool)status["isError"]!, (string?)status["content"]![0]!["text"]);
+        Assert.Equal("Off", (string?)JsonNode.Parse((string)status["content"]![0]!["text"]!)!["automationMode"]);
+        var refused = Call("list_windows");
+        Assert.True((bool)refused["isError"]!);
+        Assert.Contains("[automation-off]", (string)refused["content"]![0]!["text"]!);
     }
 
     [Fact]
