@@ -116,6 +116,19 @@ internal static class LicenseGate {
     }
 
     /// <summary>
+    /// Whether a licence is in force without asking anyone: a stored key inside its offline grace
+    /// that covers this build, or store access. For the MCP server process, which has no dialogue
+    /// to show and answers some tools itself.
+    /// </summary>
+    public static bool IsLicensedWithoutDialog(AppPaths paths) {
+        if (!Enabled) return true;
+        var stored = new LicenseStore(paths).Load();
+        if (stored is not null && stored.WithinOfflineGrace(DateTimeOffset.UtcNow)
+         && stored.CoversBuild(Licensing.BuildDate)) return true;
+        return PackagedApp.IsPackaged && AllowedByStore(StoreLicense.Current(), null);
+    }
+
+    /// <summary>
     /// Tray-menu status line. Null when licensing is off; under the store this is how the
     /// user learns that their trial is running and when it will run out.
     /// </summary>

@@ -2,6 +2,8 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using GaldaVio.App;
+using GaldaVio.Core;
 
 namespace GaldaVio.Automation;
 
@@ -167,6 +169,12 @@ internal static class McpStdioServer
             var arguments = parameters?["arguments"] as JsonObject ?? new JsonObject();
             if (name is not null && McpIntroStyleTools.Names.Contains(name))
             {
+                // The tray's tools run behind its licence gate; the ones answered here check it too.
+                if (!LicenseGate.IsLicensedWithoutDialog(new AppPaths()))
+                {
+                    return Result(id, ToolResult("GaldaVio Pro is not licensed on this PC: start it and enter a licence key.", isError: true));
+                }
+
                 return Result(id, CallIntroTool(name, arguments));
             }
 

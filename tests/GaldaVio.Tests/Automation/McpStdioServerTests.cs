@@ -39,10 +39,10 @@ public sealed class McpStdioServerTests
         Assert.Contains("list_intro_styles", tools);
         Assert.Contains("capture_screenshot", tools);
 
-        // An intro-style tool is answered here, without the tray.
+        // An intro-style tool is answered here, without the tray, behind the licence: none is stored here.
         var styles = Reply(3)["result"]!;
-        Assert.False((bool)styles["isError"]!);
-        Assert.NotEmpty(JsonNode.Parse((string)styles["content"]![0]!["text"]!)!["styles"]!.AsArray());
+        Assert.True((bool)styles["isError"]!);
+        Assert.Contains("not licensed", (string)styles["content"]![0]!["text"]!);
 
         // An automation tool needs the tray; with none running the tool says so as an error.
         var noTray = Reply(4)["result"]!;
