@@ -12,19 +12,7 @@ public sealed class SettingsStoreTests : IDisposable
 
     public SettingsStoreTests()
     {
-        // AppPaths takes its folders when it is made, so the data folder is pointed here only for that moment.
-        // The folder has to exist, or the system answers no folder at all.
-        Directory.CreateDirectory(_root);
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
-        try
-        {
-            _paths = new AppPaths();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-        }
+        _paths = TestDataRoot.PathsUnder(_root);
     }
 
     public void Dispose()

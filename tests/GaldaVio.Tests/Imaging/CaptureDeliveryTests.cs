@@ -14,19 +14,7 @@ public sealed class CaptureDeliveryTests : IDisposable
 
     public CaptureDeliveryTests()
     {
-        // AppPaths takes its folders when it is made, so the data folder is pointed here only for that moment; the
-        // folder has to exist, or the system answers no folder at all.
-        Directory.CreateDirectory(_root);
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
-        try
-        {
-            _paths = new AppPaths();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-        }
+        _paths = TestDataRoot.PathsUnder(_root);
     }
 
     public void Dispose()
