@@ -55,4 +55,6 @@ if [ ! -f "$WINEPREFIX/.galdavio-ready" ]; then
 fi
 
 export WINEDLLOVERRIDES="mshtml=d"
+# .NET's write-xor-execute mapping makes the runtime die under Wine ("Internal CLR error 0x80131506").
+export DOTNET_EnableWriteXorExecute=0
 exec "$wine_bin" "$publish/GaldaVio.exe" "$@"

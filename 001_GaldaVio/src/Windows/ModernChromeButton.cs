@@ -75,8 +75,8 @@ internal sealed class ModernChromeButton : Control, IThemedControl
             // a 6 px inset and a 9 px radius.
             float scale = DeviceDpi / 96f;
             var pillRect = RectangleF.Inflate(new RectangleF(0, 0, Width, Height), -4 * scale, -4 * scale);
-            using var path = _paint.RoundedPath(pillRect, 6 * scale);
-            using var brush = _paint.Brush(Color.FromArgb((int)Math.Round(255 * emphasis), UiMotion.Blend(hoverColor, activeColor, press)));
+            var path = _paint.RoundedPath(pillRect, 6 * scale);
+            var brush = _paint.Brush(Color.FromArgb((int)Math.Round(255 * emphasis), UiMotion.Blend(hoverColor, activeColor, press)));
             graphics.FillPath(brush, path);
         }
 
@@ -106,7 +106,7 @@ internal sealed class ModernChromeButton : Control, IThemedControl
         if (ring > .001f)
         {
             float inset = 3 * dpi;
-            using var ringPen = _paint.Pen(
+            var ringPen = _paint.Pen(
                 FocusRingColor.WithOpacity(_theme.FocusRing, ring),
                 2 * dpi);
             // The 1 px is subtracted because DrawRectangle covers one pixel past width and height.

@@ -128,7 +128,7 @@ internal sealed class ModernTextField : UserControl
         // Inset by half the pen width so the stroke is not clipped at the control edge; width and
         // height are at least 1 so a collapsed control still yields a valid path.
         RectangleF borderRect = new(inset, inset, Math.Max(1, Width - inset * 2), Math.Max(1, Height - inset * 2));
-        using GraphicsPath border = _paint.RoundedPath(borderRect, 7.5f * scale);
+        GraphicsPath border = _paint.RoundedPath(borderRect, 7.5f * scale);
         Color fill = Enabled
             ? BackColor
             : SystemInformation.HighContrast ? SystemColors.Window : Color.FromArgb(155, BackColor);
@@ -336,7 +336,7 @@ internal sealed class ModernReadOnlyTextArea : UserControl
         float scale = DeviceDpi / 96f;
         float inset = 0.75f * scale;
         RectangleF borderRect = new(inset, inset, Math.Max(1, Width - inset * 2), Math.Max(1, Height - inset * 2));
-        using GraphicsPath border = _paint.RoundedPath(borderRect, 10 * scale);
+        GraphicsPath border = _paint.RoundedPath(borderRect, 10 * scale);
         graphics.FillPath(_paint.Brush(BackColor), border);
         graphics.DrawPath(_paint.Pen(BorderColor, scale), border);
         // The ring is suppressed entirely when the system hides focus cues, such as mouse-only
