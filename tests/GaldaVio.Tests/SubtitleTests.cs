@@ -1,4 +1,5 @@
 using GaldaVio.Core;
+using GaldaVio.Windows;
 using Xunit;
 
 namespace GaldaVio.Tests;
@@ -24,7 +25,9 @@ public sealed class SubtitleTests
         string folder = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            string? sidecar = SubtitleFormats.TryWriteSidecar(state, Path.Combine(folder, "export.mp4"));
+            string video = Path.Combine(folder, "export.mp4");
+            File.WriteAllBytes(video + ".part", [0]);
+            string? sidecar = MediaFoundationRecordingExportSession.MoveIntoPlace(state, video + ".part", video);
             Assert.Equal(Path.Combine(folder, "export.srt"), sidecar);
             Assert.StartsWith("1\r\n00:00:01,000 --> 00:00:03,000\r\n", File.ReadAllText(sidecar!));
 
@@ -32,6 +35,11 @@ public sealed class SubtitleTests
             var cue = Assert.Single(parsed.Cues);
             Assert.Equal((1 * Second, 3 * Second, "kept --> & shown"), (cue.Start100Nanoseconds, cue.End100NanosecondsExclusive, cue.Text));
             Assert.Equal("SubRip", parsed.Format);
+
+            File.Delete(sidecar!);
+            File.WriteAllBytes(video + ".part", [0]);
+            Assert.Null(MediaFoundationRecordingExportSession.MoveIntoPlace(state.WithSubtitles(track with { WriteSidecar = false }), video + ".part", video));
+            Assert.False(File.Exists(sidecar));
         }
         finally
         {

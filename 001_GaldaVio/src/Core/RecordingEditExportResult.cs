@@ -7,10 +7,11 @@ internal sealed record RecordingEditExportResult(
     long Duration100Nanoseconds = 0,
     int VideoFrameCount = 0,
     bool AudioPreserved = false,
-    string? DetailCode = null)
+    string? DetailCode = null,
+    string? SidecarPath = null)
 {
     /// <summary>
-    /// A failure carries no file, duration, frames or audio; detailCode names the reason.
+    /// A failure carries no file, duration, frames, audio or sidecar; detailCode names the reason.
     /// </summary>
     public static RecordingEditExportResult Failure(string message, string detailCode)
         => new(false, message, DetailCode: detailCode);

@@ -143,12 +143,12 @@ internal static partial class MediaFoundationRecordingExportSession
                 return video with { FilePath = null };
             }
 
-            File.Move(temporaryPath, outputPath, overwrite: true);
+            var sidecarPath = MoveIntoPlace(state, temporaryPath, outputPath);
             moved = true;
             ReportProgress(progress, 100, "Done", video.VideoFrameCount, outputDuration, outputDuration);
             if (gifWriter is not null)
             {
-                return GifExportResult(gifWriter, outputPath, outputDuration, video.VideoFrameCount);
+                return GifExportResult(gifWriter, outputPath, outputDuration, video.VideoFrameCount) with { SidecarPath = sidecarPath };
             }
 
             return new RecordingEditExportResult(
@@ -157,7 +157,8 @@ internal static partial class MediaFoundationRecordingExportSession
                 outputPath,
                 outputDuration,
                 video.VideoFrameCount,
-                audioPreserved);
+                audioPreserved,
+                SidecarPath: sidecarPath);
         }
         catch (OperationCanceledException)
         {
@@ -183,5 +184,16 @@ internal static partial class MediaFoundationRecordingExportSession
 
             MediaFactory.MFShutdown();
         }
+    }
+
+    /// <summary>
+    /// The export's last step: moves the finished video from its temporary file to the output
+    /// path, then writes the subtitle sidecar beside it when the project asks for one. Returns
+    /// the sidecar's path, or null when none was written.
+    /// </summary>
+    internal static string? MoveIntoPlace(RecordingEditState state, string temporaryPath, string outputPath)
+    {
+        File.Move(temporaryPath, outputPath, overwrite: true);
+        return SubtitleFormats.TryWriteSidecar(state, outputPath);
     }
 }

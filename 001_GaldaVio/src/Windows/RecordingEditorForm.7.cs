@@ -203,7 +203,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 
             if (result.Succeeded && !string.IsNullOrWhiteSpace(result.FilePath))
             {
-                ShowStudioExportDone(result.FilePath);
+                ShowStudioExportDone(result.FilePath, result.SidecarPath);
                 MarkRecordingEditsPersisted();
                 return true;
             }

@@ -643,10 +643,10 @@ internal sealed partial class RecordingEditorForm
         StartStudioExportCardLifetime(StudioExportCancelledLifetimeMs);
     }
 
-    private void ShowStudioExportDone(string path)
+    private void ShowStudioExportDone(string path, string? sidecarPath)
     {
         _studioExportedPath = path;
-        List<string> facts = new(2);
+        List<string> facts = new(3);
         try
         {
             long length = new FileInfo(path).Length;
@@ -659,6 +659,7 @@ internal sealed partial class RecordingEditorForm
         // an empty string.
         string? folder = Path.GetFileName(Path.GetDirectoryName(path)?.TrimEnd(Path.DirectorySeparatorChar));
         if (!string.IsNullOrEmpty(folder)) facts.Add($"in {folder}");
+        if (sidecarPath is not null) facts.Add($"subtitles in {Path.GetFileName(sidecarPath)}");
 
         string noun = _studioExportRetrySelection is { } selection ? StudioExportNoun(selection) : "video";
         // This capitalises the first letter only: "video" becomes "Video" and "GIF" stays "GIF".
