@@ -24,9 +24,6 @@ public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2, CpuRead = 4, G
 [Flags]
 public enum LayerOptions { None = 0, InitializeForCleartype = 1 }
 
-[Flags]
-public enum LayerOptions1 { None = 0, InitializeFromBackground = 1, IgnoreAlpha = 2 }
-
 public enum CapStyle { Flat = 0, Square = 1, Round = 2, Triangle = 3 }
 
 public enum LineJoin { Miter = 0, Bevel = 1, Round = 2, MiterOrBevel = 3 }

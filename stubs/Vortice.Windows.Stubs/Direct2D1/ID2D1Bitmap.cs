@@ -13,8 +13,6 @@ public unsafe class ID2D1Bitmap : ID2D1Image
 {
     public ID2D1Bitmap(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Bitmap?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Bitmap(nativePtr);
-
     public SizeI PixelSize
     {
         get

@@ -13,7 +13,5 @@ public unsafe class ID2D1Bitmap1 : ID2D1Bitmap
 {
     public ID2D1Bitmap1(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Bitmap1?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Bitmap1(nativePtr);
-
     public BitmapOptions Options => ((delegate* unmanaged[Stdcall]<IntPtr, BitmapOptions>)this[12])(NativePointer);
 }

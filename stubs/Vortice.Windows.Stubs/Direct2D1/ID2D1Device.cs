@@ -13,8 +13,6 @@ public unsafe class ID2D1Device : ID2D1Resource
 {
     public ID2D1Device(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Device?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Device(nativePtr);
-
     public ID2D1DeviceContext CreateDeviceContext(DeviceContextOptions options)
     {
         IntPtr context;

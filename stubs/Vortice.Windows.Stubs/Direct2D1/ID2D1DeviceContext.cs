@@ -13,8 +13,6 @@ public unsafe class ID2D1DeviceContext : ID2D1RenderTarget
 {
     public ID2D1DeviceContext(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1DeviceContext?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1DeviceContext(nativePtr);
-
     public ID2D1Bitmap1 CreateBitmap(SizeI size, IntPtr sourceData, uint pitch, BitmapProperties1 bitmapProperties)
     {
         IntPtr bitmap;
@@ -38,12 +36,6 @@ public unsafe class ID2D1DeviceContext : ID2D1RenderTarget
 
     public ID2D1Image? Target
     {
-        get
-        {
-            IntPtr image;
-            ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr*, void>)this[75])(NativePointer, &image);
-            return image == IntPtr.Zero ? null : new ID2D1Image(image);
-        }
         set => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, void>)this[74])(NativePointer, value.Ptr());
     }
 
@@ -73,8 +65,6 @@ public unsafe class ID2D1DeviceContext : ID2D1RenderTarget
             MaskAntialiasMode = (int)layerParameters.MaskAntialiasMode,
             MaskTransform = layerParameters.MaskTransform,
             Opacity = layerParameters.Opacity,
-            OpacityBrush = layerParameters.OpacityBrush.Ptr(),
-            LayerOptions = (int)layerParameters.LayerOptions,
         };
         ((delegate* unmanaged[Stdcall]<IntPtr, LayerParametersNative*, IntPtr, void>)this[86])(NativePointer, &native, layer.Ptr());
     }

@@ -19,8 +19,6 @@ public unsafe class ID2D1Effect : ID2D1Properties
         effect.NativePointer = IntPtr.Zero;
     }
 
-    public static explicit operator ID2D1Effect?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Effect(nativePtr);
-
     public void SetInput(int index, ID2D1Image? input, bool invalidate = true)
     {
         ((delegate* unmanaged[Stdcall]<IntPtr, uint, IntPtr, int, void>)this[14])(NativePointer, (uint)index, input.Ptr(), invalidate ? 1 : 0);
@@ -40,7 +38,6 @@ public unsafe class ID2D1Effect : ID2D1Properties
 
     public int InputCount
     {
-        get => (int)((delegate* unmanaged[Stdcall]<IntPtr, uint>)this[17])(NativePointer);
         set => ((delegate* unmanaged[Stdcall]<IntPtr, uint, int>)this[15])(NativePointer, (uint)value).Check();
     }
 

@@ -13,8 +13,6 @@ public unsafe class ID2D1Factory : ComObject
 {
     public ID2D1Factory(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Factory?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Factory(nativePtr);
-
     public ID2D1PathGeometry CreatePathGeometry()
     {
         IntPtr geometry;

@@ -13,8 +13,6 @@ public unsafe class ID2D1Factory1 : ID2D1Factory
 {
     public ID2D1Factory1(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Factory1?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Factory1(nativePtr);
-
     public ID2D1Device CreateDevice(Vortice.DXGI.IDXGIDevice dxgiDevice)
     {
         IntPtr device;

@@ -13,8 +13,6 @@ public unsafe class ID2D1Geometry : ID2D1Resource
 {
     public ID2D1Geometry(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Geometry?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Geometry(nativePtr);
-
     public RawRectF GetWidenedBounds(float strokeWidth, ID2D1StrokeStyle? strokeStyle = null)
     {
         RawRectF bounds;

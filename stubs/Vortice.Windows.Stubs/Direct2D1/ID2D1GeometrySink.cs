@@ -13,8 +13,6 @@ public unsafe class ID2D1GeometrySink : ID2D1SimplifiedGeometrySink
 {
     public ID2D1GeometrySink(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1GeometrySink?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1GeometrySink(nativePtr);
-
     public void AddLine(Vector2 point) => ((delegate* unmanaged[Stdcall]<IntPtr, Vector2, void>)this[10])(NativePointer, point);
 
     public void AddBezier(BezierSegment bezier) => ((delegate* unmanaged[Stdcall]<IntPtr, BezierSegment*, void>)this[11])(NativePointer, &bezier);

@@ -8,6 +8,4 @@ namespace Vortice.Direct2D1;
 public unsafe class ID2D1Image : ID2D1Resource
 {
     public ID2D1Image(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator ID2D1Image?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Image(nativePtr);
 }

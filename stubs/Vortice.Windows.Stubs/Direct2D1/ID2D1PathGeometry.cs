@@ -13,8 +13,6 @@ public unsafe class ID2D1PathGeometry : ID2D1Geometry
 {
     public ID2D1PathGeometry(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1PathGeometry?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1PathGeometry(nativePtr);
-
     public ID2D1GeometrySink Open()
     {
         IntPtr sink;

@@ -13,8 +13,6 @@ public unsafe class ID2D1Properties : ComObject
 {
     public ID2D1Properties(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Properties?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Properties(nativePtr);
-
     private void SetRaw(uint index, void* data, uint size)
     {
         // D2D1_PROPERTY_TYPE_UNKNOWN (0): the effect checks the size against the property's own type.
@@ -22,8 +20,6 @@ public unsafe class ID2D1Properties : ComObject
     }
 
     public void SetValue(uint index, int value) => SetRaw(index, &value, 4);
-
-    public void SetValue(uint index, uint value) => SetRaw(index, &value, 4);
 
     public void SetValue(uint index, float value) => SetRaw(index, &value, 4);
 
@@ -35,11 +31,7 @@ public unsafe class ID2D1Properties : ComObject
 
     public void SetValue(uint index, Vector2 value) => SetRaw(index, &value, (uint)sizeof(Vector2));
 
-    public void SetValue(uint index, Vector3 value) => SetRaw(index, &value, (uint)sizeof(Vector3));
-
     public void SetValue(uint index, Vector4 value) => SetRaw(index, &value, (uint)sizeof(Vector4));
-
-    public void SetValue(uint index, Matrix3x2 value) => SetRaw(index, &value, (uint)sizeof(Matrix3x2));
 
     public void SetValue(uint index, Matrix4x4 value) => SetRaw(index, &value, (uint)sizeof(Matrix4x4));
 }

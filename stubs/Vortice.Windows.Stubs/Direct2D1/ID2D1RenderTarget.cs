@@ -13,8 +13,6 @@ public unsafe class ID2D1RenderTarget : ID2D1Resource
 {
     public ID2D1RenderTarget(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1RenderTarget?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1RenderTarget(nativePtr);
-
     public ID2D1Bitmap CreateBitmap(SizeI size, IntPtr srcData, uint pitch, BitmapProperties bitmapProperties)
     {
         IntPtr bitmap;
@@ -110,13 +108,11 @@ public unsafe class ID2D1RenderTarget : ID2D1Resource
 
     public AntialiasMode AntialiasMode
     {
-        get => ((delegate* unmanaged[Stdcall]<IntPtr, AntialiasMode>)this[33])(NativePointer);
         set => ((delegate* unmanaged[Stdcall]<IntPtr, AntialiasMode, void>)this[32])(NativePointer, value);
     }
 
     public TextAntialiasMode TextAntialiasMode
     {
-        get => ((delegate* unmanaged[Stdcall]<IntPtr, TextAntialiasMode>)this[35])(NativePointer);
         set => ((delegate* unmanaged[Stdcall]<IntPtr, TextAntialiasMode, void>)this[34])(NativePointer, value);
     }
 

@@ -13,8 +13,6 @@ public unsafe class ID2D1Resource : ComObject
 {
     public ID2D1Resource(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1Resource?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1Resource(nativePtr);
-
     public ID2D1Factory Factory
     {
         get

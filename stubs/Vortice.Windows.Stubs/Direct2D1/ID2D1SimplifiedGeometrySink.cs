@@ -13,8 +13,6 @@ public unsafe class ID2D1SimplifiedGeometrySink : ComObject
 {
     public ID2D1SimplifiedGeometrySink(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID2D1SimplifiedGeometrySink?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID2D1SimplifiedGeometrySink(nativePtr);
-
     public void SetFillMode(FillMode fillMode) => ((delegate* unmanaged[Stdcall]<IntPtr, FillMode, void>)this[3])(NativePointer, fillMode);
 
     public void BeginFigure(Vector2 startPoint, FigureBegin figureBegin) => ((delegate* unmanaged[Stdcall]<IntPtr, Vector2, FigureBegin, void>)this[5])(NativePointer, startPoint, figureBegin);

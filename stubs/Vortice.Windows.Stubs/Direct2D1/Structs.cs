@@ -129,7 +129,7 @@ public struct LayerParameters
     public LayerOptions LayerOptions;
 }
 
-/// <summary>D2D1_LAYER_PARAMETERS1; the mask and brush are marshalled as pointers when pushed.</summary>
+/// <summary>D2D1_LAYER_PARAMETERS1; the mask is marshalled as a pointer when pushed, the brush and options left null and none.</summary>
 public struct LayerParameters1
 {
     public RawRectF ContentBounds;
@@ -137,8 +137,6 @@ public struct LayerParameters1
     public AntialiasMode MaskAntialiasMode;
     public Matrix3x2 MaskTransform;
     public float Opacity;
-    public ID2D1Brush? OpacityBrush;
-    public LayerOptions1 LayerOptions;
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -10,7 +10,5 @@ public unsafe class ID3D12CommandAllocator : ComObject
 {
     public ID3D12CommandAllocator(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12CommandAllocator?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12CommandAllocator(nativePtr);
-
     public void Reset() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[8])(NativePointer).Check();
 }

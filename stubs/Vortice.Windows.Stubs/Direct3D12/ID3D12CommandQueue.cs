@@ -10,8 +10,6 @@ public unsafe class ID3D12CommandQueue : ComObject
 {
     public ID3D12CommandQueue(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12CommandQueue?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12CommandQueue(nativePtr);
-
     public void ExecuteCommandList(ComObject commandList)
     {
         IntPtr list = commandList.NativePointer;

@@ -10,8 +10,6 @@ public unsafe class ID3D12Device : ComObject
 {
     public ID3D12Device(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12Device?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12Device(nativePtr);
-
     public ID3D12CommandQueue CreateCommandQueue(CommandQueueDescription description)
     {
         Guid iid = typeof(ID3D12CommandQueue).GUID;

@@ -10,8 +10,6 @@ public unsafe class ID3D12Fence : ComObject
 {
     public ID3D12Fence(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12Fence?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12Fence(nativePtr);
-
     public ulong CompletedValue => ((delegate* unmanaged[Stdcall]<IntPtr, ulong>)this[8])(NativePointer);
 
     public void SetEventOnCompletion(ulong value, IntPtr eventHandle)

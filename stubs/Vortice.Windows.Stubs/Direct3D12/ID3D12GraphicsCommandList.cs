@@ -10,8 +10,6 @@ public unsafe class ID3D12GraphicsCommandList : ComObject
 {
     public ID3D12GraphicsCommandList(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12GraphicsCommandList?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12GraphicsCommandList(nativePtr);
-
     private const uint AllSubresources = 0xffffffff;
 
     public void Close() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[9])(NativePointer).Check();

@@ -10,8 +10,6 @@ public unsafe class ID3D12Resource : ComObject
 {
     public ID3D12Resource(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator ID3D12Resource?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new ID3D12Resource(nativePtr);
-
     /// <summary>Maps the subresource for the CPU; the whole resource may be read.</summary>
     public T* Map<T>(uint subresource) where T : unmanaged
     {

@@ -10,8 +10,6 @@ public unsafe class IDCompositionDevice : ComObject
 {
     public IDCompositionDevice(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionDevice?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionDevice(nativePtr);
-
     public Result Commit() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[3])(NativePointer);
 
     public Result CreateTargetForHwnd(IntPtr hwnd, bool topmost, out IDCompositionTarget? target) => Create(6, hwnd, topmost, out target);

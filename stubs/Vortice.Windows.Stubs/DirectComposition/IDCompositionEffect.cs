@@ -8,6 +8,4 @@ namespace Vortice.DirectComposition;
 public unsafe class IDCompositionEffect : ComObject
 {
     public IDCompositionEffect(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator IDCompositionEffect?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionEffect(nativePtr);
 }

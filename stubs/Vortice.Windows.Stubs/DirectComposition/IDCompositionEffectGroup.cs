@@ -10,8 +10,6 @@ public unsafe class IDCompositionEffectGroup : IDCompositionEffect
 {
     public IDCompositionEffectGroup(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionEffectGroup?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionEffectGroup(nativePtr);
-
     public Result SetOpacity(IDCompositionAnimation animation) => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, animation.Ptr());
 
     public Result SetOpacity(float opacity) => ((delegate* unmanaged[Stdcall]<IntPtr, float, int>)this[4])(NativePointer, opacity);

@@ -10,17 +10,11 @@ public unsafe class IDCompositionRotateTransform : IDCompositionTransform
 {
     public IDCompositionRotateTransform(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionRotateTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionRotateTransform(nativePtr);
-
     public Result SetAngle(IDCompositionAnimation animation) => Animate(3, animation);
 
     public Result SetAngle(float angle) => Value(4, angle);
 
-    public Result SetCenterX(IDCompositionAnimation animation) => Animate(5, animation);
-
     public Result SetCenterX(float centerX) => Value(6, centerX);
-
-    public Result SetCenterY(IDCompositionAnimation animation) => Animate(7, animation);
 
     public Result SetCenterY(float centerY) => Value(8, centerY);
 

@@ -10,8 +10,6 @@ public unsafe class IDCompositionScaleTransform : IDCompositionTransform
 {
     public IDCompositionScaleTransform(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionScaleTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionScaleTransform(nativePtr);
-
     public Result SetScaleX(IDCompositionAnimation animation) => Animate(3, animation);
 
     public Result SetScaleX(float scaleX) => Value(4, scaleX);
@@ -20,11 +18,7 @@ public unsafe class IDCompositionScaleTransform : IDCompositionTransform
 
     public Result SetScaleY(float scaleY) => Value(6, scaleY);
 
-    public Result SetCenterX(IDCompositionAnimation animation) => Animate(7, animation);
-
     public Result SetCenterX(float centerX) => Value(8, centerX);
-
-    public Result SetCenterY(IDCompositionAnimation animation) => Animate(9, animation);
 
     public Result SetCenterY(float centerY) => Value(10, centerY);
 

@@ -10,8 +10,6 @@ public unsafe class IDCompositionSurface : ComObject
 {
     public IDCompositionSurface(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionSurface?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionSurface(nativePtr);
-
     /// <summary>Starts drawing into <paramref name="updateRect"/> (null: the whole surface); returns the drawing object as <typeparamref name="T"/>.</summary>
     public T BeginDraw<T>(RawRect? updateRect, out Vortice.Mathematics.Int2 updateOffset) where T : ComObject
     {

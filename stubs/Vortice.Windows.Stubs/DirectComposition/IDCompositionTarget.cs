@@ -10,7 +10,5 @@ public unsafe class IDCompositionTarget : ComObject
 {
     public IDCompositionTarget(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionTarget?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionTarget(nativePtr);
-
     public Result SetRoot(IDCompositionVisual? visual) => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, visual.Ptr());
 }

@@ -8,6 +8,4 @@ namespace Vortice.DirectComposition;
 public unsafe class IDCompositionTransform : IDCompositionEffect
 {
     public IDCompositionTransform(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator IDCompositionTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionTransform(nativePtr);
 }

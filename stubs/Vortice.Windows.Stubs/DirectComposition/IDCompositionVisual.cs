@@ -10,8 +10,6 @@ public unsafe class IDCompositionVisual : ComObject
 {
     public IDCompositionVisual(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDCompositionVisual?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDCompositionVisual(nativePtr);
-
     public Result SetOffsetX(IDCompositionAnimation animation) => Animate(3, animation);
 
     public Result SetOffsetX(float offsetX) => Value(4, offsetX);

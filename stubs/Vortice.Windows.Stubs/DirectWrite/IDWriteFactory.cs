@@ -10,8 +10,6 @@ public unsafe class IDWriteFactory : ComObject
 {
     public IDWriteFactory(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteFactory?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteFactory(nativePtr);
-
     public IDWriteFontCollection GetSystemFontCollection(bool checkForUpdates)
     {
         IntPtr collection;

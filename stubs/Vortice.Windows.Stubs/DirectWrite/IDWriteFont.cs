@@ -10,8 +10,6 @@ public unsafe class IDWriteFont : ComObject
 {
     public IDWriteFont(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteFont?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteFont(nativePtr);
-
     public FontWeight Weight => ((delegate* unmanaged[Stdcall]<IntPtr, FontWeight>)this[4])(NativePointer);
 
     public FontStretch Stretch => ((delegate* unmanaged[Stdcall]<IntPtr, FontStretch>)this[5])(NativePointer);

@@ -10,8 +10,6 @@ public unsafe class IDWriteFontCollection : ComObject
 {
     public IDWriteFontCollection(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteFontCollection?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteFontCollection(nativePtr);
-
     public IDWriteFontFamily GetFontFamily(uint index)
     {
         IntPtr family;

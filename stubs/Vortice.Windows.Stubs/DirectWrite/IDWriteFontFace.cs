@@ -10,8 +10,6 @@ public unsafe class IDWriteFontFace : ComObject
 {
     public IDWriteFontFace(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteFontFace?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteFontFace(nativePtr);
-
     public FontMetrics Metrics
     {
         get

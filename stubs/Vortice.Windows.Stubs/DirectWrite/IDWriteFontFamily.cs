@@ -10,8 +10,6 @@ public unsafe class IDWriteFontFamily : ComObject
 {
     public IDWriteFontFamily(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteFontFamily?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteFontFamily(nativePtr);
-
     public uint FontCount => ((delegate* unmanaged[Stdcall]<IntPtr, uint>)this[4])(NativePointer);
 
     public IDWriteFont GetFont(uint index)

@@ -10,17 +10,13 @@ public unsafe class IDWriteTextFormat : ComObject
 {
     public IDWriteTextFormat(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteTextFormat?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteTextFormat(nativePtr);
-
     public TextAlignment TextAlignment
     {
-        get => ((delegate* unmanaged[Stdcall]<IntPtr, TextAlignment>)this[11])(NativePointer);
         set => ((delegate* unmanaged[Stdcall]<IntPtr, TextAlignment, int>)this[3])(NativePointer, value).Check();
     }
 
     public ParagraphAlignment ParagraphAlignment
     {
-        get => ((delegate* unmanaged[Stdcall]<IntPtr, ParagraphAlignment>)this[12])(NativePointer);
         set => ((delegate* unmanaged[Stdcall]<IntPtr, ParagraphAlignment, int>)this[4])(NativePointer, value).Check();
     }
 }

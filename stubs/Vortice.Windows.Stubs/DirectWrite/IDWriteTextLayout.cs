@@ -10,8 +10,6 @@ public unsafe class IDWriteTextLayout : IDWriteTextFormat
 {
     public IDWriteTextLayout(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteTextLayout?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteTextLayout(nativePtr);
-
     private const int NotSufficientBuffer = unchecked((int)0x8007007A);
 
     /// <summary>Fills the given array and returns the line count the layout has, even when it is larger.</summary>

@@ -10,8 +10,6 @@ public unsafe class IDWriteTextLayout1 : IDWriteTextLayout
 {
     public IDWriteTextLayout1(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IDWriteTextLayout1?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IDWriteTextLayout1(nativePtr);
-
     public void SetCharacterSpacing(float leadingSpacing, float trailingSpacing, float minimumAdvanceWidth, TextRange textRange)
     {
         ((delegate* unmanaged[Stdcall]<IntPtr, float, float, float, TextRange, int>)this[69])(NativePointer, leadingSpacing, trailingSpacing, minimumAdvanceWidth, textRange).Check();

@@ -28,8 +28,6 @@ public struct LineMetrics
     public float Height;
     public float Baseline;
     private int _isTrimmed;
-
-    public bool IsTrimmed => _isTrimmed != 0;
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -58,10 +56,6 @@ public struct HitTestMetrics
     public uint BidiLevel;
     private int _isText;
     private int _isTrimmed;
-
-    public bool IsText => _isText != 0;
-
-    public bool IsTrimmed => _isTrimmed != 0;
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -7,7 +7,6 @@ public static class SourceReaderIndex
     public const int FirstVideoStream = unchecked((int)0xFFFFFFFC);
     public const int FirstAudioStream = unchecked((int)0xFFFFFFFD);
     public const int AllStreams = unchecked((int)0xFFFFFFFE);
-    public const int AnyStream = unchecked((int)0xFFFFFFFE);
     public const int MediaSource = unchecked((int)0xFFFFFFFF);
 }
 

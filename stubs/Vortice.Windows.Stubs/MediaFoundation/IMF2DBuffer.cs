@@ -10,8 +10,6 @@ public unsafe class IMF2DBuffer : ComObject
 {
     public IMF2DBuffer(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMF2DBuffer?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMF2DBuffer(nativePtr);
-
     public void Lock2D(out IntPtr scanline0, out int pitch)
     {
         byte* line;

@@ -10,8 +10,6 @@ public unsafe class IMFAttributes : ComObject
 {
     public IMFAttributes(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFAttributes?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFAttributes(nativePtr);
-
     public uint GetUInt32(MediaAttributeKey key) => GetUInt32(key.Guid);
 
     public uint GetUInt32(Guid key)

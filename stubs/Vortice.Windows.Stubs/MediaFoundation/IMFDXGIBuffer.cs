@@ -10,8 +10,6 @@ public unsafe class IMFDXGIBuffer : ComObject
 {
     public IMFDXGIBuffer(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFDXGIBuffer?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFDXGIBuffer(nativePtr);
-
     /// <summary>Returns an owned reference to the buffer's resource as the interface <paramref name="riid"/>.</summary>
     public IntPtr GetResource(Guid riid)
     {

@@ -10,8 +10,6 @@ public unsafe class IMFDXGIDeviceManager : ComObject
 {
     public IMFDXGIDeviceManager(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFDXGIDeviceManager?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFDXGIDeviceManager(nativePtr);
-
     /// <summary>The token MFCreateDXGIDeviceManager returned with this manager.</summary>
     public uint ResetToken { get; internal set; }
 

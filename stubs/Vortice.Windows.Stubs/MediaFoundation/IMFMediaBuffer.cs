@@ -10,8 +10,6 @@ public unsafe class IMFMediaBuffer : ComObject
 {
     public IMFMediaBuffer(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFMediaBuffer?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFMediaBuffer(nativePtr);
-
     public void Lock(out IntPtr buffer, out int maxLength, out int currentLength)
     {
         byte* data;
@@ -26,22 +24,6 @@ public unsafe class IMFMediaBuffer : ComObject
 
     public int CurrentLength
     {
-        get
-        {
-            uint length;
-            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[5])(NativePointer, &length).Check();
-            return (int)length;
-        }
         set => ((delegate* unmanaged[Stdcall]<IntPtr, uint, int>)this[6])(NativePointer, (uint)value).Check();
-    }
-
-    public int MaxLength
-    {
-        get
-        {
-            uint length;
-            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[7])(NativePointer, &length).Check();
-            return (int)length;
-        }
     }
 }

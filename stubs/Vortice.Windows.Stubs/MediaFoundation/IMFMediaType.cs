@@ -8,6 +8,4 @@ namespace Vortice.MediaFoundation;
 public unsafe class IMFMediaType : IMFAttributes
 {
     public IMFMediaType(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator IMFMediaType?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFMediaType(nativePtr);
 }

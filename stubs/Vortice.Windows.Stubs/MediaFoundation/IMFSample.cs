@@ -10,16 +10,8 @@ public unsafe class IMFSample : IMFAttributes
 {
     public IMFSample(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFSample?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFSample(nativePtr);
-
     public long SampleTime
     {
-        get
-        {
-            long time;
-            ((delegate* unmanaged[Stdcall]<IntPtr, long*, int>)this[35])(NativePointer, &time).Check();
-            return time;
-        }
         set => ((delegate* unmanaged[Stdcall]<IntPtr, long, int>)this[36])(NativePointer, value).Check();
     }
 
@@ -32,16 +24,6 @@ public unsafe class IMFSample : IMFAttributes
             return duration;
         }
         set => ((delegate* unmanaged[Stdcall]<IntPtr, long, int>)this[38])(NativePointer, value).Check();
-    }
-
-    public int BufferCount
-    {
-        get
-        {
-            uint count;
-            ((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)this[39])(NativePointer, &count).Check();
-            return (int)count;
-        }
     }
 
     public IMFMediaBuffer GetBufferByIndex(int index)

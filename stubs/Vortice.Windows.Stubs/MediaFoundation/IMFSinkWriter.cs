@@ -10,8 +10,6 @@ public unsafe class IMFSinkWriter : ComObject
 {
     public IMFSinkWriter(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFSinkWriter?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFSinkWriter(nativePtr);
-
     public int AddStream(IMFMediaType targetMediaType)
     {
         uint index;

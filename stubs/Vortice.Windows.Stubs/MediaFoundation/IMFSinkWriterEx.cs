@@ -10,8 +10,6 @@ public unsafe class IMFSinkWriterEx : IMFSinkWriter
 {
     public IMFSinkWriterEx(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFSinkWriterEx?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFSinkWriterEx(nativePtr);
-
     public void GetTransformForStream(int streamIndex, int transformIndex, out Guid category, out IMFTransform transform)
     {
         Guid found;

@@ -10,8 +10,6 @@ public unsafe class IMFSourceReader : ComObject
 {
     public IMFSourceReader(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFSourceReader?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFSourceReader(nativePtr);
-
     public void SetStreamSelection(int streamIndex, bool selected)
     {
         ((delegate* unmanaged[Stdcall]<IntPtr, uint, int, int>)this[4])(NativePointer, unchecked((uint)streamIndex), selected ? 1 : 0).Check();

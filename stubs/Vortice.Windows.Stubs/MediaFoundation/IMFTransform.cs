@@ -10,8 +10,6 @@ public unsafe class IMFTransform : ComObject
 {
     public IMFTransform(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFTransform?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFTransform(nativePtr);
-
     public IMFAttributes Attributes
     {
         get

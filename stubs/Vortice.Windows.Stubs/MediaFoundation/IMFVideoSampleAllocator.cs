@@ -10,8 +10,6 @@ public unsafe class IMFVideoSampleAllocator : ComObject
 {
     public IMFVideoSampleAllocator(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFVideoSampleAllocator?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFVideoSampleAllocator(nativePtr);
-
     public void SetDirectXManager(ComObject? manager) => ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, manager.Ptr()).Check();
 
     public void UninitializeSampleAllocator() => ((delegate* unmanaged[Stdcall]<IntPtr, int>)this[4])(NativePointer).Check();

@@ -10,8 +10,6 @@ public unsafe class IMFVideoSampleAllocatorEx : IMFVideoSampleAllocator
 {
     public IMFVideoSampleAllocatorEx(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IMFVideoSampleAllocatorEx?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IMFVideoSampleAllocatorEx(nativePtr);
-
     public void InitializeSampleAllocatorEx(int initialSamples, int maximumSamples, IMFAttributes? attributes, IMFMediaType mediaType)
     {
         ((delegate* unmanaged[Stdcall]<IntPtr, uint, uint, IntPtr, IntPtr, int>)this[7])(NativePointer, (uint)initialSamples, (uint)maximumSamples, attributes.Ptr(), mediaType.Ptr()).Check();

@@ -11,8 +11,6 @@ public unsafe class IWICBitmap : IWICBitmapSource
 {
     public IWICBitmap(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICBitmap?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmap(nativePtr);
-
     /// <summary>Locks the whole bitmap (a null WICRect).</summary>
     public IWICBitmapLock Lock(BitmapLockFlags flags)
     {

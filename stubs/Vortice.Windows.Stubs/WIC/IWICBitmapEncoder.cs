@@ -11,8 +11,6 @@ public unsafe class IWICBitmapEncoder : ComObject
 {
     public IWICBitmapEncoder(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICBitmapEncoder?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmapEncoder(nativePtr);
-
     private ComStreamProxy? _streamProxy;
 
     internal void Initialize(Stream stream, BitmapEncoderCacheOption cacheOption)

@@ -11,8 +11,6 @@ public unsafe class IWICBitmapFrameEncode : ComObject
 {
     public IWICBitmapFrameEncode(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICBitmapFrameEncode?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmapFrameEncode(nativePtr);
-
     public Result Initialize(IPropertyBag2? encoderOptions)
     {
         return ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)this[3])(NativePointer, encoderOptions.Ptr());

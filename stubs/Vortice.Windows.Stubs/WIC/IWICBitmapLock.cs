@@ -11,8 +11,6 @@ public unsafe class IWICBitmapLock : ComObject
 {
     public IWICBitmapLock(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICBitmapLock?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmapLock(nativePtr);
-
     public uint Stride
     {
         get

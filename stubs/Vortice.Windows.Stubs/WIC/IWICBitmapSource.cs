@@ -8,6 +8,4 @@ namespace Vortice.WIC;
 public unsafe class IWICBitmapSource : ComObject
 {
     public IWICBitmapSource(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator IWICBitmapSource?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICBitmapSource(nativePtr);
 }

@@ -11,7 +11,5 @@ public unsafe class IWICColorContext : ComObject
 {
     public IWICColorContext(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICColorContext?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICColorContext(nativePtr);
-
     public Result InitializeFromExifColorSpace(uint value) => ((delegate* unmanaged[Stdcall]<IntPtr, uint, int>)this[5])(NativePointer, value);
 }

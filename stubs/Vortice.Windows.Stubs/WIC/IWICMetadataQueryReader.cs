@@ -8,6 +8,4 @@ namespace Vortice.WIC;
 public unsafe class IWICMetadataQueryReader : ComObject
 {
     public IWICMetadataQueryReader(IntPtr nativePtr) : base(nativePtr) { }
-
-    public static explicit operator IWICMetadataQueryReader?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICMetadataQueryReader(nativePtr);
 }

@@ -11,8 +11,6 @@ public unsafe class IWICMetadataQueryWriter : IWICMetadataQueryReader
 {
     public IWICMetadataQueryWriter(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICMetadataQueryWriter?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICMetadataQueryWriter(nativePtr);
-
     /// <summary>Sets a metadata item; SharpGen's Variant has the PROPVARIANT layout.</summary>
     public void SetMetadataByName(string name, Variant value)
     {

@@ -11,8 +11,6 @@ public unsafe class IWICPalette : ComObject
 {
     public IWICPalette(IntPtr nativePtr) : base(nativePtr) { }
 
-    public static explicit operator IWICPalette?(IntPtr nativePtr) => nativePtr == IntPtr.Zero ? null : new IWICPalette(nativePtr);
-
     /// <summary>Colors are 0xAARRGGBB WICColor values.</summary>
     public void InitializeCustom(uint[] colors, uint colorCount)
     {
