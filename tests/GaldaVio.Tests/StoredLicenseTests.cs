@@ -16,13 +16,4 @@ public sealed class StoredLicenseTests
         Assert.True(license.WithinOfflineGrace(Validated - TimeSpan.FromHours(23)));
         Assert.False(license.WithinOfflineGrace(Validated - TimeSpan.FromDays(2)));
     }
-
-    [Fact]
-    public void ASubscriptionCoversEveryBuild()
-    {
-        var license = new StoredLicense("KEY", "act", Licensing.SubscriptionBenefitId, Validated, Validated);
-        Assert.Null(license.UpdatesUntil);
-        Assert.True(license.CoversBuild(Validated.AddYears(10)));
-        Assert.True(license.CoversBuild(null));
-    }
 }

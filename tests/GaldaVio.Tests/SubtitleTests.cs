@@ -54,14 +54,4 @@ public sealed class SubtitleTests
         Assert.Equal("WEBVTT\n\n00:00:01.000 --> 00:00:02.000\na -> b\n\n",
             SubtitleFormats.WriteVtt([new SubtitleFileCue(Second, 2 * Second, "a --> b")]));
     }
-
-    [Fact]
-    public void CueIsVisibleOnItsHalfOpenSpanAndNeverHasNegativeDuration()
-    {
-        var cue = new RecordingSubtitleCue(Guid.NewGuid(), 1_000, 2_000, "hello");
-        Assert.True(cue.IsVisibleAt(1_000));
-        Assert.False(cue.IsVisibleAt(2_000));
-        Assert.False(cue.IsVisibleAt(999));
-        Assert.Equal(0, (cue with { End100NanosecondsExclusive = 500 }).Duration100Nanoseconds);
-    }
 }

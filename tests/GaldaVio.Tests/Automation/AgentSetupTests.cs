@@ -12,7 +12,9 @@ public sealed class AgentSetupTests
     {
         var entry = JsonNode.Parse(AgentClients.ConfigSnippet())!["mcpServers"]!["galdavio-pro"]!;
         Assert.Equal(Environment.ProcessPath, (string?)entry["command"]);
-        Assert.Equal(AgentClients.McpArgument, (string?)Assert.Single(entry["args"]!.AsArray()));
+        var args = entry["args"]!.AsArray().Select(arg => (string)arg!).ToArray();
+        Assert.Equal(AgentClients.McpArgument, Assert.Single(args));
+        Assert.True(McpStdioServer.IsRequested(args));
     }
 
     [Fact]

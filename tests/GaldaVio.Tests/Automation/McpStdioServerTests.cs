@@ -80,13 +80,4 @@ public sealed class McpStdioServerTests
         Assert.True((bool)refused["isError"]!);
         Assert.Contains("[automation-off]", (string)refused["content"]![0]!["text"]!);
     }
-
-    [Fact]
-    public void IsRequestedOnlyByTheArgumentTheSetupWrites()
-    {
-        Assert.True(McpStdioServer.IsRequested(["--mcp"]));
-        Assert.False(McpStdioServer.IsRequested(["--capture=area"]));
-        Assert.False(McpStdioServer.IsRequested([]));
-        Assert.Contains("\"--mcp\"", AgentClients.ConfigSnippet());
-    }
 }

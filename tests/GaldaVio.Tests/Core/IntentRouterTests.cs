@@ -15,7 +15,7 @@ public sealed class IntentRouterTests
             (["--capture-all-displays"], CaptureIntentKind.CaptureAllDisplays),
             (["--capture=area", "--action=pin", "--timer=3"], CaptureIntentKind.CaptureArea),
             (["--capture=previous-area"], CaptureIntentKind.CapturePreviousArea),
-            (["--capture=window-card"], CaptureIntentKind.CaptureWindow),
+            (["--capture=window-card", "--action=save"], CaptureIntentKind.CaptureWindow),
             (["--capture=scrolling"], CaptureIntentKind.CaptureScrolling),
             (["--record=area"], CaptureIntentKind.Record),
             (["--all-in-one"], CaptureIntentKind.AllInOne),
@@ -29,6 +29,7 @@ public sealed class IntentRouterTests
             (["--exit"], CaptureIntentKind.Exit),
         ];
 
+        var routedIntents = new Dictionary<CaptureIntentKind, CaptureIntent>();
         foreach (var (args, kind) in commands)
         {
             var parsed = IntentRouter.ParseCommandLine(args);
@@ -44,14 +45,19 @@ public sealed class IntentRouterTests
             var routed = IntentRouter.ParsePipeMessage(IntentRouter.Serialize(parsed.Intent));
             Assert.True(routed.Accepted, string.Join(' ', args) + " routed: " + routed.Message);
             Assert.Equal(kind, routed.Intent.Kind);
+            routedIntents[kind] = routed.Intent;
         }
 
-        var area = IntentRouter.ParseCommandLine(["--capture=area", "--action=pin", "--timer=3"]).Intent;
+        // The options arrive as given; without --action none arrives, so the running copy applies
+        // its own default action, as it does for a capture it starts itself.
+        var area = routedIntents[CaptureIntentKind.CaptureArea];
         Assert.Equal(PostCaptureAction.Pin, area.Action);
         Assert.Equal(3, area.TimerSeconds);
-        Assert.Equal(2, IntentRouter.ParseCommandLine(["--capture=fullscreen", "--display=2"]).Intent.DisplayIndex);
-        Assert.Same(WindowCaptureOptions.Card, IntentRouter.ParseCommandLine(["--capture=window-card"]).Intent.WindowOptions);
-        Assert.Equal(RecordingSourceKind.Area, IntentRouter.ParseCommandLine(["--record=area"]).Intent.RecordingSourceKind);
+        Assert.Equal(2, routedIntents[CaptureIntentKind.CaptureFullscreen].DisplayIndex);
+        Assert.Null(routedIntents[CaptureIntentKind.CaptureFullscreen].Action);
+        Assert.Equal(PostCaptureAction.Save, routedIntents[CaptureIntentKind.CaptureWindow].Action);
+        Assert.Same(WindowCaptureOptions.Card, routedIntents[CaptureIntentKind.CaptureWindow].WindowOptions);
+        Assert.Equal(RecordingSourceKind.Area, routedIntents[CaptureIntentKind.Record].RecordingSourceKind);
     }
 
     [Fact]

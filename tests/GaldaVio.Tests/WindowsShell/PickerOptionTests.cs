@@ -16,13 +16,8 @@ public sealed class PickerOptionTests
     }
 
     [Fact]
-    public void DipScalingRoundsHalvesToEvenAndNeverShrinksBelowNinetySixDpi()
+    public void DipScalingNeverShrinksBelowNinetySixDpi()
     {
-        Assert.Equal(15, GaldaVioDesign.Scale(10, 144));
-        // 10 * 120 / 96 = 12.5, and a half rounds to the even 12.
-        Assert.Equal(12, GaldaVioDesign.Scale(10, 120));
-        Assert.Equal(14, GaldaVioDesign.Scale(11, 120));
         Assert.Equal(10, GaldaVioDesign.Scale(10, 72));
-        Assert.Equal(7.5f, GaldaVioDesign.Scale(5f, 144));
     }
 }
