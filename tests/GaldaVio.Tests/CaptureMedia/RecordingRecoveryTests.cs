@@ -1,29 +1,25 @@
-using System.Reflection;
 using GaldaVio.Core;
 using GaldaVio.Windows;
 using Xunit;
 
 namespace GaldaVio.Tests.CaptureMedia;
 
+// These tests point the data folders at their own folders while they run: one at a time.
+[Collection("XDG_DATA_HOME")]
 public sealed class RecordingRecoveryTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "galdavio-recovery-" + Guid.NewGuid().ToString("N"));
+    private readonly Stack<TestDataRoot> _roots = new();
 
     public void Dispose()
     {
-        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+        while (_roots.Count > 0) _roots.Pop().Dispose();
     }
 
-    /// <summary>AppPaths fixes its folders at construction; the test points them into its own temp folder.</summary>
-    private AppPaths Paths(string name)
+    /// <summary>Each case gets its own data and Pictures folders, so its own recovery and output folders.</summary>
+    private AppPaths Paths()
     {
+        _roots.Push(new TestDataRoot());
         var paths = new AppPaths();
-        foreach (var (property, folder) in new[] { ("RecoveryDirectory", "Recovery"), ("OutputDirectory", "Output") })
-        {
-            typeof(AppPaths).GetField($"<{property}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
-                .SetValue(paths, Path.Combine(_root, name, folder));
-        }
-
         Directory.CreateDirectory(paths.OutputDirectory);
         return paths;
     }
@@ -40,10 +36,10 @@ public sealed class RecordingRecoveryTests : IDisposable
     [Fact]
     public void StartupRecoveryReportsEachJournalStateUnderTheOutcomeTheTrayShows()
     {
-        Assert.Same(RecordingRecoveryResult.None, RecordingRecoveryManager.RecoverAbandonedSession(Paths("none")));
+        Assert.Same(RecordingRecoveryResult.None, RecordingRecoveryManager.RecoverAbandonedSession(Paths()));
 
         // An unreadable journal is removed and no media is touched.
-        var invalid = Paths("invalid");
+        var invalid = Paths();
         Directory.CreateDirectory(invalid.RecoveryDirectory);
         File.WriteAllText(RecordingRecoveryManager.GetJournalPath(invalid), "{not json");
         var result = RecordingRecoveryManager.RecoverAbandonedSession(invalid);
@@ -52,7 +48,7 @@ public sealed class RecordingRecoveryTests : IDisposable
         Assert.False(File.Exists(RecordingRecoveryManager.GetJournalPath(invalid)));
 
         // A finished final wins: the stale partial is removed, never promoted.
-        var final = Paths("final");
+        var final = Paths();
         var (output, partial, _) = Journal(final);
         File.WriteAllText(output, "final");
         File.WriteAllText(partial, "stale");
@@ -62,13 +58,13 @@ public sealed class RecordingRecoveryTests : IDisposable
         Assert.True(File.Exists(output));
         Assert.False(File.Exists(partial));
 
-        var missing = Paths("missing");
+        var missing = Paths();
         Journal(missing);
         result = RecordingRecoveryManager.RecoverAbandonedSession(missing);
         Assert.Equal((RecordingRecoveryOutcome.PartialMissing, true), (result.Outcome, result.JournalCleared));
 
         // An empty partial is never probed: it is deleted as unrecoverable.
-        var empty = Paths("empty");
+        var empty = Paths();
         (output, partial, _) = Journal(empty);
         File.WriteAllBytes(partial, []);
         result = RecordingRecoveryManager.RecoverAbandonedSession(empty);
@@ -78,7 +74,7 @@ public sealed class RecordingRecoveryTests : IDisposable
         Assert.False(File.Exists(output));
 
         // A discard marked before the crash deletes the partial instead of recovering it.
-        var discard = Paths("discard");
+        var discard = Paths();
         Guid session;
         (output, partial, session) = Journal(discard);
         File.WriteAllText(partial, "frames");
@@ -93,8 +89,8 @@ public sealed class RecordingRecoveryTests : IDisposable
     [Fact]
     public void JournalIsRefusedForPathsOutsideTheOutputFolderOrOverAnExistingRecording()
     {
-        var paths = Paths("refuse");
-        var outside = Path.Combine(_root, "GaldaVio Recording 1.mp4");
+        var paths = Paths();
+        var outside = Path.Combine(_roots.Peek().Root, "GaldaVio Recording 1.mp4");
         Assert.Equal("recording-recovery-path-not-owned",
             RecordingRecoveryManager.TryWriteJournal(paths, outside, Path.ChangeExtension(outside, ".partial.mp4")).DetailCode);
         var output = Path.Combine(paths.OutputDirectory, "GaldaVio Recording 2.mp4");

@@ -5,25 +5,14 @@ using Xunit;
 
 namespace GaldaVio.Tests.Imaging;
 
-// These tests point XDG_DATA_HOME at their own folder while AppPaths is made: one at a time.
+// These tests point the data folders at their own folder while they run: one at a time.
 [Collection("XDG_DATA_HOME")]
 public sealed class CaptureDeliveryTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "galdavio-delivery-" + Guid.NewGuid().ToString("N"));
-    private readonly AppPaths _paths;
+    private readonly TestDataRoot _data = new();
+    private readonly AppPaths _paths = new();
 
-    public CaptureDeliveryTests()
-    {
-        _paths = TestDataRoot.PathsUnder(_root);
-    }
-
-    public void Dispose()
-    {
-        if (Directory.Exists(_root))
-        {
-            Directory.Delete(_root, recursive: true);
-        }
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public async Task PinnedCapturesAreWrittenToQuickAccessWhereTheyReadBackAndNeverOverwriteEachOther()
