@@ -1,10 +1,13 @@
 using GaldaVio.App;
 using GaldaVio.Core;
 using GaldaVio.Diagnostics;
+using GaldaVio.Windows;
 using Xunit;
 
 namespace GaldaVio.Tests.App;
 
+// Their AppPaths takes the data folder of the moment: never while another test points it elsewhere.
+[Collection("XDG_DATA_HOME")]
 public sealed class SingleInstanceRoutingTests
 {
     [Fact]
@@ -12,16 +15,22 @@ public sealed class SingleInstanceRoutingTests
     {
         using var diagnostics = new DiagnosticsJournal(new AppPaths());
         var received = new TaskCompletionSource<CaptureIntent>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var server = SingleInstanceOwner.CreatePipeServer(intent =>
+        // One launch a pipe server: on Linux a client that connects while the owner is between two
+        // listening instances is reset, which Windows never does; a server just started listens.
+        async Task<SingleInstanceRouteResult> Route(CaptureIntent intent)
         {
-            received.TrySetResult(intent);
-            return Task.CompletedTask;
-        }, diagnostics);
-        server.Start();
+            using var server = SingleInstanceOwner.CreatePipeServer(sent =>
+            {
+                received.TrySetResult(sent);
+                return Task.CompletedTask;
+            }, diagnostics);
+            server.Start();
+            return await Task.Run(() => SingleInstanceOwner.RouteToOwner(intent));
+        }
 
         var parsed = IntentRouter.ParseCommandLine(["--capture=area", "--timer=3"]);
         Assert.True(parsed.Accepted);
-        var routed = await Task.Run(() => SingleInstanceOwner.RouteToOwner(parsed.Intent));
+        var routed = await Route(parsed.Intent);
         Assert.True(routed.Connected);
         Assert.True(routed.Accepted);
         var handled = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -31,7 +40,7 @@ public sealed class SingleInstanceRoutingTests
         // rejected, with the owner's reason.
         var recording = IntentRouter.ParseCommandLine(["--recording=display"]);
         Assert.True(recording.Accepted);
-        var rejected = await Task.Run(() => SingleInstanceOwner.RouteToOwner(recording.Intent with { TimerSeconds = 99 }));
+        var rejected = await Route(recording.Intent with { TimerSeconds = 99 });
         Assert.True(rejected.Connected);
         Assert.False(rejected.Accepted);
         Assert.Contains("timer", rejected.Message, StringComparison.OrdinalIgnoreCase);

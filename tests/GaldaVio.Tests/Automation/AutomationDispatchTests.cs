@@ -4,6 +4,8 @@ using Xunit;
 
 namespace GaldaVio.Tests.Automation;
 
+// Their AppPaths takes the data folder of the moment: never while another test points it elsewhere.
+[Collection("XDG_DATA_HOME")]
 public sealed class AutomationDispatchTests
 {
     private static AutomationService Service(AppSettings settings) =>

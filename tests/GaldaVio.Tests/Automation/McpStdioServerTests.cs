@@ -5,6 +5,8 @@ using Xunit;
 
 namespace GaldaVio.Tests.Automation;
 
+// Their AppPaths takes the data folder of the moment: never while another test points it elsewhere.
+[Collection("XDG_DATA_HOME")]
 public sealed class McpStdioServerTests
 {
     [Fact]
@@ -60,12 +62,12 @@ public sealed class McpStdioServerTests
     {
         using var service = new AutomationService(null!, null!, null!, null!, null!,
             new Dictionary<OcrProviderBackend, IUserOcrProvider>(), new AppPaths(), () => new AppSettings { AutomationMode = AutomationMode.Off });
-        using var pipe = new AutomationPipeServer(service);
-        pipe.Start();
-        // One call a run: on Linux a pipe client that connects while the server is between two
-        // listening instances is reset, which Windows never does.
+        // One call a pipe server: on Linux a client that connects while the server is between two
+        // listening instances is reset, which Windows never does; a server just started listens.
         JsonNode Call(string tool)
         {
+            using var pipe = new AutomationPipeServer(service);
+            pipe.Start();
             var output = new StringWriter();
             var call = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = tool } };
             Assert.Equal(0, McpStdioServer.Run(new StringReader(call.ToJsonString() + "\n"), output));
