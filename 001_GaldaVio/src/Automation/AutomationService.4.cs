@@ -119,7 +119,8 @@ internal sealed partial class AutomationService : IDisposable
             // two extra words (0.91) avoids it; three extra words give 0.89.
             if ((best is null || best.Confidence < 0.9) && await ReadAgainAsync(frame, analysis, parameters, cancellation).ConfigureAwait(false) is { } stronger)
             {
-                best = Match(stronger, query, frame).FirstOrDefault();
+                AutomationFindMatch? retry = Match(stronger, query, frame).FirstOrDefault();
+                if (retry is not null && (best is null || retry.Confidence > best.Confidence)) best = retry;
             }
             if (best is null || best.Confidence < 0.5)
             {
