@@ -50,7 +50,7 @@ internal sealed partial class AutomationService : IDisposable
             ["folder"] = folder,
             ["name"] = script.Name + TakeSuffix,
             ["speed"] = script.Speed,
-            ["maxSeconds"] = HoverAfterMs,
+            ["maxSeconds"] = 600,
         };
 
         if (overrides.ValueKind == JsonValueKind.Object)
