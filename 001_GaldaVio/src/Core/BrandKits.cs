@@ -110,7 +110,7 @@ internal static class BrandKits
             PaddingPixels = (int)Math.Round(normalized.InsetPixels),
             CornerRadiusPixels = (int)Math.Round(normalized.CornerRadius),
             Shadow = normalized.Shadow || normalized.Lighting.Enabled,
-            Lighting = normalized.Lighting,
+            Lighting = normalized.Lighting.Enabled ? normalized.Lighting : null,
             FontFamily = fontFamily
         };
 
