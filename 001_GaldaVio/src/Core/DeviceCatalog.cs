@@ -292,6 +292,8 @@ internal static partial class DeviceCatalog
             catch (InvalidOperationException) { }
             catch (FormatException) { }
             catch (KeyNotFoundException) { }
+            catch (ArgumentException) { }
+            catch (IndexOutOfRangeException) { }
         }
         // The drawn browser device is always appended after the sorted resource devices.
         models.Add(BrowserWindowDevice.Model);
