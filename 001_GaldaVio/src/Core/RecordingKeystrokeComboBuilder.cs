@@ -108,9 +108,9 @@ internal static class RecordingKeystrokeComboBuilder
                 single.AddPress(time, sameKey: true, release);
                 continue;
             }
-            // The badge starts up to 150 ms before the press, but never before the chain it
-            // continues. Example: press at 1.0 s with no chain gives a start of 0.85 s.
-            var comboStart = Math.Max(nonModifierStart, time - GroupWindow100Nanoseconds);
+            // A badge that continues a chain starts at the chain's first modifier press; any other
+            // starts up to 150 ms before the press. Example: press at 1.0 s with no chain gives 0.85 s.
+            var comboStart = joinsChain ? nonModifierStart : Math.Max(0L, time - GroupWindow100Nanoseconds);
             single = new ComboBuilder(item.Sequence, item.VirtualKey, item.Modifiers, comboStart, time, release?.Release);
             builders.Add(single);
         }
