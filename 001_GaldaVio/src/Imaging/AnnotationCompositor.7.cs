@@ -80,9 +80,9 @@ internal static partial class AnnotationCompositor
     static void BlurAlpha(byte[] alpha, int width, int height, double sigma)
     {
         // This is the box width that lets three box passes match a Gaussian of this sigma:
-        // sqrt(12σ²/3 + 1). For σ = 6 that is sqrt(49) = 7, so the radius is 3. For σ = 3 it is
-        // about 3.6, so the radius is 1.
-        var ideal = Math.Sqrt(4 * sigma * sigma / 3 + 1);
+        // sqrt(12σ²/3 + 1). For σ = 6 that is sqrt(145), about 12.0, so the radius is 6. For σ = 3 it is
+        // about 6.1, so the radius is 3.
+        var ideal = Math.Sqrt(4 * sigma * sigma + 1);
         var radius = Math.Max(0, (int)Math.Round((ideal - 1) / 2));
         // A radius of 0 would be a one-pixel window, so the mask is left as is.
         if (radius == 0) return;
