@@ -83,7 +83,7 @@ internal static partial class AnnotationCompositor
         var doubleHeaded = annotation.PresentationStyle is ArrowPresentationStyle.Double
             or ArrowPresentationStyle.DoubleHollow;
         var filled = annotation.PresentationStyle is ArrowPresentationStyle.Sharp
-            or ArrowPresentationStyle.DoubleHollow;
+            or ArrowPresentationStyle.Double;
         // The head is at least 16 px or 5 pen widths, but never more than half the arrow length,
         // or 38% when two heads share the length.
         var headLength = MathF.Min(
