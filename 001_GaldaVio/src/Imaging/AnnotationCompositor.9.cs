@@ -502,10 +502,10 @@ internal static partial class AnnotationCompositor
         var local = annotation.ToLocal(point);
         return WithTextEditLayout(annotation, content.W, content.H, layout =>
         {
-            layout.HitTestPoint((float)(local.X - content.X), (float)(local.Y - content.Y), out _,
+            layout.HitTestPoint((float)(local.X - content.X), (float)(local.Y - content.Y), out var trailingHit,
                 out _, out var metrics);
             // Clamped so a hit past the end cannot yield an index beyond the text.
-            return Math.Min((int)metrics.TextPosition, text.Length);
+            return Math.Min((int)(metrics.TextPosition + (trailingHit ? metrics.Length : 0u)), text.Length);
         });
     }
 
