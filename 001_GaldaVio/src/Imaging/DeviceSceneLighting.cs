@@ -201,7 +201,8 @@ internal static class DeviceSceneLighting
                         var floorRow = y >= shadowBounds.Top && y < shadowBounds.Bottom
                             ? light + (y - shadowBounds.Top) * shadowBounds.Width - shadowBounds.Left : null;
                         ShadowRow((uint*)(buffer + (y - bounds.Top) * width * 4), bounds.Left, width,
-                            floorRow, shadowBounds.Left, shadowBounds.Right, lights, covered.Left, covered.Right);
+                            floorRow, shadowBounds.Left, shadowBounds.Right, lights, covered.Left,
+                            y >= covered.Top && y < covered.Bottom ? covered.Right : covered.Left);
                     }
                 }
             }
@@ -1000,7 +1001,7 @@ internal static class DeviceSceneLighting
         // The matte as a single coverage channel
         using var coats = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Alpha8, SKAlphaType.Premul))
             ?? throw new InvalidOperationException("The device matte layer could not be created.");
-        coats.Canvas.Clear(SKColors.Black);
+        coats.Canvas.Clear(SKColors.Transparent);
         coats.Canvas.Translate(-bounds.Left, -bounds.Top);
         using (var paint = new SKPaint { BlendMode = SKBlendMode.Src })
             coats.Canvas.DrawImage(matte, plateRect, sampling, paint);
