@@ -180,8 +180,8 @@ internal sealed class GlassDropletLens : IDisposable
                     // about 127 and an antialiased edge.
                     byte alpha = (byte)(Math.Clamp((1f - radial) / 0.06f, 0f, 1f) * 255f);
                     // Channels are clamped to 0..255 by Shine, so the byte casts never wrap.
-                    destination[column] = ((uint)alpha << 24) | ((uint)(byte)red << 16)
-                        | ((uint)(byte)green << 8) | (byte)blue;
+                    destination[column] = ((uint)alpha << 24) | ((uint)(byte)(red * alpha / 255f) << 16)
+                        | ((uint)(byte)(green * alpha / 255f) << 8) | (byte)(blue * alpha / 255f);
                 }
             }
         }
