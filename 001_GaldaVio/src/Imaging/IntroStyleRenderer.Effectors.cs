@@ -447,13 +447,14 @@ internal static partial class IntroStyleRenderer
         // The channels are added together inside their own layer. Where all three overlap they add
         // back up to the original fill colour, and the result is then composited normally over the
         // echo and glow.
-        canvas.SaveLayer();
+        using var layerPaint = new SKPaint { Color = SKColors.White.WithAlpha(alpha) };
+        canvas.SaveLayer(layerPaint);
         using var paint = new SKPaint { IsAntialias = true, BlendMode = SKBlendMode.Plus };
         foreach (var (color, sign) in new[]
         {
-            (new SKColor(fill.Red, 0, 0, alpha), -1f),
-            (new SKColor(0, fill.Green, 0, alpha), 0f),
-            (new SKColor(0, 0, fill.Blue, alpha), 1f)
+            (new SKColor(fill.Red, 0, 0, 255), -1f),
+            (new SKColor(0, fill.Green, 0, 255), 0f),
+            (new SKColor(0, 0, fill.Blue, 255), 1f)
         })
         {
             paint.Color = color;
