@@ -264,12 +264,14 @@ internal static partial class RecordingAuthoredPresentationRenderer
         var lines = new List<SubtitleLineBuild>();
         // Word-safe greedy wrapping — never break inside a word; an unusually wide word gets its own overflowing line.
         float spaceWidth = font.MeasureText(" ") + extraSpace;
+        int paragraphStart = 0;
         foreach (string paragraph in text.Split('\n'))
         {
             // A null separator splits on any whitespace, and runs of whitespace collapse. Blank
             // paragraphs produce no line.
             string[] words = paragraph.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) continue;
+            paragraphStart = lines.Count;
             var current = new List<SubtitleWordLayout>();
             float width = 0;
             foreach (string word in words)
@@ -287,7 +289,8 @@ internal static partial class RecordingAuthoredPresentationRenderer
             }
             if (current.Count > 0) lines.Add(new SubtitleLineBuild(current, width));
         }
-        BalanceLastTwoLines(lines, spaceWidth);
+        // Balancing stays within the last paragraph so words never cross an explicit line break.
+        if (lines.Count - paragraphStart >= 2) BalanceLastTwoLines(lines, spaceWidth);
         return lines;
     }
 
