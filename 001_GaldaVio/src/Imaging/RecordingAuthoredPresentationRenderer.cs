@@ -113,11 +113,16 @@ namespace GaldaVio.Imaging
                 int sampleCount = IntroMotion.SampleCount(style, clock, seconds, shutterSeconds, width, height, maximumSamples);
                 // One shutter sample with no supersampling means nothing needs to be integrated,
                 // so the style draws straight into the frame buffer over the background filled
-                // above.
+                // above, or over the solid colour cleared here.
                 if (sampleCount <= 1 && supersample <= 1)
                 {
                     // Motion-free frame: the seated still is the whole frame.
-                    SkiaGpu.Draw(destination, width, height, stride, SKAlphaType.Unpremul, !solidBackground.HasValue, canvas => IntroStyleRenderer.Render(canvas, width, height, style, inputs, clock, seconds));
+                    SkiaGpu.Draw(destination, width, height, stride, SKAlphaType.Unpremul, !solidBackground.HasValue, canvas =>
+                    {
+                        if (solidBackground.HasValue)
+                            canvas.Clear(solidBackground.Value);
+                        IntroStyleRenderer.Render(canvas, width, height, style, inputs, clock, seconds);
+                    });
                 }
                 else
                 {
