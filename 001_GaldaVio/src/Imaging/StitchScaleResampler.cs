@@ -157,13 +157,12 @@ internal static class StitchScaleResampler
             // Pixel centres are aligned, so target row y samples source position
             // (y+0.5)*sh/th-0.5; e.g. 2 rows to 4 gives -0.25, 0.25, 0.75, 1.25.
             double sample = (y + 0.5) * sourceHeight / targetHeight - 0.5;
-            // Samples before the first row or after the last clamp to the edge row, and upper
-            // equals lower there, which repeats the edge.
+            // Samples before the first row or after the last clamp to the edge row, and the
+            // blend there uses that row alone, which repeats the edge.
             int lower = Math.Clamp((int)Math.Floor(sample), 0, sourceHeight - 1);
             int upper = Math.Clamp(lower + 1, 0, sourceHeight - 1);
-            // Negative samples at the top edge give a fraction from floor, e.g. -0.25 gives 0.75,
-            // but lower and upper are both row 0 so the blend is unaffected.
-            double fraction = Math.Clamp(sample - Math.Floor(sample), 0, 1);
+            // Negative samples at the top edge take a fraction of 0, so row 0 is repeated.
+            double fraction = sample < 0 ? 0 : Math.Clamp(sample - Math.Floor(sample), 0, 1);
             int targetRow = checked(y * width * Channels);
 
             for (int x = 0; x < width; x++)
@@ -244,7 +243,7 @@ internal static class StitchScaleResampler
             double sample = (x + 0.5) * sourceWidth / targetWidth - 0.5;
             int lower = Math.Clamp((int)Math.Floor(sample), 0, sourceWidth - 1);
             int upper = Math.Clamp(lower + 1, 0, sourceWidth - 1);
-            double fraction = Math.Clamp(sample - Math.Floor(sample), 0, 1);
+            double fraction = sample < 0 ? 0 : Math.Clamp(sample - Math.Floor(sample), 0, 1);
 
             int lowerPixel = sourceRow + lower * Channels;
             int upperPixel = sourceRow + upper * Channels;
