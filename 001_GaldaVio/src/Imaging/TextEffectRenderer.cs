@@ -594,10 +594,12 @@ internal static partial class TextEffectRenderer
         string word,
         TextEffectGradient gradient)
     {
-        // The key holds the resolved family name, not the requested spec list, so two font choices
-        // that resolve to the same typeface share sprites. The fill gradient is part of the key
-        // because the fill can change from word to word.
-        var key = new WordKey(word, preset.Id, typeface.FamilyName, size, gradient, parameters);
+        // The key holds the resolved family name with its weight, width and slant, not the
+        // requested spec list, so two font choices that resolve to the same face share sprites.
+        // The fill gradient is part of the key because the fill can change from word to word.
+        var key = new WordKey(word, preset.Id,
+            $"{typeface.FamilyName}:w{typeface.FontWeight}:{typeface.FontWidth}:{typeface.FontSlant}",
+            size, gradient, parameters);
         if (WordSprites.TryGet(key, out var cached))
         {
             return cached;
