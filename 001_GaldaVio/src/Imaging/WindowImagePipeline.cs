@@ -162,9 +162,11 @@ internal static class WindowImagePipeline
         // A zero alpha leaves the destination bytes exactly as they were.
         if (alpha == 0) return;
         int inverse = 255 - alpha;
-        output[destinationOffset] = (byte)((blue * alpha + output[destinationOffset] * inverse) / 255);
-        output[destinationOffset + 1] = (byte)((green * alpha + output[destinationOffset + 1] * inverse) / 255);
-        output[destinationOffset + 2] = (byte)((red * alpha + output[destinationOffset + 2] * inverse) / 255);
+        int destinationAlpha = output[destinationOffset + 3];
+        int weight = alpha * 255 + destinationAlpha * inverse;
+        output[destinationOffset] = (byte)((blue * alpha * 255 + output[destinationOffset] * destinationAlpha * inverse) / weight);
+        output[destinationOffset + 1] = (byte)((green * alpha * 255 + output[destinationOffset + 1] * destinationAlpha * inverse) / weight);
+        output[destinationOffset + 2] = (byte)((red * alpha * 255 + output[destinationOffset + 2] * destinationAlpha * inverse) / weight);
         // Destination alpha follows "over" compositing: the new alpha plus the old alpha reduced
         // by the inverse.
         output[destinationOffset + 3] = (byte)(alpha + (output[destinationOffset + 3] * inverse) / 255);
