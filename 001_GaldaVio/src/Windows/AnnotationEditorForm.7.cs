@@ -380,9 +380,19 @@ internal sealed partial class AnnotationEditorForm : Form
 
     private void PinMostUsedSlot(int slot, EditorTool? tool)
     {
-        // Indexing assumes the pin array has at least slot+1 entries. ResolvePinnedTool tolerates
-        // shorter arrays, but this write does not.
-        SettingsGate.Mutate(_settings, settings => settings.EditorPinnedMostUsedTools[slot] = tool?.ToString());
+        // A pin array shorter than three entries is padded first, so the write below stays in
+        // range. ResolvePinnedTool reads the padded entries as automatic.
+        SettingsGate.Mutate(_settings, settings =>
+        {
+            if (settings.EditorPinnedMostUsedTools.Length < 3)
+            {
+                string[] pins = settings.EditorPinnedMostUsedTools;
+                Array.Resize(ref pins, 3);
+                settings.EditorPinnedMostUsedTools = pins;
+            }
+
+            settings.EditorPinnedMostUsedTools[slot] = tool?.ToString();
+        });
         RefreshMostUsedTools();
         // The refresh runs before the save, so the buttons update immediately while persisting is
         // queued.
