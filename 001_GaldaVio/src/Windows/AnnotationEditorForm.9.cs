@@ -728,16 +728,19 @@ internal sealed partial class AnnotationEditorForm : Form
         _inspectorPush = null;
         var art = _inspectorSlide;
         _inspectorSlide = null;
+        var settled = _inspectorSlideSettled;
         _inspectorSlideSettled = null;
         _inspectorInMotion = false;
         _inspectorReveal = _inspectorSpriteReveal = _inspectorVisible ? 1f : 0f;
         ResumeInspectorPushLayout();
         if (art is null)
         {
+            settled?.Invoke();
             return;
         }
 
         art.Dispose();
+        settled?.Invoke();
     }
 
     private void SuspendInspectorPushLayout()
