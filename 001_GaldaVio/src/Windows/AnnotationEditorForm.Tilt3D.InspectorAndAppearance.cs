@@ -157,17 +157,18 @@ internal sealed partial class AnnotationEditorForm
 
         // Starts at the second row: each row is placed straight after the one before it, so the
         // first row anchors the whole card where it already sits.
+        Control previous = _deviceCardRows[0];
         for (int index = 1; index < _deviceCardRows.Length; index++)
         {
             Control row = _deviceCardRows[index];
-            // Rows that have been moved to another parent are skipped, and the next row is still
-            // placed after the skipped row's index in this parent.
+            // Rows that have been moved to another parent are skipped, and the next row is
+            // placed after the last row that is still in this parent.
             if (!ReferenceEquals(row.Parent, parent))
             {
                 continue;
             }
 
-            int after = parent.Controls.GetChildIndex(_deviceCardRows[index - 1]) + 1;
+            int after = parent.Controls.GetChildIndex(previous) + 1;
             int current = parent.Controls.GetChildIndex(row);
             if (current != after)
             {
@@ -175,6 +176,8 @@ internal sealed partial class AnnotationEditorForm
                 // before its target goes to after - 1 to land directly behind its predecessor.
                 parent.Controls.SetChildIndex(row, current < after ? after - 1 : after);
             }
+
+            previous = row;
         }
     }
 
