@@ -189,9 +189,9 @@ internal sealed class CompositionLayerHost : IDisposable
             {
                 visual.SetContent(swapChain).CheckError();
                 visual.SetClip(new RawRectF(0, 0, clip.Width, clip.Height)).CheckError();
-                // Added with no reference visual, placing the backdrop at the default position
-                // relative to existing sprites.
-                _root.AddVisual(visual, false, null).CheckError();
+                // Added with no reference visual and insertAbove set, placing the backdrop below
+                // all existing sprites.
+                _root.AddVisual(visual, true, null).CheckError();
             }
             catch
             {
