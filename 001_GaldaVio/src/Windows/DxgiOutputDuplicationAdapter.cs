@@ -328,7 +328,7 @@ internal sealed partial class DxgiOutputDuplicationAdapter : IDisplayCapture
             0x80070005 => CaptureResultKind.PermissionDenied,
             // Device removal/hang/reset and lost desktop access leave the capture path unavailable.
             0x887A0005 or 0x887A0006 or 0x887A0007 or 0x887A0008 or 0x887A0026 => CaptureResultKind.Unavailable,
-            0x887A0027 => CaptureResultKind.AdapterFailure,
+            0x887A0027 => CaptureResultKind.NoFrameAvailable,
             _ => CaptureResultKind.AdapterFailure,
         };
         var message = unsigned switch
