@@ -341,6 +341,11 @@ internal sealed class EditorScrollViewport : WinForms.Panel, WinForms.IMessageFi
         // A focused value editor keeps the wheel for itself; returning false passes the message
         // on.
         WinForms.Control? active = WinForms.Control.FromChildHandle(message.HWnd);
+        // A wheel message aimed at another window, such as a dialog over this area, is passed on.
+        if (active?.TopLevelControl != TopLevelControl)
+        {
+            return false;
+        }
         if (active != null && active.Focused && (active is WinForms.TextBoxBase or WinForms.NumericUpDown or WinForms.ComboBox or ModernNumberBox or ModernSlider or ModernChoice))
         {
             return false;
