@@ -78,7 +78,15 @@ internal sealed class IntentPipeServer : IDisposable
                 await writer.WriteLineAsync("accepted").ConfigureAwait(false);
                 // The handler is awaited inside the loop, so no new connection is accepted until
                 // it finishes.
-                await _handler(parsed.Intent).ConfigureAwait(false);
+                try
+                {
+                    await _handler(parsed.Intent).ConfigureAwait(false);
+                }
+                catch (Exception exception)
+                {
+                    // A failing capture is recorded; the listener keeps accepting requests.
+                    _diagnostics.RecordPipeListenerFailure(exception);
+                }
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
