@@ -719,8 +719,8 @@ internal static class MediaFoundationRecordingReader
 
                 cancellationToken.ThrowIfCancellationRequested();
                 _lastFrame = frame;
-                // A zero or negative duration records an end equal to the start, which makes
-                // CanReuseLastFrame fall back to the "at or before the timestamp" rule only.
+                // A zero or negative duration records an end equal to the start, so
+                // CanReuseLastFrame answers only a request at exactly that timestamp.
                 _lastFrameEnd100Nanoseconds = sampleDuration > 0 ? checked(timestamp + sampleDuration) : timestamp;
                 return frame;
             }
@@ -735,9 +735,11 @@ internal static class MediaFoundationRecordingReader
                 return false;
             }
 
-            // A request at or before the cached frame is answered with it, even when it lies
-            // earlier than that frame; this is the decode-ahead case described for forceSeek.
-            if (requestedTimestamp100Nanoseconds <= _lastFrame.Timestamp100Nanoseconds)
+            // A request at or up to one frame duration before the cached frame is answered with
+            // it; this is the decode-ahead case described for forceSeek. Earlier requests seek.
+            if (requestedTimestamp100Nanoseconds <= _lastFrame.Timestamp100Nanoseconds
+                && _lastFrame.Timestamp100Nanoseconds - requestedTimestamp100Nanoseconds
+                    <= _lastFrameEnd100Nanoseconds - _lastFrame.Timestamp100Nanoseconds)
             {
                 return true;
             }
