@@ -20,7 +20,7 @@ internal sealed class MediaFoundationTextureInput : IDisposable
     // D3D11_BIND_RENDER_TARGET | D3D11_BIND_SHADER_RESOURCE.
     private static readonly Guid SampleAllocatorD3D11BindFlags =
         new("eacf97ad-065c-4408-bee3-fdcbfd128be2");
-    private const int SampleAllocatorEmpty = unchecked((int)0xC00D36B6); // MF_E_SAMPLEALLOCATOREMPTY
+    private const int SampleAllocatorEmpty = unchecked((int)0xC00D4A3E); // MF_E_SAMPLEALLOCATOREMPTY
     private const int InitialSamples = 4;
     private const int MaximumSamples = 12;
 
