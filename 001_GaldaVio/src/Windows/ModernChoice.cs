@@ -28,7 +28,7 @@ internal sealed class ModernChoice : Control
     /// </summary>
     public ModernChoice()
     {
-        _itemCollection = new ChoiceItems(_items, Invalidate);
+        _itemCollection = new ChoiceItems(_items, () => { if (_items.Count == 0) SelectedIndex = -1; Invalidate(); });
         AutoSize = false; Height = 36; DoubleBuffered = true; Cursor = Cursors.Hand; TabStop = true; Font = AppTypography.DefaultUiFont;
         AccessibleRole = AccessibleRole.ComboBox; SetStyle(ControlStyles.Selectable | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         _hoverAnimation = new(this, 0, 20); _pressAnimation = new(this, 0, 28); _focusAnimation = new UiTween(this, 0, 22); _focusLayer = new(this, () => FocusBorderColor);
