@@ -267,11 +267,22 @@ internal sealed class OcrResultForm : ModernChromeForm
         if (confirmation == DialogResult.OK)
         {
             // Shell launch runs off the UI thread so a slow handler cannot freeze the dialog.
-            await System.Threading.Tasks.Task.Run(() =>
+            try
             {
-                ProcessStartInfo startInfo = new(uri.AbsoluteUri) { UseShellExecute = true };
-                using Process? process = Process.Start(startInfo);
-            });
+                await System.Threading.Tasks.Task.Run(() =>
+                {
+                    ProcessStartInfo startInfo = new(uri.AbsoluteUri) { UseShellExecute = true };
+                    using Process? process = Process.Start(startInfo);
+                });
+            }
+            catch (Exception exception)
+            {
+                UiWorkJournal.Report("ocr-open-link", exception);
+                if (!IsDisposed)
+                {
+                    _status.Text = exception.Message;
+                }
+            }
         }
     }
 }
