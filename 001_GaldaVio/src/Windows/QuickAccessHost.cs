@@ -23,7 +23,7 @@ internal sealed class QuickAccessHost : IDisposable
     private Task<(Bitmap?, Bitmap?)>? _media;
     private Form? _form;
     private CaptureResult? _completion;
-    private bool _disposed;
+    private volatile bool _disposed;
 
     public QuickAccessHost(CapturePreview preview, AppSettings settings,
         Action<CapturePreview, CaptureResult?, AppSettings, Exception?> closed)
@@ -65,10 +65,14 @@ internal sealed class QuickAccessHost : IDisposable
                 ? new ScreenshotQuickAccessCard(_preview, _settings, _media!)
                 : new QuickAccessForm(_preview, _settings);
             _form = form;
-            // A result that arrived before the form existed is applied here, since Complete found
-            // no form to forward it to.
-            if (Completion is { } result)
-                ((IQuickAccessPopup)form).Complete(result);
+            // A result that arrived before the form had a handle is applied once the form loads,
+            // since Complete found no handle to forward it to. A host disposed before then closes it.
+            form.Load += (_, _) =>
+            {
+                if (_disposed) { form.BeginInvoke(form.Close); return; }
+                if (Completion is { } result)
+                    ((IQuickAccessPopup)form).Complete(result);
+            };
             _form.FormClosed += (_, _) => _closed(_preview, Completion, _settings, null);
             Application.Run(_form);
         }
@@ -85,8 +89,8 @@ internal sealed class QuickAccessHost : IDisposable
         // latest result.
         lock (_completionSync) _completion = result;
         Form? form = _form;
-        // If the form has no handle yet, Run has not reached Complete; the stored result is picked
-        // up there, so dropping the call here loses nothing.
+        // If the form has no handle yet, it has not loaded; its Load handler picks up the stored
+        // result, so dropping the call here loses nothing.
         if (form is not IQuickAccessPopup popup || form.IsDisposed || !form.IsHandleCreated) return;
         // BeginInvoke marshals to the form's STA thread; it throws InvalidOperationException if
         // the handle is destroyed between the check and the call.
