@@ -160,7 +160,7 @@ internal static class RecordingEditorAudioPreviewFile
             // offsets below assume whole frames.
             if (frame.Length == 0 || frame.Length % format.BlockAlign != 0) continue;
             var frameCount = frame.Length / format.BlockAlign;
-            var decodedStart = TimeToFramesCeiling(streamTime, format.SampleRate);
+            var decodedStart = streamTime <= 0 ? 0L : (long)Math.Round((decimal)streamTime * format.SampleRate / 10_000_000m, MidpointRounding.AwayFromZero);
             // This buffer ends before the run starts.
             if (checked(decodedStart + frameCount) <= runRange.StartSampleIndex) continue;
             // This buffer starts at or after the run end, so the run is complete.
