@@ -161,7 +161,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             if (args.CueId is not { } id || _state.Subtitles is not { } subtitles) return;
             var index = subtitles.IndexOf(id);
             if (index < 0) return;
-            ApplyStudioSubtitles(subtitles.WithCue(index, subtitles.Cues[index] with { Start100Nanoseconds = args.Start100Nanoseconds, End100NanosecondsExclusive = args.End100NanosecondsExclusive }),
+            ApplyStudioSubtitles(subtitles.WithCue(index, RetimeStudioSubtitleWords(subtitles.Cues[index], args.Start100Nanoseconds, args.End100NanosecondsExclusive)),
                 "Subtitle timing updated. Shift+drag to ripple the rest.");
         };
         timeline.SubtitleCueMenuRequested += (_, args) => ShowStudioSubtitleCueMenu(args);
