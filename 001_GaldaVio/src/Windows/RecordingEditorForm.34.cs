@@ -133,11 +133,11 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 
     (double fixedX, double fixedY) = _zoomAreaDragAnchor;
     double horizontal = _zoomAreaDrag is StudioZoomAreaPart.TopLeft or StudioZoomAreaPart.BottomLeft
-      ? 1d
-      : -1d;
+      ? -1d
+      : 1d;
     double vertical = _zoomAreaDrag is StudioZoomAreaPart.TopLeft or StudioZoomAreaPart.TopRight
-      ? 1d
-      : -1d;
+      ? -1d
+      : 1d;
     double maximumScale = StudioZoomAreaMaximum(anchored);
     double minimumExtent = 1d / maximumScale;
     // Distance from the fixed corner to the frame edge on the side the area grows toward; with
