@@ -604,7 +604,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 
     /// <summary>
     /// The locked format is Format32bppArgb over a PArgb bitmap. The bytes are copied in unchanged,
-    /// with Stride bytes per row, which assumes the bitmap stride is at least the frame stride.
+    /// with Width*4 bytes per row, so any padding in the frame stride is skipped.
     /// </summary>
     private static void CopyFrameToBitmap(RecordingPreviewFrame frame, Bitmap bitmap)
     {
@@ -618,7 +618,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             {
                 int source = checked(row * frame.Stride);
                 IntPtr destination = IntPtr.Add(data.Scan0, checked(row * data.Stride));
-                System.Runtime.InteropServices.Marshal.Copy(frame.BgraPixels, source, destination, frame.Stride);
+                System.Runtime.InteropServices.Marshal.Copy(frame.BgraPixels, source, destination, checked(frame.Width * 4));
             }
         }
         finally
