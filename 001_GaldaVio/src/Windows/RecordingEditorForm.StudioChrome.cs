@@ -277,6 +277,7 @@ internal sealed partial class RecordingEditorForm
             _motionInspectorCard,
             _tilt3DInspectorCard,
             _audioInspectorCard,
+            _outputInspectorCard,
             _filterInspectorCard,
             _styleInspectorCard,
             _cursorInspectorCard,
