@@ -303,15 +303,15 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
                 break;
             case SubtitleDragMode.Start:
                 // A start drag keeps at least SubtitleMinimumDuration100Nanoseconds before the
-                // fixed end.
-                _subtitleDragStart = Math.Clamp(SnapSubtitleTime(candidate, lane, previousEnd, nextStart), previousEnd, cue.End100NanosecondsExclusive - SubtitleMinimumDuration100Nanoseconds);
+                // fixed end where the previous cue leaves room, and never passes the previous cue.
+                _subtitleDragStart = Math.Clamp(SnapSubtitleTime(candidate, lane, previousEnd, nextStart), previousEnd, Math.Max(previousEnd, cue.End100NanosecondsExclusive - SubtitleMinimumDuration100Nanoseconds));
                 _subtitleDragEnd = cue.End100NanosecondsExclusive;
                 break;
             case SubtitleDragMode.End:
                 _subtitleDragStart = cue.Start100Nanoseconds;
-                // An end drag keeps the minimum duration after the fixed start and never passes
-                // the next cue.
-                _subtitleDragEnd = Math.Clamp(SnapSubtitleTime(candidate, lane, previousEnd, nextStart), cue.Start100Nanoseconds + SubtitleMinimumDuration100Nanoseconds, nextStart);
+                // An end drag keeps the minimum duration after the fixed start where the next cue
+                // leaves room, and never passes the next cue.
+                _subtitleDragEnd = Math.Clamp(SnapSubtitleTime(candidate, lane, previousEnd, nextStart), Math.Min(nextStart, cue.Start100Nanoseconds + SubtitleMinimumDuration100Nanoseconds), nextStart);
                 break;
         }
         Invalidate();
