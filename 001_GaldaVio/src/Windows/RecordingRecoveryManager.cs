@@ -22,6 +22,7 @@ internal static class RecordingRecoveryManager
     /// rejected without being loaded into memory.
     /// </summary>
     private const long MaximumJournalBytes = 16 * 1024;
+    private const string ProbeUnavailableDetailCode = "recording-recovery-partial-probe-unavailable";
     public static string GetJournalPath(AppPaths paths)
     {
         ArgumentNullException.ThrowIfNull(paths);
@@ -390,10 +391,24 @@ internal static class RecordingRecoveryManager
                     : "recording-recovery-partial-reparse-point");
         }
 
-        // Only a partial that yields a real video frame is promoted. Anything else is deleted as
+        // Only a partial that yields a real video frame is promoted. A probe that could not start
+        // Media Foundation keeps it and the journal for a later retry. Anything else is deleted as
         // unrecoverable.
         if (!TryProbePlayableVideo(partialPath, out string playbackDetailCode))
         {
+            if (playbackDetailCode == ProbeUnavailableDetailCode)
+            {
+                return new RecordingRecoveryResult(
+                    JournalFound: true,
+                    Outcome: RecordingRecoveryOutcome.RecoveryDeferred,
+                    OutputPath: outputPath,
+                    OutputFileName: outputFileName,
+                    PartialBytes: partialBytes,
+                    JournalCleared: false,
+                    PartialRemoved: false,
+                    DetailCode: playbackDetailCode);
+            }
+
             return RemoveUnrecoverablePartial(
                 journalPath,
                 partialPath,
@@ -748,13 +763,14 @@ internal static class RecordingRecoveryManager
         // "can we guess how the whole file was intended to look". If Media
         // Foundation cannot open the MP4 or cannot return even one real video
         // sample, auto-promotion would create a visibly blank or unusable capture.
-        detailCode = "recording-recovery-partial-media-foundation-probe-failed";
+        detailCode = ProbeUnavailableDetailCode;
         bool mediaFoundationStarted = false;
         try
         {
             using var apartment = new RoApartmentScope();
             MediaFactory.MFStartup(false).CheckError();
             mediaFoundationStarted = true;
+            detailCode = "recording-recovery-partial-media-foundation-probe-failed";
 
             using IMFAttributes attributes = MediaFactory.MFCreateAttributes(1);
             // Video processing lets the reader convert the native format to the Rgb32 type
