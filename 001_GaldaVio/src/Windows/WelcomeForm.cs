@@ -23,7 +23,7 @@ internal sealed class WelcomeForm : Form
     private const int Inset = 24;
     private const uint WmSetRedraw = 0x000B;
     private const uint WmNcLeftButtonDown = 0x00A1;
-    private const int WmGetDpiScaledSize = 0x02E0;
+    private const int WmGetDpiScaledSize = 0x02E4;
     private const int HtCaption = 2;
 
     // Device-independent page sizes.
