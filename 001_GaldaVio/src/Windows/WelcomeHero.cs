@@ -66,7 +66,7 @@ internal sealed class WelcomeHero : Control
         StartIdleWobble();
     }
 
-    public string Subtitle { get => _subtitle; set { _subtitle = value; Invalidate(); } }
+    public string Subtitle { get => _subtitle; set { _subtitle = value; _compositeFresh = false; Invalidate(); } }
 
     public void SetTheme(string themeId, Color surface, Color accent)
     {
