@@ -759,9 +759,9 @@ internal sealed class WindowsCapturedTextReconstructionEvaluator : ICapturedText
         // by the 1x alignment offset. The positions are converted from source pixels to DIPs. For
         // example, 30 px at 144 DPI is 30 / 1.5 = 20 DIPs.
         var layoutOriginSourceY = (lineBaselineY + alignmentOffsetYPixels
-                                    - restorationBounds.Top) / scaleY - lineMetrics[0].Baseline;
+                                    - comparisonBounds.Top) / scaleY - lineMetrics[0].Baseline;
         var layoutOriginSourceX = (word.RefinedBounds.Left + alignmentOffsetXPixels
-                                    - restorationBounds.Left) / scaleX - textMetrics.Left;
+                                    - comparisonBounds.Left) / scaleX - textMetrics.Left;
         renderTarget.DrawTextLayout(
             new Vector2(layoutOriginSourceX, layoutOriginSourceY),
             textLayout,
@@ -992,8 +992,8 @@ internal sealed class WindowsCapturedTextReconstructionEvaluator : ICapturedText
         var textMetrics = textLayout.Metrics;
         // Converts the baseline and left edge from frame pixels to DIPs, then subtracts the
         // layout's own baseline and left overhang so the glyphs land at those positions.
-        var layoutOriginY = (lineBaselineY - restorationBounds.Top) / verticalScale - lineMetrics[0].Baseline;
-        var layoutOriginX = (word.RefinedBounds.Left - restorationBounds.Left) / horizontalScale - textMetrics.Left;
+        var layoutOriginY = (lineBaselineY - comparisonBounds.Top) / verticalScale - lineMetrics[0].Baseline;
+        var layoutOriginX = (word.RefinedBounds.Left - comparisonBounds.Left) / horizontalScale - textMetrics.Left;
         renderTarget.DrawTextLayout(
             new Vector2(layoutOriginX, layoutOriginY),
             textLayout,
