@@ -25,6 +25,9 @@ internal readonly ref struct RedactionFillSampler
     }
 
     public int Sample(ImagePixelRect rect, Span<RedactionFillSample> destination)
+        => Sample(rect, destination, true);
+
+    private int Sample(ImagePixelRect rect, Span<RedactionFillSample> destination, bool rejectEdges)
     {
         rect = new ImagePixelRect(Math.Clamp(rect.Left, 0, _width),
             Math.Clamp(rect.Top, 0, _height), Math.Clamp(rect.Right, 0, _width),
@@ -46,7 +49,7 @@ internal readonly ref struct RedactionFillSampler
                 // Pixels with alpha below 128 are not treated as background.
                 if (_pixels[offset + AlphaOffset] < MinimumEditedAlpha) continue;
                 // Reject glyph/icon edges before they reach the destination.
-                if (HasLocalEdge(px, py, offset)) continue;
+                if (rejectEdges && HasLocalEdge(px, py, offset)) continue;
                 var bgra = (uint)AlphaMask | _pixels[offset] | (uint)_pixels[offset + 1] << 8
                     | (uint)_pixels[offset + 2] << 16;
                 destination[count++] = new RedactionFillSample(px, py, bgra);
@@ -86,7 +89,7 @@ internal readonly ref struct RedactionFillSampler
     public uint EstimateTextColor(ImagePixelRect box, uint background)
     {
         Span<RedactionFillSample> ring = stackalloc RedactionFillSample[1024];
-        var count = Sample(box, ring);
+        var count = Sample(box, ring, false);
         Span<int> histogram = stackalloc int[4096];
         histogram.Clear(); var clusters = histogram;
         foreach (var sample in ring[..count]) clusters[GetCluster(sample.Color)]++;
