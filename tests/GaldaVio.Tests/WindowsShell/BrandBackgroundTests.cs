@@ -48,6 +48,15 @@ public sealed class BrandBackgroundTests
         }
     }
 
+    [Fact]
+    public void AKitSavedFromAShadowedScreenshotWithoutLightingKeepsTheShadow()
+    {
+        var style = CanvasVisualStyle.Default with { Shadow = true };
+        var kit = BrandKits.FromScreenshot("Kit", style, "Inter", new AppPaths());
+
+        Assert.True(BrandKits.ToScreenshot(kit, CanvasVisualStyle.Default, []).Shadow);
+    }
+
     private static SKSizeI Size(byte[] jpeg)
     {
         using var codec = SKCodec.Create(new MemoryStream(jpeg));
