@@ -103,6 +103,8 @@ internal sealed class ModernScrollHost : Panel, IMessageFilter, IThemedControl
         if (message.Msg != WmMouseWheel || !Visible || MaximumOffset == 0 || IsDisposed) return false;
         Point cursor = PointToClient(Cursor.Position);
         if (!ClientRectangle.Contains(cursor)) return false;
+        // A wheel message aimed at another window, such as a dialog over this area, is passed on.
+        if (FromChildHandle(message.HWnd)?.TopLevelControl != TopLevelControl) return false;
         // A nested scroll host under the pointer scrolls first.
         if (GetChildAtPoint(cursor) is { } child && ContainsScrollHostAt(child, cursor)) return false;
         int delta = unchecked((short)((long)message.WParam >> 16));
