@@ -87,6 +87,22 @@ public sealed class RecordingRecoveryTests : IDisposable
     }
 
     [Fact]
+    public void APartialIsKeptWhenMediaFoundationCannotStartToProbeIt()
+    {
+        // Media Foundation cannot start here, so the probe gives no verdict on the file: the
+        // partial and its journal stay for the next start instead of being deleted.
+        var paths = Paths();
+        var (output, partial, _) = Journal(paths);
+        File.WriteAllText(partial, "frames");
+        var result = RecordingRecoveryManager.RecoverAbandonedSession(paths);
+        Assert.Equal((RecordingRecoveryOutcome.RecoveryDeferred, "recording-recovery-partial-probe-unavailable"),
+            (result.Outcome, result.DetailCode));
+        Assert.True(File.Exists(partial));
+        Assert.True(File.Exists(RecordingRecoveryManager.GetJournalPath(paths)));
+        Assert.False(File.Exists(output));
+    }
+
+    [Fact]
     public void JournalIsRefusedForPathsOutsideTheOutputFolderOrOverAnExistingRecording()
     {
         var paths = Paths();
