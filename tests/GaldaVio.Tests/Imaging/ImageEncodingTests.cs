@@ -65,4 +65,24 @@ public sealed class ImageEncodingTests
         Assert.InRange(reduced.Palette.Length, 2, 32);
         Assert.Equal(64 * 64, reduced.SampledPixels);
     }
+
+    [Fact]
+    public void TransparentWindowCaptureKeepsColourAtRoundedCorners()
+    {
+        var pixels = Enumerable.Repeat((byte)255, 16 * 16 * 4).ToArray();
+        var bounds = new DesktopPhysicalRect(0, 0, 16, 16);
+        var display = new DisplayDescriptor(0, "test", bounds, 96, 96, 1, true);
+        var frame = new AcquiredFrame(pixels, 16, 16, display, "B8G8R8A8_UNORM", "sRGB", "opaque", false, 0);
+        var window = new WindowDescriptor(0, 0, "app", "title", "class", display, bounds, bounds, bounds, false, true, 8);
+
+        var composed = WindowImagePipeline.Compose(frame, window, WindowCaptureOptions.ContentTransparent);
+
+        // The output is straight alpha: a white window stays white where the corner fades it out.
+        var output = composed.BgraPixels.ToArray();
+        Assert.Contains(output.Where((_, index) => index % 4 == 3), alpha => alpha is > 0 and < 255);
+        for (var index = 0; index < output.Length; index += 4)
+        {
+            if (output[index + 3] > 0) Assert.Equal((255, 255, 255), (output[index], output[index + 1], output[index + 2]));
+        }
+    }
 }
