@@ -21,4 +21,15 @@ public sealed class TextEffectTests
         Assert.Contains(cloud!.Pixels, pixel => pixel != background);
         Assert.NotEqual(neon.Bytes, cloud.Bytes);
     }
+
+    [Fact]
+    public void BoldOfTheSameFamilyDrawsBoldGlyphs()
+    {
+        var regular = TextEffectRenderer.Render("Weight", TextEffectPresets.NeonId, 48, 400,
+            TextHorizontalAlignment.Left, 1, fontFamily: "Liberation Sans", fontWeight: 400);
+        var bold = TextEffectRenderer.Render("Weight", TextEffectPresets.NeonId, 48, 400,
+            TextHorizontalAlignment.Left, 1, fontFamily: "Liberation Sans", fontWeight: 700);
+
+        Assert.NotEqual(regular!.Pixels, bold!.Pixels);
+    }
 }
