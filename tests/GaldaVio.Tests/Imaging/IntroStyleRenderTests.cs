@@ -26,6 +26,19 @@ public sealed class IntroStyleRenderTests
         Assert.NotEqual(hello.Bytes, early.Bytes);
     }
 
+    [Fact]
+    public void ASolidIntroBackgroundFillsTheFrame()
+    {
+        var style = IntroStyleLibrary.Resolve(IntroStyleLibrary.DefaultId);
+        var intro = RecordingIntroScene.CreateForStyle(style, "Hello", "") with { BackgroundSource = null, BackgroundColorBgra = 0xFF2040C0 };
+        var frame = new byte[320 * 180 * 4];
+
+        RecordingAuthoredPresentationRenderer.RenderIntroFrame(frame, 320, 180, 320 * 4, 20_000_000, intro);
+
+        // The corner shows the chosen colour, in BGRA byte order.
+        Assert.Equal(new byte[] { 0xC0, 0x40, 0x20, 0xFF }, frame[..4]);
+    }
+
     private static SKBitmap Render(IntroStyle style, IntroPhaseClock clock, string headline, double time)
     {
         var inputs = new IntroRenderInputs(headline, "", "", "", 0, 0, 0, null!, 1, null!, [], true);
