@@ -36,6 +36,16 @@ public sealed class VerticalStitchTests
         Assert.Equal(StitchStepKind.NeedsUserAction, resized.Kind);
     }
 
+    [Fact]
+    public void EnlargingAFrameRepeatsItsEdgePixels()
+    {
+        // A black pixel beside a white one, doubled across and then down.
+        byte[] pixels = [0, 0, 0, 255, 255, 255, 255, 255];
+
+        Assert.Equal(0, StitchScaleResampler.Resize(pixels, 2, 1, 4, 1)[0]);
+        Assert.Equal(0, StitchScaleResampler.Resize(pixels, 1, 2, 1, 4)[0]);
+    }
+
     private static AcquiredFrame Strip(byte[] page, int top) =>
         Frame(page.AsSpan(top * Width * 4, Width * ViewHeight * 4).ToArray(), ViewHeight);
 
