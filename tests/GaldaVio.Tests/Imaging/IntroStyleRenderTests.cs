@@ -39,6 +39,20 @@ public sealed class IntroStyleRenderTests
         Assert.Equal(new byte[] { 0xC0, 0x40, 0x20, 0xFF }, frame[..4]);
     }
 
+    [Fact]
+    public void AnRgbSplitHeadlineKeepsItsFillOpacity()
+    {
+        var style = IntroStyle.Parse("""
+            {"version": 1, "id": "split", "name": "Split", "palette": {"text": "#FFFFFF"}, "layers": [
+              {"kind": "text", "name": "headline", "slot": "headline", "size": 0.3, "rgbSplit": 12, "fillOpacity": 0.5}]}
+            """).Style!;
+
+        using var frame = Render(style, new IntroPhaseClock(1, 2, 1), "Hello", 2.0);
+
+        // Half-opaque white text stays half opaque where the three channels overlap.
+        Assert.InRange(frame.Pixels.Max(pixel => pixel.Alpha), 100, 140);
+    }
+
     private static SKBitmap Render(IntroStyle style, IntroPhaseClock clock, string headline, double time)
     {
         var inputs = new IntroRenderInputs(headline, "", "", "", 0, 0, 0, null!, 1, null!, [], true);
