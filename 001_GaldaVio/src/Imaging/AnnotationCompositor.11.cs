@@ -16,20 +16,20 @@ internal static partial class AnnotationCompositor
             int margin, int innerWidth, int innerHeight, double cornerRadius, double feather, bool ownsBackdrop,
             SceneShadingSampler? shading, (int Offset, float Weight)[] shadingColumns)
         {
-            qeb = source;
-            qec = width;
-            qed = output;
-            qee = outputWidth;
-            qef = contentLeft;
-            qeg = contentTop;
-            qeh = margin;
-            qei = innerWidth;
-            qej = innerHeight;
-            qek = cornerRadius;
-            qel = feather;
-            qem = ownsBackdrop;
-            qen = shading;
-            qeo = shadingColumns;
+            _source = source;
+            _width = width;
+            _output = output;
+            _outputWidth = outputWidth;
+            _contentLeft = contentLeft;
+            _contentTop = contentTop;
+            _margin = margin;
+            _innerWidth = innerWidth;
+            _innerHeight = innerHeight;
+            _cornerRadius = cornerRadius;
+            _feather = feather;
+            _ownsBackdrop = ownsBackdrop;
+            _shading = shading;
+            _shadingColumns = shadingColumns;
         }
 
         public void Row(int y)
@@ -37,21 +37,21 @@ internal static partial class AnnotationCompositor
             // One 4-byte scratch pixel is reused for the whole row, so shading never changes the
             // source.
             Span<byte> shaded = stackalloc byte[4];
-            var outsideRows = y < qeh || y >= qeh + qej;
+            var outsideRows = y < _margin || y >= _margin + _innerHeight;
             var (solidLeft, solidRight) = SolidSpan(y);
             int shadingRow;
             float shadingRowWeight;
-            if (qen is null || outsideRows)
+            if (_shading is null || outsideRows)
             {
                 shadingRow = 0;
                 shadingRowWeight = 0f;
             }
             else
             {
-                (shadingRow, shadingRowWeight) = qen.RowTerms((y - qeh + 0.5) / qej);
+                (shadingRow, shadingRowWeight) = _shading.RowTerms((y - _margin + 0.5) / _innerHeight);
             }
 
-            for (var x = 0; x < qec; x++)
+            for (var x = 0; x < _width; x++)
             {
                 // A solid span is written as one run, then the loop skips past it. The check right
                 // > left stops an empty (0, 0) span from catching column 0.
@@ -64,11 +64,11 @@ internal static partial class AnnotationCompositor
 
                 // Pixels in the margin, outside the card, keep coverage 1, so their source alpha
                 // is kept as it is.
-                var outside = outsideRows || x < qeh || x >= qeh + qei;
+                var outside = outsideRows || x < _margin || x >= _margin + _innerWidth;
                 var coverage = outside || (x >= solidLeft && x < solidRight)
                     ? 1d
                     : RoundedRectCoverage(
-                        SignedDistanceRoundedRect(x - qeh + 0.5, y - qeh + 0.5, 0d, 0d, qei, qej, qek), qel);
+                        SignedDistanceRoundedRect(x - _margin + 0.5, y - _margin + 0.5, 0d, 0d, _innerWidth, _innerHeight, _cornerRadius), _feather);
                 // Fully transparent edge pixels leave the output untouched, so whatever is already
                 // drawn there stays.
                 if (coverage <= 0d)
@@ -76,56 +76,56 @@ internal static partial class AnnotationCompositor
 
                 // checked makes an offset that overflows int throw instead of wrapping to a wrong
                 // index.
-                var sourceOffset = checked((y * qec + x) * 4);
-                var outputOffset = checked(((y + qeg) * qee + x + qef) * 4);
-                var alpha = (byte)Math.Clamp((int)Math.Round(qeb[sourceOffset + 3] * coverage), 0, 255);
-                qeb.AsSpan(sourceOffset, 4).CopyTo(shaded);
+                var sourceOffset = checked((y * _width + x) * 4);
+                var outputOffset = checked(((y + _contentTop) * _outputWidth + x + _contentLeft) * 4);
+                var alpha = (byte)Math.Clamp((int)Math.Round(_source[sourceOffset + 3] * coverage), 0, 255);
+                _source.AsSpan(sourceOffset, 4).CopyTo(shaded);
                 // The shading terms cover only the inner card, so columns and rows in the margin
                 // are never shaded.
-                if (qen is not null && !outside)
+                if (_shading is not null && !outside)
                 {
-                    // qeo is indexed by the column inside the card, so it must hold at least
+                    // _shadingColumns is indexed by the column inside the card, so it must hold at least
                     // innerWidth entries.
-                    var (columnOffset, columnWeight) = qeo[x - qeh];
-                    qen.Shade(shaded, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - qeh, y - qeh);
+                    var (columnOffset, columnWeight) = _shadingColumns[x - _margin];
+                    _shading.Shade(shaded, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - _margin, y - _margin);
                 }
 
                 // Blending is needed only when there is a background and the pixel is not opaque.
                 // Otherwise the shaded pixel is written with its coverage alpha.
-                if (qem && alpha != 255)
+                if (_ownsBackdrop && alpha != 255)
                 {
-                    BlendPixel(qed, outputOffset, shaded[0], shaded[1], shaded[2], alpha, 255);
+                    BlendPixel(_output, outputOffset, shaded[0], shaded[1], shaded[2], alpha, 255);
                 }
                 else
                 {
-                    qed[outputOffset] = shaded[0];
-                    qed[outputOffset + 1] = shaded[1];
-                    qed[outputOffset + 2] = shaded[2];
-                    qed[outputOffset + 3] = alpha;
+                    _output[outputOffset] = shaded[0];
+                    _output[outputOffset + 1] = shaded[1];
+                    _output[outputOffset + 2] = shaded[2];
+                    _output[outputOffset + 3] = alpha;
                 }
             }
         }
 
         private void SolidRun(int y, int left, int right, int shadingRow, float shadingRowWeight, Span<byte> shaded)
         {
-            var sourceRow = qeb.AsSpan(y * qec * 4, qec * 4);
-            var outputRow = qed.AsSpan(((y + qeg) * qee + qef) * 4, qec * 4);
-            var innerY = y - qeh;
+            var sourceRow = _source.AsSpan(y * _width * 4, _width * 4);
+            var outputRow = _output.AsSpan(((y + _contentTop) * _outputWidth + _contentLeft) * 4, _width * 4);
+            var innerY = y - _margin;
             for (var x = left; x < right; x++)
             {
                 var offset = x * 4;
                 var alpha = sourceRow[offset + 3];
                 // Inside the solid span coverage is 1, so the source alpha is used as it stands.
-                if (qem && alpha != 255)
+                if (_ownsBackdrop && alpha != 255)
                 {
                     sourceRow.Slice(offset, 4).CopyTo(shaded);
-                    if (qen is not null)
+                    if (_shading is not null)
                     {
-                        var (columnOffset, columnWeight) = qeo[x - qeh];
-                        qen.Shade(shaded, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - qeh, innerY);
+                        var (columnOffset, columnWeight) = _shadingColumns[x - _margin];
+                        _shading.Shade(shaded, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - _margin, innerY);
                     }
 
-                    BlendPixel(qed, ((y + qeg) * qee + x + qef) * 4, shaded[0], shaded[1], shaded[2], alpha, 255);
+                    BlendPixel(_output, ((y + _contentTop) * _outputWidth + x + _contentLeft) * 4, shaded[0], shaded[1], shaded[2], alpha, 255);
                 }
                 else
                 {
@@ -133,10 +133,10 @@ internal static partial class AnnotationCompositor
                     // there, with no staging buffer.
                     var target = outputRow.Slice(offset, 4);
                     sourceRow.Slice(offset, 4).CopyTo(target);
-                    if (qen is not null)
+                    if (_shading is not null)
                     {
-                        var (columnOffset, columnWeight) = qeo[x - qeh];
-                        qen.Shade(target, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - qeh, innerY);
+                        var (columnOffset, columnWeight) = _shadingColumns[x - _margin];
+                        _shading.Shade(target, shadingRow + columnOffset, columnWeight, shadingRowWeight, x - _margin, innerY);
                     }
                 }
             }
@@ -147,17 +147,17 @@ internal static partial class AnnotationCompositor
             // The solid span starts one pixel past the larger of the corner radius and the feather
             // reach, so every pixel in it has full coverage. Example: radius 12, feather 2 gives
             // an inset of 13.
-            var inset = Math.Max(qek, qel + 0.5) + 1d;
-            var centerY = y - qeh + 0.5;
+            var inset = Math.Max(_cornerRadius, _feather + 0.5) + 1d;
+            var centerY = y - _margin + 0.5;
             // Rows whose pixel centre lies within the inset of the top or bottom edge have no
             // solid span; (0, 0) makes Row test coverage for every pixel.
-            if (centerY < inset || qej - centerY < inset)
+            if (centerY < inset || _innerHeight - centerY < inset)
                 return (0, 0);
 
-            var left = qeh + (int)Math.Ceiling(inset - 0.5);
+            var left = _margin + (int)Math.Ceiling(inset - 0.5);
             // Right is exclusive. Example: margin 10, innerWidth 100, inset 13 gives the columns
             // 23 to 96, so right is 97.
-            var right = qeh + (int)Math.Floor(qei - inset - 0.5) + 1;
+            var right = _margin + (int)Math.Floor(_innerWidth - inset - 0.5) + 1;
             if (right <= left)
                 return (0, 0);
 

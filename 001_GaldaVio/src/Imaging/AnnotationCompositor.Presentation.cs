@@ -48,19 +48,19 @@ internal static partial class AnnotationCompositor
         /// <summary>
         /// Empty arrays rather than null let the pass run before any source or output is assigned.
         /// </summary>
-        private byte[] qeb = [];
-        private int qec;
-        private byte[] qed = [];
-        private int qee;
-        private int qef;
-        private int qeg;
-        private int qeh;
-        private int qei;
-        private int qej;
-        private double qek;
-        private double qel;
-        private bool qem;
-        private SceneShadingSampler? qen = SceneShadingSampler.None;
-        private (int Offset, float Weight)[] qeo = [];
+        private byte[] _source = [];
+        private int _width;
+        private byte[] _output = [];
+        private int _outputWidth;
+        private int _contentLeft;
+        private int _contentTop;
+        private int _margin;
+        private int _innerWidth;
+        private int _innerHeight;
+        private double _cornerRadius;
+        private double _feather;
+        private bool _ownsBackdrop;
+        private SceneShadingSampler? _shading = SceneShadingSampler.None;
+        private (int Offset, float Weight)[] _shadingColumns = [];
     }
 }

@@ -607,19 +607,19 @@ internal sealed partial class AnnotationEditorForm : Form
         double ContentLeft,
         double ContentTop)
     {
-        private readonly double hpp = OutputWidth;
-        private readonly double hpq = OutputHeight;
-        private readonly double hpr = ContentWidth;
-        private readonly double hps = ContentHeight;
-        private readonly double hpt = ContentLeft;
-        private readonly double hpu = ContentTop;
+        private readonly double _outputWidth = OutputWidth;
+        private readonly double _outputHeight = OutputHeight;
+        private readonly double _contentWidth = ContentWidth;
+        private readonly double _contentHeight = ContentHeight;
+        private readonly double _contentLeft = ContentLeft;
+        private readonly double _contentTop = ContentTop;
 
-        public double OutputWidth => hpp;
-        public double OutputHeight => hpq;
-        public double ContentWidth => hpr;
-        public double ContentHeight => hps;
-        public double ContentLeft => hpt;
-        public double ContentTop => hpu;
+        public double OutputWidth => _outputWidth;
+        public double OutputHeight => _outputHeight;
+        public double ContentWidth => _contentWidth;
+        public double ContentHeight => _contentHeight;
+        public double ContentLeft => _contentLeft;
+        public double ContentTop => _contentTop;
 
         public override string ToString()
         {

@@ -40,12 +40,12 @@ internal sealed partial class AnnotationEditorForm
             // The default double comparer counts NaN as equal to NaN, unlike ==, so a geometry
             // holding NaN still equals its copy.
             var comparer = EqualityComparer<double>.Default;
-            int hash = comparer.GetHashCode(hpp);
-            hash = (hash * -1521134295) + comparer.GetHashCode(hpq);
-            hash = (hash * -1521134295) + comparer.GetHashCode(hpr);
-            hash = (hash * -1521134295) + comparer.GetHashCode(hps);
-            hash = (hash * -1521134295) + comparer.GetHashCode(hpt);
-            hash = (hash * -1521134295) + comparer.GetHashCode(hpu);
+            int hash = comparer.GetHashCode(_outputWidth);
+            hash = (hash * -1521134295) + comparer.GetHashCode(_outputHeight);
+            hash = (hash * -1521134295) + comparer.GetHashCode(_contentWidth);
+            hash = (hash * -1521134295) + comparer.GetHashCode(_contentHeight);
+            hash = (hash * -1521134295) + comparer.GetHashCode(_contentLeft);
+            hash = (hash * -1521134295) + comparer.GetHashCode(_contentTop);
             return hash;
         }
 
@@ -58,12 +58,12 @@ internal sealed partial class AnnotationEditorForm
         public bool Equals(CanvasPresentationGeometry other)
         {
             var comparer = EqualityComparer<double>.Default;
-            return comparer.Equals(hpp, other.hpp)
-                && comparer.Equals(hpq, other.hpq)
-                && comparer.Equals(hpr, other.hpr)
-                && comparer.Equals(hps, other.hps)
-                && comparer.Equals(hpt, other.hpt)
-                && comparer.Equals(hpu, other.hpu);
+            return comparer.Equals(_outputWidth, other._outputWidth)
+                && comparer.Equals(_outputHeight, other._outputHeight)
+                && comparer.Equals(_contentWidth, other._contentWidth)
+                && comparer.Equals(_contentHeight, other._contentHeight)
+                && comparer.Equals(_contentLeft, other._contentLeft)
+                && comparer.Equals(_contentTop, other._contentTop);
         }
 
         /// <summary>

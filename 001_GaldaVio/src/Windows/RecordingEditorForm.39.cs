@@ -15,40 +15,40 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
 {
     private readonly partial struct CardLightLayerKey : IEquatable<CardLightLayerKey>
     {
-        private readonly RecordingBackdrop? lbf = Backdrop;
-        private readonly SceneLighting lbg = Lighting;
-        private readonly RecordingCardGeometry lbh = Geometry;
-        private readonly int lbi = Width;
-        private readonly int lbj = Height;
+        private readonly RecordingBackdrop? _backdrop = Backdrop;
+        private readonly SceneLighting _lighting = Lighting;
+        private readonly RecordingCardGeometry _geometry = Geometry;
+        private readonly int _width = Width;
+        private readonly int _height = Height;
 
         public RecordingBackdrop? Backdrop
         {
-            get => lbf;
-            init => lbf = value;
+            get => _backdrop;
+            init => _backdrop = value;
         }
 
         public SceneLighting Lighting
         {
-            get => lbg;
-            init => lbg = value;
+            get => _lighting;
+            init => _lighting = value;
         }
 
         public RecordingCardGeometry Geometry
         {
-            get => lbh;
-            init => lbh = value;
+            get => _geometry;
+            init => _geometry = value;
         }
 
         public int Width
         {
-            get => lbi;
-            init => lbi = value;
+            get => _width;
+            init => _width = value;
         }
 
         public int Height
         {
-            get => lbj;
-            init => lbj = value;
+            get => _height;
+            init => _height = value;
         }
 
         public override string ToString()
@@ -96,22 +96,22 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
         /// </summary>
         public override int GetHashCode()
         {
-            int hash = EqualityComparer<RecordingBackdrop?>.Default.GetHashCode(lbf);
-            hash = hash * -1521134295 + EqualityComparer<SceneLighting>.Default.GetHashCode(lbg);
-            hash = hash * -1521134295 + EqualityComparer<RecordingCardGeometry>.Default.GetHashCode(lbh);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(lbi);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(lbj);
+            int hash = EqualityComparer<RecordingBackdrop?>.Default.GetHashCode(_backdrop);
+            hash = hash * -1521134295 + EqualityComparer<SceneLighting>.Default.GetHashCode(_lighting);
+            hash = hash * -1521134295 + EqualityComparer<RecordingCardGeometry>.Default.GetHashCode(_geometry);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_width);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_height);
             return hash;
         }
 
         public override bool Equals(object? obj) => obj is CardLightLayerKey other && Equals(other);
 
         public bool Equals(CardLightLayerKey other) =>
-            EqualityComparer<RecordingBackdrop?>.Default.Equals(lbf, other.lbf)
-            && EqualityComparer<SceneLighting>.Default.Equals(lbg, other.lbg)
-            && EqualityComparer<RecordingCardGeometry>.Default.Equals(lbh, other.lbh)
-            && EqualityComparer<int>.Default.Equals(lbi, other.lbi)
-            && EqualityComparer<int>.Default.Equals(lbj, other.lbj);
+            EqualityComparer<RecordingBackdrop?>.Default.Equals(_backdrop, other._backdrop)
+            && EqualityComparer<SceneLighting>.Default.Equals(_lighting, other._lighting)
+            && EqualityComparer<RecordingCardGeometry>.Default.Equals(_geometry, other._geometry)
+            && EqualityComparer<int>.Default.Equals(_width, other._width)
+            && EqualityComparer<int>.Default.Equals(_height, other._height);
 
         public void Deconstruct(
             out RecordingBackdrop? backdrop,
