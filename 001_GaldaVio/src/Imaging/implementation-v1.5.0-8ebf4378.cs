@@ -297,9 +297,9 @@ internal sealed class Anime4KLineArtUpscaler : IRasterUpscaler, IRasterUpscalerM
                 // first toward the brightest neighbour, which thins the stroke, and then toward
                 // the darkest, which sharpens it. A bright-side pixel is handled the other way
                 // round.
-                bool centerpassingDarker = center <= average;
-                int backgroundIndex = centerpassingDarker ? brightestIndex : darkestIndex;
-                int inkIndex = centerpassingDarker ? darkestIndex : brightestIndex;
+                bool centerIsDarker = center <= average;
+                int backgroundIndex = centerIsDarker ? brightestIndex : darkestIndex;
+                int inkIndex = centerIsDarker ? darkestIndex : brightestIndex;
 
                 float edge = line / 255f;
                 float thinMix = ColorPushStrength * edge;

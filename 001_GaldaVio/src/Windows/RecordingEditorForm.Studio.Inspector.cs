@@ -267,15 +267,15 @@ internal sealed partial class RecordingEditorForm
         if (_updatingStudioEditors || _zoomTilt3DLook is null || GetSelectedStudioZoomSegment() is not { } seg || _zoomTilt3DLook.SelectedIndex < 0) return;
         var look = ZoomTilt3DLooks[_zoomTilt3DLook.SelectedIndex].Id;
         // Custom is stored as null, which means the zoom follows the video's own 3D preset.
-        Tilt3DPresetId? look3 = look == Tilt3DPresetId.Custom ? null : look; var inside = seg.KeyframeIds.ToHashSet();
+        Tilt3DPresetId? storedLook = look == Tilt3DPresetId.Custom ? null : look; var inside = seg.KeyframeIds.ToHashSet();
         // Only zoomed-in keys take the look, so zoom-out keys play with the video's preset.
-        var updated = _state.CameraTrack.Keyframes.Select(item => inside.Contains(item.Id) && item.Scale > 1.000001 ? item with { Tilt3DPreset = look3 } : item).ToArray();
+        var updated = _state.CameraTrack.Keyframes.Select(item => inside.Contains(item.Id) && item.Scale > 1.000001 ? item with { Tilt3DPreset = storedLook } : item).ToArray();
         CommitRecordingEditHistoryGesture();
         RecordRecordingEditMutation();
         _state = _state.WithCameraKeyframes(updated);
         UpdateStudioTimelineFromState();
         QueueStudioPreview();
-        _status.Text = look3 is null ? "This zoom follows the video's 3D preset." : $"This zoom tilts into {ZoomTilt3DLooks[_zoomTilt3DLook.SelectedIndex].Name} while zoomed in.";
+        _status.Text = storedLook is null ? "This zoom follows the video's 3D preset." : $"This zoom tilts into {ZoomTilt3DLooks[_zoomTilt3DLook.SelectedIndex].Name} while zoomed in.";
     }
 
     private void RefreshStudioZoomDeviceTarget(RecordingCameraKeyframe? keyframe, bool manual)

@@ -41,9 +41,9 @@ internal static class SceneLightingMath {
         // The contact shadow fades out linearly as Lift rises from 0 to 0.14, for example Lift
         // 0.07 gives 0.5, and it is gone at or above 0.14.
         double lifted = Math.Clamp(1.0 - lighting.Lift / 0.14, 0, 1);
-        var contHact = new SceneRectShadow(x * 0.12, y * 0.12, width, height, cornerRadius, Math.Max(0.6, 0.18 * contact + 0.0015 * diagonal), lighting.Contact * 0.7 * lifted);
+        var contactShadow = new SceneRectShadow(x * 0.12, y * 0.12, width, height, cornerRadius, Math.Max(0.6, 0.18 * contact + 0.0015 * diagonal), lighting.Contact * 0.7 * lifted);
         var ambient = new SceneRectShadow(x * 0.30, y * 0.30, width, height, cornerRadius, 0.6 * contact + 0.02 * diagonal, lighting.Contact * 0.22);
-        return new(cast, contHact, ambient);
+        return new(cast, contactShadow, ambient);
     }
     public static Matrix4x4 PlanarShadow(Vector4 plane, Vector4 light) {
         float l = Vector4.Dot(plane, light);
