@@ -17,7 +17,7 @@ internal sealed partial class AnnotationEditorForm : Form
     {
       if (this._syncingInspector || !this._editorState.BaseImageSelected || !this.GetCanvasStyle().Lighting.Enabled)
         return;
-      double num = (double) row.Number.Value;
+      double value = (double) row.Number.Value;
       if (row.MovesLight)
       {
         ModernSlider slider = row.Slider;
@@ -28,7 +28,7 @@ internal sealed partial class AnnotationEditorForm : Form
       }
       this.ApplyInspectorCanvas((Func<CanvasVisualStyle, CanvasVisualStyle>) (style => style with
       {
-        Lighting = row.Write(style.Lighting, num) with { Preset = SceneLightPreset.Custom }
+        Lighting = row.Write(style.Lighting, value) with { Preset = SceneLightPreset.Custom }
       }));
       this.PatchTilt3DFrameLighting();
       // The preset list is cleared while the sync flag is set, so this change does not start the
@@ -159,12 +159,12 @@ internal sealed partial class AnnotationEditorForm : Form
       if (path == null)
       {
         LoupeLensShape shape = AnnotationEditorForm.LoupeShapes[index];
-        float num1 = GlassDropletLens.ShapeAspect(shape);
-        float num2 = Math.Min(size.Width, size.Height) * 0.72f;
+        float aspect = GlassDropletLens.ShapeAspect(shape);
+        float extent = Math.Min(size.Width, size.Height) * 0.72f;
         // The outline fills 72% of the tile's shorter side, with the longer side of the shape kept
         // to that length.
-        float width = (float) ((double) num1 > 1.0 ? (double) num2 / (double) num1 : (double) num2);
-        float height = width * num1;
+        float width = (float) ((double) aspect > 1.0 ? (double) extent / (double) aspect : (double) extent);
+        float height = width * aspect;
         float x = (size.Width - width) / 2f;
         float y = (size.Height - height) / 2f;
         path = new GraphicsPath();
@@ -263,12 +263,12 @@ internal sealed partial class AnnotationEditorForm : Form
       double extent,
       LoupeLensShape shape)
     {
-      float num = GlassDropletLens.ShapeAspect(shape);
+      float aspect = GlassDropletLens.ShapeAspect(shape);
       // When the aspect is above 1 the height is the longer side, so the width is reduced and the
       // extent becomes the height. For an aspect of 1.25 and an extent of 100, the lens is 80 ×
       // 100.
-      double width = (double) num > 1.0 ? extent / (double) num : extent;
-      double height = width * (double) num;
+      double width = (double) aspect > 1.0 ? extent / (double) aspect : extent;
+      double height = width * (double) aspect;
       return new AnnotationRect(center.X - width / 2.0, center.Y - height / 2.0, width, height);
     }
 
@@ -278,18 +278,18 @@ internal sealed partial class AnnotationEditorForm : Form
       LoupeLensShape shape,
       double minimumExtent = 24)
     {
-      float num = GlassDropletLens.ShapeAspect(shape);
-      double num1 = corner.X - anchor.X;
-      double num2 = corner.Y - anchor.Y;
+      float aspect = GlassDropletLens.ShapeAspect(shape);
+      double dragX = corner.X - anchor.X;
+      double dragY = corner.Y - anchor.Y;
       // The width is the larger of the horizontal drag and the vertical drag divided by the
       // aspect, so the rectangle covers the whole drag at the shape's aspect. Dividing the minimum
       // extent by the aspect when the aspect is above 1 keeps the longer side at the minimum
       // rather than the width.
-      double width = Math.Max(Math.Max(Math.Abs(num1), Math.Abs(num2) / (double) num), minimumExtent / Math.Max(1.0, (double) num));
-      double height = width * (double) num;
+      double width = Math.Max(Math.Max(Math.Abs(dragX), Math.Abs(dragY) / (double) aspect), minimumExtent / Math.Max(1.0, (double) aspect));
+      double height = width * (double) aspect;
       // A negative drag along an axis places the rectangle on the other side of the anchor, so
       // dragging up or left still gives a positive width and height.
-      return new AnnotationRect(num1 < 0.0 ? anchor.X - width : anchor.X, num2 < 0.0 ? anchor.Y - height : anchor.Y, width, height);
+      return new AnnotationRect(dragX < 0.0 ? anchor.X - width : anchor.X, dragY < 0.0 ? anchor.Y - height : anchor.Y, width, height);
     }
 
     private static LoupeAnnotation WithLoupeLens(
@@ -301,22 +301,22 @@ internal sealed partial class AnnotationEditorForm : Form
       // Zoom is kept within 1.25–6 before it is used, so the source size and the stored ZoomFactor
       // agree.
       zoom = Math.Clamp(zoom, 1.25, 6.0);
-      AnnotationRect annotationRect1 = loupe.SourceRect.Normalize();
+      AnnotationRect oldSource = loupe.SourceRect.Normalize();
       // This must be read from the old rectangles before they are replaced, because attachment
       // depends on whether the current lens contains the current source centre.
-      bool flag = AnnotationEditorForm.IsLoupeAttached(loupe);
+      bool attached = AnnotationEditorForm.IsLoupeAttached(loupe);
       // An attached loupe re-centres its source on the new lens centre. A detached loupe keeps its
       // source centre where it was.
-      double num1 = flag ? lens.Left + lens.Width / 2.0 : annotationRect1.Left + annotationRect1.Width / 2.0;
-      double num2 = flag ? lens.Top + lens.Height / 2.0 : annotationRect1.Top + annotationRect1.Height / 2.0;
+      double centerX = attached ? lens.Left + lens.Width / 2.0 : oldSource.Left + oldSource.Width / 2.0;
+      double centerY = attached ? lens.Top + lens.Height / 2.0 : oldSource.Top + oldSource.Height / 2.0;
       // The source is a square whose side is the lens's longer side divided by the zoom, and never
       // below 1. For a 160 × 200 lens at a zoom of 2.5, the side is 80.
-      double val2 = Math.Max(1.0, Math.Max(lens.Width, lens.Height) / zoom);
-      AnnotationRect annotationRect2 = new AnnotationRect(num1 - val2 / 2.0, num2 - val2 / 2.0, val2, val2);
+      double side = Math.Max(1.0, Math.Max(lens.Width, lens.Height) / zoom);
+      AnnotationRect newSource = new AnnotationRect(centerX - side / 2.0, centerY - side / 2.0, side, side);
       return loupe with
       {
         LensRect = lens,
-        SourceRect = annotationRect2,
+        SourceRect = newSource,
         ZoomFactor = zoom
       };
     }
@@ -341,14 +341,14 @@ internal sealed partial class AnnotationEditorForm : Form
       AnnotationEditorForm.QuickStyleBar quickStyleBar = this._quickStyleBar;
       if (quickStyleBar == null || quickStyleBar.Parent is not Control parent)
         return;
-      int val2 = ((Control) this._editMostUsedButton).Right + this.ScaleEditorMetric(12);
-      int width1 = quickStyleBar.FitWidth(Math.Max(this.ScaleEditorMetric(160), parent.ClientSize.Width - val2 - this.ScaleEditorMetric(8)));
+      int minimumLeft = ((Control) this._editMostUsedButton).Right + this.ScaleEditorMetric(12);
+      int width = quickStyleBar.FitWidth(Math.Max(this.ScaleEditorMetric(160), parent.ClientSize.Width - minimumLeft - this.ScaleEditorMetric(8)));
       int height = this.ScaleEditorMetric(34);
       // The bar is centred in the row, but it is never placed over the most-used button and its
       // margin.
-      int left = Math.Max((parent.ClientSize.Width - width1) / 2, val2);
+      int left = Math.Max((parent.ClientSize.Width - width) / 2, minimumLeft);
       int top = this.ScaleEditorMetric(3);
-      quickStyleBar.SetBounds(left, top, width1, height);
+      quickStyleBar.SetBounds(left, top, width, height);
     }
 
     private void ApplyQuickStyleTheme()
@@ -505,17 +505,17 @@ internal sealed partial class AnnotationEditorForm : Form
       // The tolerance starts at ln(1.35), so a size more than 35% above or below every preset maps
       // to no preset at all; the tolerance then shrinks to the best distance found, so the closest
       // preset wins.
-      double num1 = Math.Log(1.35);
+      double tolerance = Math.Log(1.35);
       foreach (AnnotationEditorForm.QuickSize quickSize in Enum.GetValues<AnnotationEditorForm.QuickSize>())
       {
         // The distance is taken on a log scale, so a size is compared by ratio rather than
         // difference. For the default tool at 5.0, normal (4.0) gives |ln 1.25| ≈ 0.22 and large
         // (8.0) gives |ln 0.625| ≈ 0.47, so normal is chosen.
-        double num2 = Math.Abs(Math.Log(size / AnnotationEditorForm.QuickSizeValue(tool, quickSize)));
+        double distance = Math.Abs(Math.Log(size / AnnotationEditorForm.QuickSizeValue(tool, quickSize)));
         // Because the comparison is <=, a tie goes to the later preset in enum order.
-        if (num2 <= num1)
+        if (distance <= tolerance)
         {
-          num1 = num2;
+          tolerance = distance;
           nearestQuickSize = new AnnotationEditorForm.QuickSize?(quickSize);
         }
       }
@@ -526,21 +526,21 @@ internal sealed partial class AnnotationEditorForm : Form
     {
       List<AnnotationObject> source = this.QuickStyleObjects();
       Dictionary<Guid, AnnotationObject> replacements = new Dictionary<Guid, AnnotationObject>();
-      foreach (AnnotationObject annotationObject1 in source)
+      foreach (AnnotationObject original in source)
       {
-        if (AnnotationEditorForm.SupportsQuickSize(annotationObject1))
+        if (AnnotationEditorForm.SupportsQuickSize(original))
         {
-          EditorTool? nullable = AnnotationEditorForm.ToolForAnnotation(annotationObject1);
+          EditorTool? nullable = AnnotationEditorForm.ToolForAnnotation(original);
           if (nullable.HasValue)
           {
             EditorTool tool = nullable.GetValueOrDefault();
             // The new size can enlarge a loupe lens past the crop or make text overflow its box,
             // so each result is refitted before being compared with the original.
-            AnnotationObject annotationObject2 = this.FitEditedText(this.FitLoupeLensToCrop(AnnotationEditorForm.ApplyUniversalObjectSize(annotationObject1, AnnotationEditorForm.QuickSizeValue(tool, size))));
+            AnnotationObject resized = this.FitEditedText(this.FitLoupeLensToCrop(AnnotationEditorForm.ApplyUniversalObjectSize(original, AnnotationEditorForm.QuickSizeValue(tool, size))));
             // Only objects whose value actually changed are replaced, so an empty dictionary means
             // no undo entry is recorded.
-            if (annotationObject2 != annotationObject1)
-              replacements[annotationObject1.Id] = annotationObject2;
+            if (resized != original)
+              replacements[original.Id] = resized;
           }
         }
       }

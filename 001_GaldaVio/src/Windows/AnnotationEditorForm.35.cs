@@ -538,9 +538,9 @@ internal sealed partial class AnnotationEditorForm
     private void PatchTilt3DFrameLighting()
     {
         SceneLighting lighting = GetCanvasStyle().Lighting;
-        object _rs3 = _previewRenderSync;
-        bool _rt3 = false;
-        try { Monitor.Enter(_rs3, ref _rt3);
+        object renderSync = _previewRenderSync;
+        bool lockTaken = false;
+        try { Monitor.Enter(renderSync, ref lockTaken);
             // Only a changed lighting value replaces the frame; an equal one returns early without
             // setting live-edit state.
             if (_tilt3DFrame is { } frame && frame.Lighting != lighting)
@@ -548,7 +548,7 @@ internal sealed partial class AnnotationEditorForm
             else
                 return;
         }
-        finally { if (_rt3) Monitor.Exit(_rs3); }
+        finally { if (lockTaken) Monitor.Exit(renderSync); }
         _tilt3DLiveEdit = true;
         _tilt3DLiveEditTicks = Environment.TickCount64;
         _canvas.Invalidate();

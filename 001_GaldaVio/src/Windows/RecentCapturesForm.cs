@@ -19,7 +19,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
     private readonly ModernTextLabel _status;
     private readonly Font _smallFont;
     private CaptureHistoryItem[] _items = [];
-    private string[] _paths20 = [];  // resolved file paths, parallel to _items
+    private string[] _itemPaths = [];  // resolved file paths, parallel to _items
     private readonly Dictionary<Guid, Bitmap> _thumbs = [];
     private readonly Dictionary<Guid, long> _thumbReadyAt = [];
     private readonly HashSet<Guid> _fadingThumbs = [];
@@ -110,7 +110,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
                     .Take(MaximumItems)
                     .ToArray();
                 // Paths are resolved while the store is still open, in the same order as the
-                // items, so _paths20[i] always belongs to _items[i].
+                // items, so _itemPaths[i] always belongs to _items[i].
                 return (loaded, loaded.Select(store.ResolvePath).ToArray());
             }, _lifetime.Token);
             // The form can be closed while loading is awaited. Touching its controls after
@@ -120,7 +120,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
                 return;
             }
             _items = items;
-            _paths20 = paths;
+            _itemPaths = paths;
             _list.BeginUpdate();
             // The list holds the items only so it has a row count. DrawRow reads the data from
             // _items by index.
@@ -156,7 +156,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
         // Snapshot the arrays and token so the background decode works on fixed copies, matched by
         // index, even if the fields are reassigned later.
         CaptureHistoryItem[] items = _items;
-        string[] paths = _paths20;
+        string[] paths = _itemPaths;
         CancellationToken token = _lifetime.Token;
         _ = Task.Run(() =>
         {
@@ -366,7 +366,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
         }
         _busy = true;
         CaptureHistoryItem item = _items[index];
-        string path = _paths20[index];
+        string path = _itemPaths[index];
         _status.Text = "Copying…";
         try
         {
@@ -416,7 +416,7 @@ internal sealed class RecentCapturesForm : ModernChromeForm
             return;
         }
         _busy = true;
-        string path = _paths20[index];
+        string path = _itemPaths[index];
         _status.Text = "Opening editor…";
         try
         {

@@ -134,7 +134,7 @@ internal sealed class RecordingHudForm : ModernChromeForm
         ModernTextLabel sourceSizeLabel = sourceLabel2;
         _sourceLabel = sourceLabel2;
 
-        ModernTextLabel statusLabel2 = new()
+        ModernTextLabel statusLabel = new()
         {
             Text = "Recording",
             Left = 34,
@@ -146,7 +146,7 @@ internal sealed class RecordingHudForm : ModernChromeForm
             Font = AppTypography.Create(9F, UiFontWeight.SemiBold, role: UiFontRole.Body),
             AccessibleName = "Recording status: Recording"
         };
-        _statusLabel = statusLabel2;
+        _statusLabel = statusLabel;
         _statusDot = new RecordingPulseDot(_theme.PanelBottom)
         {
             Left = 16,
