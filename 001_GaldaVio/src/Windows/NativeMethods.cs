@@ -106,7 +106,7 @@ internal static unsafe class NativeMethods
     // GDI.
     public const uint BiRgb = 0;
     public const uint DibRgbColors = 0;
-    public const int BpbpCompatibleBitmap = 1;
+    public const int BpbfDib = 1;
     public const int PsSolid = 0;
     public const int TransparentBackgroundMode = 1;
     public const uint DefaultCharset = 1;

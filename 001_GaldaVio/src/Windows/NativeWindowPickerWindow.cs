@@ -453,7 +453,7 @@ internal sealed class NativeWindowPickerWindow : IDisposable
             nint buffer = NativeMethods.BeginBufferedPaint(
                 deviceContext,
                 ref dirty,
-                NativeMethods.BpbpCompatibleBitmap,
+                NativeMethods.BpbfDib,
                 nint.Zero,
                 out nint bufferDeviceContext);
             if (buffer != nint.Zero && bufferDeviceContext != nint.Zero)
