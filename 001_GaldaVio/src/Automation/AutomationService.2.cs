@@ -376,10 +376,10 @@ internal sealed partial class AutomationService : IDisposable
             var (width, height) = MeasureCaption(text, fontFamily, size, Math.Max(160, Math.Min(room, Math.Max(320, frame.Width * 0.6))));
             var (x, y) = side switch
             {
-                "above" => ((double)box.Left, box.Top - height - margin),
+                "above" => (box.Left, box.Top - height - margin),
                 "left" => (box.Left - width - margin, (box.Top + box.Bottom - height) / 2d),
                 "right" => (box.Right + margin, (box.Top + box.Bottom - height) / 2d),
-                _ => ((double)box.Left, box.Bottom + margin),
+                _ => (box.Left, box.Bottom + margin),
             };
             // Math.Clamp throws when its max is below its min, so the upper bound is floored at 4;
             // a caption wider than the frame then pins to the left or top edge instead of failing.

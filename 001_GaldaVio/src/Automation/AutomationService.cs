@@ -395,8 +395,8 @@ internal sealed partial class AutomationService : IDisposable
                 double diameter = Math.Max(24d, 36d * frame.Source.CaptureScale);
                 double inset = diameter / 2d + 2d;
                 AnnotationPoint center = new(
-                    Math.Clamp((double)area.Left, inset, Math.Max(inset, frame.Width - diameter / 2d - 2d)),
-                    Math.Clamp((double)area.Top, inset, Math.Max(inset, frame.Height - diameter / 2d - 2d)));
+                    Math.Clamp(area.Left, inset, Math.Max(inset, frame.Width - diameter / 2d - 2d)),
+                    Math.Clamp(area.Top, inset, Math.Max(inset, frame.Height - diameter / 2d - 2d)));
                 objects.Add(new CounterAnnotation(Guid.NewGuid(), center, number, diameter, ink, ContrastText(ink), Math.Max(1d, strokeWidth * 0.65)));
                 text = number.ToString(CultureInfo.InvariantCulture);
                 break;
@@ -427,7 +427,7 @@ internal sealed partial class AutomationService : IDisposable
                     // The label width is an estimate of 0.6 em per character plus 24, at least 120
                     // and at most the frame width. At scale 1 the font is 20, so ten characters
                     // give 144.
-                    double width = Math.Min((double)frame.Width, Math.Max(120d, text.Length * fontSize * 0.6 + 24d));
+                    double width = Math.Min(frame.Width, Math.Max(120d, text.Length * fontSize * 0.6 + 24d));
                     // The label sits on the far side of the tail from the head. It starts at the
                     // tail when the tail is right of the head and ends there otherwise, and it is
                     // clamped into the frame.

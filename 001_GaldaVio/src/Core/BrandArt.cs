@@ -378,9 +378,9 @@ internal static class BrandArt
                 float a = ((n & 255) + (n >> 8 & 255) - 255f) / 255f * amplitude;
                 // Only the three colour bytes are touched; alpha at index 3 is left as it is.
                 var p = row + x * 4;
-                p[0] = ClampByte((float)p[0] + a);
-                p[1] = ClampByte((float)p[1] + a);
-                p[2] = ClampByte((float)p[2] + a);
+                p[0] = ClampByte(p[0] + a);
+                p[1] = ClampByte(p[1] + a);
+                p[2] = ClampByte(p[2] + a);
             }
         }
 

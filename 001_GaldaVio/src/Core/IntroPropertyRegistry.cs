@@ -248,7 +248,7 @@ internal static class IntroPropertyRegistry
                 ["enum"] = new JsonArray(property.Choices!.Select(choice => (JsonNode)choice).ToArray())
             },
             IntroPropertyType.Color => new JsonObject { ["$ref"] = "#/$defs/color" },
-            _ => (JsonObject)new JsonObject { ["type"] = "string" }
+            _ => new JsonObject { ["type"] = "string" }
         };
         // Bounds are added only when set, so an open side stays open in the schema too, just as in
         // Check.

@@ -313,7 +313,7 @@ internal static partial class AnnotationCompositor
                 byte red = pixels[i + 2];
                 double luma = (red * 0.2126) + (green * 0.7152) + (blue * 0.0722);
                 int noiseSeed = unchecked((x - originX) * unchecked((int)0x85ebca6b) ^ (int)rowHash);
-                int mixed = unchecked((int)((noiseSeed ^ (noiseSeed >>> 15)) * 0x2c1b3c6d));
+                int mixed = unchecked((noiseSeed ^ (noiseSeed >>> 15)) * 0x2c1b3c6d);
                 // The noise is an integer from -2 to 2.
                 int noise = unchecked((int)((uint)(mixed ^ (mixed >>> 13)) % 5u)) - 2;
                 pixels[i] = FrostedChannel(blue, luma, wash, noise);

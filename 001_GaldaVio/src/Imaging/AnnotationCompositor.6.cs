@@ -280,7 +280,7 @@ internal static partial class AnnotationCompositor
     /// budget of 8191, index 1 maps to ordinal (20000 + 4095) / 8191 = 2.
     /// </summary>
     private static long GetResampledOrdinal(int selectedSampleIndex, long sourceSampleCount, int sampleBudget) =>
-        ((long)selectedSampleIndex * sourceSampleCount + sampleBudget / 2) / sampleBudget;
+        (selectedSampleIndex * sourceSampleCount + sampleBudget / 2) / sampleBudget;
 
     private static AnnotationPoint CatmullRom(
         AnnotationPoint p0,

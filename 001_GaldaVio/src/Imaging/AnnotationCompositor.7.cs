@@ -161,7 +161,7 @@ internal static partial class AnnotationCompositor
     {
         var multiply = lighting.Tint == SceneShadowTint.Blackest;
         // Only a Custom tint uses the stored colour. Every other tint shadows in opaque black.
-        var tint = lighting.Tint == SceneShadowTint.Custom ? (uint)lighting.TintBgra : 0xFF000000u;
+        var tint = lighting.Tint == SceneShadowTint.Custom ? lighting.TintBgra : 0xFF000000u;
         // Dividing by 255 lets alpha × strength give coverage from 0 to opacity directly. The
         // multiply mode is held to 70% of that.
         var strength = (float)(opacity * (multiply ? 0.7 : 1) / 255);

@@ -403,7 +403,7 @@ internal static partial class AnnotationCompositor
             var previous = path[Math.Max(0, index - 1)];
             var next = path[Math.Min(point - 1, index + 1)];
             var normal = Perpendicular(next - previous);
-            var half = (float)lengths[index] / total;
+            var half = lengths[index] / total;
             var radius = width * 0.5f;
             leftEdge[index] = path[index] + normal * radius * (1 + 0.025f * noise.Smooth(half * 5, 80));
             rightEdge[index] = path[index] - normal * radius * (1 + 0.025f * noise.Smooth(half * 5, 81));

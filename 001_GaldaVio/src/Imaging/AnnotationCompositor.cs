@@ -594,10 +594,10 @@ internal static partial class AnnotationCompositor
         // A band of 0 means "leave transparent". A measured colour is never 0, because
         // DominantStripColor keeps alpha at least 1. So 0 only arises when that side is not grown
         // or no edge pixel voted.
-        var leftBand = (uint)(style.PasteExpandLeft > 0 && crop.Left < 0 ? edges[0] : 0);
-        var rightBand = (uint)(style.PasteExpandRight > 0 && crop.Right > sourceWidth ? edges[1] : 0);
-        var topBand = (uint)(style.PasteExpandTop > 0 && crop.Top < 0 ? edges[2] : 0);
-        var bottomBand = (uint)(style.PasteExpandBottom > 0 && crop.Bottom > sourceHeight ? edges[3] : 0);
+        var leftBand = style.PasteExpandLeft > 0 && crop.Left < 0 ? edges[0] : 0;
+        var rightBand = style.PasteExpandRight > 0 && crop.Right > sourceWidth ? edges[1] : 0;
+        var topBand = style.PasteExpandTop > 0 && crop.Top < 0 ? edges[2] : 0;
+        var bottomBand = style.PasteExpandBottom > 0 && crop.Bottom > sourceHeight ? edges[3] : 0;
         for (var y = 0; y < crop.Height; y++)
         {
             var sourceY = crop.Top + y;

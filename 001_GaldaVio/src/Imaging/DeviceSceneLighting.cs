@@ -919,7 +919,7 @@ internal static class DeviceSceneLighting
         var alpha = (under >> 24) * free + 255 >> 8;
         // The channels are added without a carry, because in premultiplied source-over each
         // channel sum stays at or below 255.
-        return over + (uint)(blue | (green << 8) | (red << 16) | (alpha << 24));
+        return over + (blue | (green << 8) | (red << 16) | (alpha << 24));
     }
 
     /// <summary>The shadow's premultiplied BGRA for each darkness: black, or the custom tint, at the darkness as alpha, 85% of it for a grey shadow.</summary>

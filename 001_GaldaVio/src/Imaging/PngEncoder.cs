@@ -189,7 +189,7 @@ internal static class PngEncoder
             var upperLeft = index < 4 ? 0 : above[index - 4];
             output[index] = filter switch
             {
-                0 => (byte)value,
+                0 => value,
                 1 => (byte)(value - left),
                 2 => (byte)(value - top),
                 3 => (byte)(value - (left + top >> 1)),

@@ -293,7 +293,7 @@ internal static partial class RecordingAuthoredPresentationRenderer {
             var point = start + i;
             // Coverage is the fraction of the pixel [point, point+1) that lies inside [minimum,
             // maximum]. For example, with minimum 10.25, pixel 10 gets 0.75.
-            var coverage = Math.Clamp(Math.Min(point + 1f, maximum) - Math.Max((float)point, minimum), 0f, 1f);
+            var coverage = Math.Clamp(Math.Min(point + 1f, maximum) - Math.Max(point, minimum), 0f, 1f);
             taps.Coverage[i] = coverage;
             if (coverage > 0) {
                 firstCovered = Math.Min(firstCovered, i);

@@ -186,7 +186,7 @@ internal static class RecordingCursorPresentationRenderer
                 ClipToPresentedContent(canvas, contentRect, normalizedCanvas, context.TargetScale);
                 var pointerPress = settings.ClickEffect is RecordingClickEffectStyle.PointerPress
                     ? ResolvePointerPressState(clickEvents, timestamp100Nanoseconds, context, cancellation)
-                    : (PointerPressState?)null;
+                    : null;
                 if (settings.IsEnabled && hasCursor)
                 {
                     // During a press, the pointer snaps to the recorded press position instead of
@@ -465,7 +465,7 @@ internal static class RecordingCursorPresentationRenderer
             // For example, 30 px in 60 ms gives 500 px/s.
             var pixelsPerSecond = Math.Sqrt((nowX - earlierX) * (nowX - earlierX)
                                             + (nowY - earlierY) * (nowY - earlierY))
-                                  * 10_000_000 / (double)HoverSpeedWindow100Nanoseconds;
+                                  * 10_000_000 / HoverSpeedWindow100Nanoseconds;
             // Smoothstep between the two speeds: slow movement syncs fully,
             // fast movement not at all.
             var headroom = 1 - Math.Clamp(

@@ -88,9 +88,9 @@ internal static class RecordingIntroBackgroundFill
                 var sampleX = Math.Min(width - 1, (int)((i + 0.5) * width / MeanSamplesX));
                 var offset = (sampleY * width + sampleX) * 4;
                 var alpha = (ulong)pixels[offset + 3];
-                red += (ulong)pixels[offset + 2] * alpha;
-                green += (ulong)pixels[offset + 1] * alpha;
-                blue += (ulong)pixels[offset] * alpha;
+                red += pixels[offset + 2] * alpha;
+                green += pixels[offset + 1] * alpha;
+                blue += pixels[offset] * alpha;
                 alphaSum += alpha;
             }
         }

@@ -122,14 +122,14 @@ internal sealed class Tilt3DD2DRenderer : IDisposable
                 TransformOutput = Transform.Output;
                 ShadowOutput = Shadow.Output;
                 shadowClip = new(context.CreateEffect(EffectGuids.Composite));
-                ((ID2D1Properties)shadowClip).SetValue((uint)CompositeProp.Mode, (int)CompositeMode.DestinationIn);
+                shadowClip.SetValue((uint)CompositeProp.Mode, (int)CompositeMode.DestinationIn);
                 shadowClip.InputCount = 2;
                 shadowClip.SetInput(0, ShadowOutput, true);
                 ShadowClip = shadowClip;
                 ClippedShadowOutput = shadowClip.Output;
                 downscale = new(context.CreateEffect(ScaleId));
-                ((ID2D1Properties)downscale).SetValue((uint)ScaleProp.InterpolationMode, (int)ScaleInterpolationMode.HighQualityCubic);
-                ((ID2D1Properties)downscale).SetValue((uint)ScaleProp.BorderMode, (int)BorderMode.Soft);
+                downscale.SetValue((uint)ScaleProp.InterpolationMode, (int)ScaleInterpolationMode.HighQualityCubic);
+                downscale.SetValue((uint)ScaleProp.BorderMode, (int)BorderMode.Soft);
                 // The downscale always reads the surface transform. Whether it is used at all is
                 // decided by SurfaceOutput.
                 downscale.SetInputEffect(0, transform, true);
@@ -159,12 +159,12 @@ internal sealed class Tilt3DD2DRenderer : IDisposable
             {
                 if (_shadowReduction == reduction) return;
                 _shadowReduction = reduction;
-                ((ID2D1Properties)ShadowScale).SetValue((uint)ScaleProp.ScaleSize, new Vector2(reduction));
+                ShadowScale.SetValue((uint)ScaleProp.ScaleSize, new Vector2(reduction));
                 return;
             }
             if (_reduction == reduction) return;
             _reduction = reduction;
-            ((ID2D1Properties)Scale).SetValue((uint)ScaleProp.ScaleSize, new Vector2(reduction));
+            Scale.SetValue((uint)ScaleProp.ScaleSize, new Vector2(reduction));
         }
 
         public void SetSurfaceInterpolation(bool anisotropic)
@@ -172,7 +172,7 @@ internal sealed class Tilt3DD2DRenderer : IDisposable
             var value = anisotropic ? 1 : 0;
             if (_anisotropic == value) return;
             _anisotropic = value;
-            ((ID2D1Properties)Transform).SetValue((uint)Transform3dProp.InterpolationMode, anisotropic
+            Transform.SetValue((uint)Transform3dProp.InterpolationMode, anisotropic
                 ? (int)Transform3DInterpolationMode.Anisotropic : (int)Transform3DInterpolationMode.Cubic);
         }
 
@@ -449,8 +449,8 @@ internal sealed class Tilt3DD2DRenderer : IDisposable
     // A plate that changes continuously is not cached by its scale effects.
     public void SetDynamicPlate(bool dynamic)
     {
-        ((ID2D1Properties)_graphs[0].Scale).SetValue(CachedProperty, !dynamic);
-        ((ID2D1Properties)_graphs[0].ShadowScale).SetValue(CachedProperty, !dynamic);
+        _graphs[0].Scale.SetValue(CachedProperty, !dynamic);
+        _graphs[0].ShadowScale.SetValue(CachedProperty, !dynamic);
     }
 
     /// <summary>
@@ -834,7 +834,7 @@ internal sealed class Tilt3DD2DRenderer : IDisposable
         graph.SetReduction(shadow, (float)minimum);
         matrix = Matrix4x4.CreateScale((float)(1 / minimum), (float)(1 / minimum), 1) * matrix;
         if (!shadow) graph.SetSurfaceInterpolation(anisotropic);
-        ((ID2D1Properties)(shadow ? graph.ShadowTransform : graph.Transform)).SetValue((uint)Transform3dProp.Transform, matrix);
+        (shadow ? graph.ShadowTransform : graph.Transform).SetValue((uint)Transform3dProp.Transform, matrix);
     }
 
     private Vector2 SampleCenter(int index, Tilt3DProjection projection)

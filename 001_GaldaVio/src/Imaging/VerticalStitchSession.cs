@@ -94,7 +94,7 @@ internal sealed class VerticalStitchSession
 
         if (firstFrame.Width > _maximumDimension
             || firstFrame.Height > _maximumDimension
-            || checked((long)frameBytes * 2L + _additionalReservedBytes) > _memoryBudgetBytes)
+            || checked(frameBytes * 2L + _additionalReservedBytes) > _memoryBudgetBytes)
         {
             throw new InvalidDataException("The selected scrolling region exceeds the configured Stitch Session resource budget.");
         }
@@ -293,7 +293,7 @@ internal sealed class VerticalStitchSession
         // The projected canvas size is checked before appending, so EnsureCanvasCapacity does not
         // throw in normal use. The same two-frame reserve is used in both places.
         if (candidateHeight > _maximumDimension
-            || checked((long)frame.Width * candidateHeight * BytesPerPixel + (long)frameBytes * 2L + _additionalReservedBytes) > _memoryBudgetBytes)
+            || checked((long)frame.Width * candidateHeight * BytesPerPixel + frameBytes * 2L + _additionalReservedBytes) > _memoryBudgetBytes)
         {
             return Failure(
                 StitchStepKind.ResourceLimit,
@@ -624,7 +624,7 @@ internal sealed class VerticalStitchSession
     }
 
     private static uint PackPixel(byte[] pixels, int index) =>
-        (uint)pixels[index] |
+        pixels[index] |
         ((uint)pixels[index + 1] << 8) |
         ((uint)pixels[index + 2] << 16) |
         ((uint)pixels[index + 3] << 24);
@@ -655,7 +655,7 @@ internal sealed class VerticalStitchSession
         {
             newSize = checked((int)Math.Min(
                 maximumCanvasBytes,
-                Math.Max((long)requiredBytes, (long)newSize * 2L)));
+                Math.Max(requiredBytes, newSize * 2L)));
 
             if (newSize < requiredBytes)
             {

@@ -352,7 +352,7 @@ internal sealed partial class AnnotationEditorForm
         SyncRedactionInspector(privacy, defaultPrivacy);
         // Strength is clamped as an int to the control's whole-number range and only then
         // converted to decimal.
-        _inspectorPrivacyStrength.Value = (decimal)Math.Clamp(
+        _inspectorPrivacyStrength.Value = Math.Clamp(
             privacy?.Strength ?? _editorState.DefaultPrivacyStrength,
             decimal.ToInt32(_inspectorPrivacyStrength.Minimum),
             decimal.ToInt32(_inspectorPrivacyStrength.Maximum));

@@ -708,7 +708,7 @@ internal sealed partial class AnnotationEditorForm : Form
                 _editorState.DefaultColorBgra,
                 _editorState.DefaultImageBorder ? Math.Max(1, _editorState.DefaultStrokeWidth) : 0,
                 _editorState.DefaultImageShadow,
-                (byte)_legacyInspectorBuiltDpi,
+                _legacyInspectorBuiltDpi,
                 14,
                 8,
                 8)

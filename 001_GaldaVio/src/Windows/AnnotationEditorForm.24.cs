@@ -382,8 +382,8 @@ internal sealed partial class AnnotationEditorForm : Form
         var turns = GetCanvasStyle().RotationQuarterTurns;
         // One or three quarter turns swap width and height. Two turns keep them.
         return (turns is 1 or 3
-            ? (Width: (double)crop.Height, Height: (double)crop.Width)
-            : (Width: (double)crop.Width, Height: (double)crop.Height));
+            ? (Width: crop.Height, Height: crop.Width)
+            : (Width: crop.Width, Height: crop.Height));
     }
 
     CanvasPresentationGeometry GetCanvasPresentationGeometry()
@@ -425,10 +425,10 @@ internal sealed partial class AnnotationEditorForm : Form
         // applied after rotation, in oriented axes.
         var (x, y, orientedWidth, orientedHeight) = style.RotationQuarterTurns switch
         {
-            1 => (crop.Height - relativeY, relativeX, (double)crop.Height, (double)crop.Width),
-            2 => (crop.Width - relativeX, crop.Height - relativeY, (double)crop.Width, (double)crop.Height),
-            3 => (relativeY, crop.Width - relativeX, (double)crop.Height, (double)crop.Width),
-            _ => (relativeX, relativeY, (double)crop.Width, (double)crop.Height)
+            1 => (crop.Height - relativeY, relativeX, crop.Height, crop.Width),
+            2 => (crop.Width - relativeX, crop.Height - relativeY, crop.Width, crop.Height),
+            3 => (relativeY, crop.Width - relativeX, crop.Height, crop.Width),
+            _ => (relativeX, relativeY, crop.Width, crop.Height)
         };
         if (style.FlipHorizontal) x = orientedWidth - x;
         if (style.FlipVertical) y = orientedHeight - y;

@@ -26,10 +26,10 @@ internal sealed partial class AnnotationEditorForm : Form
         if (slider != null && slider.Capture)
           this._lightSliderDrag = true;
       }
-      this.ApplyInspectorCanvas((Func<CanvasVisualStyle, CanvasVisualStyle>) (style => style with
+      this.ApplyInspectorCanvas(style => style with
       {
         Lighting = row.Write(style.Lighting, value) with { Preset = SceneLightPreset.Custom }
-      }));
+      });
       this.PatchTilt3DFrameLighting();
       // The preset list is cleared while the sync flag is set, so this change does not start the
       // preset handler again.
@@ -63,13 +63,13 @@ internal sealed partial class AnnotationEditorForm : Form
       if (this._syncingInspector || !this._editorState.BaseImageSelected || this._lightTint.SelectedIndex < 0)
         return;
       SceneShadowTint tint = AnnotationEditorForm.LightTints[this._lightTint.SelectedIndex];
-      this.ApplyInspectorCanvas((Func<CanvasVisualStyle, CanvasVisualStyle>) (style => style with
+      this.ApplyInspectorCanvas(style => style with
       {
         Lighting = style.Lighting with
         {
           Tint = tint
         }
-      }));
+      });
       this.PatchTilt3DFrameLighting();
       this.SyncInspector();
     }
@@ -80,17 +80,17 @@ internal sealed partial class AnnotationEditorForm : Form
         return;
       using (EditorColorPickerDialog colorPickerDialog = new EditorColorPickerDialog(AnnotationEditorForm.ToDrawingColor(this.GetCanvasStyle().Lighting.TintBgra), this._editorTheme, "Choose shadow colour"))
       {
-        if (colorPickerDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
+        if (colorPickerDialog.ShowDialog(this) != DialogResult.OK)
           return;
         uint colour = AnnotationEditorForm.ToOpaqueBgra(colorPickerDialog.SelectedColor);
-        this.ApplyInspectorCanvas((Func<CanvasVisualStyle, CanvasVisualStyle>) (style => style with
+        this.ApplyInspectorCanvas(style => style with
         {
           Lighting = (style.Lighting with
           {
             Tint = SceneShadowTint.Custom,
             TintBgra = colour
           })
-        }));
+        });
         this.PatchTilt3DFrameLighting();
         this.SyncInspector();
       }
@@ -107,21 +107,21 @@ internal sealed partial class AnnotationEditorForm : Form
         MaximumTileDip = 44,
         ShowLabels = false
       };
-      modernSwatchGrid.SetItems((IEnumerable<SwatchItem>) ((IEnumerable<LoupeLensShape>) AnnotationEditorForm.LoupeShapes).Select<LoupeLensShape, SwatchItem>((Func<LoupeLensShape, SwatchItem>) (shape => new SwatchItem(shape.ToString(), AnnotationEditorForm.LoupeShapeName(shape), (string) null))));
+      modernSwatchGrid.SetItems(AnnotationEditorForm.LoupeShapes.Select<LoupeLensShape, SwatchItem>(shape => new SwatchItem(shape.ToString(), AnnotationEditorForm.LoupeShapeName(shape), null)));
       modernSwatchGrid.SelectId(LoupeLensShape.Circle.ToString());
       modernSwatchGrid.TilePainter = new SwatchTilePainter(this.PaintLoupeShapeTile);
       // The cached GraphicsPath objects belong to the form, so they are disposed together with the
       // grid that paints them.
-      modernSwatchGrid.Disposed += (EventHandler) ((_, __) => this.DisposeLoupeShapeTilePaths());
-      modernSwatchGrid.SelectedIndexChanged += (EventHandler) ((_, __) => this.ApplyInspectorLoupeShape());
+      modernSwatchGrid.Disposed += (_, __) => this.DisposeLoupeShapeTilePaths();
+      modernSwatchGrid.SelectedIndexChanged += (_, __) => this.ApplyInspectorLoupeShape();
       this._inspectorLoupeShape = modernSwatchGrid;
-      flow.Controls.Add((Control) modernSwatchGrid);
+      flow.Controls.Add(modernSwatchGrid);
       this._inspectorLoupeChromaticLabel = AnnotationEditorForm.AddInspectorLabel(flow, "Chromatic aberration (%)");
-      this._inspectorLoupeChromatic = AnnotationEditorForm.CreateInspectorNumber((Decimal) 0, new Decimal(100), new Decimal(50), new Decimal(5), 0);
+      this._inspectorLoupeChromatic = AnnotationEditorForm.CreateInspectorNumber(0, new Decimal(100), new Decimal(50), new Decimal(5), 0);
       this._inspectorLoupeChromatic.AccessibleName = "Chromatic aberration";
-      this._inspectorLoupeChromatic.ValueChanged += (EventHandler) ((_, __) => this.ApplyInspectorLoupeChromatic());
-      this.WireInspectorContinuousEdit((Control) this._inspectorLoupeChromatic);
-      flow.Controls.Add((Control) this._inspectorLoupeChromatic);
+      this._inspectorLoupeChromatic.ValueChanged += (_, __) => this.ApplyInspectorLoupeChromatic();
+      this.WireInspectorContinuousEdit(this._inspectorLoupeChromatic);
+      flow.Controls.Add(this._inspectorLoupeChromatic);
     }
 
     private static string LoupeShapeName(LoupeLensShape shape)
@@ -185,14 +185,14 @@ internal sealed partial class AnnotationEditorForm : Form
       for (int index = 0; index < this._loupeShapeTilePaths.Length; ++index)
       {
         this._loupeShapeTilePaths[index]?.Dispose();
-        this._loupeShapeTilePaths[index] = (GraphicsPath) null;
+        this._loupeShapeTilePaths[index] = null;
       }
     }
 
     private void SyncInspectorLoupe(LoupeAnnotation loupe, bool enabled)
     {
       this._inspectorLoupeShape.Enabled = enabled;
-      ((Control) this._inspectorLoupeChromatic).Enabled = enabled;
+      this._inspectorLoupeChromatic.Enabled = enabled;
       this._inspectorLoupeShape.SelectId((loupe?.Shape ?? this._editorState.DefaultLoupeShape).ToString());
       // The stored aberration is a fraction from 0 to 1 and the control shows percent, so it is
       // rounded and clamped to the control's range. For example, 0.333 is shown as 33.
@@ -201,8 +201,8 @@ internal sealed partial class AnnotationEditorForm : Form
 
     private void SetLoupeInspectorVisible(bool visible)
     {
-      AnnotationEditorForm.SetInspectorFieldVisible((Control) this._inspectorLoupeShapeLabel, (Control) this._inspectorLoupeShape, visible);
-      AnnotationEditorForm.SetInspectorFieldVisible((Control) this._inspectorLoupeChromaticLabel, (Control) this._inspectorLoupeChromatic, visible);
+      AnnotationEditorForm.SetInspectorFieldVisible(this._inspectorLoupeShapeLabel, this._inspectorLoupeShape, visible);
+      AnnotationEditorForm.SetInspectorFieldVisible(this._inspectorLoupeChromaticLabel, this._inspectorLoupeChromatic, visible);
     }
 
     private void ApplyInspectorLoupeShape()
@@ -211,7 +211,7 @@ internal sealed partial class AnnotationEditorForm : Form
       if (this._syncingInspector || !Enum.TryParse<LoupeLensShape>(this._inspectorLoupeShape.SelectedId, out result))
         return;
       if (this.GetSelected() is LoupeAnnotation selected)
-        this.ApplyInspectorObject((AnnotationObject) selected, (Func<AnnotationObject, AnnotationObject>) (annotation =>
+        this.ApplyInspectorObject(selected, annotation =>
         {
           LoupeAnnotation loupe = (LoupeAnnotation) annotation;
           AnnotationRect lens = loupe.LensRect.Normalize();
@@ -221,7 +221,7 @@ internal sealed partial class AnnotationEditorForm : Form
           {
             Shape = result
           }, AnnotationEditorForm.FitLoupeLens(new AnnotationPoint(lens.Left + lens.Width / 2.0, lens.Top + lens.Height / 2.0), Math.Max(lens.Width, lens.Height), result), loupe.ZoomFactor);
-        }));
+        });
       else
       {
         // With nothing selected, the value is saved only as a loupe tool default, and only while
@@ -240,10 +240,10 @@ internal sealed partial class AnnotationEditorForm : Form
       // 0.5.
       double value = Decimal.ToDouble(this._inspectorLoupeChromatic.Value) / 100.0;
       if (this.GetSelected() is LoupeAnnotation selected)
-        this.ApplyInspectorObject((AnnotationObject) selected, (Func<AnnotationObject, AnnotationObject>) (annotation => (AnnotationObject) ((LoupeAnnotation) annotation with
+        this.ApplyInspectorObject(selected, annotation => (LoupeAnnotation) annotation with
         {
           ChromaticAberration = value
-        })));
+        });
       else
       {
         if (this._editorState.BaseImageSelected || this._editorState.Tool != EditorTool.Loupe)
@@ -324,15 +324,15 @@ internal sealed partial class AnnotationEditorForm : Form
     private void BuildQuickStyleBar(Panel row)
     {
       AnnotationEditorForm.QuickStyleBar quickStyleBar = new AnnotationEditorForm.QuickStyleBar();
-      ((Control) quickStyleBar).Visible = false;
+      quickStyleBar.Visible = false;
       quickStyleBar.ApplyTheme(this._editorTheme);
       quickStyleBar.SizeClicked += new Action<AnnotationEditorForm.QuickSize>(this.ApplyQuickSize);
       quickStyleBar.ColorClicked += new Action(this.ShowQuickColorPopup);
       quickStyleBar.TextCellClicked += new Action<AnnotationEditorForm.QuickCell>(this.ShowQuickTextPopup);
-      quickStyleBar.HoverChanged += (Action<string>) (text => this.SetEditorToolTipIfChanged((Control) quickStyleBar, text));
+      quickStyleBar.HoverChanged += text => this.SetEditorToolTipIfChanged(quickStyleBar, text);
       this._quickStyleBar = quickStyleBar;
-      row.Controls.Add((Control) quickStyleBar);
-      row.Resize += (EventHandler) ((_, __) => this.LayoutQuickStyleBar());
+      row.Controls.Add(quickStyleBar);
+      row.Resize += (_, __) => this.LayoutQuickStyleBar();
       this.EditorMetrics(new Action(this.LayoutQuickStyleBar));
     }
 
@@ -341,7 +341,7 @@ internal sealed partial class AnnotationEditorForm : Form
       AnnotationEditorForm.QuickStyleBar quickStyleBar = this._quickStyleBar;
       if (quickStyleBar == null || quickStyleBar.Parent is not Control parent)
         return;
-      int minimumLeft = ((Control) this._editMostUsedButton).Right + this.ScaleEditorMetric(12);
+      int minimumLeft = this._editMostUsedButton.Right + this.ScaleEditorMetric(12);
       int width = quickStyleBar.FitWidth(Math.Max(this.ScaleEditorMetric(160), parent.ClientSize.Width - minimumLeft - this.ScaleEditorMetric(8)));
       int height = this.ScaleEditorMetric(34);
       // The bar is centred in the row, but it is never placed over the most-used button and its
@@ -418,7 +418,7 @@ internal sealed partial class AnnotationEditorForm : Form
       List<AnnotationObject> list = this.QuickStyleObjects();
       // The primary object is the focused selection when there is one, and otherwise the first
       // object of a multi-selection.
-      AnnotationObject selected = list.Count != 0 ? this.GetSelected() ?? list[0] : (AnnotationObject) null;
+      AnnotationObject selected = list.Count != 0 ? this.GetSelected() ?? list[0] : null;
       EditorTool? sizeTool = new EditorTool?();
       double? sizeValue = new double?();
       bool anyColor;
@@ -463,9 +463,9 @@ internal sealed partial class AnnotationEditorForm : Form
       }
       AnnotationEditorForm.QuickSize? quickSize = sizeTool.HasValue && sizeValue.HasValue ? AnnotationEditorForm.NearestQuickSize(sizeTool.GetValueOrDefault(), sizeValue.GetValueOrDefault()) : new AnnotationEditorForm.QuickSize?();
       TextAnnotation text = AnnotationEditorForm.QuickStyleText(list, selected);
-      AnnotationEditorForm.QuickTextState textState = text != null ? this.BuildQuickTextState(text) : (AnnotationEditorForm.QuickTextState) null;
+      AnnotationEditorForm.QuickTextState textState = text != null ? this.BuildQuickTextState(text) : null;
       bool changed = quickStyleBar.SetState(sizeTool.HasValue, quickSize, anyColor, AnnotationEditorForm.ToDrawingColor(primaryColor), textState);
-      ((Control) quickStyleBar).Visible = sizeTool.HasValue || anyColor;
+      quickStyleBar.Visible = sizeTool.HasValue || anyColor;
       if (!changed)
         return;
       this.LayoutQuickStyleBar();
@@ -549,14 +549,14 @@ internal sealed partial class AnnotationEditorForm : Form
       // tool is the loupe. With a selection, they are limited to the loupe only when every
       // size-capable object in it is a loupe; a selection with no size-capable objects also counts
       // as loupe-only, since All is true on an empty sequence.
-      bool loupeOnly = source.Count > 0 ? source.Where<AnnotationObject>(new Func<AnnotationObject, bool>(AnnotationEditorForm.SupportsQuickSize)).All<AnnotationObject>((Func<AnnotationObject, bool>) (annotation => annotation is LoupeAnnotation)) : (quickStyleDefaultsTool = this.QuickStyleDefaultsTool).HasValue && quickStyleDefaultsTool.GetValueOrDefault() == EditorTool.Loupe;
+      bool loupeOnly = source.Count > 0 ? source.Where<AnnotationObject>(new Func<AnnotationObject, bool>(AnnotationEditorForm.SupportsQuickSize)).All<AnnotationObject>(annotation => annotation is LoupeAnnotation) : (quickStyleDefaultsTool = this.QuickStyleDefaultsTool).HasValue && quickStyleDefaultsTool.GetValueOrDefault() == EditorTool.Loupe;
       this.StoreQuickSizeDefaults(size, loupeOnly);
       this.CommitQuickStyleReplacements(replacements);
     }
 
     private void StoreQuickSizeDefaults(AnnotationEditorForm.QuickSize size, bool loupeOnly)
     {
-      SettingsGate.Mutate(this._settings, (Action<AppSettings>) (settings =>
+      SettingsGate.Mutate(this._settings, settings =>
       {
         if (loupeOnly)
         {
@@ -576,7 +576,7 @@ internal sealed partial class AnnotationEditorForm : Form
           // level.
           settings.EditorSharedSizeLevel = new double?();
         }
-      }));
+      });
       this.QueueEditorSettingsSave();
     }
 
@@ -610,7 +610,7 @@ internal sealed partial class AnnotationEditorForm : Form
     private AnnotationObject FitEditedText(AnnotationObject annotation)
     {
       if (this.TextEditActive && annotation is TextAnnotation text && this._textEditId.HasValue && text.Id == this._textEditId.GetValueOrDefault())
-        return (AnnotationObject) this.FitTextBlock(text);
+        return this.FitTextBlock(text);
       return annotation;
     }
 
@@ -630,7 +630,7 @@ internal sealed partial class AnnotationEditorForm : Form
       lock (this._settings)
         recent = this._settings.EditorRecentAnnotationColors.Select<uint, Color>(new Func<uint, Color>(AnnotationEditorForm.ToDrawingColor)).ToList<Color>();
       AnnotationEditorForm.QuickColorPopup popup = new AnnotationEditorForm.QuickColorPopup(this._editorTheme, baseColor, EditorColorPickerDialog.QuickColorChoices(this._editorTheme), recent, bar.DeviceDpi);
-      popup.ColorChanging += (Action<Color>) (color =>
+      popup.ColorChanging += color =>
       {
         if (!this.TextEditActive)
         {
@@ -642,39 +642,39 @@ internal sealed partial class AnnotationEditorForm : Form
           this._quickColorEditBefore = new EditorSnapshot?(editorSnapshot);
         }
         this.ApplyQuickColor(AnnotationEditorForm.ToOpaqueBgra(color), true);
-      });
-      popup.ColorCommitted += (Action<Color, bool>) ((color, close) =>
+      };
+      popup.ColorCommitted += (color, close) =>
       {
         this.ApplyQuickColor(AnnotationEditorForm.ToOpaqueBgra(color), false);
         if (!close)
           return;
         popup.Close();
-      });
-      popup.MoreColorsRequested += (Action) (() =>
+      };
+      popup.MoreColorsRequested += () =>
       {
         popup.Close();
-        ((Control) this).BeginInvoke((Delegate) new Action(this.ChooseQuickColorInDialog));
-      });
-      popup.Closed += (ToolStripDropDownClosedEventHandler) ((_, __) =>
+        this.BeginInvoke((Delegate) new Action(this.ChooseQuickColorInDialog));
+      };
+      popup.Closed += (_, __) =>
       {
         if (this.CommitQuickColorEdit())
           this.SyncInspector();
         if (this._quickColorPopup == popup)
-          this._quickColorPopup = (AnnotationEditorForm.QuickColorPopup) null;
+          this._quickColorPopup = null;
         // The open cell is cleared only if it still marks the colour cell, so a different cell
         // opened in the meantime is not closed.
         if (bar.OpenCell == 3)
           bar.OpenCell = -1;
         this.NoteQuickPopupClosed(AnnotationEditorForm.QuickCell.Color);
         this.ReleaseQuickTextEdit();
-        ((Control) this).BeginInvoke((Delegate) new Action(((System.ComponentModel.Component) popup).Dispose));
-      });
+        this.BeginInvoke((Delegate) new Action(popup.Dispose));
+      };
       this._quickColorPopup = popup;
       this.HoldQuickTextEdit();
       bar.OpenCell = 3;
       EditorPopupMotion.Attach(popup);
       Rectangle rectangle = bar.CellBounds(3);
-      popup.Show((Control) bar, new Point(rectangle.Left + rectangle.Width / 2 - ((Control) popup).PreferredSize.Width / 2, bar.Height + this.ScaleEditorMetric(6)));
+      popup.Show(bar, new Point(rectangle.Left + rectangle.Width / 2 - popup.PreferredSize.Width / 2, bar.Height + this.ScaleEditorMetric(6)));
     }
 
     private void ChooseQuickColorInDialog()
@@ -684,7 +684,7 @@ internal sealed partial class AnnotationEditorForm : Form
         return;
       using (EditorColorPickerDialog colorPickerDialog = new EditorColorPickerDialog(quickStyleBar.CurrentColor, this._editorTheme, "Choose annotation color"))
       {
-        if (colorPickerDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
+        if (colorPickerDialog.ShowDialog(this) != DialogResult.OK)
           return;
         this.ApplyQuickColor(AnnotationEditorForm.ToOpaqueBgra(colorPickerDialog.SelectedColor), false);
       }

@@ -146,7 +146,7 @@ internal sealed partial class AnnotationEditorForm : Form
             // x in the low word, y in the high word.
             if (m.Msg == WmLButtonDown
                 && owner.BeginTilt3DSelection(
-                    new Point((int)(short)(nint)m.LParam, (int)(short)((nint)m.LParam >> 16))))
+                    new Point((short)m.LParam, (short)(m.LParam >> 16))))
             {
                 // Remembers that this press was swallowed, so the matching button-up or capture
                 // loss is also swallowed and the default handler never sees an unpaired up.

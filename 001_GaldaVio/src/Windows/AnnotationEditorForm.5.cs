@@ -110,8 +110,8 @@ internal sealed partial class AnnotationEditorForm
     {
         // Presets attach only when the size label and the thickness row share one flow panel;
         // otherwise the inspector is left unchanged.
-        if (((Control)_inspectorSizeLabel).Parent is not FlowLayoutPanel flow
-            || ((Control)_inspectorThickness).Parent is not Panel sizeRow
+        if (_inspectorSizeLabel.Parent is not FlowLayoutPanel flow
+            || _inspectorThickness.Parent is not Panel sizeRow
             || sizeRow.Parent != flow)
             return;
 
@@ -254,16 +254,16 @@ internal sealed partial class AnnotationEditorForm
     {
         // Returns when there is no flow host, and also when the cards already exist, so calling it
         // again adds no duplicate section.
-        if (((Control)_inspectorTitle).Parent is not FlowLayoutPanel flow || _upscalerPreviewCards.Count > 0)
+        if (_inspectorTitle.Parent is not FlowLayoutPanel flow || _upscalerPreviewCards.Count > 0)
         {
             return;
         }
 
         _enhancementToggleButton = CreateInspectorActionButton("Enhance ▸");
-        ((Control)_enhancementToggleButton).Font = _inspectorActionFont;
-        ((Control)_enhancementToggleButton).Width = 270;
-        ((Control)_enhancementToggleButton).AccessibleName = "Show Enhance options";
-        ((Control)_enhancementToggleButton).Click += (_, _) => ToggleEnhancementSection();
+        _enhancementToggleButton.Font = _inspectorActionFont;
+        _enhancementToggleButton.Width = 270;
+        _enhancementToggleButton.AccessibleName = "Show Enhance options";
+        _enhancementToggleButton.Click += (_, _) => ToggleEnhancementSection();
 
         _enhancementDetailsHost = new FlowLayoutPanel
         {
@@ -288,10 +288,10 @@ internal sealed partial class AnnotationEditorForm
             Font = hintFont
         };
         _enhancementCompareButton = CreateInspectorActionButton("Compare methods…");
-        ((Control)_enhancementCompareButton).Font = _inspectorActionFont;
-        ((Control)_enhancementCompareButton).Width = 270;
-        ((Control)_enhancementCompareButton).AccessibleName = "Compare enhancement methods";
-        ((Control)_enhancementCompareButton).Click += (_, _) => ToggleEnhancementComparison();
+        _enhancementCompareButton.Font = _inspectorActionFont;
+        _enhancementCompareButton.Width = 270;
+        _enhancementCompareButton.AccessibleName = "Compare enhancement methods";
+        _enhancementCompareButton.Click += (_, _) => ToggleEnhancementComparison();
         _enhancementPreviewHost = new FlowLayoutPanel
         {
             Width = 270,

@@ -605,7 +605,7 @@ internal sealed class CaptureHistoryForm : ModernChromeForm
     /// </summary>
     private static void SendMessage(nint handle, int message, int wParam, int lParam)
     {
-        SendMessage(handle, message, (nint)wParam, (nint)lParam);
+        SendMessage(handle, message, wParam, lParam);
     }
 
     protected override void OnHandleCreated(EventArgs eventArgs)

@@ -220,7 +220,7 @@ internal sealed class CompositionTileMotion : IDisposable
         {
             // Policy changes may arrive from another thread, so the release is marshalled to the
             // control's UI thread.
-            _anchor.BeginInvoke((Action)Release);
+            _anchor.BeginInvoke(Release);
             return;
         }
         Release();

@@ -353,7 +353,7 @@ internal static class GaldaVioIcons
         var iconSize = Math.Min(20f * scale, Math.Min(control.Width, control.Height) - 8f * scale);
         var textWidth = iconOnly
             ? 0f
-            : Math.Min((float)AppTypography.MeasureSingleLine(graphics, control.Text, control.Font).Width, Math.Max(0f, control.Width - iconSize - 22f * scale));
+            : Math.Min(AppTypography.MeasureSingleLine(graphics, control.Text, control.Font).Width, Math.Max(0f, control.Width - iconSize - 22f * scale));
         var gap = textWidth > 0f ? 6f * scale : 0f;
         // The icon, gap and label are centred together as one group.
         var left = (control.Width - iconSize - gap - textWidth) / 2f;

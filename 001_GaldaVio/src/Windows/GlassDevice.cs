@@ -119,7 +119,7 @@ internal static class GlassDevice
         Vortice.Direct3D11.ID3D11Device device, byte[] bytecode)
     {
         fixed (byte* value = bytecode)
-            return device.CreateComputeShader((void*)value, (uint)bytecode.Length, null);
+            return device.CreateComputeShader(value, (uint)bytecode.Length, null);
     }
 
     private static byte[] LoadBytecode(string suffix)

@@ -253,7 +253,7 @@ internal sealed class ModernReadOnlyTextArea : UserControl
             // never collapsed.
             if (_editor.TextLength > 0 && !_editor.Capture)
             {
-                _editor.BeginInvoke((Action)delegate
+                _editor.BeginInvoke(delegate
                 {
                     if (_editor.IsDisposed)
                     {
@@ -263,7 +263,7 @@ internal sealed class ModernReadOnlyTextArea : UserControl
                     // after GotFocus; a single deferral can run before it and leave everything
                     // selected. The selection is cleared only when it still spans the whole text,
                     // so a deliberate partial selection survives.
-                    _editor.BeginInvoke((Action)delegate
+                    _editor.BeginInvoke(delegate
                     {
                         if (!_editor.IsDisposed && !_editor.Capture && _editor.SelectionLength == _editor.TextLength)
                         {
@@ -474,7 +474,7 @@ internal sealed class ModernReadOnlyTextArea : UserControl
         {
             return;
         }
-        BeginInvoke((Action)UpdateScrollState);
+        BeginInvoke(UpdateScrollState);
     }
 }
 

@@ -784,19 +784,19 @@ internal sealed partial class NativeAreaPickerWindow : IDisposable
         switch (message)
         {
             // WM_ERASEBKGND: never erase the background.
-            case 0x0014: return (nint)1;
+            case 0x0014: return 1;
             case NativeMethods.WmPaint:
                 Paint();
                 return 0;
             case NativeMethods.WmMouseActivate:
-                return (nint)(AreaPickerSession.DebugNoActivate ? NativeMethods.MaNoActivate : NativeMethods.MaActivate);
+                return AreaPickerSession.DebugNoActivate ? NativeMethods.MaNoActivate : NativeMethods.MaActivate;
             case NativeMethods.WmSetCursor:
                 int cursorId = _session.CursorId();
                 // 32515: IDC_CROSS.
                 NativeMethods.SetCursor(cursorId == 32515
                     ? _crosshair
                     : NativeMethods.LoadCursor(0, new nint(cursorId)));
-                return (nint)1;
+                return 1;
             case NativeMethods.WmLeftButtonDown:
                 _session.PressLeft(AreaPickerSession.ToDesktopPoint(_display, lParam), window);
                 return 0;
@@ -827,7 +827,7 @@ internal sealed partial class NativeAreaPickerWindow : IDisposable
     private void HandleKeyDown(uint key, nint lParam)
     {
         // Bit 30 of lParam is set for auto-repeat, so holding C sends it to the session only once.
-        if (key == (uint)'C' && (lParam.ToInt64() & 0x40000000) != 0) return;
+        if (key == 'C' && (lParam.ToInt64() & 0x40000000) != 0) return;
         if (key == NativeMethods.VkShift)
         {
             _shiftDown = true;

@@ -178,7 +178,7 @@ internal static class RecordingEditorAudioPreviewFile
             var outputSampleIndex = checked(decodedStart + overlapStart);
             // The write offset is the header size plus the project frame times BlockAlign, which
             // keeps the audio aligned with the timeline.
-            output.Position = checked(WavHeaderBytes + outputSampleIndex * (long)format.BlockAlign);
+            output.Position = checked(WavHeaderBytes + outputSampleIndex * format.BlockAlign);
             output.Write(pcm);
         }
     }

@@ -291,7 +291,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm {
         RecordingEditSourceInfo source = _source;
         // The Maximum is rounded to milliseconds to match DecimalPlaces = 3 and is never below
         // 0.001. A zero-length source still gets a valid, non-empty range.
-        decimal duration = Math.Max(0.001m, (decimal)source.Duration100Nanoseconds / 10_000_000m);
+        decimal duration = Math.Max(0.001m, source.Duration100Nanoseconds / 10_000_000m);
         ModernNumberBox start = CreateTimeEditor(theme, 190, duration, 0, "Trim start in seconds");
         ModernNumberBox end = CreateTimeEditor(theme, 314, duration, duration, "Trim end in seconds");
         return (start, end);

@@ -71,7 +71,7 @@ internal sealed partial class RecordingEditorForm : ModernChromeForm
             builder.Append(", Lighting = ");
             // Lighting is appended as an object, which boxes the value and relies on its own
             // ToString.
-            builder.Append((object)Lighting);
+            builder.Append(Lighting);
             builder.Append(", Geometry = ");
             builder.Append(Geometry.ToString());
             builder.Append(", Width = ");

@@ -202,7 +202,7 @@ internal sealed partial class RecordingEditorForm:ModernChromeForm
         rows.AddEvenRow([importButton,removeButton],2,8,null,18);
         // Long LUT names can wrap, so the rows are laid out again whenever the readout text changes.
         _filterLutName=AddFilterNote(card,FilterLutLabel(),gapBeforeDip:6,height:38);
-        ((Control)_filterLutName).TextChanged+=(_,_)=>rows.Apply(card.Width);
+        _filterLutName.TextChanged+=(_,_)=>rows.Apply(card.Width);
         AddFilterNumber(card,"LUT strength %",6,0,100,s=>s.LutAmount,(s,v)=>s with{LutAmount=v});
         var lutNote=AddFilterNote(card,"SDR 3D .cube only · size 2–33. Use LUTs made for sRGB display input; log/HDR LUTs need conversion first.",gapBeforeDip:8,height:56);
         var resetButton=AddFilterButton(card,"Reset filters",()=>SetStudioFilters(RecordingPostProcessingSettings.Default));

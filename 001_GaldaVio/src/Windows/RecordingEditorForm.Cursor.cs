@@ -112,7 +112,7 @@ internal sealed partial class RecordingEditorForm
         _cursorIdleSeconds.Increment = 0.5M;
         // The stored timeout is in 100 ns ticks; 10,000,000 ticks make one second, so 25,000,000
         // shows as 2.5.
-        _cursorIdleSeconds.Value = (decimal)_state.Cursor.IdleTimeout100Nanoseconds / 10_000_000M;
+        _cursorIdleSeconds.Value = _state.Cursor.IdleTimeout100Nanoseconds / 10_000_000M;
         _cursorIdleSeconds.AccessibleName = "Cursor inactivity seconds before fading out";
         _cursorIdleSeconds.Enabled = cursorAvailable && _state.Cursor.HideWhenIdle;
         card.Controls.Add(_cursorIdleSeconds);
@@ -281,7 +281,7 @@ internal sealed partial class RecordingEditorForm
             // These editors are created together with the speed box, so one null check covers the
             // whole group.
             _cursorHideWhenIdle.Checked = _state.Cursor.HideWhenIdle;
-            _cursorIdleSeconds.Value = (decimal)_state.Cursor.IdleTimeout100Nanoseconds / 10_000_000M;
+            _cursorIdleSeconds.Value = _state.Cursor.IdleTimeout100Nanoseconds / 10_000_000M;
             // Unlike the other paths this leaves the editing-enabled flag to the style box's
             // current state.
             _cursorIdleSeconds.Enabled = _cursorStyle?.Enabled == true && _state.Cursor.HideWhenIdle;

@@ -283,7 +283,7 @@ internal sealed partial class RecordingEditorForm
         _videoDeviceAngleThumbnails = new Bitmap[device.Angles.Count];
         foreach (SolidBrush oldBrush in _videoDeviceColourBrushes) oldBrush.Dispose();
         _videoDeviceColourBrushes = device.Colours
-            .Select(colour => new SolidBrush(Color.FromArgb((int)colour.Swatch.Red, (int)colour.Swatch.Green, (int)colour.Swatch.Blue)))
+            .Select(colour => new SolidBrush(Color.FromArgb(colour.Swatch.Red, colour.Swatch.Green, colour.Swatch.Blue)))
             .ToArray();
 
         _videoDeviceAngles.SetItems(device.Angles.Select(angle =>

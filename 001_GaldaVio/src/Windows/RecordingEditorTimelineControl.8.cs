@@ -527,11 +527,11 @@ internal sealed partial class RecordingEditorTimelineControl : SysWin.Control, I
             // still frame-aligned.
             long candidateTimestamp = this.SnapSourceTimestampToFrame(item);
             float candidatePosition = this.SourceTimestampToPosition(candidateTimestamp, laneBounds);
-            float distance = Math.Abs((float)pointerX - candidatePosition);
+            float distance = Math.Abs(pointerX - candidatePosition);
             // The nearest candidate within the pixel threshold wins, and the first one wins a tie.
             // The distance is measured in screen pixels, so the pull feels the same at every zoom
             // level.
-            if (distance <= (float)this.EdgeSnapThresholdPixels && distance < bestDistance)
+            if (distance <= this.EdgeSnapThresholdPixels && distance < bestDistance)
             {
                 bestDistance = distance;
                 result = candidateTimestamp;

@@ -545,7 +545,7 @@ internal sealed partial class RecordingEditorTimelineControl : Control, IThemedC
             rowsLeft,
             HeaderHeight,
             Math.Max(1f, viewportRight - rowsLeft),
-            Math.Max(1f, (float)(Height - HeaderHeight)));
+            Math.Max(1f, Height - HeaderHeight));
         // The scroll is clamped here again, so a stale offset after a resize or track change still
         // gives a valid layout.
         var maximumVerticalScroll = CalculateMaximumVerticalScroll((int)Math.Floor(rowsViewport.Height));

@@ -814,8 +814,8 @@ internal sealed class RecordingHudForm : ModernChromeForm
             // For a multi-slice area, the monitor holding the largest slice by pixel area wins.
             // The long casts keep width × height from overflowing int.
             return source.AreaSelection.Slices
-                .OrderByDescending(slice => (long)slice.DestinationBounds.Width *
-                    (long)slice.DestinationBounds.Height)
+                .OrderByDescending(slice => slice.DestinationBounds.Width *
+                    slice.DestinationBounds.Height)
                 .Select(slice => slice.Display.MonitorHandle)
                 .FirstOrDefault(source.Display.MonitorHandle);
         }

@@ -48,7 +48,7 @@ internal sealed class RecordingHudHost : IDisposable
         {
             // The form is closed from its own thread; an exception is caught when the window
             // handle is already gone.
-            try { form.BeginInvoke((Action)form.Complete); }
+            try { form.BeginInvoke(form.Complete); }
             catch (InvalidOperationException) { }
         }
         // Never joins itself, which would deadlock, and waits at most one second; the thread is a

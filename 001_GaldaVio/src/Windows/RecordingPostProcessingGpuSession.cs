@@ -172,8 +172,8 @@ internal sealed partial class RecordingPostProcessingGpuSession : IDisposable
         var field = _grain.Resolve(width, height, timestamp, settings, cancellation);
         // FieldGeometry.Z and W carry the grain field size; grain-space convolutions dispatch over
         // these.
-        _parameters.FieldGeometry.Z = (float)field.Width;
-        _parameters.FieldGeometry.W = (float)field.Height;
+        _parameters.FieldGeometry.Z = field.Width;
+        _parameters.FieldGeometry.W = field.Height;
         Buffer("grain", field.Pixels.Length, sizeof(float) * 3).Upload<Vector3>(_context!, field.Pixels);
     }
 
@@ -182,8 +182,8 @@ internal sealed partial class RecordingPostProcessingGpuSession : IDisposable
         var size = RecordingOrganicGrain.Dimensions(width, height, settings.GrainSize);
         var frame = RecordingOrganicGrain.FrameIndex(timestamp);
         var key = (size.Width, size.Height, frame, settings.Seed);
-        _parameters.FieldGeometry.Z = (float)size.Width;
-        _parameters.FieldGeometry.W = (float)size.Height;
+        _parameters.FieldGeometry.Z = size.Width;
+        _parameters.FieldGeometry.W = size.Height;
         // Organic grain depends only on size, frame index and seed, so a matching key skips
         // regeneration entirely.
         if (_organicValid && _organicKey == key) return;

@@ -184,7 +184,7 @@ sealed class RecordingQuickAccessForm : QuickAccessCardForm
     }
 
     protected override Task<QuickAccessDragPayload?> CreateDragPayloadAsync()
-        => Task.FromResult(_recordingAvailable ? new QuickAccessDragPayload(_result.FilePath, (Action?)null) : null);
+        => Task.FromResult(_recordingAvailable ? new QuickAccessDragPayload(_result.FilePath, null) : null);
 
     private void OpenEditor()
     {

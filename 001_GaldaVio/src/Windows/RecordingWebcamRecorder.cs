@@ -249,7 +249,7 @@ internal sealed class RecordingWebcamRecorder : IDisposable
     {
         // 16 Mbit/s at 1080p30, scaled by the pixel rate.
         long bitrate = (long)(16_000_000UL * (ulong)width * (ulong)height *
-            (ulong)_frameRate / (ulong)(1920 * 1080 * DefaultFrameRate));
+            (ulong)_frameRate / (1920 * 1080 * DefaultFrameRate));
 
         return new RecordingEncoderSettings(
             RecordingVideoCodec.H264,

@@ -937,7 +937,7 @@ internal sealed class ScreenshotQuickAccessCard : QuickAccessCardForm, IQuickAcc
         {
             // Index 1 means BuiltInBackgrounds.All must hold at least two entries.
             BackgroundBuiltInId = BuiltInBackgrounds.All[1].Id,
-            Lighting = SceneLightPresets.Create(SceneLightPreset.WindowLight, (SceneLighting?)null),
+            Lighting = SceneLightPresets.Create(SceneLightPreset.WindowLight, null),
         };
         return new CanvasStylePreset("default canvas", style, null);
     }

@@ -115,7 +115,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         _aeroCustomTint.Click += (_, _) => ChooseCustomAeroTint();
         Controls.Add(_aeroCustomTint);
 
-        _aeroStrength = AddNumberRow(rows, "Glass intensity", 0m, 100m, (decimal)settings.AeroTintStrength, null, ref y, 5m);
+        _aeroStrength = AddNumberRow(rows, "Glass intensity", 0m, 100m, settings.AeroTintStrength, null, ref y, 5m);
         AddFieldUnit(rows, _aeroStrength, "%").Width = 26;
         _aeroIntensitySlider = new ModernSlider
         {
@@ -182,7 +182,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         AddHelper(rows, "New screenshots and recordings start with this look. Save a look as a brand kit in either editor.", ref y, true, 1, null, "settings-helper");
         _brandLookOnQuickCaptures = AddToggleRow(rows, "Apply brand look to quick captures", settings.BrandLookOnQuickCaptures, ref y);
         AddHelper(rows, "The copy right after a capture, and Copy, Save, Pin and drag-out on the capture card, come out in this look.", ref y, false, 1, null, "settings-helper");
-        _timerSeconds = AddNumberRow(rows, "Self-timer countdown", 1m, 60m, (decimal)settings.SelfTimerSeconds, "seconds", ref y, 1m);
+        _timerSeconds = AddNumberRow(rows, "Self-timer countdown", 1m, 60m, settings.SelfTimerSeconds, "seconds", ref y, 1m);
 
         AddGroupHeading(rows, "Area selection", ref y, true);
         _areaCaptureStyle = AddChoiceRow(rows, "Area capture style", ref y, FieldWidth);
@@ -222,8 +222,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         // Advanced groups lay out their rows from their own y of 0, not from the page's y.
         SettingsAdvancedGroup captureAdvanced = AddAdvancedGroup("capture", "Scrolling capture limits", ref y);
         int captureY = 0;
-        _scrollingMemoryBudget = AddNumberRow(captureAdvanced.Rows, "Scrolling memory budget", 64m, 1024m, (decimal)settings.ScrollingMemoryBudgetMegabytes, "MB", ref captureY, 64m);
-        _scrollingMaximumDimension = AddNumberRow(captureAdvanced.Rows, "Scrolling max dimension", 4096m, 65535m, (decimal)settings.ScrollingMaximumDimension, "physical px", ref captureY, 1024m);
+        _scrollingMemoryBudget = AddNumberRow(captureAdvanced.Rows, "Scrolling memory budget", 64m, 1024m, settings.ScrollingMemoryBudgetMegabytes, "MB", ref captureY, 64m);
+        _scrollingMaximumDimension = AddNumberRow(captureAdvanced.Rows, "Scrolling max dimension", 4096m, 65535m, settings.ScrollingMaximumDimension, "physical px", ref captureY, 1024m);
         FinishAdvancedGroup(captureAdvanced, captureY);
 
         AddSection("Export", ref y);
@@ -239,7 +239,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         {
             _exportFormat.SelectedIndex = Math.Max(0, FindOptionIndex(_exportFormat, ExportImageFormat.Png));
         }
-        _imageQuality = AddNumberRow(rows, "JPEG quality", 85m, 100m, (decimal)settings.JpegQuality, null, ref y, 1m);
+        _imageQuality = AddNumberRow(rows, "JPEG quality", 85m, 100m, settings.JpegQuality, null, ref y, 1m);
         _qualityHint = AddFieldUnit(rows, _imageQuality, string.Empty);
         _exportScale = AddChoiceRow(rows, "Default scale", ref y, FieldWidth);
         _exportScale.Items.AddRange(new object[] { "1× source pixels", "2× raster upscale" });
@@ -276,7 +276,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
         _quickAccessLayout = AddChoiceRow(rows, "Layout", ref y, FieldWidth);
         _quickAccessLayout.Items.AddRange(new object[] { "Full", "Compact" });
         _quickAccessLayout.SelectedIndex = settings.QuickAccessLayout == QuickAccessLayout.Compact ? 1 : 0;
-        _autoCloseSeconds = AddNumberRow(rows, "Auto-close after", 0m, 60m, (decimal)settings.QuickAccessAutoCloseSeconds, "seconds", ref y, 1m);
+        _autoCloseSeconds = AddNumberRow(rows, "Auto-close after", 0m, 60m, settings.QuickAccessAutoCloseSeconds, "seconds", ref y, 1m);
         AddHelper(rows, "Screenshots only; video cards stay open. 0 turns it off.", ref y, true, 1, null, "settings-helper");
         _corner = AddChoiceRow(rows, "Corner", ref y, FieldWidth);
         AddOptions(_corner, settings.QuickAccessCorner, new[]
@@ -306,8 +306,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
 
         AddSection("History", ref y);
         _historyEnabled = AddToggleRow(rows, "Keep a local capture history", settings.HistoryEnabled, ref y);
-        _historyRetentionDays = AddNumberRow(rows, "Keep captures for", 1m, 3650m, (decimal)settings.HistoryRetentionDays, "days", ref y, 1m);
-        _historyMaximumItems = AddNumberRow(rows, "Maximum items", 10m, 5000m, (decimal)settings.HistoryMaximumItems, "items", ref y, 10m);
+        _historyRetentionDays = AddNumberRow(rows, "Keep captures for", 1m, 3650m, settings.HistoryRetentionDays, "days", ref y, 1m);
+        _historyMaximumItems = AddNumberRow(rows, "Maximum items", 10m, 5000m, settings.HistoryMaximumItems, "items", ref y, 10m);
 
         AddSection("Recording", ref y);
         AddGroupHeading(rows, "Output", ref y, false);

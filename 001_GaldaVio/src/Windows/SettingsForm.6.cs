@@ -44,7 +44,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
                 // agrees with the reset only while the default brand kit id maps to that row.
                 Consider("Brand look", SelectedBrandLookId() != defaults.DefaultBrandKitId);
                 Consider("Brand look on quick captures", _brandLookOnQuickCaptures.Checked != defaults.BrandLookOnQuickCaptures);
-                Consider("Countdown", _timerSeconds.Value != (decimal)defaults.SelfTimerSeconds);
+                Consider("Countdown", _timerSeconds.Value != defaults.SelfTimerSeconds);
                 Consider("Hide desktop icons", _hideDesktopIconsDuringCapture.Checked != defaults.HideDesktopIconsDuringCapture);
                 Consider("Hide GaldaVio windows", _hideGaldaVioFromCaptures.Checked != defaults.HideGaldaVioFromCaptures);
                 Consider("Area edge snapping", _areaSnapToEdges.Checked != defaults.AreaSelectionSnapToEdges);
@@ -57,8 +57,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
                 Consider("Area capture timing", _areaCaptureTiming.SelectedIndex != (defaults.FreezeScreenDuringAreaSelection ? 0 : 1));
                 Consider("Selector style", _selectorVisualStyle.SelectedIndex != (defaults.SelectorVisualStyle == SelectorVisualStyle.AnimatedGlow ? 1 : 0));
                 Consider("Area capture style", _areaCaptureStyle.SelectedIndex != (defaults.AreaCaptureStyle == AreaCaptureStyle.Dock ? 1 : 0));
-                Consider("Scrolling memory budget", _scrollingMemoryBudget.Value != (decimal)defaults.ScrollingMemoryBudgetMegabytes);
-                Consider("Scrolling max dimension", _scrollingMaximumDimension.Value != (decimal)defaults.ScrollingMaximumDimension);
+                Consider("Scrolling memory budget", _scrollingMemoryBudget.Value != defaults.ScrollingMemoryBudgetMegabytes);
+                Consider("Scrolling max dimension", _scrollingMaximumDimension.Value != defaults.ScrollingMaximumDimension);
                 break;
             case "recording":
                 Consider("Render quality", _recordingQuality.SelectedIndex != RecordingQualityChoiceIndex(defaults.RecordingQuality));
@@ -104,7 +104,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
             case "export":
                 Consider("Default format", SelectedOptionValue(_exportFormat, ExportImageFormat.Png) != defaults.ExportFormat);
                 Consider("Default scale", _exportScale.SelectedIndex != (defaults.ExportScale == ExportScale.TwoX ? 1 : 0));
-                Consider("Quality", _imageQuality.Value != (decimal)defaults.JpegQuality);
+                Consider("Quality", _imageQuality.Value != defaults.JpegQuality);
                 Consider("Filename template", !string.Equals(_fileNameTemplate.Text, defaults.FileNameTemplate, StringComparison.Ordinal));
                 Consider("Capture scale suffix", _captureScaleSuffix.SelectedIndex != CaptureScaleSuffixChoiceIndex(defaults.CaptureScaleSuffixPolicy));
                 Consider("Enhancement method", _rasterUpscaleBackend.SelectedIndex != RasterUpscaleChoiceIndex(defaults.RasterUpscaleBackend));
@@ -113,7 +113,7 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
             case "quick-access":
                 Consider("Show Quick Access", _quickAccessEnabled.Checked != defaults.QuickAccessEnabled);
                 Consider("Layout", _quickAccessLayout.SelectedIndex != (defaults.QuickAccessLayout == QuickAccessLayout.Compact ? 1 : 0));
-                Consider("Auto-close", _autoCloseSeconds.Value != (decimal)defaults.QuickAccessAutoCloseSeconds);
+                Consider("Auto-close", _autoCloseSeconds.Value != defaults.QuickAccessAutoCloseSeconds);
                 Consider("Corner", SelectedOptionValue(_corner, QuickAccessCorner.BottomRight) != defaults.QuickAccessCorner);
                 // A missing or non-orb selection gives null, which counts as different from any
                 // non-null default color.
@@ -123,8 +123,8 @@ internal sealed partial class SettingsForm : ModernChromeForm, IMessageFilter
                 break;
             case "history":
                 Consider("Keep local history", _historyEnabled.Checked != defaults.HistoryEnabled);
-                Consider("Retention days", _historyRetentionDays.Value != (decimal)defaults.HistoryRetentionDays);
-                Consider("Maximum items", _historyMaximumItems.Value != (decimal)defaults.HistoryMaximumItems);
+                Consider("Retention days", _historyRetentionDays.Value != defaults.HistoryRetentionDays);
+                Consider("Maximum items", _historyMaximumItems.Value != defaults.HistoryMaximumItems);
                 break;
             case "ocr":
                 Consider("Recognition language",

@@ -306,7 +306,7 @@ internal static class SmoothGraphics
 
             for (var row = 0; row < pixels.Height; ++row)
             {
-                var scan = (byte*)((nint)data.Scan0 + row * data.Stride);
+                var scan = (byte*)(data.Scan0 + row * data.Stride);
                 var y = pixels.Y + row + 0.5f;
                 // Rows in the top or bottom band are masked fully; middle rows only near the left
                 // and right edges.

@@ -126,8 +126,8 @@ internal sealed class WelcomeBrandPage : Control
         ForeColor = theme.Text;
         foreach (var caption in new[] { _logoCaption, _colorsCaption, _artCaption, _partsCaption })
         {
-            ((Control)caption).ForeColor = theme.MutedText;
-            ((Control)caption).BackColor = theme.PanelBottom;
+            caption.ForeColor = theme.MutedText;
+            caption.BackColor = theme.PanelBottom;
             caption.Font = AppTypography.CreateLabel(9f);
         }
 

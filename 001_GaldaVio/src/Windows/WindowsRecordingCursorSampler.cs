@@ -80,7 +80,7 @@ internal static class WindowsRecordingCursorSampler
         foreach (var (id, shape) in ids)
         {
             // Shared system cursors: the handle stays valid and equals what GetCursorInfo reports.
-            var handle = LoadCursorW(IntPtr.Zero, (IntPtr)id);
+            var handle = LoadCursorW(IntPtr.Zero, id);
             if (handle != IntPtr.Zero) result.Add((handle, shape));
         }
 

@@ -44,14 +44,14 @@ internal static class SpeechOnsetSnapper
                 // A word starting in silence snaps forward to its first loud frame.
                 if (FirstLoud(frames, firstFrame, lastFrame, threshold) is int loud)
                 {
-                    start = chunkStart + (long)loud * FrameTicks;
+                    start = chunkStart + loud * FrameTicks;
                 }
             }
             else if (OnsetBefore(frames, firstFrame, Math.Max(previousEnd, firstFrame - MaxBackSnapFrames), threshold) is int onset)
             {
                 // A word starting inside a sound snaps back to where that sound
                 // began, but not past the previous word's end.
-                start = chunkStart + (long)onset * FrameTicks;
+                start = chunkStart + onset * FrameTicks;
             }
             // A word ending in silence contracts to its last loud frame.
             if (frames[lastFrame] < threshold && LastLoud(frames, lastFrame, ToFrame(start - chunkStart, frames.Length), threshold) is int lastLoud)
@@ -83,7 +83,7 @@ internal static class SpeechOnsetSnapper
         if (frames[oldStartFrame] < threshold && FirstLoud(frames, oldStartFrame, oldEndFrame, threshold) is int loud)
         {
             // Max and Min keep the new span inside the old one, so the phrase only ever shrinks.
-            newStart = Math.Max(oldStart, chunkStart + (long)loud * FrameTicks);
+            newStart = Math.Max(oldStart, chunkStart + loud * FrameTicks);
         }
         if (frames[oldEndFrame] < threshold && LastLoud(frames, oldEndFrame, ToFrame(newStart - chunkStart, frames.Length), threshold) is int loudEnd)
         {

@@ -98,7 +98,7 @@ internal sealed class WhisperTranscriptionRun
             var chunkStart = audio.SampleToTime(offset);
             // Part length in ticks. For example, 9,600,000 samples at 16 kHz gives 6,000,000,000
             // ticks, so 50 % reports chunkStart plus 5 minutes.
-            var chunkDuration = (long)count * TimeSpan.TicksPerSecond / SpeechAudioBuffer.SampleRate;
+            var chunkDuration = count * TimeSpan.TicksPerSecond / SpeechAudioBuffer.SampleRate;
             var chunk = await TranscribeChunkAsync(factory, samples, chunkStart, detected, previousTail,
                 percent => progress?.Invoke(chunkStart + chunkDuration * percent / 100, "Transcribing"),
                 cancellation).ConfigureAwait(false);

@@ -40,7 +40,7 @@ internal static class RedactionFillColor
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
         ArgumentOutOfRangeException.ThrowIfLessThan(stride, width * 4L);
-        if ((((long)height - 1L) * stride) + ((long)width * 4L) > length)
+        if (((height - 1L) * stride) + (width * 4L) > length)
         {
             throw new ArgumentException("The BGRA32 buffer is shorter than its dimensions and stride.", nameof(length));
         }

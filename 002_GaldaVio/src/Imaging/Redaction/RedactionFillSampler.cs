@@ -50,7 +50,7 @@ internal readonly ref struct RedactionFillSampler
                 if (_pixels[offset + AlphaOffset] < MinimumEditedAlpha) continue;
                 // Reject glyph/icon edges before they reach the destination.
                 if (rejectEdges && HasLocalEdge(px, py, offset)) continue;
-                var bgra = (uint)AlphaMask | _pixels[offset] | (uint)_pixels[offset + 1] << 8
+                var bgra = AlphaMask | _pixels[offset] | (uint)_pixels[offset + 1] << 8
                     | (uint)_pixels[offset + 2] << 16;
                 destination[count++] = new RedactionFillSample(px, py, bgra);
             }

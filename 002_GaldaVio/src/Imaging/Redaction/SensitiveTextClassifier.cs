@@ -767,7 +767,7 @@ internal static partial class SensitiveTextClassifier
                 // partly overlaps a kept one is dropped whole.
                 if (!region.Contains((byte)1))
                 {
-                    region.Fill((byte)1);
+                    region.Fill(1);
                     spans[kept++] = span;
                 }
             }
