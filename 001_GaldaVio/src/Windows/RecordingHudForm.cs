@@ -120,19 +120,18 @@ internal sealed class RecordingHudForm : ModernChromeForm
         ClientSize = new Size(776 + controlButtonGrowth, 108);
 
         _sourceText = $"{sourceLabel} • {recordingBounds.Width} × {recordingBounds.Height}";
-        ModernTextLabel sourceLabel2 = new() { AutoEllipsis = true };
+        ModernTextLabel sourceSizeLabel = new() { AutoEllipsis = true };
         {
-            sourceLabel2.Text = _sourceText;
-            sourceLabel2.Left = 16;
-            sourceLabel2.Top = 44;
-            sourceLabel2.Width = 306;
-            sourceLabel2.Height = 20;
-            sourceLabel2.ForeColor = _theme.MutedText;
-            sourceLabel2.BackColor = _theme.PanelBottom;
-            sourceLabel2.Font = AppTypography.Create(8.25F, UiFontWeight.Regular, role: UiFontRole.Body);
+            sourceSizeLabel.Text = _sourceText;
+            sourceSizeLabel.Left = 16;
+            sourceSizeLabel.Top = 44;
+            sourceSizeLabel.Width = 306;
+            sourceSizeLabel.Height = 20;
+            sourceSizeLabel.ForeColor = _theme.MutedText;
+            sourceSizeLabel.BackColor = _theme.PanelBottom;
+            sourceSizeLabel.Font = AppTypography.Create(8.25F, UiFontWeight.Regular, role: UiFontRole.Body);
         }
-        ModernTextLabel sourceSizeLabel = sourceLabel2;
-        _sourceLabel = sourceLabel2;
+        _sourceLabel = sourceSizeLabel;
 
         ModernTextLabel statusLabel = new()
         {
