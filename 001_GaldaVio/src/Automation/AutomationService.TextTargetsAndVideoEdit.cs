@@ -153,7 +153,7 @@ internal sealed partial class AutomationService : IDisposable
 
             // Hovers early when the text was seen away from the spot; otherwise after 600 ms of
             // not finding it.
-            if (canHover && !hovered && (elsewhere is not null || clock.ElapsedMilliseconds >= 600))
+            if (canHover && !hovered && (elsewhere is not null || clock.ElapsedMilliseconds >= HoverAfterMs))
             {
                 // One hover over the recorded spot, then the screen is looked at again at once.
                 hovered = true;

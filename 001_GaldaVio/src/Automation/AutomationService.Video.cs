@@ -812,7 +812,7 @@ internal sealed partial class AutomationService
             // Hovers at most once, either as soon as a match turns up elsewhere or after 600 ms
             // without one. After the hover, any match is accepted.
             if (canHover && !hovered &&
-                (elsewhere is not null || clock.ElapsedMilliseconds >= 600))
+                (elsewhere is not null || clock.ElapsedMilliseconds >= HoverAfterMs))
             {
                 hovered = true;
                 elsewhere = null;
