@@ -12,12 +12,12 @@ internal static partial class RecordingAuthoredPresentationRenderer
 {
     private sealed partial record SubtitleLayout
     {
-        public float Ascent { get; init; }
-        public float Descent { get; init; }
-        public SubtitleLine[] Lines { get; init; }
-        public SKRect BoxRect { get; init; }
-        public SKRect DirtyRect { get; init; }
-        public IReadOnlyList<RecordingSubtitleWord> Timing { get; init; }
+        public float Ascent { get; init; } = Ascent;
+        public float Descent { get; init; } = Descent;
+        public SubtitleLine[] Lines { get; init; } = Lines;
+        public SKRect BoxRect { get; init; } = BoxRect;
+        public SKRect DirtyRect { get; init; } = DirtyRect;
+        public IReadOnlyList<RecordingSubtitleWord> Timing { get; init; } = Timing;
 
         public void Deconstruct(
             out SubtitleStyle Style,

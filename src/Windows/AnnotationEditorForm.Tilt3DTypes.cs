@@ -11,7 +11,7 @@ internal sealed partial class AnnotationEditorForm : Form
 {
     private sealed partial record RedactionBatch
     {
-        public string Message { get; init; }
+        public string Message { get; init; } = Message;
     }
 
     // One numeric row of the 3D panel.

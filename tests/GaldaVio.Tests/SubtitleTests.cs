@@ -1,4 +1,5 @@
 using GaldaVio.Core;
+using GaldaVio.Imaging;
 using GaldaVio.Windows;
 using Xunit;
 
@@ -45,6 +46,16 @@ public sealed class SubtitleTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    [Fact]
+    public void BurnInDrawsTheCueOnTheFrame()
+    {
+        const int width = 320, height = 180;
+        var pixels = new byte[width * height * 4];
+        var track = new RecordingSubtitleTrack { Cues = [new RecordingSubtitleCue(Guid.NewGuid(), 0, 2 * Second, "Hello there")] };
+        RecordingAuthoredPresentationRenderer.RenderSubtitlesInPlace(pixels, width, height, width * 4, Second, track);
+        Assert.Contains(pixels, value => value != 0);
     }
 
     [Fact]
