@@ -524,6 +524,10 @@ internal sealed partial class AnnotationEditorForm : Form
                 continue;
             }
 
+            // Every child recurses, so nested containers such as slider rows and input surfaces
+            // are themed to any depth; it does so first, so the colours its branch sets below are
+            // not overwritten by the recursive call's own base colours.
+            ApplyInspectorThemeRecursive(child);
             if (child is ModernNumberBox modernNumberBox)
             {
                 modernNumberBox.BackColor = _editorTheme.Input;
@@ -621,10 +625,6 @@ internal sealed partial class AnnotationEditorForm : Form
                 checkbox.BackColor = _editorTheme.PanelBottom;
                 checkbox.ForeColor = _editorTheme.Text;
             }
-
-            // Every branch recurses, so nested containers such as slider rows and input surfaces
-            // are themed to any depth.
-            ApplyInspectorThemeRecursive(child);
         }
     }
 
